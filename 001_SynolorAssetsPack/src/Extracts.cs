@@ -8,7 +8,7 @@ namespace Synolor.Assets.Pack;
 /// work on values rather than on re-serialized text.
 /// </summary>
 public sealed record Manifest(string Format, int Version, string Generator, string SourceRomSha1,
-    bool Layer, SortedDictionary<string, string> Files, List<SkippedItem> Skipped)
+    bool Rom, SortedDictionary<string, string> Files, List<SkippedItem> Skipped)
 {
     /// <summary>
     /// A const, so other assemblies compile this text into themselves and must be rebuilt to see a

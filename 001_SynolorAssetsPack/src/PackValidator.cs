@@ -204,10 +204,10 @@ public static class PackValidator
                                                         + ": map size differs from stage.json");
                     for (var row = 0; row < grid.RowCount; row++)
                         for (var column = 0; column < grid.WidthInMetatiles; column++)
-                            if (!grid.HasMetatile(grid.Cell(column, row).Metatile))
+                            if (!grid.HasMetatile(grid.Cell(column, row).Number))
                                 throw new InvalidDataException("layer " + layer.Name + ": cell ("
                                     + column + "," + row + ") uses metatile "
-                                    + grid.Cell(column, row).Metatile + ", not in " + layer.Metatiles);
+                                    + grid.Cell(column, row).Number + ", not in " + layer.Metatiles);
                 }
             });
         }

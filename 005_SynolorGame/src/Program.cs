@@ -14,6 +14,8 @@ namespace Synolor.Game;
 /// </summary>
 internal class Program
 {
+    private static int Main(string[] args) => Run(args);
+
     /// <summary>Parses the launch options and runs the matching mode; returns the process exit code.</summary>
     private static int Run(string[] args)
     {

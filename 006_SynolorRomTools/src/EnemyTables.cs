@@ -49,7 +49,7 @@ public static class EnemyTables
     /// Reads FirstType bytes, one per index below 16.
     /// </summary>
     public static IReadOnlyList<int> ReadAngles(SnesRom rom) =>
-        Enumerable.Range(0, FirstType).Select(i => rom.Byte(1, (AngleTable & 0xFFFF) + i)).ToList();
+        Enumerable.Range(0, FirstType).Select(i => (int)rom.Byte(1, (AngleTable & 0xFFFF) + i)).ToList();
 }
 
 /// <summary>One data table the game's enemy logic reads: where it lives, how many entries it has,

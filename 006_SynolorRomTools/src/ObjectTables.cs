@@ -24,7 +24,7 @@ public static class ObjectTables
         // Words are sign-extended through short, so 0xFFF0 reads as -16. Each table spans 0x200
         // bytes, which is why the next one starts 0x200 later.
         int[] Words(int start) => Enumerable.Range(0, Entries)
-            .Select(i => (short)rom.Word(start >> 16, (start & 0xFFFF) + 2 * i))
+            .Select(i => (int)(short)rom.Word(start >> 16, (start & 0xFFFF) + 2 * i))
             .ToArray();
         // The perspective table holds 256 unsigned bytes rather than words.
         return new ObjectMotionTables(

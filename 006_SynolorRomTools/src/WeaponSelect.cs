@@ -188,7 +188,7 @@ public static class WeaponSelect
             // Once 224 lines are filled, the rest of a run is dropped unread.
             for (int i = 0; i < run && selects.Count < 224; i++)
             {
-                if (flagged || i == 0) { s = new[] { rom.Byte(0x01, p), rom.Byte(0x01, p + 1) }; p += 2; }
+                if (flagged || i == 0) { s = new int[] { rom.Byte(0x01, p), rom.Byte(0x01, p + 1) }; p += 2; }
                 selects.Add(s);
             }
         }
