@@ -20,8 +20,8 @@ public sealed class ContinuePicture
 
     public ContinuePicture(Pack pack)
     {
-        _continue = new MenuPicture(pack, "continue", new() { ["bg1"] = -1 });
-        _gameOver = new MenuPicture(pack, "gameover", new() { ["bg1"] = -1 });
+        _continue = new MenuPicture(pack, "continue", new Dictionary<string, int> { ["bg1"] = -1 });
+        _gameOver = new MenuPicture(pack, "gameover", new Dictionary<string, int> { ["bg1"] = -1 });
         _t = pack.ContinueCountdown();
         _target = pack.ReadJson<PaletteFile>(pack.Screen("continue").Palette).Raw;
     }

@@ -1,4 +1,3 @@
-using Synolor.Core.Render;
 
 namespace Synolor.Game;
 

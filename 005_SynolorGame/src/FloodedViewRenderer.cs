@@ -1,8 +1,6 @@
 using Synolor.Assets.Pack;
 using Synolor.Assets.Png;
-using Synolor.Core.Graphics;
 using Synolor.Core.Player;
-using Synolor.Core.Screen;
 using Synolor.Core.Stage;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
@@ -77,7 +75,7 @@ public sealed class FloodedViewRenderer : IStageRenderer
         {
             // The palette index is stored in the red channel, as it is for every CHR and map
             // texture here.
-            _chrBase[i] = new Color(chr.Indices[i], 0, 0, 255);
+            _chrBase[i] = new Color((int)chr.Indices[i], 0, 0, 255);
         }
 
         // Tile loads write into this copy. _chrBase stays untouched so the loads can be replayed
@@ -101,7 +99,7 @@ public sealed class FloodedViewRenderer : IStageRenderer
         _bg3Map = new Texture2D(device, MapWidth, Bg3Rows);
         PngImage surface = pack.ReadPng(stage.Chr[_bg3.Chr].File);
         _bg3Chr = new Texture2D(device, surface.Width, surface.Height);
-        _bg3Chr.SetData(surface.Indices.Select(i => new Color(i, 0, 0, 255)).ToArray());
+        _bg3Chr.SetData(surface.Indices.Select(i => new Color((int)i, 0, 0, 255)).ToArray());
         _loadedColours = pack.ReadJson<PaletteFile>(stage.Palette).Raw.Select(StageRenderer.Bgr555).ToArray();
 
         _paletteColours = (Color[])_loadedColours.Clone();
@@ -349,7 +347,7 @@ public sealed class FloodedViewRenderer : IStageRenderer
                     for (int column = 0; column < 8; column++)
                     {
                         _chrTexels[(y + row) * ChrWidth + x + column] = new Color(
-                            sheet.Indices[(sheetY + row) * sheet.Width + sheetX + column], 0, 0, 255);
+                            (int)sheet.Indices[(sheetY + row) * sheet.Width + sheetX + column], 0, 0, 255);
                     }
                 }
             }

@@ -432,9 +432,9 @@ public sealed class GameHost : Microsoft.Xna.Framework.Game
         return flow.Mode switch
         {
             FlowMode.WeaponSelect when flow.Sub == 4 => $"WEAPON SELECT stage {flow.Progress.StageIndex + 1}: Left/Right choose, fire or Start confirm slot {Math.Min(flow.Slot + 1, 3)} of 3, Y/X back",
-            FlowMode.GameOver when flow.Sub == 8 => flow.Progress.Continues > 0 ? $"CONTINUE {(flow.Timer >> 8) - 1}: Start (continues left {flow.Progress.Continues})" : "GAME OVER",
+            FlowMode.Continue when flow.Sub == 8 => flow.Progress.Continues > 0 ? $"CONTINUE {(flow.Timer >> 8) - 1}: Start (continues left {flow.Progress.Continues})" : "GAME OVER",
             FlowMode.Title => "TITLE: Up/Down choose, Start",
-            FlowMode.SetUp => "SET UP: Up/Down line, Left/Right value, a button on a button line, Start back",
+            FlowMode.Options => "SET UP: Up/Down line, Left/Right value, a button on a button line, Start back",
             FlowMode.Logo => "KONAMI: Start skips",
             FlowMode.Intro => "INTRO: any button skips",
             FlowMode.Ending => $"ENDING {flow.Sub}",
@@ -564,13 +564,13 @@ public sealed class GameHost : Microsoft.Xna.Framework.Game
     {
         // Outside the title and set-up screens the mode stays as it is, and only a message is
         // shown.
-        if (_session!.Flow.Mode != FlowMode.Title && _session.Flow.Mode != FlowMode.SetUp)
+        if (_session!.Flow.Mode != FlowMode.Title && _session.Flow.Mode != FlowMode.Options)
         {
             _flash = " - game mode can be changed on the title or set-up screen";
             _flashUntil = _clock.Elapsed.TotalSeconds + 4;
             return;
         }
-        var next = _session.Flow.SelectedMode == GameMode.Operator ? GameMode.Novice : GameMode.Operator;
+        var next = _session.Flow.SelectedMode == GameMode.Classic ? GameMode.New : GameMode.Classic;
         _session.Flow.SelectedMode = next;
         ChangeSetting(_settings with { GameMode = next }, "game mode: " + next.ToString().ToLowerInvariant());
     }
@@ -578,7 +578,7 @@ public sealed class GameHost : Microsoft.Xna.Framework.Game
     private System.Collections.Generic.IReadOnlyList<MenuRow> MenuRows()
     {
         var mode = _session!.Flow.Mode;
-        var context = new MenuContext(_audio is not null, mode is FlowMode.Title or FlowMode.SetUp,
+        var context = new MenuContext(_audio is not null, mode is FlowMode.Title or FlowMode.Options,
             GamePad.GetState(PlayerIndex.One).IsConnected, _menuState.QuitArmed);
         return OptionsMenu.Rows(_settings, context, _menuState.Item);
     }
@@ -724,7 +724,7 @@ public sealed class GameHost : Microsoft.Xna.Framework.Game
     {
         _postActive = false;
         // Filters never touch a requested picture, and None draws straight to the window.
-        if (_settings.Filter == DisplayFilter.None || _shot is not null) return;
+        if (_settings.Filter == DisplayFilter.Off || _shot is not null) return;
         // Built once at the game's 256x224 and reused across filter changes.
         _post ??= new PostFilter(GraphicsDevice, Path.Combine(AppContext.BaseDirectory, "Post.mgfxo"),
             Width, Height);
@@ -920,7 +920,7 @@ public sealed class GameHost : Microsoft.Xna.Framework.Game
         _renderer.Draw(Fit(GraphicsDevice.PresentationParameters.BackBufferWidth,
             GraphicsDevice.PresentationParameters.BackBufferHeight), _reference);
         // The fade down before the Continue screen.
-        if (_session.Flow.Mode == FlowMode.GameOver && _session.Flow.Sub == 3)
+        if (_session.Flow.Mode == FlowMode.Continue && _session.Flow.Sub == 3)
         {
             // FadeFactor runs to 256. At 128 the cover is half opaque. With Brightness 15 its grey
             // level is also 0.5, and at Brightness 0 it is black.
@@ -932,7 +932,7 @@ public sealed class GameHost : Microsoft.Xna.Framework.Game
         }
         // A paused stage dimmed to the flow's brightness, as a black cover
         // over the scene.
-        if (_session.Flow.Mode == FlowMode.StagePause && view.Brightness > 0)
+        if (_session.Run?.Paused == true && view.Brightness > 0)
         {
             // The cover's opacity makes up the gap between the flow's brightness and the view's.
             // Flow 5 against view 15 gives 2/3. The check above keeps the divisor above 0.
@@ -964,17 +964,17 @@ public sealed class GameHost : Microsoft.Xna.Framework.Game
         var flow = _session!.Flow;
         // In the demo the weapon select and prepare screens draw no picture of their own.
         if (!flow.InDemo && (flow.Mode == FlowMode.WeaponSelect && flow.Sub >= 1
-            || flow.Mode == FlowMode.PrepareStage && flow.Sub >= 4))
+            || flow.Mode == FlowMode.StageSetup && flow.Sub >= 4))
         {
             _weaponPicture ??= new WeaponSelectPicture(_session.Pack);
             _weaponPicture.Paint(flow.WeaponSelect);
             return _weaponPicture.Picture.Texels;
         }
-        if (flow.Mode == FlowMode.GameOver && flow.Sub >= 4)
+        if (flow.Mode == FlowMode.Continue && flow.Sub >= 4)
         {
             _continuePicture ??= new ContinuePicture(_session.Pack);
             _continuePicture.Paint(flow.ContinueScreen);
-            _lastScreen = FlowMode.GameOver;
+            _lastScreen = FlowMode.Continue;
             return _continuePicture.Picture.Texels;
         }
         if (flow.Mode == FlowMode.Title && flow.Title is { } title)
@@ -991,11 +991,11 @@ public sealed class GameHost : Microsoft.Xna.Framework.Game
             _lastScreen = FlowMode.Logo;
             return _logoPicture.Picture.Texels;
         }
-        if (flow.Mode == FlowMode.SetUp)
+        if (flow.Mode == FlowMode.Options)
         {
             _setupPicture ??= new SetupPicture(_session.Pack);
             _setupPicture.Paint(flow.Setup);
-            _lastScreen = FlowMode.SetUp;
+            _lastScreen = FlowMode.Options;
             return _setupPicture.Picture.Texels;
         }
         if (flow.Mode == FlowMode.Ending && flow.Ending is { } ending)

@@ -90,7 +90,7 @@ public sealed class IntroPicture(
         IReadOnlyList<OamEntry> Sprites,
         int Brightness);
 
-    public void Paint(Synolor.Core.Flow.IntroView v) => Paint(new(
+    public void Paint(Synolor.Core.Flow.IntroView v) => Paint(new Frame(
         v.Scene,
         v.Palette,
         v.Bg1H,
@@ -129,7 +129,7 @@ public sealed class IntroPicture(
         foreach (var p in (int[])[v.ShipPatch.Item1, v.ShipPatch.Item2])
             if (p >= 0 && s.Mode7) foreach (var e in patches[p])
                 bg1H[e[0]] = e[1];
-        Paint(new(
+        Paint(new Frame(
             v.Scene,
             v.Palette,
             v.Bg1H,

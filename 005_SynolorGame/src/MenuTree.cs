@@ -16,7 +16,7 @@ public sealed record MenuSection(
 public sealed record MenuItem(
     MenuItemId Id,
     string Name,
-    string[] Description);
+    params string[] Description);
 
 /// <summary>A row of the menu, as the renderer draws it.</summary>
 /// <param name="Text">The row's text.</param>

@@ -1,6 +1,4 @@
-using Synolor.Core.Audio;
 using Synolor.Core.Flow;
-using Synolor.Core.Render;
 
 namespace Synolor.Game;
 

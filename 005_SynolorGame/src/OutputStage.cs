@@ -1,4 +1,3 @@
-using Synolor.Core.Audio;
 
 namespace Synolor.Game;
 

@@ -5,6 +5,7 @@ using Synolor.Core.Flow;
 using Synolor.Core.Objects;
 using Synolor.Core.Player;
 using Synolor.Core.Stage;
+using Synolor.Game.Diag;
 
 namespace Synolor.Game;
 
@@ -417,7 +418,7 @@ internal class Program
         // --native changes only a saved capture, never the plain window launch.
         if (shot is not null && nativeSize.HasValue)
         {
-            shot = shot.Value with { NativeSize = nativeSize };
+            shot = shot with { NativeSize = nativeSize };
         }
 
         using var game = new GameHost(session, shot, mute, null) { ModeOverride = mode, Dev = dev };

@@ -171,7 +171,7 @@ public sealed class SideViewRenderer : IStageRenderer, IDisposable
     /// <summary>Move one frame of the snapshot to the GPU — the column offsets and the per-line
     /// scroll, Mode 7 rows and brightness. The colours are uploaded when the frame's palette
     /// changes.</summary>
-    public void Update(StageFrameView view, ViewMotion motion = null)
+    public void Update(StageFrameView view, ViewMotion? motion = null)
     {
         SideViewFrame frame = view.Side ?? throw new InvalidOperationException("a side-view picture needs the frame view's Side");
         Mode7View mode7 = frame.Mode7;

@@ -1,10 +1,6 @@
 using System.Text.Json;
 using Synolor.Assets.Pack;
 using Synolor.Convert;
-using Synolor.Convert.Flow;
-using Synolor.Convert.Obj;
-using Synolor.Convert.Sound;
-using Synolor.Convert.Stage;
 using Synolor.Core.Objects;
 using Synolor.Core.Enemies;
 using static Synolor.Core.Flow.FlowMode;
@@ -42,7 +38,7 @@ public sealed class StageSession
     /// <summary>
     /// Demo mode shows the stage only while its sub-step is 3 or less.
     /// </summary>
-    public bool ShowsStage => HasRun && (_flow.InPlay || (_flow.Mode == Demo && _flow.Sub <= 3) || _flow.Mode == End || _flow.Mode == Attract);
+    public bool ShowsStage => HasRun && (_flow.InPlay || (_flow.Mode == DemoEnd && _flow.Sub <= 3) || _flow.Mode == StageClear || _flow.Mode == DemoSetup);
     public ScrollSetup Setup => _current.Setup;
     public IReadOnlyList<ScriptRecord> ScriptRecords => _current.Records;
     public MotionTables Tables => _tables;
@@ -64,8 +60,8 @@ public sealed class StageSession
         {
             var blank = hud.Blank;
             var fixedCells = hud.Fixed.Select(e => (e.Row, e.Column, e.Entry)).ToList();
-            var number = new HudNumber(hud.Score.Row, hud.Score.Column, hud.Score.Digits, hud.Score.DigitBase);
-            var hi = new HudNumber(hud.HiScore.Row, hud.HiScore.Column, hud.HiScore.Digits, hud.HiScore.DigitBase);
+            var number = new Synolor.Core.Stage.HudNumber(hud.Score.Row, hud.Score.Column, hud.Score.Digits, hud.Score.DigitBase);
+            var hi = new Synolor.Core.Stage.HudNumber(hud.HiScore.Row, hud.HiScore.Column, hud.HiScore.Digits, hud.HiScore.DigitBase);
             var meter = (hud.Lives.Row, hud.Lives.Column, hud.Lives.Entry, hud.Lives.Max);
             var icon = (hud.Icons.Row, hud.Icons.Column, hud.Icons.Width);
             var weapons = hud.Icons.ById.Select(states => (IReadOnlyList<IReadOnlyList<int>>)states.Select(e => (IReadOnlyList<int>)e).ToList()).ToList();
@@ -88,11 +84,11 @@ public sealed class StageSession
         _current = Data(name);
         // A name missing from StageNames starts the flow at index 0.
         _flow = new GameFlow(MakeRun, WeaponSelectData.Tables(pack.WeaponSelection()),
-            ContinueData.Tables(pack.ContinueCountdown()), new FlowSettings(LevelMove: 1, Buttons: 2, StageIndex: Math.Max(0, Array.IndexOf(StageNames, name))),
-            Title: FlowData.Title(pack), Demo: FlowData.Demos(pack), LogoPalette: FlowData.LogoPalette(pack),
-            LogoLoads: FlowData.LogoLoads(pack), Intro: IntroData.Tables(pack),
-            End: EndingData.Tables(pack, _tables),
-            Sound: SoundTablesOf(pack));
+            ContinueData.Tables(pack.ContinueCountdown()), new FlowSettings(Level: 1, Brightness: 2, StartStage: Math.Max(0, Array.IndexOf(StageNames, name))),
+            title: FlowData.Title(pack), demos: FlowData.Demos(pack), logoPalette: FlowData.LogoPalette(pack),
+            logoLoads: FlowData.LogoLoads(pack), intro: IntroData.Tables(pack),
+            ending: EndingData.Tables(pack, _tables),
+            sound: SoundTablesOf(pack));
         // With powerOn the flow is left as constructed until Restart is called.
         if (!powerOn) Restart();
     }
@@ -112,15 +108,15 @@ public sealed class StageSession
             ? new ScrollSetup(side.Layers[0].StartSpeed, side.Layers[0].SpeedAfterTrigger,
                 side.Layers[1].SpeedAfterTrigger, side.TriggerDistance,
                 side.Ramps.Select(r => new SpeedRamp(r.Target, r.Step)).ToList(), side.Brightness, side.FadeStepsPerLevel, true,
-                null, Layer0Scrolls: side.CameraStart is not null,
+                null, TriggerOnBg1: side.CameraStart is not null,
                 HorizontalRange: 0, HorizontalBase: 0,
                 FetchShift: side.FetchShift,
-                BaseBg2StopDistance: side.Bg2StopDistance, Phases: side.Phases is { } p ? new Stage6Phases(p.BaseStart, p.BaseBg1Speed, p.BaseBg2Speed, p.BaseTrigger, p.BaseBg2SpeedAfter,
+                Bg2StopDistance: side.Bg2StopDistance, Stage6: side.Phases is { } p ? new Stage6Phases(p.BaseStart, p.BaseBg1Speed, p.BaseBg2Speed, p.BaseTrigger, p.BaseBg2SpeedAfter,
                     p.MainOffSpeed, p.MainOnSpeed, p.Bg2StopPosition, p.Bg2Creep) : null)
             : new ScrollSetup(scroll!.Layers[0].StartSpeed, scroll.Layers[0].SpeedAfterTrigger,
                 scroll.Layers[1].SpeedAfterTrigger, scroll.TriggerDistance,
                 scroll.Ramps.Select(r => new SpeedRamp(r.Target, r.Step)).ToList(), scroll.Brightness, scroll.FadeStepsPerLevel, false,
-                scroll.Layers[1].StartSpeed, Layer0Scrolls: scroll.TriggerLayer == "bg1",
+                scroll.Layers[1].StartSpeed, TriggerOnBg1: scroll.TriggerLayer == "bg1",
                 HorizontalRange: scroll.HorizontalRange, HorizontalBase: scroll.HorizontalBase);
         var ground = Pack.Ground(name, spf);
         _stages[name] = new StageData
@@ -233,13 +229,13 @@ public sealed class StageSession
         _current = Data(name);
         var carry = start.Carry;
         var run = new StageRun(Setup, ScriptRecords, _tables, _sprites,
-            start.Map, start.RapidFire, start.Loadout, visibleLives: carry is null ? HeldLives : (ushort)3,
+            start.Map, start.RapidFire, start.Loadout, lives: carry is null ? HeldLives : (ushort)3,
             clock: start.Clock, random: start.Random, enemies: _enemies, difficulty: start.Difficulty,
-            carryShip: carry is null ? null : ship =>
+            beforeSpawn: carry is null ? null : ship =>
             {
                 ship.LoadLeftovers(carry.ShipAnim, carry.ExplosionStep, carry.ExplosionRound, carry.RecoilTimer);
             },
-            setup: SetupRequest, water: NewWater(), lava: NewLava(), NewStage6());
+            paletteRequest: SetupRequest, water: NewWater(), lava: NewLava(), NewStage6());
         SetUpSideways(run);
         SetGround(run);
         if (carry is not null)
@@ -376,12 +372,12 @@ public sealed class StageSession
         foreach (var e in _flow.Sound.Events)
         {
             _soundEvents.Add(e);
-            if (e.Kind is SoundEventKind.MusicLoad or SoundEventKind.EffectLoad) _lastSoundLoad = e;
+            if (e.Kind is SoundEventKind.Load or SoundEventKind.LoadDeferred) _lastSoundLoad = e;
         }
         if (!was) return;
         // This checks the state from before the step, so lives are refilled and side frames kept
         // only for steps that began in play. Demo runs keep their own lives.
-        if (HoldLives && Run!.Ship.Lives < HeldLives && Run.Mode != StageMode.Demo)
+        if (HoldLives && Run!.Ship.Lives < HeldLives && !Run.Ship.Demo)
         {
             Run.Ship.Lives = HeldLives;
             Run.Ship.DrawLives();
