@@ -50,9 +50,9 @@ public static class MenuShots
             // with clock 100 step at 98, 99 and 100. The ushort cast wraps below zero, so clock 1
             // with three pads gives 65535, 0, 1.
             screen.Step(
-                Pad: Parse(sequence[i]),
-                Clock: (ushort)(clock - (sequence.Count - 1 - i)),
-                Buttons: new ButtonMap(
+                pressed: Parse(sequence[i]),
+                clock: (ushort)(clock - (sequence.Count - 1 - i)),
+                map: new ButtonMap(
                     Pad.B,
                     Pad.A,
                     Pad.R,
@@ -97,13 +97,13 @@ public static class MenuShots
         // The score is restored after construction, beside the hi-score set in the initializer.
         progress.RestoreScore(score);
         GameFlow flow = new(
-            Start: _ => throw new InvalidOperationException("no play here"),
-            WeaponSelection: WeaponSelectData.Tables(
+            newRun: _ => throw new InvalidOperationException("no play here"),
+            weaponTables: WeaponSelectData.Tables(
                 pack.WeaponSelection()),
-            Continues: ContinueData.Tables(
+            continueTables: ContinueData.Tables(
                 pack.ContinueCountdown()),
-            Settings: null,
-            State: new(
+            settings: null,
+            at: new(
                 Mode: FlowMode.Continues,
                 WeaponSub: 4,
                 Stage: (ushort)Hex(entry, 2),
@@ -112,16 +112,16 @@ public static class MenuShots
                 Random: (ushort)Hex(entry, 11),
                 RandFlag: (ushort)Hex(entry, 12),
                 Key: (ushort)Hex(entry, 13)),
-            Progress: progress,
-            Carry: null,
-            Held: (Pad)0,
-            Title: null,
-            Demos: null,
-            LogoColours: null,
-            LogoLoads: null,
-            Intro: null,
-            Ending: null,
-            Sound: null);
+            progress: progress,
+            carry: null,
+            lastPad: (Pad)0,
+            title: null,
+            demos: null,
+            logoPalette: null,
+            logoLoads: null,
+            intro: null,
+            ending: null,
+            sound: null);
         // The flow steps once per set-up row whose frame lies from the entry's frame up to, but
         // not including, the given frame. The entry row itself counts, so rows at frames 10, 11
         // and 12 with frame 12 give two steps.
@@ -134,7 +134,7 @@ public static class MenuShots
         {
             flow.Step((Pad)0);
         }
-        ContinuePicture picture = new(Rip: pack);
+        ContinuePicture picture = new(pack: pack);
         picture.Paint(flow.ContinueScreen);
         Save(picture.Picture, output);
     }
@@ -182,13 +182,13 @@ public static class MenuShots
         }
         string[] row = rows[start];
         GameFlow flow = new(
-            Start: _ => throw new InvalidOperationException("no play here"),
-            WeaponSelection: WeaponSelectData.Tables(
+            newRun: _ => throw new InvalidOperationException("no play here"),
+            weaponTables: WeaponSelectData.Tables(
                 pack.WeaponSelection()),
-            Continues: ContinueData.Tables(
+            continueTables: ContinueData.Tables(
                 pack.ContinueCountdown()),
-            Settings: null,
-            State: new(
+            settings: null,
+            at: new(
                 Mode: (FlowMode)Hex(row, 3),
                 WeaponSub: 0,
                 Stage: (ushort)Hex(row, 2),
@@ -197,18 +197,18 @@ public static class MenuShots
                 Random: (ushort)Hex(row, 11),
                 RandFlag: (ushort)Hex(row, 12),
                 Key: (ushort)Hex(row, 13)),
-            Progress: new(
+            progress: new(
                 Lives: Hex(row, 9),
                 Continues: Hex(row, 10)),
-            Carry: null,
-            Held: (Pad)(start > 0 ? (ushort)Hex(rows[start - 1], 7) : 0),
-            Title: FlowData.Title(pack),
-            Demos: FlowData.Demos(pack),
-            LogoColours: FlowData.LogoPalette(pack),
-            LogoLoads: FlowData.LogoLoads(pack),
-            Intro: IntroData.Tables(pack),
-            Ending: null,
-            Sound: null);
+            carry: null,
+            lastPad: (Pad)(start > 0 ? (ushort)Hex(rows[start - 1], 7) : 0),
+            title: FlowData.Title(pack),
+            demos: FlowData.Demos(pack),
+            logoPalette: FlowData.LogoPalette(pack),
+            logoLoads: FlowData.LogoLoads(pack),
+            intro: IntroData.Tables(pack),
+            ending: null,
+            sound: null);
         // Option values come from fields 32 to 39 of the start row.
         for (int i = 0; i < 8; i++)
         {
@@ -220,7 +220,7 @@ public static class MenuShots
             s < rows.Count && int.Parse(rows[s][1]) <= frame;
             s++)
         {
-            flow.Step(Held: (Pad)(ushort)Hex(rows[s - 1], 7));
+            flow.Step(pad: (Pad)(ushort)Hex(rows[s - 1], 7));
         }
         MenuPicture picture;
         // Intro texels are saved directly and the method returns. A blank step saves an all-black
@@ -228,7 +228,7 @@ public static class MenuShots
         if (flow.Mode == FlowMode.Intro)
         {
             IntroPicture intro = new(
-                Rip: pack,
+                pack: pack,
                 ending: false);
             if (flow.StepBlanks)
             {
@@ -243,9 +243,9 @@ public static class MenuShots
                 path: output);
             return;
         }
-        else if (flow.Mode == FlowMode.SetUp)
+        else if (flow.Mode == FlowMode.Options)
         {
-            SetupPicture setup = new(rip: pack);
+            SetupPicture setup = new(pack: pack);
             setup.Paint(flow.Setup!);
             picture = setup.Picture;
         }
@@ -304,13 +304,13 @@ public static class MenuShots
             l[1] == start[1]);
         ObjectTablesFile tables = pack.Tables();
         GameFlow flow = new(
-            Start: _ => throw new InvalidOperationException("no play here"),
-            WeaponSelection: WeaponSelectData.Tables(
+            newRun: _ => throw new InvalidOperationException("no play here"),
+            weaponTables: WeaponSelectData.Tables(
                 pack.WeaponSelection()),
-            Continues: ContinueData.Tables(
+            continueTables: ContinueData.Tables(
                 pack.ContinueCountdown()),
-            Settings: null,
-            State: new(
+            settings: null,
+            at: new(
                 Mode: FlowMode.WaitAnyButtonImpatient,
                 WeaponSub: 0,
                 Stage: (ushort)Hex(at, 2),
@@ -319,24 +319,24 @@ public static class MenuShots
                 Random: (ushort)Hex(at, 11),
                 RandFlag: (ushort)Hex(at, 12),
                 Key: (ushort)Hex(at, 13)),
-            Progress: new(
+            progress: new(
                 Lives: Hex(at, 9),
                 Continues: Hex(at, 10)),
-            Carry: null,
-            Held: (Pad)0,
-            Title: null,
-            Demos: null,
-            LogoColours: null,
-            LogoLoads: null,
-            Intro: null,
-            Ending: EndingData.Tables(
+            carry: null,
+            lastPad: (Pad)0,
+            title: null,
+            demos: null,
+            logoPalette: null,
+            logoLoads: null,
+            intro: null,
+            ending: EndingData.Tables(
                 pack,
                 new(
                     SineE129: tables.SineE129,
                     SineE329: tables.SineE329,
                     SineE529: tables.SineE529,
                     Perspective: tables.Perspective)),
-            Sound: null);
+            sound: null);
         for (int i = 0; i < 8; i++)
         {
             flow.Options.Values[i] = Hex(start, 32 + i);
@@ -349,7 +349,7 @@ public static class MenuShots
             s < rows.Count && int.Parse(rows[s][1]) <= frame;
             s++)
         {
-            flow.Step(Held: (Pad)(ushort)Hex(rows[s - 1], 7));
+            flow.Step(pad: (Pad)(ushort)Hex(rows[s - 1], 7));
             // Colours are kept only once, at the first step where the flow is in Ending with Sub
             // 1.
             if (!kept &&
@@ -371,8 +371,8 @@ public static class MenuShots
                             .Substring(4 * i, 2),
                         16))];
                 flow.EndingLogic.KeepColours(
-                    colour: last("c"),
-                    text: last("t"));
+                    shown: last("c"),
+                    target: last("t"));
                 kept = true;
             }
         }
@@ -412,27 +412,27 @@ public static class MenuShots
     {
         ObjectTablesFile tables = pack.Tables();
         GameFlow flow = new(
-            Start: _ => throw new InvalidOperationException("no play here"),
-            WeaponSelection: WeaponSelectData.Tables(
+            newRun: _ => throw new InvalidOperationException("no play here"),
+            weaponTables: WeaponSelectData.Tables(
                 pack.WeaponSelection()),
-            Continues: ContinueData.Tables(
+            continueTables: ContinueData.Tables(
                 pack.ContinueCountdown()),
-            Settings: null,
-            State: null,
-            Progress: null,
-            Carry: null,
-            Held: (Pad)0,
-            Title: null,
-            Demos: null,
-            LogoColours: null,
-            LogoLoads: null,
-            Intro: null,
-            Ending: EndingData.Tables(pack, new(
+            settings: null,
+            at: null,
+            progress: null,
+            carry: null,
+            lastPad: (Pad)0,
+            title: null,
+            demos: null,
+            logoPalette: null,
+            logoLoads: null,
+            intro: null,
+            ending: EndingData.Tables(pack, new(
                 SineE129: tables.SineE129,
                 SineE329: tables.SineE329,
                 SineE529: tables.SineE529,
                 Perspective: tables.Perspective)),
-            Sound: null);
+            sound: null);
         // Options.Level is capped at 2, but Difficulty keeps the uncapped level and is set after
         // StartAtEnding: level 3 gives Options.Level 2 and Difficulty 3.
         flow.Options.Level = Math.Min(level, 2);
@@ -440,7 +440,7 @@ public static class MenuShots
         flow.Difficulty = level;
         for (int i = 0; i < steps; i++)
         {
-            flow.Step(Held: (Pad)0);
+            flow.Step(pad: (Pad)0);
         }
         IntroPicture picture = new(
             Rip: pack,
@@ -497,7 +497,7 @@ public static class MenuShots
             image: PngImage.CreateArgb(
                 width: 256,
                 height: 224,
-                pixels: texels.Select(
+                argb: texels.Select(
                     (Color c) =>
                         unchecked((int)0xff000000) |
                         (c.R << 16) | (c.G << 8) | c.B).ToArray()));
