@@ -149,13 +149,19 @@ public static class MadeUpSound
     /// </summary>
     public static byte[] Samples()
     {
-        var noise = new Random(8);
+        // A fixed 15-bit shift register, so the burst is the same on every run.
+        int noise = 0x2A5B;
+        int Next()
+        {
+            noise = (noise >> 1) | (((noise ^ (noise >> 1)) & 1) << 14);
+            return (noise & 0xF) - 8;
+        }
         return
         [
             .. Block(11, false, false, _ => 6), .. Block(11, true, true, _ => -6),
             .. Block(11, false, false, i => -8 + i / 2), .. Block(11, true, true, i => i / 2),
             .. Block(11, false, false, i => i < 8 ? i : 15 - i), .. Block(11, true, true, i => i < 8 ? -i : i - 16),
-            .. Enumerable.Range(0, 8).SelectMany(b => Block(11 - b, b == 7, false, _ => noise.Next(-8, 8))),
+            .. Enumerable.Range(0, 8).SelectMany(b => Block(11 - b, b == 7, false, _ => Next())),
         ];
     }
 
