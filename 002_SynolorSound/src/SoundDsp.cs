@@ -193,8 +193,8 @@ public sealed class SoundDsp
         }
         _keyOn = 0;
 
-        // Echo: the buffer's oldest stereo sample goes through the FIR filter, the result is heard
-        // at EVOL and fed back at EFB with the voices' echo sends.
+        // Echo: the stereo sample written one buffer length ago goes through the FIR filter; the
+        // result is heard at EVOL and written back at EFB with the voices' echo sends.
         int address = ((_regs[Esa] << 8) + _echoOffset) & 0xFFFF;
         _firPos = (_firPos + 1) & 7;
         _firLeft[_firPos] = ReadEcho(address) >> 1;
