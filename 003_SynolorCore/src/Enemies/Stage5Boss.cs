@@ -46,7 +46,7 @@ public sealed class Stage5Boss
 
    public (int Line, int Wave, int Colour)? Bg2Strip { get; private set; }
 
-   BodyRecord BodyRecord => _e.PoolB.Slots[Body];
+   ObjectRecord BodyRecord => _e.PoolB.Slots[Body];
 
    int E129( int a ) => _e.Tables.SineE129[a & 255];
    int E329( int a ) => _e.Tables.SineE329[a & 255];

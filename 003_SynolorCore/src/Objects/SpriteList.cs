@@ -1,5 +1,3 @@
-using Synolor.Core.Sprites;
-
 namespace Synolor.Core.Objects;
 
 /// <summary>

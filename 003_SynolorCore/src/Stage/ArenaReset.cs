@@ -2,6 +2,10 @@ using System;
 
 namespace Synolor.Core.Stage;
 
+/// <summary>
+/// Separate bits, so commands 15, 19 and 21 combine through |=. None of those commands clears a
+/// bit.
+/// </summary>
 [Flags]
 public enum ArenaSetup
 {

@@ -1,5 +1,4 @@
 using Synolor.Core;
-using Synolor.Core.RomData;
 
 namespace Synolor.Core.Stage;
 

@@ -1,6 +1,5 @@
 namespace Synolor.Core.Stage;
 
-using Synolor.Core.Input;
 using Synolor.Core.Objects;
 
 /// <summary>

@@ -1,7 +1,5 @@
 namespace Synolor.Core.Stage;
 
-using Synolor.Core.Math;
-
 /// <summary>
 /// Stage 6's side-view image.
 /// </summary>
@@ -175,15 +173,4 @@ public sealed class SideViewPicture
         get; set;
     }
 
-}
-[Flags]
-public enum ArenaSetup
-{
-    /// <summary>
-    /// Separate bits, so commands 15, 19 and 21 combine through |=. None of those commands clears a
-    /// bit.
-    /// </summary>
-    Prepared = 1,
-    HudMoved = 2,
-    BufferCleared = 4,
 }
