@@ -1068,7 +1068,7 @@ public sealed class EnemySystem
         return GroundTable[Ground.EntryAt(tileX, tileY) & 0x3FF] != 0;
     }
 
-    public void MoveWithVelocity(ObjectRecord r, int carry)
+    public void MoveWithVelocity(ObjectRecord r, int carry = 0)
     {
         // Carries chain as in multi-byte addition. The carry in and any overflow of the Y sums go
         // into the X sums.

@@ -64,7 +64,7 @@ namespace Synolor.Core.Enemies
             // the strip lives.
             r.A = (ushort)_e.Tables.Perspective[r.Y >> 8];
             // The floor of 0x28 keeps Quarter at 8 or more; a table value of 0x30 gives 0x10.
-            int clamped = Math.Max(0x28, r.A);
+            int clamped = Math.Max(0x28, (int)r.A);
             _e.HScroll.Quarter = (ushort)(clamped - 0x20);
             // A 1 in 32 chance each step of a spinner over the strip.
             if (r.Y < 0x4000 || ((_e.Rng.Next()) & 0x1F) != 0)

@@ -30,7 +30,7 @@ public sealed record StageStart(
     GameProgress Progress,
     ushort Clock,
     ushort Random,
-    StageCarry? Carry)
+    StageCarry? Carry = null)
 {
     public int RapidFire { get; init; } = 0x0002;
     public int Difficulty { get; init; } = 1;       // 00A289 = 1 at every stage start

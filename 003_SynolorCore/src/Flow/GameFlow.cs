@@ -161,7 +161,7 @@ public sealed class GameFlow
 
     private int _rapidFire = 2;
     private int _difficulty = 1;
-    private ButtonMap _map = new(Pad.Fire, Pad.AutoFire, Pad.Bomb, Pad.Start);
+    private ButtonMap _map = new();
     private ushort[] _loadout = WeaponSlots.Stage1Loadout.ToArray();
     private readonly Rng _rng = new(0);           // swc_random.
 
@@ -493,7 +493,7 @@ public sealed class GameFlow
                 Loadout = r.Loadout,
                 RapidFire = r.RapidFire,
                 Difficulty = r.Difficulty,
-                Map = new ButtonMap(Pad.Fire, Pad.AutoFire, Pad.Bomb, Pad.Start),
+                Map = new ButtonMap(),
                 Demo = true,
             });
             Run.Ship.Demo = true;

@@ -531,7 +531,7 @@ public sealed class IntroScreen
 					// of 15.
 					IReadOnlyList<SpritePiece> frame =
 						_tables.Continue.SparkFrames[15 * slot.Set + ((slot.Count & 0x3C) >> 2)];
-					DefinitionSprites.Draw(_sprites, frame, slot.X, slot.Y, slot.Variant, flip: true);
+					DefinitionSprites.Draw(_sprites, frame, slot.X, slot.Y, slot.Variant, large: true);
 				}
 			}
 		}
@@ -720,7 +720,7 @@ public sealed class IntroScreen
 
 	private void Draw(int definition, int x, int y)
 		=> DefinitionSprites.Draw(
-			_sprites, _tables.Frames[definition], x, y, flip: true);
+			_sprites, _tables.Frames[definition], x, y, 0, large: true);
 
 	// One explosion, spark or cloud.
 	private sealed class Slot

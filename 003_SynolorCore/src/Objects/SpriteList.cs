@@ -210,7 +210,7 @@ public sealed class SpriteList
     /// <c>X = (x - $200 - (1 - carry)) >> 7</c>; its scanline is the flat
     /// segment <c>y high - 4</c>, resolved in <see cref="Resolve"/>.
     /// </summary>
-    public void DrawBulletFlat(int piece, ushort x, ushort y, int carry)
+    public void DrawBulletFlat(int piece, ushort x, ushort y, int carry = 0)
     {
         SpritePiece shell = _definitions[piece][0];
         // 0x200 is 4 pixels. When carry is 0, one more sub-pixel unit is subtracted, and that
@@ -401,7 +401,7 @@ public sealed class SpriteList
     /// with <paramref name="palette"/> added; its scanline is the flat segment
     /// <c>y high - 8</c>.
     /// </summary>
-    public void DrawCentredFlat(int definition, ushort x, ushort y, ushort palette, int carry)
+    public void DrawCentredFlat(int definition, ushort x, ushort y, ushort palette, int carry = 0)
     {
         SpritePiece piece = _definitions[definition][0];
         int screenX = (ushort)(x - 0x400 - (1 - carry)) >> 7;

@@ -50,7 +50,7 @@ public sealed class Weapons(PlayerObjects objects, Rng rng, MotionTables tables,
         _clock = clock;
         // Only a standing ship of type 3 outside a stage end fires or switches. The clock is
         // stored first because the needles read it.
-        if (ship.StageEnd != 0 || ship.Type != 3 || ship.State != ShipState.Standing) { return; }
+        if (ship.StageEnd != 0 || ship.Type != 3 || ship.State != ShipState.Flying) { return; }
         // Auto-move pilots the ship: it shows a random pattern 0 … 15 and
         // steps the weapon back every eighth frame.
         bool autoSwitch = false;

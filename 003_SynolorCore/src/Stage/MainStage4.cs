@@ -162,9 +162,8 @@ public sealed class Stage4Water
             (int)scroll.Bg1.Position,
             (Bg1V - 1) & 1023,
             (int)scroll.Bg2.Position,
-            Bg2V
-        );
-        result.Water = Picture();
+            Bg2V, null, false, null, null
+        ) { Water = Picture() };
         return result;
     }
 

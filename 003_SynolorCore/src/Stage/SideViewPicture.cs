@@ -46,7 +46,7 @@ public sealed class SideViewPicture
         IReadOnlyList<int>? colours = null, int clock = 0)
     {
         // With no palette nothing is written. With a palette, colours must be given.
-        void Write(int entry, int colour, int multiplier) => palette?.Load(entry, new(PaletteBuffer.Scale(colours![colour], multiplier)));
+        void Write(int entry, int colour, int multiplier) => palette?.Load(entry, [PaletteBuffer.Scale(colours![colour], multiplier)]);
         for (int i = 0; i < StarLines; i++)
         {
             // The fraction keeps the low 16 bits and the carry moves X by one. A speed of 0x8100
@@ -69,11 +69,11 @@ public sealed class SideViewPicture
         {
             for (int i = 0; i < 4; i++) { Write(42 + i, i, level); }
             // Toggles between 15 and 0 with bit 1 of the caller's clock.
-            palette?.Load(104, new((ushort)((clock & 2) != 0 ? 15 : 0)));
+            palette?.Load(104, [(ushort)((clock & 2) != 0 ? 15 : 0)]);
             // Draws from rng on every gate-1 step. The blink is on when the draw's low five bits
             // are all zero.
             this.Twinkle = (rng.Next() & 0x1f) == 0;
-            palette?.Load(111, new((ushort)(this.Twinkle ? 31 : 0)));
+            palette?.Load(111, [(ushort)(this.Twinkle ? 31 : 0)]);
         }
         else
         {
