@@ -1,5 +1,4 @@
 using Synolor.Core;
-using Synolor.Core.RomData;
 
 namespace Synolor.Core.Stage;
 
@@ -163,9 +162,8 @@ public sealed class Stage4Water
             (int)scroll.Bg1.Position,
             (Bg1V - 1) & 1023,
             (int)scroll.Bg2.Position,
-            Bg2V
-        );
-        result.Water = Picture();
+            Bg2V, null, false, null, null
+        ) { Water = Picture() };
         return result;
     }
 
