@@ -13,15 +13,23 @@ public static partial class BasePackConverter
             throw new InvalidDataException($"This is not the reference ROM (SHA-1 {rom.Sha1}, expected 5ef7d869547a47cfb73402151330140a83ffed45).");
 
         var w = new PackWriter(outDir);
+        // The stages' palettes (CGRAM bytes), sheet tables, sprite stream sheets and work RAM
+        // images, shared by the helpers below.
+        byte[] palette, palette2, palette3, palette4, palette5, palette6, ram7F;
+        SortedDictionary<string, ChrSheetInfo> chr, chr3;
+        HashSet<string> written;
+        string spriteSheet3, spriteSheet4, spriteSheet5;
+        ushort[] surface4;
+        List<TileLoadInfo> tileLoads3;
         LoadedMemory stage1 = Stage1Setup.LoadMemory(rom);
         palette = Stage1Setup.Palette(rom, true);
         // The 256 colours in CGRAM order. Stage 1's layers and every sprite frame image are drawn
         // with this array.
-        var cgram = Enumerable.Range(0, 256).Select(i => Bgr555(palette[i])).ToArray();
+        var cgram = Enumerable.Range(0, 256).Select(i => Argb(Palettes.Colour(palette, i))).ToArray();
         // X6 pads each converted colour to six hex digits.
         w.WriteJson("palettes/stage1.json", new PaletteFile("stage1",
-            Enumerable.Range(0, 256).Select(i => $"#{Bgr555(palette[i]):X6}").ToList(),
-            Enumerable.Range(0, 256).Select(i => palette[i]).ToList(),
+            Enumerable.Range(0, 256).Select(i => $"#{Argb(Palettes.Colour(palette, i)) & 0xFFFFFF:X6}").ToList(),
+            Enumerable.Range(0, 256).Select(i => Palettes.Colour(palette, i)).ToList(),
             Stage1Setup.RunTimeColours.ToList(),
             "Request 0 (whole palette $04:BA2B), stage 1 list ($01:8DED), request $15 "
             + "(from the script's first command). runTimeColours change while playing: 8.14 pulsed "
@@ -185,10 +193,10 @@ public static partial class BasePackConverter
         // Stage 2: own palette, tiles and schedule ($00:DE86, list $01:8E3F entry 1 = $01:8DFE).
         LoadedMemory stage2 = Stage2Setup.LoadMemory(rom);
         palette2 = Stage2Setup.Palette(rom);
-        var cgram2 = Enumerable.Range(0, 256).Select(i => Bgr555(palette2[i])).ToArray();
+        var cgram2 = Enumerable.Range(0, 256).Select(i => Argb(Palettes.Colour(palette2, i))).ToArray();
         w.WriteJson("palettes/stage2.json", new PaletteFile("stage2",
-            Enumerable.Range(0, 256).Select(i => $"#{Bgr555(palette2[i]):X6}").ToList(),
-            Enumerable.Range(0, 256).Select(i => palette2[i]).ToList(),
+            Enumerable.Range(0, 256).Select(i => $"#{Argb(Palettes.Colour(palette2, i)) & 0xFFFFFF:X6}").ToList(),
+            Enumerable.Range(0, 256).Select(i => Palettes.Colour(palette2, i)).ToList(),
             Stage2Setup.RunTimeColours.ToList(),
             "Request 0 (whole palette $04:BA2B), stage 2 list ($01:8E3F entry 1 = $01:8DFE), "
             + "colours 28-31 from $01:86F4 (stage setup $00:DE86). runTimeColours change while playing "
@@ -332,10 +340,10 @@ public static partial class BasePackConverter
         // Stage 3: own palette and schedule ($00:DEB0, list $01:8E3F entry 2 = $01:8E0F).
         LoadedMemory stage3 = Stage3Setup.LoadMemory(rom);
         palette3 = Stage3Setup.Palette(rom);
-        var cgram3 = Enumerable.Range(0, 256).Select(i => Bgr555(palette3[i])).ToArray();
+        var cgram3 = Enumerable.Range(0, 256).Select(i => Argb(Palettes.Colour(palette3, i))).ToArray();
         w.WriteJson("palettes/stage3.json", new PaletteFile("stage3",
-            Enumerable.Range(0, 256).Select(i => $"#{Bgr555(palette3[i]):X6}").ToList(),
-            Enumerable.Range(0, 256).Select(i => palette3[i]).ToList(),
+            Enumerable.Range(0, 256).Select(i => $"#{Argb(Palettes.Colour(palette3, i)) & 0xFFFFFF:X6}").ToList(),
+            Enumerable.Range(0, 256).Select(i => Palettes.Colour(palette3, i)).ToList(),
             Stage3Setup.RunTimeColours.ToList(),
             "Request 0 (whole palette $04:BA2B), stage 3 list ($01:8E3F entry 2 = $01:8E0F), HUD colours "
             + "29-31 from $04:C25F as on stage 1 (writer not read). Verified: equal to the capture's palette as "
@@ -454,10 +462,10 @@ public static partial class BasePackConverter
         // Stage 4: own palette and schedule ($00:DF0B, list $01:8E3F entry 3 = $01:8E20).
         LoadedMemory stage4 = Stage4Setup.LoadMemory(rom);
         palette4 = Stage4Setup.Palette(rom);
-        var cgram4 = Enumerable.Range(0, 256).Select(i => Bgr555(palette4[i])).ToArray();
+        var cgram4 = Enumerable.Range(0, 256).Select(i => Argb(Palettes.Colour(palette4, i))).ToArray();
         w.WriteJson("palettes/stage4.json", new PaletteFile("stage4",
-            Enumerable.Range(0, 256).Select(i => $"#{Bgr555(palette4[i]):X6}").ToList(),
-            Enumerable.Range(0, 256).Select(i => palette4[i]).ToList(),
+            Enumerable.Range(0, 256).Select(i => $"#{Argb(Palettes.Colour(palette4, i)) & 0xFFFFFF:X6}").ToList(),
+            Enumerable.Range(0, 256).Select(i => Palettes.Colour(palette4, i)).ToList(),
             Stage4Setup.RunTimeColours.ToList(),
             "Request 0 (whole palette $04:BA2B), colours 28-31 from $04:BA65 (stage setup $00:E032), then the "
             + "stage 4 list ($01:8E3F entry 3 = $01:8E20, which rewrites 29-31). Verified: equal to the capture's "
@@ -622,10 +630,10 @@ public static partial class BasePackConverter
         // Stage 5: own palette and schedule (list $01:8E3F entry 4 = $01:8E29).
         LoadedMemory stage5 = Stage5Setup.LoadMemory(rom);
         palette5 = Stage5Setup.Palette(rom);
-        var cgram5 = Enumerable.Range(0, 256).Select(i => Bgr555(palette5[i])).ToArray();
+        var cgram5 = Enumerable.Range(0, 256).Select(i => Argb(Palettes.Colour(palette5, i))).ToArray();
         w.WriteJson("palettes/stage5.json", new PaletteFile("stage5",
-            Enumerable.Range(0, 256).Select(i => $"#{Bgr555(palette5[i]):X6}").ToList(),
-            Enumerable.Range(0, 256).Select(i => palette5[i]).ToList(),
+            Enumerable.Range(0, 256).Select(i => $"#{Argb(Palettes.Colour(palette5, i)) & 0xFFFFFF:X6}").ToList(),
+            Enumerable.Range(0, 256).Select(i => Palettes.Colour(palette5, i)).ToList(),
             Stage5Setup.RunTimeColours.ToList(),
             "Request 0 (whole palette $04:BA2B), stage 5 list ($01:8E3F entry 4 = $01:8E29), HUD colours "
             + "29-31 from $04:C25F as on stage 3. Verified: equal to the capture's palette as play starts "
@@ -727,10 +735,10 @@ public static partial class BasePackConverter
         // Stage 6: own palette and schedule (list $01:8E3F entry 5). Its BG tiles stage in three blocks.
         LoadedMemory stage6 = Stage6Setup.LoadMemory(rom);
         palette6 = Stage6Setup.Palette(rom);
-        var cgram6 = Enumerable.Range(0, 256).Select(i => Bgr555(palette6[i])).ToArray();
+        var cgram6 = Enumerable.Range(0, 256).Select(i => Argb(Palettes.Colour(palette6, i))).ToArray();
         w.WriteJson("palettes/stage6.json", new PaletteFile("stage6",
-            Enumerable.Range(0, 256).Select(i => $"#{Bgr555(palette6[i]):X6}").ToList(),
-            Enumerable.Range(0, 256).Select(i => palette6[i]).ToList(),
+            Enumerable.Range(0, 256).Select(i => $"#{Argb(Palettes.Colour(palette6, i)) & 0xFFFFFF:X6}").ToList(),
+            Enumerable.Range(0, 256).Select(i => Palettes.Colour(palette6, i)).ToList(),
             Stage6Setup.RunTimeColours.ToList(),
             "Request 0 (whole palette $04:BA2B), then the stage 6 list ($01:8E3F entry 5). Verified: equal to the "
             + "capture's palette at 100,019 except the runTimeColours, which the game rewrites while playing "
@@ -1040,5 +1048,139 @@ public static partial class BasePackConverter
 
         // The manifest records the generator and the ROM's SHA-1.
         return w.Finish(Generator, rom.Sha1);
+
+        // A sheet of stage 1's table, under its own name.
+        void WriteChr(string name, byte[] data, int start, int length, int bpp, string note)
+            => Put(chr, name, name, data, start, length, bpp, note);
+
+        // Sets chrs[key] to the sheet chr/{file}.png: length bytes from start, 8 x bpp bytes per
+        // tile. A file already written (the same stream on another stage) is not written again.
+        void Put(SortedDictionary<string, ChrSheetInfo> chrs, string key, string file, byte[] data, int start, int length,
+            int bpp, string note)
+        {
+            int tiles = length / (8 * bpp);
+            chrs[key] = written.Add(file) ? Sheet(w, file, data, start, tiles, bpp, note)
+                : new ChrSheetInfo($"chr/{file}.png", bpp, tiles, note);
+        }
+
+        // The script's ground loads (sub-command $0A, table $04:AD59), each argument once: the
+        // bytes it puts into the ground table from its first tile.
+        List<GroundLoadInfo> WriteGroundLoads(IReadOnlyList<ScriptRecord> records)
+        {
+            var loads = new List<GroundLoadInfo>();
+            foreach (int argument in records.Where(r => r.IsCommand && r.Command == GroundLoads.Command)
+                .Select(r => r.CommandArgument).Distinct().Order())
+            {
+                GroundLoadEntry entry = GroundLoads.Read(rom, argument);
+                // A load that does not land in the ground table $7E:FC00-$FFFF is not one the
+                // pack can hold, so the conversion stops rather than drop it.
+                int first = GroundLoads.FirstTile(entry)
+                    ?? throw new InvalidDataException($"ground load ${argument:X2}: ${entry.Destination:X6} is not in the ground table");
+                loads.Add(new GroundLoadInfo(argument, first, GroundLoads.Data(rom, entry, first).Select(b => (int)b).ToList(),
+                    $"${entry.Source >> 16:X2}:{entry.Source & 0xFFFF:X4} (entry $04:{0xAD59 + 6 * argument:X4})"));
+            }
+            return loads;
+        }
+
+        // The script's tile loads (sub-command 8, table $04:A863), each argument once and none of
+        // skip. A load below objWord lands on the BG tiles counted from bgWord, one from $6000 on
+        // the sprite tiles; with bgBase, one from bgBase up to $6000 is BG2 map words from bgBase.
+        // Each tile load is written as a sheet of its own.
+        List<TileLoadInfo> WriteTileLoads(IReadOnlyList<ScriptRecord> records, SortedDictionary<string, ChrSheetInfo> chrs,
+            int bgWord, int objWord, string stage, int? bgBase = null, int[]? skip = null)
+        {
+            var loads = new List<TileLoadInfo>();
+            foreach (int argument in records.Where(r => r.IsCommand && r.Command == TileLoads.Command)
+                .Select(r => r.CommandArgument).Distinct().Order().Where(a => skip?.Contains(a) != true))
+            {
+                TileLoadEntry entry = TileLoads.Read(rom, argument);
+                byte[] data = TileLoads.Data(rom, entry);
+                string source = $"script sub-command 8 argument ${argument:X2}: ${entry.Source >> 16:X2}:{entry.Source & 0xFFFF:X4} "
+                    + $"to VRAM word ${entry.VramWord:X4} (entry $04:{0xA863 + 10 * argument:X4})";
+                if (entry.VramWord >= 0x6000 || entry.VramWord < objWord && entry.VramWord >= bgWord)
+                {
+                    bool isBg = entry.VramWord < 0x6000;
+                    string name = $"{stage}-load-{argument:X2}";
+                    Put(chrs, name, name, data, 0, data.Length - data.Length % 32, 4, source);
+                    loads.Add(new TileLoadInfo(argument, isBg ? TileLoadInfo.Bg : TileLoadInfo.Obj,
+                        (entry.VramWord - (isBg ? bgWord : 0x6000)) / 16, data.Length / 32, name, source));
+                }
+                else if (bgBase is int map && entry.VramWord >= map)
+                    loads.Add(new TileLoadInfo(argument, TileLoadInfo.Bg2Map, entry.VramWord - map, data.Length / 2, "", source,
+                        Enumerable.Range(0, data.Length / 2).Select(i => Word(data, i)).ToList()));
+            }
+            return loads;
+        }
+
+        // Decompresses a load into stage 3's work RAM image, cut at the end of the bank; loads
+        // with no source or outside bank $7F leave it as it is.
+        void ApplyTileLoad(TileLoadEntry entry)
+        {
+            if (entry.Source == 0 || entry.Buffer >> 16 != 0x7F)
+                return;
+            byte[] data = Lz.Decompress(rom, entry.Source >> 16, entry.Source & 0xFFFF).Data;
+            Array.Copy(data, 0, ram7F, entry.Buffer & 0xFFFF, Math.Min(data.Length, 0x10000 - (entry.Buffer & 0xFFFF)));
+        }
+
+        // A sub-command 7 copy from stage 3's work RAM as the sheet copy3-{id} and, on BG from
+        // word $2000 or on the sprite tiles, as tile load id (replacing one of that number).
+        void CopyFromRam(TileLoadEntry entry, int id)
+        {
+            int tiles = entry.Bytes / 32;
+            string name = $"copy3-{id:X3}";
+            string source = $"work RAM ${entry.Buffer:X6} (what the script's loads left there), copied to VRAM word "
+                + $"${entry.VramWord:X4} by entry $04:{0xA863 + 10 * entry.Argument:X4}";
+            Put(chr3, name, name, ram7F, entry.Buffer & 0xFFFF, tiles * 32, 4, source);
+            bool isBg = entry.VramWord < 0x5000;
+            if (isBg && entry.VramWord < 0x2000)
+                return;
+            tileLoads3.RemoveAll(l => l.Argument == id);
+            tileLoads3.Add(new TileLoadInfo(id, isBg ? TileLoadInfo.Bg : TileLoadInfo.Obj,
+                (entry.VramWord - (isBg ? 0x2000 : 0x6000)) / 16, tiles, name, source));
+        }
+
+        // Replays the script's work RAM loads in script order and records each
+        // sub-command 7 copy as a sheet and, where it lands in OBJ or past the BG base, a tile load.
+        void AddWorkRamCopies(IReadOnlyList<ScriptRecord> records, SortedDictionary<string, ChrSheetInfo> chrs,
+            List<TileLoadInfo> loads, int bgWord, string prefix)
+        {
+            // This is a 64 KiB image of bank $7F. It is shared by every record, so a copy sees
+            // what all earlier loads wrote.
+            var workRam = new byte[65536];
+            var sheet = 0;
+            // Sorting by position applies overlapping loads in script order, so later ones
+            // overwrite earlier ones.
+            foreach (var record in records.Where(r => r.IsCommand && r.Command is 6 or 7 or 8).OrderBy(r => r.Position))
+            {
+                var entry = TileLoads.Read(rom, record.CommandArgument);
+                // Only entries that have a source and a bank $7F buffer write here. Others still
+                // count below if they are command 7.
+                if (entry.Source != 0 && entry.Buffer >> 16 == 0x7F)
+                {
+                    var data = Lz.Decompress(rom, entry.Source >> 16, entry.Source & 0xFFFF).Data;
+                    // Data running past the end of the bank is cut off instead of throwing. A
+                    // buffer at $7FF000 with 8 KiB of data copies only 0x1000 bytes.
+                    Array.Copy(data, 0, workRam, entry.Buffer & 0xFFFF, Math.Min(data.Length, 65536 - (entry.Buffer & 0xFFFF)));
+                }
+                // Commands 6 and 8 only fill work RAM. Only command 7 becomes a sheet.
+                if (record.Command != 7)
+                    continue;
+                var tiles = entry.Bytes / 32;
+                // Sheet indices start at 256 and count the command-7 copies, so the first name is
+                // prefix-100.
+                var index = 256 + sheet++;
+                var name = $"{prefix}-{index:X3}";
+                Put(chrs, name, name, workRam, entry.Buffer & 0xFFFF, tiles * 32, 4,
+                    $"work RAM ${entry.Buffer:X6} (what the script's loads left there), copied to VRAM word ${entry.VramWord:X4} by entry $04:{0xA863 + 10 * entry.Argument:X4}");
+                // Words below 0x5000 count as BG, relative to bgWord. Everything else counts as
+                // OBJ from 0x6000. Each tile is 16 words, so word 0x6200 is OBJ tile 32. BG copies
+                // below bgWord still get a sheet but no load.
+                var isBg = entry.VramWord < 0x5000;
+                if (!isBg || entry.VramWord >= bgWord)
+                    loads.Add(new TileLoadInfo(index, isBg ? "bg" : "obj",
+                        isBg ? (entry.VramWord - bgWord) / 16 : (entry.VramWord - 0x6000) / 16, tiles, name,
+                        $"sub-command 7 argument ${entry.Argument:X2} at position {record.Position}: copied from work RAM", null));
+            }
+        }
     }
 }

@@ -192,7 +192,7 @@ public static partial class BasePackConverter
     {
         var used = layer.Rows.SelectMany(r => r).Select(c => c.Metatile).Distinct().Order().ToList();
         w.WriteJson($"stages/{stage}/{layer.Name}-metatiles.json",
-            new MetatileFile(layer.TableStart, used.Select(n => new MetatileEntry(n, layer.RawMetatile(n).Select(e => e.Value).ToArray())).ToList()));
+            new MetatileFile(layer.TableStart, used.Select(n => new MetatileEntry(n, layer.RawMetatile(n).Select(e => (int)e.Value).ToArray())).ToList()));
 
         // Grid sprite sheet: 16 metatiles wide, one 32-pixel metatile per cell.
         int perRow = 16;
@@ -313,7 +313,7 @@ public static partial class BasePackConverter
             // memory.
             if (scene.Name == "ship") shipPatches = EndingScreens.ShipPatches(memory);
             var loads = Palettes.ReadList(rom, scene.PaletteProgram)
-                .Select(i => new IntroPaletteLoad(i.TableAddress, i.Bytes.Chunk(2).Select(p => p[0] | p[1] << 8).ToList())).ToList();
+                .Select(item => PaletteLoad(target, item)).ToList();
             // The fades' target ($7E:2000) after each scene's set-up.
             string sid = "ending-" + scene.Name;
             w.WriteJson($"palettes/screen-{sid}.json", new PaletteFile($"screen-{sid}",
@@ -337,28 +337,24 @@ public static partial class BasePackConverter
         foreach (int address in new[] { 0xF207, 0xF20B, 0xF20F, 0xF387 })
             clears[$"$04:{address:X4}"] = WeaponSelect.Definition(rom, 0x40000 | address);
         var small = new SortedDictionary<string, List<int[]>>(StringComparer.Ordinal);
-        void Small(int list, int order)
+        // The small frames the logic draws from first on (DrawSmall): count definitions 4 bytes
+        // apart in bank $04, keyed "$04:AAAA" as the game parses them.
+        void Small(int first, int count)
         {
-            List<int[]> picture = WeaponSelect.Definition(rom, 0x40000 | list);
-            int[] writes = Enumerable.Range(0, 13).SelectMany(r => new[] { picture[r][1], picture[r][0] }).ToArray();
-            for (int free = 0; free < 13; free++)
-            {
-                int width = WeaponSelect.Widths[((WeaponSelect.Type)rom.Word(2, 0xE9DF + order * 2)).ToString()];
-                int left, right;
-                if (free < 7) { left = writes[free]; right = stackalloc int[] { -1, +1, +1, +1, -1, -1, -1 }[free] is var d && d < 0 ? writes[6 + width] : writes[6 + width] | 0x4000; }
-                else if (free < 11) { left = stackalloc[] { -1, +1, -1, +1 }[free - 7] is var f && f < 0 ? writes[6 + width] : writes[6 + width] | 0x4000; right = writes[6 + width - 1]; }
-                else { left = writes[6 + width]; right = writes[6 + width - 1]; }
-                small[$"type{order}-{free}"] = new List<int[]> { new int[] { 0x1000, (free < 13 ? left : -1 & 0xFFFF) | 0x1B00 }, new int[] { 0x1020, (free < 13 ? right : -1 & 0xFFFF) | 0x1B00 } };
-            }
+            for (int k = 0; k < count; k++)
+                small[$"$04:{first + 4 * k:X4}"] = WeaponSelect.Definition(rom, 0x40000 | first + 4 * k);
         }
+        // Text bytes from a long address.
+        List<int> Bytes(int address, int count)
+            => Enumerable.Range(0, count).Select(i => (int)rom.Byte(address >> 16, (address & 0xFFFF) + i)).ToList();
         Small(0xF33F, 4); Small(0xF34F, 8); Small(0xF473, 8); Small(0xF49B, 16);
         w.WriteJson("screens/ending/ending.json", new EndingFile(
             "The ending (mode $0C, $04:9589; docs/flow-findings.md section 10). See PackModel EndingFile for the fields.",
             scenes, IntroScreens.Translate(rom, 0x4E227, 80),
             cometSpeed,
             Enumerable.Range(0, 16).Select(i => new List<int> { rom.Word(19, 0x8C00 + 4 * i), rom.Word(19, 0x8C00 + 4 * i + 2) }).ToList(),
-            IntroScreens.Translate(rom, 0x1F319, 79),
-            IntroScreens.Translate(rom, 0x1F368, 22),
+            Bytes(0x1F319, 79),
+            Bytes(0x1F368, 22),
             IntroScreens.Translate(rom, 0x4E953, 32),
             IntroScreens.Translate(rom, 0x4E973, 16),
             IntroScreens.Translate(rom, 0x4CAD3, 33),

@@ -31,7 +31,7 @@ public static partial class BasePackConverter
 			// that point.
 			IntroScreens.SetUp(rom, scene, memory);
 			var palettes = Palettes.ReadList(rom, scene.PaletteProgram)
-				.Select(item => new IntroPaletteLoad(item.Bgr, item.Start, item.Size)).ToList();
+				.Select(item => PaletteLoad(target, item)).ToList();
 			var name = "intro-" + scene.Name;
 			w.WriteJson($"palettes/screen-{name}.json", new PaletteFile($"screen-{name}",
 				Enumerable.Range(0, 256).Select(c => Bgr555.ToHex(target[c])).ToList(), target.ToList(), [],
@@ -76,10 +76,16 @@ public static partial class BasePackConverter
 			scenes, targetImage, Enumerable.Range(0, 6).Select(Channel).ToList(),
 			Words(316075, 16), Words(316845, 16), Words(317069, 16), Words(318717, 16), time, placements, frames));
 
-		// Both table offsets step 2 bytes per value of the first byte: 5 gives 33936 and 16266.
-		IntroFrame Frame(int address) => new(rom.Byte(7, address), rom.Byte(7, address + 1), rom.Byte(7, address + 2),
-			rom.Byte(7, address + 3), 33926 + 2 * rom.Byte(7, address), 16256 + 2 * rom.Byte(7, address),
-			rom.Byte(7, address + 1) < 2);
+		// A frame is the sprite definition at $04:address (as the continue's sparks at $04:EB37),
+		// its pieces keyed "$04:AAAA", the form the game parses.
+		void Frame(int address) => frames[$"$04:{address:X4}"] = WeaponSelect.Definition(rom, 0x40000 | address);
+
+		// Count words from a long address.
+		List<int> Words(int address, int count) => IntroScreens.Translate(rom, address, count);
+
+		// The city lights' colour channel: rows of 16 colours, 32 bytes apart from $1A:F993, so
+		// channel 2 starts at $1A:F9D3.
+		List<int> Channel(int channel) => Words(0x1AF993 + 32 * channel, 16);
 	}
 
 	/// <summary>A scene's tiles, layers and palette — what its screen is made of.</summary>

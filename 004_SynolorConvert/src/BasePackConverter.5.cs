@@ -154,7 +154,7 @@ public static partial class BasePackConverter
         ], 23, [], []));
         // The word at $01:ECA7 is an offset within bank $01, so "| 0x10000" puts it in that bank.
         // frameWord is the first record's VRAM word, so the list must hold at least one record.
-        w.WriteJson("screens/logo/logo.json", new LogoFile("What the logo's animation writes (RomTools LogoScreen): frames = the beam's head, drawn every other step of state 1 ($02:FE57: the records of $01:ECA7 with the base $2C00, entries from frameWord); rowLoads = the palette programs started later by $00:8A2A, by the view's number (1 $01:ED03 at state 5, 2 $01:ED0C at state 6's first step, 3 $01:ECFA after its pause).", MenuText.Read(rom, rom.Word(1, 0xECA7) | 0x10000)[0].Word, Enumerable.Range(0, 4).Select(f => LogoScreen.Frame(rom, f)).ToList(), LogoScreen.RowPrograms.Select(p => new LogoRowLoad(p.Row, LogoScreen.Row(rom, p.Row), LogoScreen.Colours(rom, p.Index))).ToList()));
+        w.WriteJson("screens/logo/logo.json", new LogoFile("What the logo's animation writes (RomTools LogoScreen): frames = the beam's head, drawn every other step of state 1 ($02:FE57: the records of $01:ECA7 with the base $2C00, entries from frameWord); rowLoads = the palette programs started later by $00:8A2A, by the view's number (1 $01:ED03 at state 5, 2 $01:ED0C at state 6's first step, 3 $01:ECFA after its pause).", MenuText.Read(rom, rom.Word(1, 0xECA7) | 0x10000)[0].Word, Enumerable.Range(0, 4).Select(f => LogoScreen.Frame(rom, f)).ToList(), LogoScreen.RowPrograms.Select(p => { var (row, colours) = LogoScreen.RowLoad(rom, p.Program); return new LogoRowLoad(p.Row, FormatAddress(p.Program), row, [.. colours]); }).ToList()));
         // These are 32 bytes, one for each value of random & 31, read from bank $01 at
         // TitleView.SparklesAt.
         w.WriteJson("screens/title/flyin.json", new TitleFlyInFile(
@@ -195,6 +195,61 @@ public static partial class BasePackConverter
             texts[k] = MenuText.Read(rom, FromKey(k)).Select(r => new TextRunInfo(r.Word, r.Entries.ToList())).ToList();
         }
         w.WriteJson("texts.json", new TextsFile("Menu text records (RomTools MenuText; drawn by $00:8031/$8040): runs of characters from a VRAM word; a character below 256 is written as character | the caller's base (e.g. $2000), 65536 and up is a whole entry. tables: the records the menus choose from.", texts, tables));
+
+        // palettes/screen-{name}.json from a CGRAM image (2 bytes per colour).
+        void WritePalette(string name, byte[] palette, IEnumerable<int> runTimeColours, string note)
+        {
+            var colours = Enumerable.Range(0, palette.Length / 2).Select(i => Palettes.Colour(palette, i)).ToList();
+            w.WriteJson($"palettes/screen-{name}.json", new PaletteFile($"screen-{name}",
+                colours.Select(Bgr555.ToHex).ToList(), colours, runTimeColours.ToList(), note));
+        }
+
+        // screens/{name}/screen.json: each layer's map words as the loads left them (2 bpp layers
+        // on the font, the others on "bg"), the texts by their record keys (drawn by the game
+        // over the maps) and the screen's entries.
+        void WriteScreen(MenuScreens.Screen screen, LoadedMemory memory, SortedDictionary<string, ChrSheetInfo> chr,
+            Dictionary<string, int> tileOffsets, Dictionary<string, string> layerNotes, string note)
+        {
+            foreach (MenuScreens.Text text in screen.Texts)
+                textKeys.Add(Key(text.Address));
+            w.WriteJson($"screens/{screen.Name}/screen.json", new ScreenFile(screen.Name, note, $"palettes/screen-{screen.Name}.json", chr,
+                screen.Layers.Select(l => new ScreenLayerInfo(l.Name, l.BitsPerPixel == 2 ? "font" : "bg",
+                    tileOffsets.GetValueOrDefault(l.Name), l.MapWord, 32, l.Rows,
+                    Enumerable.Range(l.MapWord, 32 * l.Rows).Select(i => Word(memory.Vram, i)).ToList(), layerNotes[l.Name])).ToList(),
+                screen.MainLayers,
+                screen.Texts.Select(t => new ScreenTextUse(Key(t.Address), t.Base, t.Use)).ToList(),
+                (screen.Entries ?? []).Select(e => new ScreenEntryInfo(e.Word, e.Value, e.Use)).ToList()));
+        }
+
+        // A 4 bpp sheet of tiles from a VRAM word.
+        ChrSheetInfo WriteChrSheet(string name, LoadedMemory memory, int vramWord, int tiles, string note)
+            => Sheet(w, name, memory.Vram, 2 * vramWord, tiles, 4, note);
+
+        // The first 32 x 32 screen of a logo map, from its VRAM word.
+        List<int> LogoMap(int vramWord) => Enumerable.Range(vramWord, 32 * 32).Select(i => Word(logo.Vram, i)).ToList();
+
+        // A text table: its records' keys, whose records texts.json then holds.
+        void AddTable(string name, int address, int count, string note)
+        {
+            List<string> records = MenuText.Table(rom, address, count).Select(Key).ToList();
+            textKeys.UnionWith(records);
+            tables.Add(new TextTableInfo(name, Key(address), records, note));
+        }
+
+        // The three map entries of a button picture ($1E:FA48 + 8 x value).
+        List<int> ButtonPicture(int value)
+            => Enumerable.Range(0, 3).Select(t => rom.Word(0x1E, 0xFA48 + 8 * value + 2 * t)).ToList();
+
+        // The demo's PUSH START, one character of the ten at $01:8379.
+        int PushStartCharacter(int index) => rom.Byte(1, 0x8379 + index);
+
+        List<int> GlowList(int list) => WeaponSelect.Glow(rom, list);
+
+        // One stage's demo block (header, slots, then the (pad, steps) pairs from $7F:7030). Where
+        // the six blocks lie is in no note of the code, so the conversion stops here rather than
+        // write a guess.
+        DemoInfo ReadDemo(int stage)
+            => throw new InvalidDataException($"demo {stage + 1}: the demo blocks are not read yet");
     }
 
     /// <summary>

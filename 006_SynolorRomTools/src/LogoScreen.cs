@@ -103,6 +103,14 @@ public static class LogoScreen
     }
 
     /// <summary>
+    /// One frame of the beam's head: the entries of the text record that word FrameTable + 2 x frame
+    /// points to (bank $01), plain characters taking FrameBase's bits.
+    /// </summary>
+    public static List<int> Frame(SnesRom rom, int frame) =>
+        MenuText.Read(rom, MenuText.Table(rom, FrameTable, FrameCount)[frame])
+            .SelectMany(run => run.Entries).Select(c => MenuText.Entry(c, FrameBase)).ToList();
+
+    /// <summary>
     /// A single-item palette program, as its destination row and colours.
     /// A program with any other number of items is an error here.
     /// </summary>

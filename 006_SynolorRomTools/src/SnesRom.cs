@@ -23,7 +23,7 @@ public sealed class SnesRom
     /// <summary>
     /// Hashes the whole image on every read, including each IsReference check.
     /// </summary>
-    public string Sha1 => Convert.ToHexStringLower(SHA1.HashData(_data));
+    public string Sha1 => System.Convert.ToHexStringLower(SHA1.HashData(_data));
     public bool IsReference => Sha1 == ReferenceSha1;
 
     public static int Offset(int bank, int address)
