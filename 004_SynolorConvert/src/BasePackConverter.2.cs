@@ -1072,10 +1072,10 @@ public static partial class BasePackConverter
                 .Select(r => r.CommandArgument).Distinct().Order())
             {
                 GroundLoadEntry entry = GroundLoads.Read(rom, argument);
-                // A load that does not land in the ground table $7E:FC00-$FFFF is not one the
-                // pack can hold, so the conversion stops rather than drop it.
-                int first = GroundLoads.FirstTile(entry)
-                    ?? throw new InvalidDataException($"ground load ${argument:X2}: ${entry.Destination:X6} is not in the ground table");
+                // Only loads into the ground table $7E:FC00-$FFFF are kept (the game skips
+                // arguments it has no load for).
+                if (GroundLoads.FirstTile(entry) is not int first)
+                    continue;
                 loads.Add(new GroundLoadInfo(argument, first, GroundLoads.Data(rom, entry, first).Select(b => (int)b).ToList(),
                     $"${entry.Source >> 16:X2}:{entry.Source & 0xFFFF:X4} (entry $04:{0xAD59 + 6 * argument:X4})"));
             }
