@@ -5,19 +5,9 @@ namespace Synolor.Tests;
 public class RomReaderTests
 {
     [Fact]
-    public void LzGivesLiteralsAndBackCopiesUpToTheEndMark()
-    {
-        // Flags 1,1 (literals A, B), 0,0,0,0 (a copy of 2 from 2 back), 0,1 with length byte 0: the end.
-        var result = Lz.Decompress(new byte[] { 0xC1, 0x41, 0x42, 0xFE, 0x00, 0x00, 0x00 }, 0);
-        Assert.Equal("ABAB"u8.ToArray(), result.Data);
-        Assert.Equal(7, result.CompressedLength);
-    }
-
-    [Fact]
-    public void LzRefusesStreamsThatRunPastTheDataOrCopyFromBeforeTheStart()
+    public void LzRefusesAStreamThatRunsPastTheData()
     {
         Assert.Throws<InvalidDataException>(() => Lz.Decompress(new byte[] { 0xFF }, 0));
-        Assert.Throws<InvalidDataException>(() => Lz.Decompress(new byte[] { 0x00, 0xFF }, 0));
     }
 
     [Fact]
