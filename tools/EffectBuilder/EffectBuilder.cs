@@ -30,7 +30,7 @@ public static class Program
     }
 
     private sealed record Sampler(string Texture, int Slot, string? State);
-    private sealed record Shader(string Name, string Glsl, string[] Defines, Sampler[] Samplers);
+    private sealed record Shader(string Name, string Glsl, string[] Include, string[] Defines, Sampler[] Samplers);
     private sealed record Technique(string Name, string Pixel);
 
     public static int Main(string[] args)
@@ -86,6 +86,7 @@ public static class Program
         var shaders = root.GetProperty("shaders").EnumerateArray().Select(s => new Shader(
             s.GetProperty("name").GetString()!,
             s.GetProperty("glsl").GetString()!,
+            s.TryGetProperty("include", out var inc) ? inc.EnumerateArray().Select(x => x.GetString()!).ToArray() : [],
             s.TryGetProperty("defines", out var d) ? d.EnumerateArray().Select(x => x.GetString()!).ToArray() : [],
             s.TryGetProperty("samplers", out var ss) ? ss.EnumerateArray().Select(x => new Sampler(
                 x.GetProperty("texture").GetString()!, x.GetProperty("slot").GetInt32(),
@@ -99,11 +100,14 @@ public static class Program
         var sources = new List<string>();
         foreach (var shader in shaders)
         {
-            string glslPath = Path.Combine(folder, shader.Glsl);
-            string source = Header(shader, values) + File.ReadAllText(glslPath);
-            sources.Add(source);
-            if (emit) File.WriteAllText(Path.Combine(output, $"{name}.{shader.Name}.frag"), source);
-            if (validate) ok &= Validate(glslPath, source);
+            // Source string 0 is the shader's own file, 1.. its includes, so messages name the right file.
+            string[] files = [Path.Combine(folder, shader.Glsl), .. shader.Include.Select(i => Path.Combine(folder, i))];
+            var source = new StringBuilder(Header(shader, values));
+            for (int i = 1; i < files.Length; i++) source.Append($"#line 1 {i}\n").Append(File.ReadAllText(files[i])).Append('\n');
+            source.Append("#line 1 0\n").Append(File.ReadAllText(files[0]));
+            sources.Add(source.ToString());
+            if (emit) File.WriteAllText(Path.Combine(output, $"{name}.{shader.Name}.frag"), source.ToString());
+            if (validate) ok &= Validate(files, source.ToString());
         }
         if (!ok) return false;
 
@@ -194,7 +198,7 @@ public static class Program
                 h.Append($"#define {values[i].Name} ({Uniforms}[{i}]{swizzle[values[i].Columns]})\n");
         }
         foreach (var sampler in shader.Samplers) h.Append($"uniform sampler2D {sampler.Texture};\n");
-        h.Append("varying vec4 vFrontColor;\nvarying vec4 vTexCoord0;\n#line 1\n");
+        h.Append("varying vec4 vFrontColor;\nvarying vec4 vTexCoord0;\n");
         return h.ToString();
     }
 
@@ -245,8 +249,9 @@ public static class Program
 
     /// <summary>Runs glslangValidator on the shader as MonoGame will compile it; its messages name
     /// the body file's lines.</summary>
-    private static bool Validate(string glslPath, string source)
+    private static bool Validate(string[] files, string source)
     {
+        string glslPath = files[0];
         string temp = Path.Combine(Path.GetTempPath(), $"effectbuilder-{Environment.ProcessId}-{Path.GetFileNameWithoutExtension(glslPath)}.frag");
         File.WriteAllText(temp, source);
         try
@@ -258,12 +263,13 @@ public static class Program
             string log = process.StandardOutput.ReadToEnd() + process.StandardError.ReadToEnd();
             process.WaitForExit();
             if (process.ExitCode == 0) return true;
-            if (!log.Contains("ERROR: 0:")) Console.Error.WriteLine($"{glslPath}: error GLSL: {log.Trim()}");
+            if (!log.Contains("ERROR: ")) Console.Error.WriteLine($"{glslPath}: error GLSL: {log.Trim()}");
             // "ERROR: 0:12: 'foo' : undeclared identifier" becomes MSBuild's "file(12): error GLSL: ...".
-            foreach (string line in log.Split('\n').Where(l => l.StartsWith("ERROR: 0:")))
+            foreach (string line in log.Split('\n').Where(l => l.StartsWith("ERROR: ")))
             {
                 string[] part = line.Split(':', 4);
-                Console.Error.WriteLine($"{glslPath}({part[2].Trim()}): error GLSL: {part[3].Trim()}");
+                if (part.Length < 4 || !int.TryParse(part[1], out int file) || file >= files.Length) continue;
+                Console.Error.WriteLine($"{files[file]}({part[2].Trim()}): error GLSL: {part[3].Trim()}");
             }
             return false;
         }
