@@ -25,11 +25,12 @@ vec2 MapEntry(sampler2D map, vec2 size, vec2 cell)
 }
 
 // What an entry draws at pixel f (0..7) of its cell: x = the CGRAM index (0 where the tile
-// is transparent), y = the priority bit. colours = 16 for 4bpp, 4 for 2bpp.
-vec2 EntryPixel(vec2 entry, sampler2D chr, vec2 chrSize, vec2 f, float colours, float firstTile)
+// is transparent), y = the priority bit. colours = 16 for 4bpp, 4 for 2bpp; shift is added to
+// the tile number (a sheet's base, or minus its first tile).
+vec2 EntryPixel(vec2 entry, sampler2D chr, vec2 chrSize, vec2 f, float colours, float shift)
 {
     float hi = entry.y;
-    float tile = entry.x + 256.0 * mod(hi, 4.0) - firstTile;
+    float tile = entry.x + 256.0 * mod(hi, 4.0) + shift;
     if (mod(floor(hi / 64.0), 2.0) > 0.5) f.x = 7.0 - f.x;
     if (hi >= 128.0) f.y = 7.0 - f.y;
     float c = mod(ChrPixel(chr, chrSize, tile, f), colours);
@@ -38,10 +39,10 @@ vec2 EntryPixel(vec2 entry, sampler2D chr, vec2 chrSize, vec2 f, float colours, 
 }
 
 // A plane pixel p (whole pixels) of a map texture, wrapping at the map's size.
-vec2 PlanePixel(sampler2D map, vec2 mapSize, sampler2D chr, vec2 chrSize, vec2 p, float colours, float firstTile)
+vec2 PlanePixel(sampler2D map, vec2 mapSize, sampler2D chr, vec2 chrSize, vec2 p, float colours, float shift)
 {
     p = mod(floor(p), mapSize * 8.0);
-    return EntryPixel(MapEntry(map, mapSize, floor(p / 8.0)), chr, chrSize, mod(p, 8.0), colours, firstTile);
+    return EntryPixel(MapEntry(map, mapSize, floor(p / 8.0)), chr, chrSize, mod(p, 8.0), colours, shift);
 }
 
 // A CGRAM colour (256 entries) in 5-bit channels.

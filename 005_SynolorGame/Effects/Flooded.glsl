@@ -21,7 +21,7 @@ void main()
     if (b2.x > 0.0 && r2 < rank) { index = b2.x; rank = r2; }
     if (mod(floor(flags / 2.0), 2.0) > 0.5)
     {
-        vec2 b3 = PlanePixel(Bg3MapTex, vec2(32.0, 64.0), Bg3ChrTex, Bg3ChrSize, vec2(x, Bg3V + line), 4.0, Bg3FirstTile);
+        vec2 b3 = PlanePixel(Bg3MapTex, vec2(32.0, 64.0), Bg3ChrTex, Bg3ChrSize, vec2(x, Bg3V + line), 4.0, -Bg3FirstTile);
         float r3 = b3.y > 0.5 ? -1.0 : 15.0;
         if (b3.x > 0.0 && r3 < rank) { index = b3.x; rank = r3; }
     }
