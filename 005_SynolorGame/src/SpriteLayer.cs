@@ -112,7 +112,7 @@ public sealed class SpriteLayer
     public void CopyPage(Color[] texels)
     {
         for (int i = 0; i < _page.Length && i < texels.Length; i++)
-            texels[i] = new Color(_page[i], 0, 0, 255);
+            texels[i] = new Color((int)_page[i], 0, 0, 255);
     }
 
     /// <summary>A ship frame's two quarters: frame 1 fills tiles 8-15 and 24-31, any later frame
