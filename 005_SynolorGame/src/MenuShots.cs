@@ -89,8 +89,8 @@ public static class MenuShots
         string[] entry = rows.First(
             (string[] r) => Hex(r, 3) == 7 && Hex(r, 4) == 4);
         GameProgress progress = new(
-            Lives: Hex(entry, 9),
-            Continues: Hex(entry, 10))
+            continues: Hex(entry, 10),
+            stageIndex: Hex(entry, 2))
         {
             HiScore = hiScore,
         };
@@ -104,14 +104,11 @@ public static class MenuShots
                 pack.ContinueCountdown()),
             settings: null,
             at: new(
-                Mode: FlowMode.Continues,
-                WeaponSub: 4,
-                Stage: (ushort)Hex(entry, 2),
-                CueRow: (ushort)Hex(entry, 5),
-                Complete: (ushort)Hex(entry, 6),
-                Random: (ushort)Hex(entry, 11),
-                RandFlag: (ushort)Hex(entry, 12),
-                Key: (ushort)Hex(entry, 13)),
+                Mode: FlowMode.Continue,
+                Sub: Hex(entry, 4),
+                StepCount: 0,
+                Clock: 0,
+                Random: (ushort)Hex(entry, 11)),
             progress: progress,
             carry: null,
             lastPad: (Pad)0,
@@ -190,16 +187,13 @@ public static class MenuShots
             settings: null,
             at: new(
                 Mode: (FlowMode)Hex(row, 3),
-                WeaponSub: 0,
-                Stage: (ushort)Hex(row, 2),
-                CueRow: (ushort)Hex(row, 5),
-                Complete: (ushort)Hex(row, 6),
-                Random: (ushort)Hex(row, 11),
-                RandFlag: (ushort)Hex(row, 12),
-                Key: (ushort)Hex(row, 13)),
+                Sub: Hex(row, 4),
+                StepCount: 0,
+                Clock: 0,
+                Random: (ushort)Hex(row, 11)),
             progress: new(
-                Lives: Hex(row, 9),
-                Continues: Hex(row, 10)),
+                continues: Hex(row, 10),
+                stageIndex: Hex(row, 2)),
             carry: null,
             lastPad: (Pad)(start > 0 ? (ushort)Hex(rows[start - 1], 7) : 0),
             title: FlowData.Title(pack),
@@ -311,17 +305,14 @@ public static class MenuShots
                 pack.ContinueCountdown()),
             settings: null,
             at: new(
-                Mode: FlowMode.WaitAnyButtonImpatient,
-                WeaponSub: 0,
-                Stage: (ushort)Hex(at, 2),
-                CueRow: (ushort)Hex(at, 5),
-                Complete: (ushort)Hex(at, 6),
-                Random: (ushort)Hex(at, 11),
-                RandFlag: (ushort)Hex(at, 12),
-                Key: (ushort)Hex(at, 13)),
+                Mode: (FlowMode)Hex(at, 3),
+                Sub: Hex(at, 4),
+                StepCount: 0,
+                Clock: 0,
+                Random: (ushort)Hex(at, 11)),
             progress: new(
-                Lives: Hex(at, 9),
-                Continues: Hex(at, 10)),
+                continues: Hex(at, 10),
+                stageIndex: Hex(at, 2)),
             carry: null,
             lastPad: (Pad)0,
             title: null,
@@ -377,7 +368,7 @@ public static class MenuShots
             }
         }
         IntroPicture picture = new(
-            Rip: pack,
+            pack: pack,
             ending: true);
         // A blank step, or no ending view, saves an all-black picture.
         if (flow.StepBlanks)
@@ -443,7 +434,7 @@ public static class MenuShots
             flow.Step(pad: (Pad)0);
         }
         IntroPicture picture = new(
-            Rip: pack,
+            pack: pack,
             ending: true);
         if (flow.StepBlanks)
         {

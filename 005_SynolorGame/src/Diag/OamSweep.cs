@@ -55,9 +55,9 @@ internal sealed class OamSweep
         near = int.TryParse(Environment.GetEnvironmentVariable("SYNOLOR_OAM_SWEEP_NEAR"), out var n) ? n : Near;
         // Text that is not hex throws here.
         watched = Environment.GetEnvironmentVariable("SYNOLOR_OAM_SWEEP_WORD") is { Length: > 0 } w
-            ? Convert.ToInt32(w, 16) : null;
+            ? System.Convert.ToInt32(w, 16) : null;
         placeWatched = Environment.GetEnvironmentVariable("SYNOLOR_OAM_SWEEP_PLACE") is { Length: > 0 } wp
-            ? Convert.ToInt32(wp, 16) : null;
+            ? System.Convert.ToInt32(wp, 16) : null;
         dumpAt = int.TryParse(Environment.GetEnvironmentVariable("SYNOLOR_OAM_SWEEP_DUMP"), out var d) ? d : null;
         listFrom = int.TryParse(Environment.GetEnvironmentVariable("SYNOLOR_OAM_SWEEP_FROM"), out var f) ? f : 0;
         // The environment value wins over the constructor argument. FromEnvironment always passes
@@ -84,7 +84,7 @@ internal sealed class OamSweep
     public static List<(int X, int Y, int Word)> Capture(string[] row)
     {
         // A row needs at least four columns, and the joined hex must have even length.
-        var buffer = Convert.FromHexString(row[2] + row[3]);
+        var buffer = System.Convert.FromHexString(row[2] + row[3]);
         // 544 bytes is 128 sprites × 4 bytes plus 32 extension bytes. Any shorter buffer is read
         // as 16 sprites, which needs at least 68 bytes.
         int count = buffer.Length >= 544 ? 128 : 16;
