@@ -238,6 +238,9 @@ public sealed class StageSession
             paletteRequest: SetupRequest, water: NewWater(), lava: NewLava(), NewStage6());
         SetUpSideways(run);
         SetGround(run);
+        // The band's map loads: the script's tile loads that target the BG2 map.
+        run.Band.Maps = (_current.Stage.TileLoads ?? []).Where(l => l.Target == TileLoadInfo.Bg2Map && l.Entries is not null)
+            .ToDictionary(l => l.Argument, l => (l.FirstTile, (IReadOnlyList<int>)l.Entries!));
         if (carry is not null)
         {
             run.Input.Carry(carry.PadWord, carry.PadHeld, carry.AutoFireCounter);
