@@ -155,7 +155,6 @@ public sealed class FinalBoss
         r.Vy = 0x0080;
         r.Size = HitPoints;
         SetState(r, Descending);
-        SetState(Slot(Arm), Fighting);
         for (int s = FirstBox; s < FirstLeg; s++)
         {
             var box = Slot(s);
@@ -372,7 +371,7 @@ public sealed class FinalBoss
 
     /// <summary>
     /// Destroyed: the wreck's picture, the sound and the bonus; the children and the boxes are
-    /// shot down, the arm is let go and the legs fall.
+    /// shot down, the arm and the boxes go and the legs fall.
     /// </summary>
     private After Destroy(ObjectRecord r)
     {
@@ -427,7 +426,6 @@ public sealed class FinalBoss
         }
         for (int i = 0; i < 7; i++) MakeDebris(r, i);
         _e.Ship.StartStageEnd();
-        _e.SectionMode = 0;
         return After.Free;
     }
 
