@@ -40,7 +40,8 @@ public sealed class FinalBoss
     /// the one the stage 3 and stage 5 bosses' bodies use.</summary>
     public const ushort HitBox = 0x0C06;
 
-    // The fight's position of the body, and where it is held while it descends.
+    // Where the body starts, above the screen, where it comes to rest to fight, and the middle
+    // its headings turn it back toward.
     private const ushort StartY = 0xE000;
     private const ushort FightY = 0x3000;
     private const ushort CentreX = 0x4000;
