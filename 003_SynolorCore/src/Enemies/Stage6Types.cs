@@ -231,7 +231,7 @@ public sealed class Stage6Types
     private void Init24(ScriptRecord record) => Spawn(record, 0x1010, 32);
 
     /// <summary>Its core pulses (entries 126-127); a hit flashes the machine's colours white; the
-    /// first core destroyed leaves the wreck in BG1.</summary>
+    /// first core destroyed leaves the wreck in the ground's tilemap.</summary>
     private After Step24(int slot, ObjectRecord r)
     {
         _e.MoveWithScenery(r);
@@ -248,10 +248,10 @@ public sealed class Stage6Types
             if (!_machineWrecked)
             {
                 _machineWrecked = true;
-                // Rows 11-14, columns 32-35: the second screen's columns 0-3.
+                // Rows 11-14, columns 32-35 of the RAM tilemap, which the side-view ground holds.
                 for (int row = 0; row < 4; row++)
                     for (int column = 0; column < 4; column++)
-                        Patch(0x400 | (11 + row) << 5 | column, (ushort)_machine24[4 * row + column]);
+                        _e.SideGround?.Write(32 + column, 11 + row, (ushort)_machine24[4 * row + column]);
             }
             return _e.Die(slot, r);
         }
@@ -407,7 +407,7 @@ public sealed class Stage6Types
         r.A = (ushort)(record.Argument >> 8 & 1);
         r.B = 0;
         r.C = (ushort)_e.TilemapAddress(r.X, r.Y);
-        r.D = (ushort)_hatchD6[8];
+        r.D = (ushort)Math.Max(1, _hatchD6[8]);
         r.E = 0xFFFF;
         HatchPicture(r, _hatchD6[0]);
     }
