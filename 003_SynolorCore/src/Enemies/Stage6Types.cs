@@ -122,7 +122,7 @@ public sealed class Stage6Types
         if (dropped) Bg1PatchVersion++;
     }
 
-    /// <summary>Word n of a byte table, little-endian.</summary>
+    /// <summary>The little-endian word at a byte offset of a byte table.</summary>
     private static int Word(IReadOnlyList<int> bytes, int at) => bytes[at] | bytes[at + 1] << 8;
 
     private static int Triangle(int value) => (value & 0x80) == 0 ? value : value ^ 0xFF;
