@@ -88,12 +88,14 @@ public class Stage6Tests
         enemies.Create(new ScriptRecord(0, 0, false, 0x33, 0x5000));
         Assert.False(six.Laser.On);
 
+        var emitter = enemies.PoolB.Slots.First(r => r.Kind == 0x33);
+        emitter.X = 0x6000;
         enemies.StepEnemies();
         Assert.True(six.Laser.On);
-        Assert.Equal((0x8800, 0x50), (six.Laser.StartWord, six.Laser.Pair));
+        Assert.Equal((0xC000, 0x50), (six.Laser.StartWord, six.Laser.Pair));
         Assert.Contains(enemies.PoolB.Slots, r => r.Kind == 0x34);
 
-        enemies.PoolB.Slots.First(r => r.Kind == 0x33).X = 0xA000;
+        emitter.X = 0xA000;
         enemies.StepEnemies();
         Assert.False(six.Laser.On);
     }

@@ -172,7 +172,6 @@ public sealed class Stage6Types
             return _e.Die(slot, r);
         }
         int variant = r.E & 3;
-        int picture;
         if (r.D == 0)
         {
             int left = (sbyte)(r.C - r.A);
@@ -190,7 +189,7 @@ public sealed class Stage6Types
                 Window.Wedge(window, r.A, Word(_beam22, 8 * variant + 6), r.X, r.Y, _e.Clock, _e.Tables.SineE129);
             }
         }
-        picture = r.D == 0 ? _beam22[32 + 16 * variant + ((r.A & 0xFF) >> 4)] : _beam22[96 + variant];
+        int picture = r.D == 0 ? _beam22[32 + 16 * variant + ((r.A & 0xFF) >> 4)] : _beam22[96 + variant];
         Sprites?.DrawFlatAll(Pictures + 4 * picture, r.X, r.Y >> 8);
         return After.Keep;
     }
@@ -317,6 +316,8 @@ public sealed class Stage6Types
                 }
                 break;
         }
+        if (r.A == 0) return After.Keep;
+        // Three links between the anchor and the claw, by the chain's angle.
         int picture = Pictures + 4 * _links2F[(r.C & 0xFF) >> 4];
         for (int k = 1; k <= 3; k++)
         {
@@ -349,7 +350,8 @@ public sealed class Stage6Types
         }
         _laserSlot = slot;
         Laser.On = true;
-        Laser.StartWord = (r.X >> 8 & 0xFF) << 8;
+        // The lanes are screen pixels (X >> 7), from the left edge to the emitter.
+        Laser.StartWord = Math.Min(255, r.X >> 7) << 8;
         Laser.Pair = r.Y >> 8;
         Laser.NegativeCount = -2;
         Laser.FirstY = 4;
