@@ -140,4 +140,106 @@ public class EffectTests(GpuFixture gpu) : IClassFixture<GpuFixture>
         Assert.Equal(new Color(128 + 32 + 2, 1, 0, 255), At(2, 9));
         Assert.Equal(Color.Transparent, At(20, 2));
     }
+
+    /// <summary>Every parameter the game's renderers set, with the type their SetValue passes
+    /// (t texture, 1 float, 2 Vector2, 3 Vector3); a missing name or a wrong type throws.</summary>
+    private static readonly Dictionary<string, string> Interfaces = new()
+    {
+        ["Sprites"] = "PageTex:t",
+        ["Flooded"] = "Bg1MapTex:t Bg2MapTex:t ChrTex:t PaletteTex:t Bg3MapTex:t Bg3ChrTex:t LineScrollTex:t HudTex:t SpriteTex:t "
+            + "Bg2MapSize:2 ChrSize:2 Bg3ChrSize:2 Bg2Repeat:1 Bg3FirstTile:1 Bg2V:1 Bg3V:1 Brightness:1 HudShown:1",
+        ["SideView"] = "Bg1MapTex:t Bg2MapTex:t ChrTex:t PaletteTex:t Bg3MapTex:t Bg3ChrTex:t FontTex:t Mode7MapTex:t Mode7ChrTex:t "
+            + "LineScrollTex:t LineMode7Tex:t LineExtraTex:t ColumnTex:t HudTex:t SpriteTex:t Bg1MapSize:2 Bg2MapSize:2 ChrSize:2 "
+            + "Bg3MapSize:2 Bg3ChrSize:2 FontSize:2 Mode7ChrSize:2 Mode7AC:2 Bg2Pos:2 Glow:3 BandAdd:3 Subtract:3 Bg3FirstRow:1 "
+            + "Bg3FirstTile:1 Mode7Tiles:1 Bg1Shown:1 Bg2Shown:1 MapWrap:1 BandSprites:1 ChrBase:1 MainMask:1 SubMask:1 MathMask:1 "
+            + "BandXOffset:1 GradientLayer:1 Dissolved:1 White:1 Brightness:1 HudShown:1",
+        ["Stage"] = "Bg1MapTex:t Bg2MapTex:t Bg1ChrTex:t Bg2ChrTex:t PaletteTex:t LineScrollTex:t LineExtraTex:t ColumnTex:t HudTex:t "
+            + "SpriteTex:t Bg1MapSize:2 Bg2MapSize:2 Bg1ChrSize:2 Bg2ChrSize:2 Bg1Maths:1 Bg1Sub:1 BackdropMaths:1 HazeSubtracts:1 "
+            + "SpritesAbove:1 Columns:1 Mosaic:1 Smooth:1 Brightness:1 HudShown:1",
+        ["Post"] = "UseSharp:1 UseScan:1 UseMask:1 UseBloom:1 UseGrade:1 SrcSize:2 OutSize:2",
+        ["Crt2"] = "HalTex:t HalAmount:1 Flicker:1 Heavy:1 Decay:1 SrcSize:2 OutSize:2 TexelSize:2 BlurDir:2",
+    };
+
+    [Fact]
+    public void EveryEffectTakesWhatItsCallerSets() => gpu.Run(device =>
+    {
+        using var texture = new Texture2D(device, 1, 1);
+        foreach (var (name, parameters) in Interfaces)
+        {
+            using var effect = Load(device, name);
+            foreach (var parameter in parameters.Split(' '))
+            {
+                var (id, kind) = (parameter.Split(':')[0], parameter.Split(':')[1]);
+                var p = effect.Parameters[id] ?? throw new Xunit.Sdk.XunitException($"{name} lacks {id}");
+                switch (kind)
+                {
+                    case "t": p.SetValue(texture); break;
+                    case "1": p.SetValue(1f); break;
+                    case "2": p.SetValue(Vector2.One); break;
+                    default: p.SetValue(Vector3.One); break;
+                }
+            }
+        }
+        using var crt2 = Load(device, "Crt2");
+        Assert.All(new[] { "Crt2", "Persist", "Bright", "Blur" }, t => Assert.NotNull(crt2.Techniques[t]));
+        return 0;
+    });
+
+    // The made-up stages below: palette index i holds BGR555 colour i * 97 (5-bit channels).
+    private static int Cgram(int index) => index * 97 & 0x7FFF;
+    private static Color Expand(int bgr)
+    {
+        static int E(int v) => (v << 3) | (v >> 2);
+        return new Color(E(bgr & 31), E(bgr >> 5 & 31), E(bgr >> 10 & 31));
+    }
+    private static int Add(int a, int b) =>
+        Math.Min(31, (a & 31) + (b & 31)) | Math.Min(31, (a >> 5 & 31) + (b >> 5 & 31)) << 5 | Math.Min(31, (a >> 10) + (b >> 10)) << 10;
+
+    private static Texture2D Palette(GraphicsDevice device) =>
+        Texture(device, 256, 1, Enumerable.Range(0, 256).Select(i => Expand(Cgram(i))).ToArray());
+
+    private static Texture2D Table(GraphicsDevice device, Func<int, Vector4> row)
+    {
+        var texture = new Texture2D(device, 224, 1, false, SurfaceFormat.Vector4);
+        texture.SetData(Enumerable.Range(0, 224).Select(row).ToArray());
+        return texture;
+    }
+
+    // A map whose every entry is the given one; a sheet whose tile t is colour t % 16.
+    private static Texture2D Map(GraphicsDevice device, int width, int height, int entry) =>
+        Texture(device, width, height, Enumerable.Repeat(new Color(entry & 255, entry >> 8, 0, 255), width * height).ToArray());
+    private static Texture2D Sheet(GraphicsDevice device) => Indices(device, 128, 512, (x, y) => (y / 8 * 16 + x / 8) % 16);
+
+    /// <summary>A sprite layer target's content: index 200, priority 3 at (20, 150), else none.</summary>
+    private static Texture2D Sprites(GraphicsDevice device) =>
+        Texture(device, 256, 224, Enumerable.Range(0, 256 * 224)
+            .Select(i => i == 150 * 256 + 20 ? new Color(200, 3, 0, 255) : Color.Transparent).ToArray());
+
+    [Fact]
+    public void FloodedRanksBg1OverBg2AndSpritesOverBoth()
+    {
+        var pixels = gpu.Run(device =>
+        {
+            using var effect = Load(device, "Flooded");
+            var p = effect.Parameters;
+            // BG1: tile 3, palette 2 (colour 35), on lines 0-111 only. BG2: tile 5, palette 1 (21).
+            p["Bg1MapTex"].SetValue(Map(device, 64, 64, 3 | 2 << 10));
+            p["Bg2MapTex"].SetValue(Map(device, 16, 16, 5 | 1 << 10));
+            p["Bg2MapSize"].SetValue(new Vector2(16, 16));
+            p["ChrTex"].SetValue(Sheet(device));
+            p["ChrSize"].SetValue(new Vector2(128, 512));
+            p["PaletteTex"].SetValue(Palette(device));
+            p["LineScrollTex"].SetValue(Table(device, line => new Vector4(0, line, 0, line < 112 ? 3 : 2)));
+            p["Bg3MapTex"].SetValue(Map(device, 32, 64, 0));
+            p["Bg3ChrTex"].SetValue(Texture(device, 1, 1, [Color.Transparent]));
+            p["Bg3ChrSize"].SetValue(Vector2.One);
+            p["SpriteTex"].SetValue(Sprites(device));
+            p["Bg2Repeat"].SetValue(128f);
+            p["Brightness"].SetValue(1f);
+            return Compose(device, effect, 256, 224);
+        });
+        Assert.Equal(Expand(Cgram(35)), pixels[10 * 256 + 10]);
+        Assert.Equal(Expand(Cgram(21)), pixels[150 * 256 + 10]);
+        Assert.Equal(Expand(Cgram(200)), pixels[150 * 256 + 20]);
+    }
 }
