@@ -242,4 +242,99 @@ public class EffectTests(GpuFixture gpu) : IClassFixture<GpuFixture>
         Assert.Equal(Expand(Cgram(21)), pixels[150 * 256 + 10]);
         Assert.Equal(Expand(Cgram(200)), pixels[150 * 256 + 20]);
     }
+
+    [Fact]
+    public void SideViewAddsTheSixsSubScreenAndDrawsMode7Lines()
+    {
+        var pixels = gpu.Run(device =>
+        {
+            using var effect = Load(device, "SideView");
+            var p = effect.Parameters;
+            foreach (var t in new[] { "Bg3MapTex", "Bg3ChrTex", "FontTex", "LineExtraTex", "ColumnTex", "HudTex" })
+                p[t].SetValue(Texture(device, 1, 1, [Color.Transparent]));
+            foreach (var size in new[] { "Bg3MapSize", "Bg3ChrSize", "FontSize" }) p[size].SetValue(Vector2.One);
+            // The six: BG1 (tile 3, palette 2: colour 35) on the main screen, BG2 (tile 5,
+            // palette 1: 21) on the sub screen, BG1's colour maths adding. Line 100: Mode 7.
+            p["Bg1MapTex"].SetValue(Map(device, 64, 64, 3 | 2 << 10));
+            p["Bg2MapTex"].SetValue(Map(device, 64, 64, 5 | 1 << 10));
+            p["Bg1MapSize"].SetValue(new Vector2(64, 64));
+            p["Bg2MapSize"].SetValue(new Vector2(64, 64));
+            p["ChrTex"].SetValue(Sheet(device));
+            p["ChrSize"].SetValue(new Vector2(128, 512));
+            p["PaletteTex"].SetValue(Palette(device));
+            p["LineScrollTex"].SetValue(Table(device, line => new Vector4(0, line, 0, line == 100 ? 2 : 0)));
+            p["LineMode7Tex"].SetValue(Table(device, line => Vector4.Zero));
+            // The Mode 7 map's cells are tile 1; its sheet's tile 1 is colour 7.
+            p["Mode7MapTex"].SetValue(Texture(device, 128, 128, Enumerable.Repeat(new Color(1, 0, 0, 255), 128 * 128).ToArray()));
+            p["Mode7ChrTex"].SetValue(Indices(device, 128, 128, (x, y) => x / 8 == 1 && y < 8 ? 7 : 0));
+            p["Mode7ChrSize"].SetValue(new Vector2(128, 128));
+            p["Mode7AC"].SetValue(new Vector2(256, 0));
+            p["Mode7Tiles"].SetValue(256f);
+            p["SpriteTex"].SetValue(Sprites(device));
+            foreach (var (name, value) in new[] { ("MapWrap", 1f), ("Bg1Shown", 1f), ("Bg2Shown", 1f), ("MainMask", 17f),
+                         ("SubMask", 2f), ("MathMask", 1f), ("GradientLayer", -1f), ("Brightness", 1f) })
+                p[name].SetValue(value);
+            return Compose(device, effect, 256, 224);
+        });
+        Assert.Equal(Expand(Add(Cgram(35), Cgram(21))), pixels[10 * 256 + 10]);
+        Assert.Equal(Expand(Cgram(7)), pixels[100 * 256 + 3]);
+        // The sprite (priority 3, palette 200 not among the maths' sprites) over everything.
+        Assert.Equal(Expand(Cgram(200)), pixels[150 * 256 + 20]);
+    }
+
+    [Fact]
+    public void StageAddsTheHazeToBg1AndShowsTheLineBackdrop()
+    {
+        var pixels = gpu.Run(device =>
+        {
+            using var effect = Load(device, "Stage");
+            var p = effect.Parameters;
+            p["Bg1MapTex"].SetValue(Map(device, 64, 64, 3 | 2 << 10));
+            p["Bg2MapTex"].SetValue(Map(device, 32, 64, 0));
+            p["Bg1MapSize"].SetValue(new Vector2(64, 64));
+            p["Bg2MapSize"].SetValue(new Vector2(32, 64));
+            foreach (var (name, size) in new[] { ("Bg1ChrTex", "Bg1ChrSize"), ("Bg2ChrTex", "Bg2ChrSize") })
+            {
+                p[name].SetValue(Sheet(device));
+                p[size].SetValue(new Vector2(128, 512));
+            }
+            p["PaletteTex"].SetValue(Palette(device));
+            p["LineScrollTex"].SetValue(Table(device, line => new Vector4(0, line, 0, line)));
+            // Lines 0-99 show BG1 on the main screen with haze 0x0421; below, only the backdrop 0x1234.
+            p["LineExtraTex"].SetValue(Table(device, line => new Vector4(0x0421, 0x1234, line < 100 ? 7 : 2, 0)));
+            p["ColumnTex"].SetValue(Texture(device, 1, 1, [Color.Transparent]));
+            p["SpriteTex"].SetValue(Sprites(device));
+            foreach (var (name, value) in new[] { ("Bg1Maths", 1f), ("BackdropMaths", 0f), ("Mosaic", 1f), ("Brightness", 1f) })
+                p[name].SetValue(value);
+            return Compose(device, effect, 256, 224);
+        });
+        Assert.Equal(Expand(Add(Cgram(35), 0x0421)), pixels[10 * 256 + 10]);
+        Assert.Equal(Expand(0x1234), pixels[120 * 256 + 10]);
+        Assert.Equal(Expand(Cgram(200)), pixels[150 * 256 + 20]);
+    }
+
+    [Fact]
+    public void FiltersPassThePictureAndPersistKeepsTheDecayedHistory()
+    {
+        var (plain, scan, held) = gpu.Run(device =>
+        {
+            using var source = Texture(device, 8, 8, Enumerable.Repeat(new Color(200, 100, 50, 255), 64).ToArray());
+            using var post = Load(device, "Post");
+            post.Parameters["SrcSize"].SetValue(new Vector2(256, 224));
+            post.Parameters["OutSize"].SetValue(new Vector2(256, 448));
+            var plain = Compose(device, post, 256, 448, source)[0];
+            post.Parameters["UseScan"].SetValue(1f);
+            var scan = Compose(device, post, 256, 448, source)[0];
+            using var crt2 = Load(device, "Crt2");
+            crt2.CurrentTechnique = crt2.Techniques["Persist"];
+            crt2.Parameters["HalTex"].SetValue(Texture(device, 8, 8, Enumerable.Repeat(new Color(0, 250, 0, 255), 64).ToArray()));
+            crt2.Parameters["Decay"].SetValue(0.5f);
+            device.SamplerStates[1] = SamplerState.PointClamp;
+            return (plain, scan, Compose(device, crt2, 16, 16, source)[0]);
+        });
+        Assert.Equal(new Color(200, 100, 50, 255), plain);
+        // The top output row sits a quarter line off the source line's centre: 10% darker.
+        Assert.InRange(scan.R, 178, 182);
+        Assert.Equal(new Color(200, 125, 50, 255), held);
+    }
 }
