@@ -7,11 +7,15 @@
 //
 // The description (comments allowed):
 //   { "parameters": [ { "name": "PageTex", "type": "texture2d" }, { "name": "Brightness", "type": "float" } ],
-//     "shaders": [ { "name": "Main", "glsl": "Sprites.glsl", "defines": [ "X" ],
+//     "shaders": [ { "name": "Main", "glsl": "Sprites.glsl", "include": [ "Common.glsl" ], "defines": [ "X" ],
 //                    "samplers": [ { "texture": "PageTex", "slot": 1, "state": "PointClamp" } ] } ],
 //     "techniques": [ { "name": "Sprites", "pixel": "Main" } ] }
 // Types: float, float2, float3, float4, texture2d. State: PointClamp, LinearClamp or none (the
 // slot keeps the device's sampler state). Each technique has one pass, P0, pixel shader only.
+// Every value parameter takes one register of the uniform array ps_uniforms_vec4 and is reached
+// through a #define of its name; each sampler is a sampler2D uniform named after its texture.
+// The GLSL is 1.10 (no #version) and reads SpriteBatch's varyings vFrontColor and vTexCoord0.
+// --validate runs glslangValidator (Debian glslang-tools) on each shader as written into the file.
 using System.Diagnostics;
 using System.Text;
 using System.Text.Json;
