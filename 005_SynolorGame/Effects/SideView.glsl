@@ -1,5 +1,5 @@
 // SideView: the side-view stages (SideViewRenderer). Per line, LineScrollTex: X = BG1 x,
-// Y = BG1 map row, Z = the star offset (added to BG2's x), W = flags: 1 offset-per-tile band
+// Y = BG1 map row, Z = the star offset (BG3's h-scroll), W = flags: 1 offset-per-tile band
 // line, 2 Mode 7 line, 4 BG3 on, 8 arena line, 16 a window in LineExtraTex. The band and the
 // arena read BG1 from the band tilemap (Mode7MapTex rows 112-127, 64 entries a row) at the
 // band's own scroll (X + BandXOffset). LineExtraTex otherwise holds the gradient (5-bit R, G,
@@ -90,16 +90,18 @@ void main()
         }
         if (Bg2Shown > 0.5)
         {
-            vec2 b = Plane(Bg2MapTex, Bg2MapSize, Bg2Pos + vec2(row.z + x, line));
+            vec2 b = Plane(Bg2MapTex, Bg2MapSize, Bg2Pos + vec2(x, line));
             if (b.x > 0.0) l2 = vec2(b.x, b.y > 0.5 ? 4.0 : 10.0);
         }
         if (Bit(flags, 4.0))
         {
-            vec2 cell = vec2(floor(x / 8.0), floor(line / 8.0) - Bg3FirstRow);
-            if (cell.y >= 0.0 && cell.x < Bg3MapSize.x && cell.y < Bg3MapSize.y)
+            // The texture's rows start at the plane's row Bg3FirstRow; across, it wraps.
+            float x3 = mod(floor(x + row.z), Bg3MapSize.x * 8.0);
+            vec2 cell = vec2(floor(x3 / 8.0), floor(line / 8.0) - Bg3FirstRow);
+            if (cell.y >= 0.0 && cell.y < Bg3MapSize.y)
             {
                 vec2 b = EntryPixel(MapEntry(Bg3MapTex, Bg3MapSize, cell), Bg3ChrTex, Bg3ChrSize,
-                    vec2(mod(x, 8.0), mod(line, 8.0)), 4.0, -Bg3FirstTile);
+                    vec2(mod(x3, 8.0), mod(line, 8.0)), 4.0, -Bg3FirstTile);
                 if (b.x > 0.0) l3 = vec2(b.x, b.y > 0.5 ? -1.0 : 15.0);
             }
         }
