@@ -49,9 +49,15 @@ public sealed class GpuFixture : IDisposable
     }
 }
 
+/// <summary>Tests that draw share the one window: a second Game in the process would fight over
+/// it, so they join this collection (and run one after another).</summary>
+[CollectionDefinition("Gpu")]
+public sealed class GpuCollection : ICollectionFixture<GpuFixture>;
+
 /// <summary>The six .mgfxo files EffectBuilder writes beside the tests: they load, take what the
 /// game's renderers set, and draw made-up inputs to the expected pixels.</summary>
-public class EffectTests(GpuFixture gpu) : IClassFixture<GpuFixture>
+[Collection("Gpu")]
+public class EffectTests(GpuFixture gpu)
 {
     private static Effect Load(GraphicsDevice device, string name) =>
         new(device, File.ReadAllBytes(Path.Combine(AppContext.BaseDirectory, name + ".mgfxo")));
