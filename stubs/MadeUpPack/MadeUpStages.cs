@@ -108,6 +108,8 @@ public static class MadeUpStages
             address += bytes.Length;
         }
         Add(0, "command", 0, 0x11);
+        Add(8, "command", 1, n);
+        Add(12, "command", 5, 0x15);
         Add(16, "command", 8, 1);
         Add(24, "command", 10, 1);
         int position = 96;

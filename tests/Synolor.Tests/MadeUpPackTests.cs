@@ -44,6 +44,7 @@ public class MadeUpPackTests
         Assert.NotNull(pack.Tables());
         Assert.NotNull(pack.Hud());
         Assert.NotNull(pack.Texts());
+        Assert.Equal(SoundBank.BootRomLength, pack.Sound()!.BootRom.Length);
     }
 
     [Fact]
