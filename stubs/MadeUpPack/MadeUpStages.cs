@@ -64,7 +64,7 @@ public static class MadeUpStages
             Scroll: "scroll.json", Ground: "ground.json", TileLoads: loads, Index: n - 1,
             View: side ? StageFile.Side : StageFile.Top, Sprites: null, Bg3: side ? "bg3.json" : null);
         w.WriteJson(dir + "stage.json", stage);
-        w.WriteJson(dir + "script.json", Script(n, side));
+        w.WriteJson(dir + "script.json", Script(n));
         w.WriteJson(dir + "ground.json", new GroundFile(
             "Made up: no tile stops shots (tile 0 must stay 0).", [.. new int[1024]],
             [new GroundLoadInfo(1, 16, [0, 0, 0, 0], "made up")]));
@@ -97,7 +97,7 @@ public static class MadeUpStages
             side ? 0 : rows - 1, "Made up: four box-pattern metatiles.", side ? StageLayerInfo.Right : StageLayerInfo.Up);
     }
 
-    static ScriptFile Script(int n, bool side)
+    static ScriptFile Script(int n)
     {
         var records = new List<ScriptEntry>();
         int address = 0x8000 + 0x100 * n;
@@ -108,6 +108,7 @@ public static class MadeUpStages
             address += bytes.Length;
         }
         Add(0, "command", 0, 0x11);
+        Add(4, "command", 9, 1);
         Add(8, "command", 1, n);
         Add(12, "command", 5, 0x15);
         Add(16, "command", 8, 1);
@@ -121,6 +122,9 @@ public static class MadeUpStages
                 position += 48;
             }
         Add(position, "command", 24, 0);
+        // The boss's own routine gates: stage 5's lava gate 3, stage 4's boss picture (request 12).
+        if (n == 5) Add(position + 32, "command", 9, 3);
+        if (n == 4) Add(position + 32, "command", 26, 12);
         Add(position + 64, "object", Bosses[n - 1], 0x0080);
         return new ScriptFile($"Made up: stage {n}'s script, some of its own enemies and at the end its boss ${Bosses[n - 1]:X2}.", records);
     }
