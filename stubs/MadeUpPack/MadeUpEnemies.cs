@@ -78,7 +78,7 @@ public static class MadeUpEnemies
 
         // Kinds the side-view types make come in from the right edge (placement 5); the rest come
         // down from the top at the argument's X (placement 1).
-        int[] fromRight = [3, 5, 6, 7, 8, 11, 15, 16];
+        int[] fromRight = [3, 4, 5, 6, 7, 8, 11, 14, 15, 16];
         var kinds = Enumerable.Range(0, KindCount).Select(k => new EnemyKindEntry(
             6 + k % 4 * 2, 6 + k % 3 * 2, 1 + k % 5, fromRight.Contains(k) ? 5 : 1)).ToList();
         int[] bosses = [0x3A, 0x71, 0x41, 0x7E, 0x5B, 0xBA];

@@ -84,7 +84,8 @@ public static class MadeUp
                 for (int x = 0; x < 8; x++)
                 {
                     int border = 1 + t % (colours - 1);
-                    int value = x == 0 || y == 0 || x == 7 || y == 7 ? border
+                    // Tile 0 of each 256 is blank: the font's space, an empty map cell.
+                    int value = t % 256 == 0 ? 0 : x == 0 || y == 0 || x == 7 || y == 7 ? border
                         : (x + y + t) % 4 == 0 ? 1 + (t * 7 + 3) % (colours - 1)
                         : bitsPerPixel == 8 ? 1 + (t * 4 + x + y) % 255 : 0;
                     pixels[(t / 16 * 8 + y) * 128 + t % 16 * 8 + x] = (byte)value;
