@@ -261,7 +261,8 @@ public static class MadeUpEnemies
             .. N(64, i => i % 16 / 2), 0, 2, 4, 6],
         "machine24" => N(16, i => Entry(220 + i, 5)),
         "links2F" => N(16, i => i % 4),
-        "bossBATilemap" => N(count, i => 180 + i % 48),
+        // The core's two 3 x 6 patches and the third form's 4 x 10 (entry words), the wreck rows (tile bytes).
+        "bossBATilemap" => [.. Le(N(18, i => Entry(180 + i, 6))), .. Le(N(18, i => Entry(200 + i, 6))), .. Le(N(40, i => Entry(210 + i % 20, 7))), .. N(96, i => 240 + i % 16)],
         "hatchD6" => [0, 1, 2, 3, 3, 2, 1, 0, 30, 20, 20, 60, 30, 20, 20, 60],
         "hatchPictures" => HatchPictures(at, count),
         "lifts23" => [.. Enumerable.Range(0, 16).SelectMany(e => (List<int>)[0x40 + e % 4 * 8, .. Le([0x0080 + e / 4 * 0x20]), 0xA0 - e % 4 * 8])],
@@ -426,13 +427,13 @@ public static class MadeUpEnemies
         if (name == "places58")
             // (the screen height for its tiles, which set of lists) by the argument's high byte.
             return [.. Enumerable.Range(0, 10).SelectMany(i => new[] { 0x40 + 0x10 * i, i % 3 })];
-        // Three tables of list addresses ($FC92: 147 words would overlap; the sets here hold 4
-        // each at $FC92, $FDB8 and $FDC2), then tile lists ($FE: next row and a byte; $FF: end).
+        // Three tables of five list addresses ($FC92, $FDB8, $FDC2), then tile lists (entry
+        // words, $00FE and a byte: the next row's start; $00FF the end).
         var region = new Region(at, count, 0);
         int[] sets = [0xFC92, 0xFDB8, 0xFDC2];
-        foreach (int table in sets) region.At(table, new int[8]);
+        foreach (int table in sets) region.At(table, new int[10]);
         foreach (var (table, set) in sets.Select((t, s) => (t, s)))
-            for (int i = 0; i < 4; i++)
+            for (int i = 0; i < 5; i++)
                 region.Word(table + 2 * i, region.Add(Picture(2, 3, 100 + 6 * i, 2 + set)));
         return region.Values;
     }

@@ -122,7 +122,9 @@ public static class MadeUpStages
                 position += 48;
             }
         Add(position, "command", 24, 0);
-        // The boss's own routine gates: stage 5's lava gate 3, stage 4's boss picture (request 12).
+        // The boss's own set-up: stage 3's waits for BG2 to stop, stage 5's lava runs gate 3,
+        // stage 4's water shows the boss picture (request 12).
+        if (n == 3) Add(position + 32, "command", 20, 0);
         if (n == 5) Add(position + 32, "command", 9, 3);
         if (n == 4) Add(position + 32, "command", 26, 12);
         Add(position + 64, "object", Bosses[n - 1], 0x0080);
