@@ -34,7 +34,14 @@ public static class MadeUpStages
             ["obj"] = Sheet(w, "stage-obj", 512, 4),
             ["bg3"] = Sheet(w, "stage-bg3", 64, 2),
         };
-        for (int n = 1; n <= 6; n++) Stage(w, n, chr);
+        var mode7 = Sheet(w, "stage-mode7", 256, 8);
+        for (int n = 1; n <= 6; n++)
+        {
+            // Stage 2's boss is a mode-7 picture with its own 8 bpp characters.
+            var stageChr = new SortedDictionary<string, ChrSheetInfo>(chr, StringComparer.Ordinal);
+            if (n == 2) stageChr["boss-mode7"] = mode7;
+            Stage(w, n, stageChr);
+        }
         RootSprites(w);
         w.WriteJson("frames.json", new FramesFile(
             "Made up: no sprite definitions; a missing one is drawn as page-0 tiles 0, 1, 16 and 17.", []));
