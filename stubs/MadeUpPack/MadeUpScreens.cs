@@ -38,11 +38,13 @@ public static class MadeUpScreens
 
     // --- pieces ---------------------------------------------------------------------------
 
-    /// <summary>Font tiles: letters from 1, digits from 30, space 0.</summary>
+    /// <summary>Font tiles: letters at their ASCII codes, digits from $60 (where the title's
+    /// credit and the continue countdown draw them), space 0.</summary>
     static List<int> Chars(string text) => [.. text.Select(c => c switch
     {
-        >= 'A' and <= 'Z' => 1 + c - 'A',
-        >= '0' and <= '9' => 30 + c - '0',
+        >= 'A' and <= 'Z' => (int)c,
+        >= '0' and <= '9' => 0x60 + c - '0',
+        '>' => 0x3E,
         _ => 0,
     })];
 
@@ -90,9 +92,11 @@ public static class MadeUpScreens
     {
         var start = Text("title-start", 0x5800 + 20 * 32 + 12, "START");
         var setup = Text("title-setup", 0x5800 + 22 * 32 + 12, "SET UP");
-        Text("title-cursor-start", 0x5800 + 20 * 32 + 10, "A");
-        Text("title-cursor-setup", 0x5800 + 22 * 32 + 10, "A");
-        Tables.Add(new TextTableInfo("titleMenu", "$00:0001", ["title-cursor-start", "title-cursor-setup"], "Made up: the cursor on START, on SET UP."));
+        // The menu with the cursor on each line: both lines, the cursor before one.
+        for (int line = 0; line < 2; line++)
+            Records[$"title-menu{line}"] = [new(0x5800 + 20 * 32 + 10, Chars(line == 0 ? "> START" : "  START")),
+                new(0x5800 + 22 * 32 + 10, Chars(line == 1 ? "> SET UP" : "  SET UP"))];
+        Tables.Add(new TextTableInfo("titleMenu", "$00:0001", ["title-menu0", "title-menu1"], "Made up: START / SET UP with the cursor on START, on SET UP."));
         Screen(w, "title", 1, Chr(("bg", _bg), ("font", _font), ("obj-page1", _obj)),
             [Layer("bg1", "bg", 0, 0, 32, 32, 256), Layer("bg2", "bg", 0, 0x0800, 32, 32, 128), Layer("bg3", "font", 0, 0x5800, 32, 32, 256, blank: true)],
             0x17, [new(start, 0x2000, "the menu"), new(setup, 0x2000, "the menu")]);
@@ -233,10 +237,10 @@ public static class MadeUpScreens
                 [[0x8000, 60], [0x8000 | 0x0100, 40], [0x8000 | 0x0800, 40], [0x8000 | 0x0200, 40], [0x8000 | 0x0400, 40], [0, 0]]))]));
 
     static void Hud(PackWriter w)
-        => w.WriteJson("hud.json", new HudFile("Made up: the status bar in the font (digits value + 30, blank 0).",
+        => w.WriteJson("hud.json", new HudFile("Made up: the status bar in the font (digits from $60, blank 0).",
             _font.File, 0,
             [new HudEntry(1, 1, Chars("P")[0] | 0x0400), new HudEntry(1, 12, Chars("H")[0] | 0x0400)],
-            new HudNumber(1, 3, 7, 30 | 0x0400), new HudNumber(1, 14, 7, 30 | 0x0400),
+            new HudNumber(1, 3, 7, 0x60 | 0x0400), new HudNumber(1, 14, 7, 0x60 | 0x0400),
             new HudLives(2, 1, Chars("A")[0] | 0x0800, 5),
             new HudIcons(1, 22, 3, [.. Enumerable.Range(0, 12).Select(id => Enumerable.Range(0, 4)
                 .Select(state => id == 0 ? new List<int>() : Enumerable.Range(0, 6).Select(i => (60 + id * 4 + i % 3) | state % 4 << 10).ToList()).ToList())])));

@@ -33,6 +33,8 @@ public static class MadeUpStages
             ["bg"] = Sheet(w, "stage-bg", 256, 4),
             ["obj"] = Sheet(w, "stage-obj", 512, 4),
             ["bg3"] = Sheet(w, "stage-bg3", 64, 2),
+            // The sprite page's fixed half (tiles 256-511): shots, explosions.
+            ["obj-fixed"] = Sheet(w, "stage-obj-fixed", 256, 4),
         };
         var mode7 = Sheet(w, "stage-mode7", 256, 8);
         for (int n = 1; n <= 6; n++)
