@@ -142,14 +142,16 @@ public static class MadeUpStages
 
     static ScrollFile TopScroll(int n)
     {
+        // Flat: the renderer adds the line itself, so a curve of zeros shows the map unbent.
         var lines = Enumerable.Range(0, 224).ToList();
+        List<int> flat = [.. new int[224]];
         LavaFile? lava = n == 5
             ? new LavaFile([.. Enumerable.Range(0, 5).Select(i => Bgr(31, 10 + 4 * i, 2))],
                 [.. Enumerable.Range(0, 5).Select(i => Bgr(24 + i, 4 + 3 * i, 0))],
                 [.. Enumerable.Range(0, 5).Select(i => Bgr(28 - i, 16 - 3 * i, 0))], 96, 0, 0, 0)
             : null;
         return new ScrollFile($"Made up: stage {n}'s top-view scroll, flat curves.", 0, 0,
-            [new ScrollLayer("bg1", lines, 0x100, 0x100), new ScrollLayer("bg2", lines, 0x100, 0x80)],
+            [new ScrollLayer("bg1", flat, 0x100, 0x100), new ScrollLayer("bg2", flat, 0x100, 0x80)],
             64, [new SpeedRampEntry(0x100, 8), new SpeedRampEntry(0x200, 8)],
             [.. lines.Select(l => Bgr(2, 2, 8 + l / 16))], [.. new int[224]],
             15, 2, 0, 0, 0, "bg2", 0, 0, true, false, lava);
