@@ -61,13 +61,14 @@ public static class MadeUpScreens
         return chr;
     }
 
-    /// <summary>A layer filled with a simple pattern of the sheet's tiles, or blank.</summary>
+    /// <summary>A layer filled with a quiet checkerboard of two of the sheet's tiles in the dim
+    /// palette row 7, or blank.</summary>
     static ScreenLayerInfo Layer(string name, string chr, int tileOffset, int mapWord, int columns, int rows,
         int tiles, int? tileSize = null, bool blank = false)
         => new(name, chr, tileOffset, mapWord, columns, rows,
             [.. Enumerable.Range(0, columns * rows).Select(i => blank ? 0
-                : Entry(1 + (i % columns / 2 + i / columns / 2 * 3) % (tiles - 1), 1 + i / columns / 4 % 6))],
-            "Made up: a box pattern.", tileSize);
+                : Entry(1 + (i % columns / 4 + i / columns / 4) % 2 * (tiles / 2), 7))],
+            "Made up: a checkerboard.", tileSize);
 
     static void Screen(PackWriter w, string name, int tint, SortedDictionary<string, ChrSheetInfo> chr,
         List<ScreenLayerInfo> layers, int mainLayers, List<ScreenTextUse>? texts = null, List<ScreenEntryInfo>? entries = null)

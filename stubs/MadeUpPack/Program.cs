@@ -47,6 +47,8 @@ public static class MadeUp
         int row = index >> 4, i = index & 15;
         if (i == 0) return Bgr(1, 1, 3);
         int hue = (row * 5 + tint) % 6, level = 8 + i * 23 / 15;
+        // Row 7 is dim, for quiet backgrounds.
+        if (row == 7) return Bgr(level / 5, level / 5, level / 3);
         return hue switch
         {
             0 => Bgr(level, level / 3, level / 4),
