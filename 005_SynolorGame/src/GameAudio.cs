@@ -76,6 +76,9 @@ public sealed class GameAudio : IDisposable
     /// <summary>Frames of samples dropped because the queue was already long.</summary>
     public int Dropped { get; private set; }
 
+    /// <summary>The loudest sample, after the volume, in the last buffer handed to the device.</summary>
+    public int Peak { get; private set; }
+
     /// <summary>
     /// One game frame: the step's sound events go to the port (a load value names the set
     /// "$01:XXXX", as the converter names them; a set the bank lacks is not loaded), then the chip
@@ -127,9 +130,11 @@ public sealed class GameAudio : IDisposable
 
         samples = _stage.Process(samples);
         var bytes = new byte[samples.Length * 2];
+        Peak = 0;
         for (int i = 0; i < samples.Length; i++)
         {
             var value = (short)(samples[i] * _volume);
+            Peak = Math.Max(Peak, Math.Abs((int)value));
             bytes[i * 2] = (byte)value;
             bytes[i * 2 + 1] = (byte)(value >> 8);
         }

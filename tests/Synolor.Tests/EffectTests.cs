@@ -17,7 +17,7 @@ public sealed class GpuFixture : IDisposable
         var device = new TaskCompletionSource<GraphicsDevice>();
         _thread = new Thread(() =>
         {
-            using var game = new Game();
+            using var game = new Microsoft.Xna.Framework.Game();
             try
             {
                 var graphics = new GraphicsDeviceManager(game) { GraphicsProfile = GraphicsProfile.HiDef };
