@@ -8,12 +8,7 @@ namespace Synolor.Tests;
 /// <summary>The made-up pack (the stand-in for a ROM-built pack) is whole and readable.</summary>
 public class MadeUpPackTests
 {
-    static readonly Lazy<string> Folder = new(() =>
-    {
-        var folder = Path.Combine(Directory.CreateTempSubdirectory().FullName, "pack");
-        Synolor.Stubs.Program.Write(folder);
-        return folder;
-    });
+    static readonly Lazy<string> Folder = GameRun.Pack;
 
     [Fact]
     public void PassesTheValidator() => Assert.Empty(PackValidator.Validate(Folder.Value));
