@@ -294,6 +294,8 @@ public static partial class BasePackConverter
 
     static void WriteEnding(SnesRom rom, PackWriter w)
     {
+        // An ending without scenes cannot play; the game then runs its stand-in wait instead.
+        if (EndingScreens.Scenes.Count == 0) { w.Skip("screens/ending/ending.json", "the ending's scene table is not read yet"); return; }
         var memory = new LoadedMemory();
         var target = new int[256];
         var scenes = new List<IntroSceneInfo>();

@@ -162,10 +162,10 @@ public static partial class BasePackConverter
             Enumerable.Range(0, 32).Select(i => (int)rom.Byte(1, TitleView.SparklesAt + i)).ToList(),
             WeaponSelect.Definition(rom, 0x04F577)));
 
-        // The demos (RomTools Demos).
-        w.WriteJson("screens/demo/demos.json", new DemosFile(
-            "The six demos by stage (RomTools Demos; mode $0D $00:A9CB, the stage set-up $00:A16A, play $00:A211): the header's $1E38 (rapidFire), $1E3A (difficulty), $56, $D6 (the clock, set again when the fly-in ends), $0330-$0351 (slots), then the (pad, steps) pairs from $7F:7030 (the first pair's steps one more at the set-up, $00:AB0B). The demo ends when its ship loses a life ($00:C10B). The blocks' zero tail is cut to one (0, 0) pair.",
-            Enumerable.Range(0, 6).Select(ReadDemo).ToList()));
+        // The demos (RomTools Demos: the header's $1E38 rapidFire, $1E3A difficulty, $56, $D6 clock,
+        // $0330-$0351 slots, then the (pad, steps) pairs from $7F:7030). Where the six blocks lie
+        // is in no note of the code, so the pack goes without them and the title plays no demo.
+        w.Skip("screens/demo/demos.json", "the demo blocks are not read yet");
 
         // The text tables the menus choose from.
         var tables = new List<TextTableInfo>();
@@ -245,11 +245,6 @@ public static partial class BasePackConverter
 
         List<int> GlowList(int list) => WeaponSelect.Glow(rom, list);
 
-        // One stage's demo block (header, slots, then the (pad, steps) pairs from $7F:7030). Where
-        // the six blocks lie is in no note of the code, so the conversion stops here rather than
-        // write a guess.
-        DemoInfo ReadDemo(int stage)
-            => throw new InvalidDataException($"demo {stage + 1}: the demo blocks are not read yet");
     }
 
     /// <summary>

@@ -15,11 +15,9 @@ public static class EndingScreens
     /// <summary>
     /// The ending's scenes in set-up order (sub-steps 0, 5, 8 and 12 of the logic). The table of
     /// their load-routine ranges, palette programs and screen words is not read yet (no note in
-    /// the code gives it), so this stops the conversion rather than write an ending without
-    /// scenes, which the logic cannot play.
+    /// the code gives it), so the list is empty and the converter leaves the ending out.
     /// </summary>
-    public static IReadOnlyList<IntroScreens.Scene> Scenes =>
-        throw new InvalidDataException("the ending's scene table is not read yet");
+    public static IReadOnlyList<IntroScreens.Scene> Scenes { get; } = [];
 
     /// <summary>
     /// Only the ship scene is drawn in mode 7 (its map built at $7F:C000 by $05:9089); the logic
