@@ -886,7 +886,7 @@ public sealed class GameHost : Microsoft.Xna.Framework.Game
             _menu.Update(menu);
             // The screenshot is a reference render taken before the post filter, so filters never
             // show in saved files.
-            if (_saveShot) { _saveShot = false; SaveReference(_menu.RenderReference()); }
+            if (_saveShot) { _saveShot = false; using var shot = _menu.RenderReference(); SaveReference(shot); }
             BeginPost();
             GraphicsDevice.Clear(Color.Black);
             _menu.Draw(Fit(GraphicsDevice.PresentationParameters.BackBufferWidth,
@@ -951,9 +951,8 @@ public sealed class GameHost : Microsoft.Xna.Framework.Game
     {
         var path = Path.Combine(Environment.CurrentDirectory,
             $"synolor-{DateTime.Now:yyyyMMdd-HHmmss}-step{_session!.Steps}.png");
+        // The stage renderers own the target they return (the menu's caller disposes its own).
         SavePng(picture, path);
-        // SaveReference takes ownership of the target and disposes it once it is written.
-        picture.Dispose();
         _toast = " - saved " + Path.GetFileName(path);
     }
 

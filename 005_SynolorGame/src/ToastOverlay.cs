@@ -66,7 +66,7 @@ public sealed class ToastOverlay : IDisposable
     {
         int columns = Math.Max(FirstRunSetup.Columns, rows.Count == 0 ? 0 : rows.Max(r => r.Text.Length)) + 2;
         int scale = Math.Max(1, Math.Min(width / (columns * CellWidth), height / ((rows.Count + 2) * CellHeight)));
-        if (!large) scale = Math.Max(1, scale / 2 + scale % 2);
+        if (!large && scale > 2) scale = scale / 2 + scale % 2;
         int panelWidth = columns * CellWidth * scale, panelHeight = (rows.Count + 2) * CellHeight * scale;
         int left = (width - panelWidth) / 2, top = (height - panelHeight) / 2;
         _batch.Begin(samplerState: SamplerState.PointClamp);
