@@ -580,7 +580,8 @@ public sealed class GameHost : Microsoft.Xna.Framework.Game
         var mode = _session!.Flow.Mode;
         var context = new MenuContext(_audio is not null, mode is FlowMode.Title or FlowMode.Options,
             GamePad.GetState(PlayerIndex.One).IsConnected, _menuState.QuitArmed);
-        return OptionsMenu.Rows(_settings, context, _menuState.Item);
+        // The mode line shows the flow's mode, which --mode may have set over the saved one.
+        return OptionsMenu.Rows(_settings with { GameMode = _session.Flow.SelectedMode }, context, _menuState.Item);
     }
 
     private void OpenMenu()
