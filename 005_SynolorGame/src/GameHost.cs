@@ -38,6 +38,7 @@ public sealed class GameHost : Microsoft.Xna.Framework.Game
         // Settings handed in win. Otherwise a picture request starts from defaults rather than the
         // saved file, so saved preferences never change a requested picture.
         _settings = settings ?? (shot is null ? Settings.Load() : new Settings());
+        _saved = _settings;
         // SYNOLOR_FILTER and SYNOLOR_AUDIO override the saved filters for this run.
         if (Enum.TryParse<DisplayFilter>(Environment.GetEnvironmentVariable("SYNOLOR_FILTER"), true, out var filter))
             _settings = _settings with { Filter = filter };
@@ -107,6 +108,8 @@ public sealed class GameHost : Microsoft.Xna.Framework.Game
     private string _toast = "";
     // The settings this run was given, else what the player last saved.
     private Settings _settings;
+    // What the file holds: _settings without this run's SYNOLOR_FILTER and SYNOLOR_AUDIO.
+    private Settings _saved;
     // The keys and pad buttons the 12 buttons are read from. The defaults
     // until the player changes one, and then what they changed.
     private ControlMap _controls = ControlMap.Default();
@@ -513,10 +516,16 @@ public sealed class GameHost : Microsoft.Xna.Framework.Game
     /// <summary>Keeps a changed setting and writes it to the file that owns it.</summary>
     private void ChangeSetting(Settings next, string message)
     {
+        // A filter set by the environment is written only once the player changes that filter.
+        _saved = next with
+        {
+            Filter = next.Filter != _settings.Filter ? next.Filter : _saved.Filter,
+            AudioFilter = next.AudioFilter != _settings.AudioFilter ? next.AudioFilter : _saved.AudioFilter,
+        };
         _settings = next;
         // The " - " prefix is stripped again in Draw. If saving fails, the setting still holds for
         // this run and the message says it was not saved.
-        _flash = " - " + message + (_settings.Save() ? "" : " (not saved)");
+        _flash = " - " + message + (_saved.Save() ? "" : " (not saved)");
         _flashUntil = _clock.Elapsed.TotalSeconds + 4;
     }
 
