@@ -1,4 +1,5 @@
 using System.Text.Json;
+using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Input;
 using Synolor.Assets.Png;
 using Synolor.Core.Flow;
@@ -85,6 +86,30 @@ public class WindowTests
         Assert.Equal(MenuActionKind.Quit, state.Apply(MenuCommand.Choose).Kind);
         state.Apply(MenuCommand.Up);                // Close
         Assert.Equal(MenuActionKind.Close, state.Apply(MenuCommand.Choose).Kind);
+    }
+
+    [Fact]
+    public void DevKeysCountOnlyUnderDevAndAltEnterNeverReachesTheGame()
+    {
+        KeyboardState none = new(), p = new(Keys.P), altEnter = new(Keys.LeftAlt, Keys.Enter), enter = new(Keys.Enter);
+        Assert.False(HostKeys.Pressed(Keys.P, p, none, dev: false));
+        Assert.True(HostKeys.Pressed(Keys.P, p, none, dev: true));
+        Assert.True(HostKeys.Pressed(Keys.F1, new KeyboardState(Keys.F1), none, dev: false));
+        Assert.False(HostKeys.GameKeys(altEnter).IsKeyDown(Keys.Enter));
+        // Alt let go before Enter: the chord's Enter stays held from the game.
+        var hold = HostKeys.HoldEnter(false, altEnter: true, altEnter);
+        Assert.False(HostKeys.GameKeys(enter, HostKeys.HoldEnter(hold, false, enter)).IsKeyDown(Keys.Enter));
+        Assert.True(HostKeys.GameKeys(enter, HostKeys.HoldEnter(false, false, enter)).IsKeyDown(Keys.Enter));
+    }
+
+    [Fact]
+    public void ThePadOpensTheMenuOnceWhenBackAndStartMeet()
+    {
+        GamePadState Pad(params Buttons[] buttons) => new(Vector2.Zero, Vector2.Zero, 0, 0, buttons);
+        Assert.True(MenuInput.Opens(Pad(Buttons.Back, Buttons.Start), Pad(Buttons.Back)));
+        Assert.False(MenuInput.Opens(Pad(Buttons.Back, Buttons.Start), Pad(Buttons.Back, Buttons.Start)));
+        Assert.Equal([MenuCommand.Back, MenuCommand.Choose],
+            MenuInput.Commands(new(), new(), Pad(Buttons.B, Buttons.A), Pad()));
     }
 
     [Fact]
