@@ -38,6 +38,7 @@ public sealed class GameHost : Microsoft.Xna.Framework.Game
         // Settings handed in win. Otherwise a picture request starts from defaults rather than the
         // saved file, so saved preferences never change a requested picture.
         _settings = settings ?? (shot is null ? Settings.Load() : new Settings());
+        _saved = _settings;
         // SYNOLOR_FILTER and SYNOLOR_AUDIO override the saved filters for this run.
         if (Enum.TryParse<DisplayFilter>(Environment.GetEnvironmentVariable("SYNOLOR_FILTER"), true, out var filter))
             _settings = _settings with { Filter = filter };
@@ -107,6 +108,8 @@ public sealed class GameHost : Microsoft.Xna.Framework.Game
     private string _toast = "";
     // The settings this run was given, else what the player last saved.
     private Settings _settings;
+    // What the file holds: _settings without this run's SYNOLOR_FILTER and SYNOLOR_AUDIO.
+    private Settings _saved;
     // The keys and pad buttons the 12 buttons are read from. The defaults
     // until the player changes one, and then what they changed.
     private ControlMap _controls = ControlMap.Default();
@@ -513,10 +516,16 @@ public sealed class GameHost : Microsoft.Xna.Framework.Game
     /// <summary>Keeps a changed setting and writes it to the file that owns it.</summary>
     private void ChangeSetting(Settings next, string message)
     {
+        // A filter set by the environment is written only once the player changes that filter.
+        _saved = next with
+        {
+            Filter = next.Filter != _settings.Filter ? next.Filter : _saved.Filter,
+            AudioFilter = next.AudioFilter != _settings.AudioFilter ? next.AudioFilter : _saved.AudioFilter,
+        };
         _settings = next;
         // The " - " prefix is stripped again in Draw. If saving fails, the setting still holds for
         // this run and the message says it was not saved.
-        _flash = " - " + message + (_settings.Save() ? "" : " (not saved)");
+        _flash = " - " + message + (_saved.Save() ? "" : " (not saved)");
         _flashUntil = _clock.Elapsed.TotalSeconds + 4;
     }
 
@@ -580,7 +589,8 @@ public sealed class GameHost : Microsoft.Xna.Framework.Game
         var mode = _session!.Flow.Mode;
         var context = new MenuContext(_audio is not null, mode is FlowMode.Title or FlowMode.Options,
             GamePad.GetState(PlayerIndex.One).IsConnected, _menuState.QuitArmed);
-        return OptionsMenu.Rows(_settings, context, _menuState.Item);
+        // The mode line shows the flow's mode, which --mode may have set over the saved one.
+        return OptionsMenu.Rows(_settings with { GameMode = _session.Flow.SelectedMode }, context, _menuState.Item);
     }
 
     private void OpenMenu()
@@ -886,7 +896,7 @@ public sealed class GameHost : Microsoft.Xna.Framework.Game
             _menu.Update(menu);
             // The screenshot is a reference render taken before the post filter, so filters never
             // show in saved files.
-            if (_saveShot) { _saveShot = false; SaveReference(_menu.RenderReference()); }
+            if (_saveShot) { _saveShot = false; using var shot = _menu.RenderReference(); SaveReference(shot); }
             BeginPost();
             GraphicsDevice.Clear(Color.Black);
             _menu.Draw(Fit(GraphicsDevice.PresentationParameters.BackBufferWidth,
@@ -951,9 +961,8 @@ public sealed class GameHost : Microsoft.Xna.Framework.Game
     {
         var path = Path.Combine(Environment.CurrentDirectory,
             $"synolor-{DateTime.Now:yyyyMMdd-HHmmss}-step{_session!.Steps}.png");
+        // The stage renderers own the target they return (the menu's caller disposes its own).
         SavePng(picture, path);
-        // SaveReference takes ownership of the target and disposes it once it is written.
-        picture.Dispose();
         _toast = " - saved " + Path.GetFileName(path);
     }
 
