@@ -375,6 +375,12 @@ internal class Program
             return 0;
         }
         StageSession session = MakeSession(packDir);
+        // --shot and --shot-ship draw with the renderer of the session's run, which a power-on
+        // session has not built yet: start its stage.
+        if ((shot is not null || shotShip is not null) && !session.HasRun)
+        {
+            session.Flow.StartAtPlay(Array.IndexOf(StageSession.StageNames, startStage));
+        }
         // Each stage capture starts at its own first segment file.
         if (stage2Shot is not null)
         {
@@ -405,6 +411,10 @@ internal class Program
         if (play is not null)
         {
             shot = ReplayPlay(session, int.Parse(play[0]), play[1]);
+            if (shot is null)
+            {
+                return 1;
+            }
         }
         // --shot-ship: log-ship's pads driven through a fresh stage run; a trailing number is the lag.
         if (shotShip is not null)
@@ -475,9 +485,9 @@ internal class Program
 
     /// <summary>
     /// Steps a session from boot, holding 0x8000 and tapping 0x1000 on alternate steps outside play,
-    /// logs each flow mode change, and returns the final frame.
+    /// logs each flow mode change, and returns the final frame, or null when the steps never reach play.
     /// </summary>
-    internal static ShotRequest ReplayPlay(StageSession session, int steps, string output)
+    internal static ShotRequest? ReplayPlay(StageSession session, int steps, string output)
     {
         var changes = new List<string>();
         for (int step = 0; step < steps; step++)
@@ -493,7 +503,12 @@ internal class Program
                 changes.Add($"step {step + 1}: {after.Mode} {after.Sub}");
             }
         }
-        StageRun run = session.Run;
+        // Too few steps to reach play leave no run to draw.
+        if (session.Run is not { } run)
+        {
+            Console.Error.WriteLine($"--play: after {steps} steps the game is in {session.Flow.Mode} {session.Flow.Sub}, not in play");
+            return null;
+        }
         Console.WriteLine($"{string.Join("; ", changes)}; phase {run.Scroll.Phase} BG1 {run.Scroll.Bg1.Travelled}; lives {run.Ship.Lives}, score {run.Score.Value:X}, continues {session.Progress.Continues}, enemies A {run.Enemies.PoolA.Slots.Count(r => !r.IsFree)} B {run.Enemies.PoolB.Slots.Count(r => !r.IsFree)}");
         return new ShotRequest(session.View(), output, null);
     }
