@@ -52,7 +52,12 @@ internal class Program
         {
             // The size is written width x height; for example "320x240" gives (320, 240).
             string[] wh = argv[nativeAt + 1].Split('x');
-            nativeSize = (int.Parse(wh[0]), int.Parse(wh[1]));
+            if (wh.Length != 2 || !int.TryParse(wh[0], out int width) || !int.TryParse(wh[1], out int height) || width < 1 || height < 1)
+            {
+                Console.Error.WriteLine("--native needs <width>x<height>, for example 320x240");
+                return 1;
+            }
+            nativeSize = (width, height);
             argv.RemoveRange(nativeAt, 2);
         }
         List<string>? shotWeapon = null;
@@ -151,8 +156,9 @@ internal class Program
         int modeAt = argv.IndexOf("--mode");
         if (modeAt >= 0)
         {
-            // Matching ignores case, so "Classic" and "classic" both parse.
-            if (modeAt + 1 >= argv.Count || !Enum.TryParse(argv[modeAt + 1], true, out GameMode parsedMode))
+            // Matching ignores case, so "Classic" and "classic" both parse; a number names no mode.
+            if (modeAt + 1 >= argv.Count || !Enum.TryParse(argv[modeAt + 1], true, out GameMode parsedMode)
+                || int.TryParse(argv[modeAt + 1], out _))
             {
                 Console.Error.WriteLine("--mode needs classic or new");
                 return 1;
@@ -319,6 +325,8 @@ internal class Program
         try
         {
             (packDir, firstRun) = ResolvePack(argv.Count > 0 ? argv[0] : null, rom, noShot);
+            // The manifest is read here, so a folder that is not a pack of this version is reported plainly.
+            if (packDir is not null) Pack.Load(packDir);
         }
         catch (PackSetupException bad)
         {
@@ -1075,6 +1083,11 @@ internal class Program
                 if (search.Found is not null)
                 {
                     Console.WriteLine("Found your ROM: " + search.Found);
+                }
+                else if (search.Rejected.Count > 0)
+                {
+                    // A ROM the check refused is named, as the first-run window names it.
+                    Console.WriteLine("Not the supported version (USA, no header): " + string.Join(", ", search.Rejected));
                 }
                 // The window takes over only when a ROM was found or input is redirected. An
                 // interactive console with no ROM found falls through to the prompt below.
