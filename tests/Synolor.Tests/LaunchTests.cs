@@ -145,7 +145,8 @@ public class LaunchTests
         var record = Temp();
         var environment = NoPack(home);
         (environment["SYNOLOR_RECORD"], environment["SYNOLOR_RECORD_FULL"]) = (record, "1");
-        Run(environment, "", () => Directory.GetFiles(record, "f*.png").Length > 0, "dotnet", Game);
+        // The first frame is whole once the second is begun.
+        Run(environment, "", () => Directory.GetFiles(record, "f*.png").Length > 1, "dotnet", Game);
         // The heading over the refused files is the only light sky blue text on the NeedRom screen.
         var frame = PngCodec.Load(Directory.GetFiles(record, "f*.png").Min()!);
         Assert.Contains(frame.Argb!, argb => (argb & 0xFFFFFF) == 0x87CEFA);
