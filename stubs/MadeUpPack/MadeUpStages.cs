@@ -133,12 +133,17 @@ public static class MadeUpStages
         Add(position, "command", 24, 0);
         // The boss's own set-up: stage 3's waits for BG2 to stop, stage 5's lava runs gate 3,
         // stage 4's water shows the boss picture (request 12).
-        if (n == 3) Add(position + 32, "command", 20, 0);
-        if (n == 5) Add(position + 32, "command", 9, 3);
-        if (n == 4) Add(position + 32, "command", 26, 12);
-        Add(position + 64, "object", Bosses[n - 1], 0x0080);
+        // Both come before the ramp's stop, 16 pixels on.
+        if (n == 3) Add(position + 8, "command", 20, 0);
+        if (n == 5) Add(position + 8, "command", 9, 3);
+        if (n == 4) Add(position + 8, "command", 26, 12);
+        Add(position + 12, "object", Bosses[n - 1], 0x0080);
         return new ScriptFile($"Made up: stage {n}'s script, some of its own enemies and at the end its boss ${Bosses[n - 1]:X2}.", records);
     }
+
+    // Ramp 0 (the script's command 24 before the boss) slows the scroll from 0x100 to a stop;
+    // a ramp ends only when the speed meets its target exactly.
+    static readonly List<SpeedRampEntry> Ramps = [new(0, 0xFFF8), new(0x200, 8)];
 
     static ScrollFile TopScroll(int n)
     {
@@ -152,7 +157,7 @@ public static class MadeUpStages
             : null;
         return new ScrollFile($"Made up: stage {n}'s top-view scroll, flat curves.", 0, 0,
             [new ScrollLayer("bg1", flat, 0x100, 0x100), new ScrollLayer("bg2", flat, 0x100, 0x80)],
-            64, [new SpeedRampEntry(0x100, 8), new SpeedRampEntry(0x200, 8)],
+            64, Ramps,
             [.. lines.Select(l => Bgr(2, 2, 8 + l / 16))], [.. new int[224]],
             15, 2, 0, 0, 0, "bg2", 0, 0, true, false, lava);
     }
@@ -160,8 +165,9 @@ public static class MadeUpStages
     static SideScrollFile SideScroll(int n)
         => new($"Made up: stage {n}'s side-view scroll.",
             [new SideScrollLayer("bg1", 0x100, 0x100), new SideScrollLayer("bg2", 0x100, 0x80)],
-            64, [new SpeedRampEntry(0x100, 8), new SpeedRampEntry(0x200, 8)], 15, 2, 0, 64, 16,
-            [.. Enumerable.Range(0, 224).Select(l => Bgr(2, 4 + l / 16, 10 + l / 16))], "bg1", 160,
+            // The stars: 19 lines from line 24 (the logic's star lines), stage 2's only.
+            64, Ramps, 15, 2, 128, n == 2 ? 19 : 1, 24,
+            [.. Enumerable.Range(0, 224).Select(l => Bgr(2, 4 + l / 16, 10 + l / 16))], "bg1", 24,
             FetchShift: n == 4 ? 1 : 2, Bg2StopDistance: 0,
             CameraStart: n == 4 ? 0x60 : null,
             WaterColours: n == 4 ? [.. Enumerable.Range(0, 16).Select(i => Bgr(2, 8 + i, 16 + i))] : null!,

@@ -510,6 +510,8 @@ public sealed class GameFlow
                 Map = _map,
             });
         }
+        // The run's stage builds the stage's own enemy types (3 and 5) and steers the shared ones.
+        Run.StageIndex = _demo?.Recording.Stage ?? Progress!.StageIndex;
         // In Boss Rush the slots the carry marked with the 0x80 bit are dropped.
         if (InBossRush && _carry is not null)
             for (var k = 0; k < 5; k++)
