@@ -240,7 +240,12 @@ public static class MadeUpEnemies
         "tiles92" => N(count, i => Entry(160 + i % 16, 3 + i / 16 % 3)),
         "boss41" => Boss41(),
         "perspective41" => N(256, y => 0x40 + y * 3 / 4),
-        "partOrigins41" => Le(Enumerable.Range(0, 8).SelectMany(n => new[] { 0x2000 + 0x1800 * (n % 4), 0x3000 + 0x1000 * (n / 4) })),
+        // Part n starts on its circle at its angle $80 + $20n (boss41); the circle (centre X 64,
+        // flat Y $60) is the one the parts' steps run, and angle $80 is the first entry, where
+        // every lap restarts.
+        "partOrigins41" => Le(Enumerable.Range(0, 8).SelectMany(n => new[] {
+            (int)Math.Round(64 - 23 * Math.Cos((128 + 32 * n) * Math.PI / 128)) << 8,
+            (int)Math.Round(0x60 - 33 * Math.Sin((128 + 32 * n) * Math.PI / 128)) << 8 })),
         // Stage 4.
         "wallTiles4" => N(16, i => Entry(200 + i, 2)),
         "lists7E" => Lists7E(at, count),
@@ -401,7 +406,7 @@ public static class MadeUpEnemies
         // $EE1B part angles (8), $EE23 load entries (1 word), $EE25 blast offsets (6 x (X, Y) words),
         // $EE3D pod angles (4), $EE41 column places (4 x X, Y bytes), $EE49 emitter places (6 x
         // (X, Y) words), $EE61 shot angles (28).
-        List<int> values = [0x00, 0x20, 0x40, 0x60, 0x80, 0xA0, 0xC0, 0xE0, .. Le([0x0004])];
+        List<int> values = [0x80, 0xA0, 0xC0, 0xE0, 0x00, 0x20, 0x40, 0x60, .. Le([0x0004])];
         values.AddRange(Le(Enumerable.Range(0, 6).SelectMany(i => new[] { 0x0800 * (i - 3) & 0xFFFF, 0x0400 * (i % 3) })));
         values.AddRange([0x40, 0x80, 0xC0, 0x00]);
         values.AddRange([0xE8, 0x10, 0xF8, 0x18, 0x08, 0x18, 0x18, 0x10]);
@@ -413,12 +418,14 @@ public static class MadeUpEnemies
     static List<int> Lists7E(int at, int count)
     {
         // 18 addresses of tile lists, then the lists: a word with bit 15 starts a run at that
-        // (BG1) address, entry words follow, 0 ends.
+        // (BG1) address, entry words follow, 0 ends. Every picture is 4 rows of 6 at rows 20-23,
+        // columns 35-40 of the 64 x 64 map (bit 10: the right 32 columns): where the stopped
+        // script's scroll and the camera's start show it, above the water.
         var region = new Region(at, count, 0);
         region.At(at, new int[36]);
         for (int i = 0; i < 18; i++)
-            region.Word(at + 2 * i, region.Add(Le([0x8000 | 0x0100 + 0x40 * (i % 6) + 4 * (i / 6), .. N(4, c => Entry(60 + i + c, 3)),
-                0x8000 | 0x0120 + 0x40 * (i % 6) + 4 * (i / 6), .. N(4, c => Entry(80 + i + c, 3)), 0])));
+            region.Word(at + 2 * i, region.Add(Le([.. Enumerable.Range(0, 4).SelectMany(row =>
+                (List<int>)[0x8000 | 0x0400 + 32 * (20 + row) + 3, .. N(6, c => Entry(60 + i + 6 * row + c, 3))]), 0])));
         return region.Values;
     }
 

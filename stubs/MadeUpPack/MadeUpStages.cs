@@ -130,14 +130,16 @@ public static class MadeUpStages
                 Add(position, "object", type, argument);
                 position += 48;
             }
-        Add(position, "command", 24, 0);
+        // Stage 2's boss walks in while the scroll moves and waits for it to stop; the others
+        // come once the ramp (command 24) is stopping it, 16 pixels on.
+        if (n == 2) Add(position, "object", Bosses[n - 1], 0x0080);
+        Add(n == 2 ? position + 192 : position, "command", 24, 0);
         // The boss's own set-up: stage 3's waits for BG2 to stop, stage 5's lava runs gate 3,
         // stage 4's water shows the boss picture (request 12).
-        // Both come before the ramp's stop, 16 pixels on.
         if (n == 3) Add(position + 8, "command", 20, 0);
         if (n == 5) Add(position + 8, "command", 9, 3);
         if (n == 4) Add(position + 8, "command", 26, 12);
-        Add(position + 12, "object", Bosses[n - 1], 0x0080);
+        if (n != 2) Add(position + 12, "object", Bosses[n - 1], 0x0080);
         return new ScriptFile($"Made up: stage {n}'s script, some of its own enemies and at the end its boss ${Bosses[n - 1]:X2}.", records);
     }
 
