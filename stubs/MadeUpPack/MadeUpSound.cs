@@ -221,7 +221,9 @@ public static class MadeUpSound
             pieces,
             sets,
             [.. Enumerable.Range(0, 7).Select(i => new SoundStageInfo(i, "$01:8200", 0x30 + i, 0x38 + i))],
-            [.. Enumerable.Range(1, 8).Select(a => new SoundScriptInfo(a, "$01:8240"))],
+            // Sets 9-14: the bosses' songs the stage scripts load.
+            [.. Enumerable.Range(1, 8).Select(a => new SoundScriptInfo(a, "$01:8240")),
+             .. new[] { "$01:8132", "$01:813B", "$01:8144", "$01:814D", "$01:8156", "$01:80BD" }.Select((set, i) => new SoundScriptInfo(9 + i, set))],
             [
                 new(0, 0x56, "$01:8132"), new(1, 0x57, "$01:813B"), new(2, 0x58, "$01:8144"),
                 new(3, 0x59, "$01:814D"), new(4, 0x5A, "$01:8156"), new(5, 0x54, "$01:80BD"),

@@ -18,13 +18,29 @@ public static class MadeUpStages
     /// </summary>
     public static readonly (int Type, int Argument)[][] Enemies =
     [
-        [(0xA0, 0x0060), (0x76, 0x00A0), (0x88, 0x0080), (0x4F, 0x0050), (0x8D, 0x00B0), (0x84, 0x0070), (0x4C, 0x0080), (0x8C, 0x0040), (0x87, 0x0090)],
-        [(0x17, 0x0050), (0x7A, 0x0070), (0x7D, 0x0090), (0x79, 0x0060), (0x27, 0x0080), (0x75, 0x00A0), (0x7C, 0x0170), (0x7B, 0x0001), (0x83, 0x0080)],
-        [(0x4B, 0x0060), (0xDF, 0x0080), (0xDB, 0x00A0), (0x52, 0x0070), (0x38, 0x0090), (0xC5, 0x0160), (0xD8, 0x0270)],
+        [(0xA0, 0x0060), (0x76, 0x00A0), (0x88, 0x0080), (0x4F, 0x0050), (0x8D, 0x00B0), (0x84, 0x0070), (0x4C, 0x0080), (0x8C, 0x0040), (0x87, 0x0090),
+         (0xA1, 0x0060), (0x2C, 0x0080), (0x64, 0x0070), (0xA2, 0x0090), (0x60, 0x0080), (0x77, 0x0050)],
+        [(0x17, 0x0050), (0x7A, 0x0070), (0x7D, 0x0090), (0x79, 0x0060), (0x27, 0x0080), (0x75, 0x00A0), (0x7C, 0x0170), (0x7B, 0x0001), (0x83, 0x0080),
+         (0x86, 0x0080), (0xA5, 0x0070), (0x81, 0x0090), (0x85, 0x0080), (0xA3, 0x0060)],
+        [(0x4B, 0x0060), (0xDF, 0x0080), (0xDB, 0x00A0), (0x52, 0x0070), (0x38, 0x0090), (0xC5, 0x0160), (0xD8, 0x0270),
+         (0xDD, 0x0080), (0xD4, 0x0070), (0x55, 0x0090), (0x54, 0x0060)],
         [(0x17, 0x0050), (0x7A, 0x0070), (0x79, 0x0060), (0x7C, 0x0070), (0x58, 0x0180)],
-        [(0x9E, 0x0060), (0xA7, 0x0080), (0xDE, 0x00A0), (0x9C, 0x0070), (0xA8, 0x0090), (0x96, 0x4060), (0x97, 0x0150)],
-        [(0x23, 0x0080), (0xCF, 0x0090), (0x22, 0x0060), (0x33, 0x0001), (0xD6, 0x0070), (0x95, 0x0000)],
+        [(0x9E, 0x0060), (0xA7, 0x0080), (0xDE, 0x00A0), (0x9C, 0x0070), (0xA8, 0x0090), (0x96, 0x4060), (0x97, 0x0150),
+         (0xDC, 0x0080), (0xA9, 0x0070), (0x50, 0x0090), (0xE1, 0x0060)],
+        [(0x23, 0x0080), (0xCF, 0x0090), (0x22, 0x0060), (0x33, 0x0001), (0xD6, 0x0070), (0x2F, 0x0080), (0xD7, 0x0170)],
     ];
+
+    /// <summary>
+    /// What each script places once, after the first wave of its enemies: the mid bosses (the boss
+    /// rush's first fights) and stage 6's two hulls (argument 0 the first, bit 6 the second).
+    /// </summary>
+    public static readonly (int Type, int Argument)[][] Once =
+    [
+        [(0x2B, 0x0080)], [], [(0x92, 0x0080)], [], [], [(0x95, 0x0000), (0x95, 0x0040), (0x24, 0x0080)],
+    ];
+
+    /// <summary>The boss rush's song for each stage's boss: the script's sound set (command 1) and push (command 2).</summary>
+    public static readonly (int Set, int Push)[] Songs = [(9, 0x56), (10, 0x57), (11, 0x58), (12, 0x59), (13, 0x5A), (14, 0x54)];
 
     public static void Write(PackWriter w)
     {
@@ -116,6 +132,12 @@ public static class MadeUpStages
             records.Add(new ScriptEntry($"$1C:{address:X4}", position, 0, kind, type, argument, Convert.ToHexString(bytes)));
             address += bytes.Length;
         }
+        // The boss's song: its set, then its start.
+        void Song(int stage, int at)
+        {
+            Add(at, "command", 1, Songs[stage - 1].Set);
+            Add(at, "command", 2, Songs[stage - 1].Push);
+        }
         Add(0, "command", 0, 0x11);
         Add(4, "command", 9, 1);
         Add(8, "command", 1, n);
@@ -123,13 +145,28 @@ public static class MadeUpStages
         Add(16, "command", 8, 1);
         Add(24, "command", 10, 1);
         int position = 96;
-        // Each enemy twice, a wave apart, then the boss.
+        // Each enemy twice, a wave apart, with the stage's once-only ones between, then the boss.
         for (int round = 0; round < 2; round++)
+        {
+            if (round == 1)
+            {
+                // Stage 6's hulls come in section $95 (command 28, bit 0).
+                if (n == 6) Add(position, "command", 28, 1);
+                foreach (var (type, argument) in Once[n - 1])
+                {
+                    // Stage 6's song comes with its machine, the rush's fight there.
+                    if (type == 0x24) Song(n, position);
+                    Add(position, "object", type, argument);
+                    position += 96;
+                }
+            }
             foreach (var (type, argument) in Enemies[n - 1])
             {
                 Add(position, "object", type, argument);
                 position += 48;
             }
+        }
+        if (n != 6) Song(n, position);
         // Stage 2's boss walks in while the scroll moves and waits for it to stop; the others
         // come once the ramp (command 24) is stopping it, 16 pixels on.
         if (n == 2) Add(position, "object", Bosses[n - 1], 0x0080);
