@@ -104,9 +104,10 @@ public static class MadeUpStages
 
     static StageLayerInfo Layer(PackWriter w, string dir, string name, int index, int width, int rows, bool side)
     {
-        // Four metatiles, 0-3, each 16 tiles of one palette row; the map never holds an empty cell.
+        // Four metatiles, 0-3, each 16 tiles of the dim palette row, so the sprites stand out; the
+        // map never holds an empty cell.
         var metatiles = Enumerable.Range(0, 4).Select(m => new MetatileEntry(m,
-            [.. Enumerable.Range(0, 16).Select(i => Entry(16 * (4 * index + m) + i, 1 + (m + index) % 7, index == 0 && m == 3))])).ToList();
+            [.. Enumerable.Range(0, 16).Select(i => Entry(16 * (4 * index + m) + i, 7, index == 0 && m == 3))])).ToList();
         w.WriteJson($"{dir}{name}-metatiles.json", new MetatileFile(0, metatiles));
         var data = new List<long>();
         for (int row = 0; row < rows; row++)

@@ -45,7 +45,8 @@ public static class MadeUp
     public static int Colour(int index, int tint)
     {
         int row = index >> 4, i = index & 15;
-        if (i == 0) return Bgr(1, 1, 3);
+        // A grey: the logo brightens colour 0 to white one step of each field at a time.
+        if (i == 0) return Bgr(1, 1, 1);
         int hue = (row * 5 + tint) % 6, level = 8 + i * 23 / 15;
         // Row 7 is dim, for quiet backgrounds.
         if (row == 7) return Bgr(level / 5, level / 5, level / 3);
