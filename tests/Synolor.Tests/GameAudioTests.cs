@@ -5,7 +5,9 @@ using Synolor.Stubs;
 
 namespace Synolor.Tests;
 
-/// <summary>The game's sound output on the made-up pack; needs an audio device (ALSOFT_DRIVERS=null will do).</summary>
+/// <summary>The game's sound output on the made-up pack; needs an audio device (ALSOFT_DRIVERS=null will do).
+/// It runs beside the window, as in the game, and not while another test opens or closes it.</summary>
+[Collection("Gpu")]
 public class GameAudioTests
 {
     private static GameAudio Create()
