@@ -14,9 +14,9 @@ namespace Synolor.Game;
 public sealed class FirstRunSetup
 {
     /// <summary>
-    /// This must equal MenuPicture.Columns, or wrapped lines run past the picture's last column.
+    /// The width the rows are wrapped to; ToastOverlay's panel is at least this many columns wide.
     /// </summary>
-    public const int Columns = 56; // MenuPicture.Columns
+    public const int Columns = 56;
     public const double ReadySeconds = 2;
 
     private readonly IReadOnlyList<string> _folders;
