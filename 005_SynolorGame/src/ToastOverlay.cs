@@ -6,13 +6,13 @@ namespace Synolor.Game;
 /// <summary>
 /// Draws the status band and the options and first-run menus over the window, at the
 /// window's resolution. It runs before any pack exists, so its font is a 5 × 7 bitmap font
-/// held here: upper case, digits and punctuation (lower case is drawn in upper case).
+/// held here: the printable ASCII characters.
 /// </summary>
 public sealed class ToastOverlay : IDisposable
 {
     private const int GlyphWidth = 5, GlyphHeight = 7, CellWidth = 6, CellHeight = 10;
 
-    private const string Characters = " !\"#$%&'()*+,-./0123456789:;<=>?@ABCDEFGHIJKLMNOPQRSTUVWXYZ[\\]_|";
+    private const string Characters = " !\"#$%&'()*+,-./0123456789:;<=>?@ABCDEFGHIJKLMNOPQRSTUVWXYZ[\\]^_`abcdefghijklmnopqrstuvwxyz{|}~";
     private static readonly long[] Glyphs =
     [
         0x000000000, 0x108421004, 0x294000000, 0x295F57D4A, 0x11F4717C4, 0x632222263,
@@ -25,7 +25,12 @@ public sealed class ToastOverlay : IDisposable
         0x1C4210A4C, 0x4654C5251, 0x42108421F, 0x4775AC631, 0x4639ACE31, 0x3A318C62E,
         0x7A31F4210, 0x3A318D64D, 0x7A31F5251, 0x3E107043E, 0x7C8421084, 0x46318C62E,
         0x46318C544, 0x4631AD6AA, 0x462A22A31, 0x462A21084, 0x7C222221F, 0x39084210E,
-        0x020820820, 0x38421084E, 0x00000001F, 0x108421084,
+        0x020820820, 0x38421084E, 0x115100000, 0x00000001F, 0x208000000, 0x000E0BE2F,
+        0x4216CC63E, 0x000E8422E, 0x042D9C62F, 0x000E8FE0E, 0x1928E2108, 0x01F18BC2E,
+        0x4216CC631, 0x100C2108E, 0x080610A4C, 0x4212A6292, 0x30842108E, 0x001AAD631,
+        0x0016CC631, 0x000E8C62E, 0x001E8FA10, 0x000D9BC21, 0x0016CC210, 0x000E8383E,
+        0x211C42126, 0x00118C66D, 0x00118C544, 0x00118D6AA, 0x001151151, 0x00118BC2E,
+        0x001F1111F, 0x088441082, 0x108421084, 0x208411088, 0x0008A8800,
     ];
 
     private readonly GraphicsDevice _device;
@@ -90,7 +95,7 @@ public sealed class ToastOverlay : IDisposable
 
     private void Text(string text, int x, int y, int scale, Color colour)
     {
-        foreach (char c in text.ToUpperInvariant())
+        foreach (char c in text)
         {
             int g = Characters.IndexOf(c);
             if (g > 0)
