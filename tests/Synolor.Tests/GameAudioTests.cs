@@ -78,4 +78,17 @@ public class GameAudioTests
         Frames(audio, 1);
         Assert.True(audio.Peak > 1000);
     }
+
+    [Fact]
+    public void WithoutAnAudioDeviceTheWindowPlaysSilently()
+    {
+        // OpenAL finds no driver of that name, so the device cannot open; TryCreate gives null.
+        var log = Path.Combine(Directory.CreateTempSubdirectory().FullName, "frames.csv");
+        var (code, output, error) = GameRun.Start(new Dictionary<string, string>
+        {
+            ["ALSOFT_DRIVERS"] = "nosuch", ["SYNOLOR_FRAMELOG"] = log, ["SYNOLOR_FRAMELOG_SECONDS"] = "2",
+        }, GameRun.Pack.Value);
+        Assert.True(code == 0, error);
+        Assert.Contains("frame log:", output);
+    }
 }
