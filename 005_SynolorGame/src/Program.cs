@@ -782,8 +782,10 @@ internal class Program
         {
             Dictionary<int, string[]> captured = rows.Where(r => r[0] == "b").GroupBy(r => int.Parse(r[1])).ToDictionary(g => g.Key, g => g.Last());
             List<int> shownSteps = steps.Where(s => int.Parse(s.Line[1]) <= frame - 1).Select(s => int.Parse(s.Line[1])).ToList();
-            HashSet<string> mine = (view.Sprites ?? Array.Empty<OamEntry>()).Where(s => s.Y < 224 && s.Y > -16)
-                .Select(s => $"{s.X},{s.Y},{s.Word:X4}").ToHashSet();
+            // The port's X (0..511) and Y are folded as the capture's are below, so both sides compare.
+            HashSet<string> mine = (view.Sprites ?? Array.Empty<OamEntry>())
+                .Select(s => (X: (s.X & 511) >= 256 ? (s.X & 511) - 512 : s.X & 511, Y: (s.Y & 255) >= 240 ? (s.Y & 255) - 256 : s.Y & 255, s.Word))
+                .Where(s => s.Y < 224 && s.Y > -16).Select(s => $"{s.X},{s.Y},{s.Word:X4}").ToHashSet();
             for (int back = 0; back < 4 && back < shownSteps.Count; back++)
             {
                 string[] oamRow = captured[shownSteps[shownSteps.Count - (1 + back)]];
