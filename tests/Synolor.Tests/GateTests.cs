@@ -68,6 +68,58 @@ public class GateTests
     }
 
     [Fact]
+    public void OamSweepComparesTheCaptureWordByWordUntilMode11()
+    {
+        // Four words among 16 sprites a step; the step at frame 150 is mode 11, which ends the sweep.
+        string oam = string.Concat(Enumerable.Range(0, 16).Select(s => $"{40 + s * 12:x2}{100 + s:x2}{s % 4 * 2:x2}30")) + "AAAAAAAA";
+        string csv = Csv("ship.csv", Enumerable.Range(0, 100).SelectMany(i => new[]
+        {
+            $"l,{100 + 2 * i},{(i == 25 ? "b" : "6")},0,0,0,{2 * i + 2:x},8000,0,0,0,0,0,0,{2 + i % 5:x},0,0,{i % 4}",
+            $"b,{100 + 2 * i},{oam[..68]},{oam[68..]}",
+            $"f,{100 + 2 * i},0,{i},{2 * i}",
+        }));
+        var (code, text, error) = GameRun.Start(new Dictionary<string, string> { ["SYNOLOR_OAM_SWEEP"] = "1", ["SYNOLOR_OAM_SWEEP_WORD"] = "3002" },
+            GameRun.Pack.Value, "--shot-ship", csv, "200", Out);
+        Assert.True(code == 0, error);
+        // Shift 1: the step at frame 102 is compared with the capture of frame 100, up to the
+        // capture before the mode-11 step.
+        Assert.Contains("word 3002 at 102: capture 4 port 0;", text);
+        Assert.Contains("sweep summary: 25 steps, capture 400 sprites,", text);
+    }
+
+    [Fact]
+    public void Stage6DumpsPrintAndWriteWhatTheyAreSetTo()
+    {
+        string root = Directory.CreateTempSubdirectory().FullName;
+        // Two sprites: (40, 90) and the hardware's (448, 250), which reads as (-64, -6); the rest are at Y 240, off the screen.
+        string oam = "285A0032C0FA0E30" + string.Concat(Enumerable.Repeat("00F00000", 126)) + "04" + new string('0', 62);
+        // The stage-5 capture's last segment holds the boot (mode 5) and the start; stage 6's own segment goes on.
+        foreach (var (folder, segment, frames) in new[] { ("stage5-a", 38, Enumerable.Range(98, 100)), ("stage6-a", 39, Enumerable.Range(198, 150)) })
+        {
+            Directory.CreateDirectory(Path.Combine(root, folder));
+            File.WriteAllLines(Path.Combine(root, folder, $"stage-{segment}.csv"), frames.SelectMany(f => new[]
+            {
+                string.Join(",", "l", f, f == 98 ? 5 : 6, 0, 0, 0, $"{f:x}", "8100", 0, 0, 0, 0, 0, 0, 0, 0, f == 98 ? 1 : 0, 0, 0, 0, 0, 0, 0,
+                    new string('0', 48), "0000", "01000200030000000000", 0, "00000000", 0),
+                string.Join(",", ["e", f, "50341200000002", "000005", 0, 0, 0, f % 13, .. Enumerable.Repeat(0, 10), f == 98 ? 1 : 0]),
+                $"b,{f},{oam[..1024]},{oam[1024..]}",
+            }));
+        }
+        string memory = Path.Combine(root, "video.bin");
+        var (code, text, error) = GameRun.Start(new Dictionary<string, string>
+        {
+            ["SYNOLOR_OAM"] = "1", ["SYNOLOR_SPRITES"] = "1", ["SYNOLOR_BG1"] = "1", ["SYNOLOR_S6POS"] = "1",
+            ["SYNOLOR_S6LAG"] = "2", ["SYNOLOR_S6MAP"] = "2", ["SYNOLOR_S6VMEM"] = memory,
+        }, GameRun.Pack.Value, "--shot-stage6", Path.Combine(root, "stage6-a"), "320", Out);
+        Assert.True(code == 0, error);
+        foreach (string line in new[] { "pos 300: BG1 ", "tile loads: ", "bg1  0 ", "BG1: written ", "missing definitions: ", "capture OAM of step 316: 2 sprites" })
+            Assert.Contains(line, text);
+        Assert.Contains("-64,-6,300E", text);
+        // Both stage-6 video memories, each 64 x 64 little-endian words.
+        Assert.Equal(2 * 2 * Synolor.Core.Stage.Bg1VideoMemory.Entries, new FileInfo(memory).Length);
+    }
+
+    [Fact]
     public void PlayStepsFromANewGameIntoPlay() => Assert.Contains(": Play 0;", Picture(256, 224, "--play", "300", Out));
 
     [Fact]
