@@ -85,6 +85,8 @@ public static class MadeUpStages
             new(1, TileLoadInfo.Bg, 256, 64, "bg", "made up"),
             new(2, TileLoadInfo.Obj, 128, 32, "obj", "made up"),
         };
+        // Stage 6's base reads its characters from tile 256 on (its own set): the sheet there.
+        if (six) loads.Add(new(3, TileLoadInfo.Bg, 0, 256, "bg", "made up: the base's characters"));
         var stage = new StageFile(name, Palette(w, name, n), "script.json", chr, layers,
             Scroll: "scroll.json", Ground: "ground.json", TileLoads: loads, Index: n - 1,
             View: side ? StageFile.Side : StageFile.Top, Sprites: null, Bg3: side ? "bg3.json" : null);
@@ -167,6 +169,9 @@ public static class MadeUpStages
                 position += 48;
             }
         }
+        // Stage 6 loads its base's characters and turns into its base (command 16) four steps before
+        // its phases' base start, where the main map's columns run out, and meets its boss there.
+        if (n == 6) { Add(BaseStart - 4, "command", 8, 3); Add(BaseStart - 4, "command", 16, 0); position = BaseStart + 0x200; }
         if (n != 6) Song(n, position);
         // Stage 2's boss walks in while the scroll moves and waits for it to stop; the others
         // come once the ramp (command 24) is stopping it, 16 pixels on.
@@ -180,6 +185,9 @@ public static class MadeUpStages
         if (n != 2) Add(position + 12, "object", Bosses[n - 1], 0x0080);
         return new ScriptFile($"Made up: stage {n}'s script, some of its own enemies and at the end its boss ${Bosses[n - 1]:X2}.", records);
     }
+
+    /// <summary>Stage 6's base start: the main map is 32 metatile columns of 32 pixels.</summary>
+    const int BaseStart = 0x400;
 
     // Ramp 0 (the script's command 24 before the boss) slows the scroll from 0x100 to a stop;
     // a ramp ends only when the speed meets its target exactly.
@@ -211,7 +219,7 @@ public static class MadeUpStages
             FetchShift: n == 4 ? 1 : 2, Bg2StopDistance: 0,
             CameraStart: n == 4 ? 0x60 : null,
             WaterColours: n == 4 ? [.. Enumerable.Range(0, 16).Select(i => Bgr(2, 8 + i, 16 + i))] : null!,
-            Phases: n == 6 ? new Stage6PhaseData(0x600, 0x100, 0x80, 0x700, 0x80, 0, 0x100, 0x800, 0x4000) : null!);
+            Phases: n == 6 ? new Stage6PhaseData(BaseStart, 0x100, 0x80, 0x700, 0x80, 0, 0x100, 0x800, 0x4000) : null!);
 
     static Bg3File Bg3(bool water)
     {

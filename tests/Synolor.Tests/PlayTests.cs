@@ -56,6 +56,8 @@ public class PlayTests
     public void StageSixsBossLeadsThroughTheEndingToTheNextLoop()
     {
         var session = new StageSession(Made.Value, "stage6", skipToBoss: true, holdLives: true);
+        // The boss waits in the base: command 16 has turned the scroll, and the base's layers are read.
+        Assert.Equal((2, true), (session.Run!.Scroll.BasePhase, session.Run.BaseBg2 is not null));
         int difficulty = session.Flow.Difficulty;
         Assert.True(StepUntil(session, s => s.Flow.Mode == FlowMode.Ending, Player, 10_000));
         Assert.True(StepUntil(session, s => s.Flow.Mode == FlowMode.WeaponSelect, (_, _) => Pad.None, 20_000));
