@@ -54,8 +54,6 @@ public sealed class Stage6Boss
 
     public int FlashColour { get; private set; }
 
-    private static int Triangle(int value) => (value & 0x80) == 0 ? value : value ^ 0xFF;
-
     private void Init(ScriptRecord record)
     {
         int slot = _e.PoolB.Allocate();
@@ -107,7 +105,7 @@ public sealed class Stage6Boss
                     Draw(CoreSecond, 3, 6, r.E);
                     _count0608 = 0;
                 }
-                int pulse = Triangle(_count060C) << 1 & 0xFF;
+                int pulse = Stage6Types.Triangle(_count060C) << 1 & 0xFF;
                 palette.Set(126, PaletteBuffer.Scale(_pulse[0], pulse));
                 palette.Set(127, PaletteBuffer.Scale(_pulse[1], pulse));
                 if (EnemySystem.TakeDamage(r))
@@ -133,7 +131,7 @@ public sealed class Stage6Boss
                 }
                 break;
             case ThirdFormFight:
-                int weight = 128 + Triangle(_count060C);
+                int weight = 128 + Stage6Types.Triangle(_count060C);
                 for (int i = 0; i < 16; i++) palette.Set(240 + i, PaletteBuffer.Scale(_fade[i], weight));
                 if (EnemySystem.TakeDamage(r))
                 {

@@ -125,7 +125,7 @@ public sealed class Stage6Types
     /// <summary>The little-endian word at a byte offset of a byte table.</summary>
     private static int Word(IReadOnlyList<int> bytes, int at) => bytes[at] | bytes[at + 1] << 8;
 
-    private static int Triangle(int value) => (value & 0x80) == 0 ? value : value ^ 0xFF;
+    internal static int Triangle(int value) => (value & 0x80) == 0 ? value : value ^ 0xFF;
 
     /// <summary>Script spawns stand at the right edge, at the argument's low byte.</summary>
     private ObjectRecord? Spawn(ScriptRecord record, ushort mode, int hitPoints)
