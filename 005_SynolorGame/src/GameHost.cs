@@ -215,10 +215,10 @@ public sealed class GameHost : Microsoft.Xna.Framework.Game
     {
         // ModeOverride beats the saved mode.
         _session!.Flow.SelectedMode = ModeOverride ?? _settings.GameMode;
-        // A session that skips ahead was already built in its own play mode. It restarts so the
-        // skipped-to point plays in the selected mode. A picture request keeps the session as
-        // given.
-        if (_shot is null && (_session.SkipToBoss || _session.SkipSteps > 0)
+        // A session that skips ahead or starts a new game at a stage was already built in its own
+        // play mode. It restarts so its first run plays in the selected mode. A picture request
+        // keeps the session as given.
+        if (_shot is null && (_session.SkipToBoss || _session.SkipSteps > 0 || _session.Flow.Mode == FlowMode.NewGame)
             && _session.Flow.PlayMode != _session.Flow.SelectedMode)
             _session.Restart();
     }

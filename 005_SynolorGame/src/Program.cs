@@ -345,6 +345,12 @@ internal class Program
         // resolved folder.
         if (shotEnding is not null && packDir is not null)
         {
+            // A pack built from a ROM has no ending: its converter lists it as skipped.
+            if (Pack.Load(packDir).Ending() is null)
+            {
+                Console.Error.WriteLine("--shot-ending: the pack has no ending (screens/ending/ending.json)");
+                return 1;
+            }
             MenuShots.EndingSteps(Pack.Load(packDir), endingLevel.GetValueOrDefault(1), int.Parse(shotEnding[0]), shotEnding[1]);
             return 0;
         }

@@ -134,10 +134,11 @@ public static class MadeUpScreens
             [Layer("bg1", "bg", 0, 0, 32, 64, 256), Layer("bg2", "bg", 0, 0x0800, 32, 64, 128), Layer("bg3", "font", 0, 0x5800, 32, 64, 256, blank: true)], 0x17);
         string[] names = ["", "VULCAN", "LASER", "HOMING", "SPREAD", "WIND", "RIPPLE", "MISSILE", "NAPALM", "BEAM", "RING", "BLADE"];
         // Ids 5 (needs the wind laser table on side stages) and 8 (its special throws) are not offered.
-        List<List<int>> slots = [[1, 2], [3, 4], [6, 7, 9]];
+        // Stage 5's table, which Boss Rush offers on every stage, orders its third slot otherwise.
+        List<List<int>> slots = [[1, 2], [3, 4], [6, 7, 9]], stage5 = [[1, 2], [3, 4], [6, 9, 7]];
         w.WriteJson("screens/weapon/selection.json", new WeaponSelectionFile(
             "Made up: the weapon select's tables.",
-            [.. Enumerable.Range(0, 6).Select(_ => slots)],
+            [.. Enumerable.Range(0, 6).Select(s => s == 4 ? stage5 : slots)],
             [.. names.Select(n => Chars(n.PadRight(16)))],
             [.. Enumerable.Range(0, 12).Select(p => (15 + 4 * (p / 4)) * 32 + 4 + 6 * (p % 4))],
             [.. Enumerable.Range(0, 12).Select(id => 16 * (id % 8))],

@@ -23,15 +23,21 @@ public static class Program
         return 0;
     }
 
-    /// <summary>Writes the whole made-up pack into <paramref name="root"/>.</summary>
+    static readonly object Writing = new();
+
+    /// <summary>Writes the whole made-up pack into <paramref name="root"/>; one write at a time, as the
+    /// screens' texts are gathered in a static table.</summary>
     public static Manifest Write(string root)
     {
-        var w = new PackWriter(root);
-        MadeUpStages.Write(w);
-        MadeUpScreens.Write(w);
-        MadeUpEnemies.Write(w);
-        MadeUpSound.Write(w);
-        return w.Finish(Generator, "none: made-up data, not built from a ROM");
+        lock (Writing)
+        {
+            var w = new PackWriter(root);
+            MadeUpStages.Write(w);
+            MadeUpScreens.Write(w);
+            MadeUpEnemies.Write(w);
+            MadeUpSound.Write(w);
+            return w.Finish(Generator, "none: made-up data, not built from a ROM");
+        }
     }
 }
 

@@ -148,6 +148,17 @@ public class GateTests
         Assert.Contains(message, error);
     }
 
+    [Fact]
+    public void ShotEndingSaysWhenThePackHasNoEnding()
+    {
+        // A ROM-built pack has no ending.json: its converter skips it.
+        var pack = Path.Combine(Directory.CreateTempSubdirectory().FullName, "pack");
+        Synolor.Stubs.Program.Write(pack);
+        File.Delete(Path.Combine(pack, "screens", "ending", "ending.json"));
+        var (code, _, error) = GameRun.Start(pack, "--shot-ending", "200", Out);
+        Assert.Equal((1, "--shot-ending: the pack has no ending (screens/ending/ending.json)"), (code, error.Trim()));
+    }
+
     /// <summary>Runs a gate whose last argument is the picture, and checks it is of that size and
     /// shows more than one colour; returns what the gate printed.</summary>
     static string Picture(int width, int height, params string[] args)

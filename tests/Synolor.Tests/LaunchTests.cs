@@ -54,6 +54,21 @@ public class LaunchTests
         Assert.Contains("step 1: Play 0;", output);
         Assert.Contains("lives 7, ", output);
         Assert.Contains("continues 5,", output);
+        // A window started at a stage plays the chosen mode: Boss Rush's weapon select offers stage 5's table, which the
+        // made-up pack orders otherwise, so from there the two modes' frames at the same step differ.
+        var frames = new[] { "classic", "new" }.Select(mode =>
+        {
+            var record = Path.Combine(Temp(), "frames");
+            var run = GameRun.Start(new Dictionary<string, string>
+            {
+                ["SYNOLOR_RECORD"] = record, ["SYNOLOR_FRAMELOG"] = Path.Combine(Temp(), "log.csv"), ["SYNOLOR_FRAMELOG_SECONDS"] = "8",
+            }, GameRun.Pack.Value, "--mode", mode, "--stage", "1", "--mute");
+            Assert.True(run.Code == 0, run.Error);
+            // r<step>-<frame>.png: the last frame of each step.
+            return Directory.GetFiles(record, "r*.png").GroupBy(f => Path.GetFileName(f)[1..7]).ToDictionary(g => g.Key, g => g.Max()!);
+        }).ToArray();
+        Assert.Contains(frames[0].Keys.Intersect(frames[1].Keys),
+            step => !File.ReadAllBytes(frames[0][step]).SequenceEqual(File.ReadAllBytes(frames[1][step])));
     }
 
     [Theory]

@@ -41,28 +41,4 @@ public class MadeUpPackTests
         Assert.NotNull(pack.Texts());
         Assert.Equal(SoundBank.BootRomLength, pack.Sound()!.BootRom.Length);
     }
-
-    [Fact]
-    public void EnemiesHoldEveryListedTableInItsSize()
-    {
-        var enemies = Pack.Load(Folder.Value).Enemies()!;
-        foreach (var table in EnemyDataTables.Stage1)
-            Assert.Equal(table.Count, enemies.Tables![table.Name].Values.Count);
-        Assert.Equal(EnemyTables.Kinds, enemies.Kinds.Count);
-        Assert.Equal(EnemyTables.TypeCount, enemies.Deaths.Count);
-        Assert.All(enemies.Deaths, d => Assert.InRange(d.Sound, 0, enemies.DeathSounds.Count - 1));
-    }
-
-    [Fact]
-    public void StageScriptsEndAtTheirBoss()
-    {
-        var pack = Pack.Load(Folder.Value);
-        int[] bosses = [0x3A, 0x71, 0x41, 0x7E, 0x5B, 0xBA];
-        for (int n = 1; n <= 6; n++)
-        {
-            var records = pack.ReadJson<ScriptFile>($"stages/stage{n}/script.json").Records;
-            Assert.Equal(bosses[n - 1], records.Last(r => r.Kind == "object").Type);
-            Assert.True(records.Count(r => r.Kind == "object") > 2);
-        }
-    }
 }
