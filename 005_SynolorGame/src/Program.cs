@@ -345,13 +345,14 @@ internal class Program
         // resolved folder.
         if (shotEnding is not null && packDir is not null)
         {
+            var endingPack = Pack.Load(packDir);
             // A pack built from a ROM has no ending: its converter lists it as skipped.
-            if (Pack.Load(packDir).Ending() is null)
+            if (endingPack.Ending() is null)
             {
                 Console.Error.WriteLine("--shot-ending: the pack has no ending (screens/ending/ending.json)");
                 return 1;
             }
-            MenuShots.EndingSteps(Pack.Load(packDir), endingLevel.GetValueOrDefault(1), int.Parse(shotEnding[0]), shotEnding[1]);
+            MenuShots.EndingSteps(endingPack, endingLevel.GetValueOrDefault(1), int.Parse(shotEnding[0]), shotEnding[1]);
             return 0;
         }
         // A first run opens the window, which builds the pack before the game starts.
