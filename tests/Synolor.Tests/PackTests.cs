@@ -50,6 +50,16 @@ public class PackTests
     }
 
     [Fact]
+    public void ValidatorReportsUnreadableTexts()
+    {
+        var folder = Folder();
+        var writer = new PackWriter(folder);
+        writer.WriteBytes("texts.json", "{"u8.ToArray());
+        writer.Finish("test", "");
+        Assert.StartsWith("texts.json: ", Assert.Single(PackValidator.Validate(folder)));
+    }
+
+    [Fact]
     public void PngCodecSavesAndLoadsAnIndexedImage()
     {
         var path = Path.Combine(Folder(), "a.png");
