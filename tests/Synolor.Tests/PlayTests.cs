@@ -1,6 +1,7 @@
 using Synolor.Assets.Pack;
 using Synolor.Core.Flow;
 using Synolor.Core.Player;
+using Synolor.Core.Stage;
 using Synolor.Game;
 
 namespace Synolor.Tests;
@@ -85,5 +86,17 @@ public class PlayTests
         Assert.Equal((true, clock), (session.Run.Paused, session.Run.Clock));
         session.Step(Pad.Start);
         Assert.Equal((false, clock + 1), (session.Run.Paused, session.Run.Clock));
+    }
+
+    [Fact]
+    public void TheBouncingShipShotAfterItsBounceDies()
+    {
+        var session = new StageSession(Made.Value, "stage1", skipSteps: 1);
+        var enemies = session.Run!.Enemies;
+        enemies.Create(new ScriptRecord(0, 0, false, 0x4F, 0x40));
+        var ship = enemies.PoolB.Slots.First(r => r.Kind == 0x4F);
+        (ship.A, ship.Y, ship.Hit) = (2, 0x8000, ship.Size);
+        enemies.StepEnemies();
+        Assert.NotEqual(0x4F, ship.Kind);
     }
 }

@@ -1227,7 +1227,7 @@ public sealed class Stage1Types
             _e.MoveWithVelocity(r, 0);
             if (_e.GroundAhead(r, 0)) { r.Vx = (ushort)-r.Vx; }
             if (r.Y >= 0xF000 || r.X >= 0x9000) { return After.Free; }
-            EnemySystem.TakeDamage(r);
+            if (EnemySystem.TakeDamage(r)) { return _e.Die(slot, r); }
             r.B++;
             return Draw4F(r);
         }
