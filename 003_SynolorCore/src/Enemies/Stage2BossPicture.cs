@@ -70,7 +70,7 @@ public sealed class Stage2BossPicture
             // 0x80 gives 0x80 * 0x80 >> 1 = 0x2000.
             int product = (Math.Abs((int)s) >> 1 & 0xFF) * (scale & 0xFF);
             // Negatives mirror positives: -0x100 at scale 0x80 becomes 0xE000, that is -0x2000.
-            return s < 0 ? unchecked((short)(0x8000 | (-product & 0xFFFF) >> 1)) : product >> 1;
+            return s < 0 && product != 0 ? unchecked((short)(0x8000 | (-product & 0xFFFF) >> 1)) : product >> 1;
         }
 
         // Adding 64 reads the table a quarter turn on, so sine needs at least 256 entries.
