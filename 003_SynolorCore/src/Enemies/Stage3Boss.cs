@@ -645,7 +645,7 @@ public sealed class Stage3Boss
             var s = Neg(_speedX);
             var borrow = _x0622 < s ? 1 : 0;
             _x0622 = (ushort)(_x0622 - s);
-            _x0624 = (ushort)(0 - _x0624 - borrow);
+            _x0624 = (ushort)(_x0624 - borrow);
         }
         // Pixels are the middle 16 bits: the high byte of _x0622 and the low byte of _x0624.
         _e.HScroll.SetPixels((ushort)(_x0622 >> 8 | (_x0624 & 0xFF) << 8));
