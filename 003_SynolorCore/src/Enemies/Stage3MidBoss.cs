@@ -128,6 +128,8 @@ namespace Synolor.Core.Enemies
             _e.SectionMode = Type;
             _e.HScroll.Quarter = 0;
             _sweep = 0;
+            _leftGone = false;
+            _rightGone = false;
             // With these bases, Horizontal and Vertical start at the current scroll and shift by
             // one for each 0x80 the parent moves.
             Horizontal = _e.ScrollPixels;
