@@ -539,7 +539,7 @@ public sealed class Stage5Boss
       a.B++;
       // A random B restarts the follow oscillation at a random phase.
       if ( a.B >= 0x100 ) { a.A = 1; a.B = _e.Rng.Next(); return; }
-      if ( a.B >= 0xc0 ) { if ( a.B == 0xc0 ) { _sub++; _count = 0x40; } a.Vy -= 0x10; a.E += 0x10; a.Vx = (ushort)( a.Vx + Sign( left, 0x10 ) ); a.D = (ushort)( a.D + Sign( left, 0x10 ) ); return; }
+      if ( a.B >= 0xc0 ) { if ( a.B == 0xc0 && _sub == 0 ) { _sub++; _count = 0x40; } a.Vy -= 0x10; a.E += 0x10; a.Vx = (ushort)( a.Vx + Sign( left, 0x10 ) ); a.D = (ushort)( a.D + Sign( left, 0x10 ) ); return; }
       if ( a.B >= 0x80 ) { a.Vy -= 0x10; a.Vx = (ushort)( a.Vx + Sign( left, 0x10 ) ); return; }
 
       a.Vx = Approach( a.Vx, Sign( left, 0x10000 - 0x400 ), 0x40 );
