@@ -85,10 +85,10 @@ public sealed class ContinueScreen
                 // 4 steps: frame 37 gives 36 >> 2 = image 9.
                 foreach (SpritePiece piece in _tables.SparkFrames[15 * zoom + ((_sparks[i].Frame & 60) >> 2)])
                 {
-                    // Odd angles mirror horizontally by subtracting the offset and 16; the sum
+                    // Odd angles mirror horizontally by subtracting the offset and 16 pixels; the sum
                     // wraps at 16 bits before the shift by 7.
                     int x = (angle & 1) != 0
-                        ? unchecked((ushort)(cx - (piece.Dx << 7) - 16)) >> 7
+                        ? unchecked((ushort)(cx - (piece.Dx << 7) - (16 << 7))) >> 7
                         : unchecked((ushort)(cx + (piece.Dx << 7))) >> 7;
                     // At angle 0, pieces whose row lands at 120 or more (mod 256) are skipped.
                     if (angle == 0 && ((piece.Dy >> 1) + (cy >> 8) + 8 & 255) >= 120)

@@ -17,8 +17,8 @@ public static class DefinitionSprites
         foreach (var piece in definition)
         {
             // X is in 1/128 pixels: x 0x1000 with Dx 4 gives (4096+512)>>7 = 36. Mirroring also
-            // shifts the piece 16 units left.
-            int pieceX = (variant & 1) != 0 ? (ushort)(x - (piece.Dx << 7) - 16) >> 7 : (ushort)(x + (piece.Dx << 7)) >> 7;
+            // shifts the piece 16 pixels left.
+            int pieceX = (variant & 1) != 0 ? (ushort)(x - (piece.Dx << 7) - (16 << 7)) >> 7 : (ushort)(x + (piece.Dx << 7)) >> 7;
             // Only variant 0 culls, dropping pieces whose row lands at 120 or beyond.
             if (variant != 0 || ((piece.Dy >> 1) + (y >> 8) + 8 & 0xff) < 120)
             {
