@@ -118,7 +118,7 @@ public sealed class PlayerObjects
             var r = Slots[s];
             if (r.IsFree) continue;
             // Mode 0 objects, such as trails, blasts and dying shots, skip the ground.
-            if (Ground != null && GroundTable != null && r.Mode != 0) CheckGround(r);
+            if (!GroundOff && Ground != null && GroundTable != null && r.Mode != 0) CheckGround(r);
             Sprites?.SetOwner(SpritePool.PlayerObjects, s, r.Kind);
             Run(s, r);
         }
