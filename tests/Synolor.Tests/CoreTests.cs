@@ -39,6 +39,14 @@ public class CoreTests
     }
 
     [Fact]
+    public void TheLastExtendBelowTheScoresCapIsTheLast()
+    {
+        var score = new Score { Value = 0x996000, NextExtend = 0x997000 };
+        Assert.Equal(1, score.Add(0x1000));
+        Assert.Equal(0, score.Add(0x10));
+    }
+
+    [Fact]
     public void TakeContinueWithNoneLeftLeavesNone()
     {
         var progress = new GameProgress(0, 0);

@@ -22,8 +22,8 @@ public sealed class Score
             return 0;
         // Raises the threshold by BCD 70 above the low byte, i.e. 7000 points: 3000 becomes 10000,
         // then 17000. Each call grants at most one extend.
-        uint next = AddBcd(NextExtend >> 8 & 0xFFFF, 0x70, out _);
-        NextExtend = next << 8 | NextExtend & 0xFF;
+        uint next = AddBcd(NextExtend >> 8 & 0xFFFF, 0x70, out bool nextCarry);
+        NextExtend = (nextCarry ? 0x1000000u : 0u) | next << 8 | NextExtend & 0xFF;
         return 1;
     }
 
