@@ -190,8 +190,8 @@ public sealed class FloodedViewRenderer : IStageRenderer
         {
             for (int i = 0; i < bg3Animation.Rows * _bg3.Columns; i++)
             {
-                // Each frame is copied as one contiguous run starting at FirstRow * 32.
-                _bg3Texels[bg3Animation.FirstRow * MapWidth + i] =
+                // Each frame row goes in from FirstRow with a fixed stride of 32 entries.
+                _bg3Texels[(bg3Animation.FirstRow + i / _bg3.Columns) * MapWidth + i % _bg3.Columns] =
                     Entry(bg3Animation.Frames[side.Water.SurfaceFrame][i]);
             }
 
