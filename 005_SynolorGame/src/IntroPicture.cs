@@ -184,7 +184,7 @@ public sealed class IntroPicture(
                         b1r = 13;
                     }
                     else (b1, b1r) = BgPixel(s, s.Bg1!, bg1,
-                        x + v.Bg1H, y + v.Bg1V, 2, 8);
+                        x + v.Bg1H, y + 1 + v.Bg1V, 2, 8);
                 }
                 // Mode-7 scenes never draw bg2.
                 if ((layers & 2) != 0 && !s.Mode7 && s.Bg2 != null)
