@@ -80,12 +80,14 @@ public sealed class MenuPicture
 
     public void SetLarge(string layer, int wrapPixels)
     {
+        _mapsHash = -1;
         _large.Add(layer);
         _wrap[layer] = wrapPixels;
     }
 
     public void SetWrap(string layer, int wrapPixels)
     {
+        _mapsHash = -1;
         _wrap[layer] = wrapPixels;
     }
 
@@ -192,7 +194,7 @@ public sealed class MenuPicture
     }
 
     /// <summary>The background pass: the layers' colours and ranks per pixel,
-    /// recomputed only when the maps or the scrolls change.</summary>
+    /// recomputed only when the maps, the scrolls, the wraps or the tile sizes change.</summary>
     private void PaintBackground()
     {
         var hash = 17L;
