@@ -300,46 +300,46 @@ public sealed class ColourWindow
 
 		// Keeps the integer part of halfWidth times an 8.8 value, then halves it: 100 times $0180
 		// gives 150, then 75.
-		var signLow = halfWidth * (adjacent & 255);
-		var signHigh = halfWidth * (adjacent >> 8);
+		var lowProduct = halfWidth * (adjacent & 255);
+		var highProduct = halfWidth * (adjacent >> 8);
 
-		return ((signLow >> 8) + signHigh & 65535) >> 1;
+		return ((lowProduct >> 8) + highProduct & 65535) >> 1;
 	}
 
 	// A zero divisor is an infinite tangent: $7FFF.
 	private int Tangent(int angle, out bool infinite)
 	{
 		var folds = 0;
-		var positive = Sine(angle);
+		var sine = Sine(angle);
 
-		if ((positive & 32768) != 0)
+		if ((sine & 32768) != 0)
 		{
-			positive = -positive & 65535;
+			sine = -sine & 65535;
 			folds += 1;
 		}
 
 		// The quotient is 8.8: entries 200 and 400 give 25600 / 100 = 256, which is 1.0.
-		var divisor = (((positive >> 1) & 0xff) << 8);
+		var dividend = (((sine >> 1) & 0xff) << 8);
 
-		var negative = Sine(angle - 64);
+		var cosine = Sine(angle - 64);
 
-		if ((negative & 32768) != 0)
+		if ((cosine & 32768) != 0)
 		{
-			negative = -negative & 65535;
+			cosine = -cosine & 65535;
 			folds += 1;
 		}
 
-		negative = negative >> 2;
-		infinite = negative == 0;
+		cosine = cosine >> 2;
+		infinite = cosine == 0;
 
 		if (infinite)
 		{
 			return 0x7fff;
 		}
 
-		var run = negative & 255;
+		var run = cosine & 255;
 		// When the shifted value's low byte is zero, as with 256, the step is 65535.
-		var step = run == 0 ? 65535 : divisor / run;
+		var step = run == 0 ? 65535 : dividend / run;
 
 		return (folds & 1) == 0 ? step : (-step & 65535);
 	}
