@@ -731,10 +731,10 @@ public sealed class EnemySystem
         }
 
         int anglePair = _data.Angles[b];
-        int above = anglePair << 1 & 255;
+        int baseAngle = anglePair << 1 & 255;
         // The entry's low seven bits, doubled, give the octant's base angle. Bit 7 makes the step
         // count backwards from base + 31.
-        return (anglePair & 128) != 0 ? above - step + 31 & 255 : above + step & 255;
+        return (anglePair & 128) != 0 ? baseAngle - step + 31 & 255 : baseAngle + step & 255;
     }
 
     /// <summary>
@@ -748,9 +748,9 @@ public sealed class EnemySystem
         // The low two bits of Rank widen the mask to 0x3FF, 0x7FF, 0xBFF or 0xFFF as they go from
         // 3 down to 0. A shot is fired only when the byte-swapped random value, masked, is below
         // Rank >> 4, so a wider mask makes firing rarer. Returns 1 when no shot is tried.
-        int threshold = Rank >> 4; int shift = (3 - (Rank & 3)) * 4 << 8 | 0x3FF;
+        int threshold = Rank >> 4; int mask = (3 - (Rank & 3)) * 4 << 8 | 0x3FF;
         ushort dealt = _rng.Next(); dealt = (ushort)((dealt << 8) | (int)((uint)dealt >> 8));
-        if ((dealt & shift) >= threshold) return 1;
+        if ((dealt & mask) >= threshold) return 1;
         return Fire(e);
     }
 
@@ -1230,8 +1230,8 @@ public sealed class EnemySystem
         if (Ground is null || GroundTable is null) return false;
         int tileY = ((ScrollPosition & 255) + (r.Y >> 8) & 255) >> 3;
         int tileX = ((ScrollPixels >> 1) + (r.X >> 8) & 0xFC) >> 2;
-        int cached = Ground.EntryAt(tileX, tileY) & 0x3FF;
-        return cached != 0 && (GroundTable[cached] & 1) != 0;
+        int entry = Ground.EntryAt(tileX, tileY) & 0x3FF;
+        return entry != 0 && (GroundTable[entry] & 1) != 0;
     }
 
     public bool SideGroundUnderShot(ObjectRecord r)
@@ -1281,11 +1281,11 @@ public sealed class EnemySystem
             r.A = (ushort)((r.A & 0x00FF) | ((d & 0xFF) << 8));
             r.B = (ushort)((r.B & 0xFF00) | (d >> 8 & 0xFF));
         }
-        int be = ((r.C >> 8) - 1) & 0xFF;
-        r.C = (ushort)((r.C & 0x00FF) | (be << 8));
-        if (be == 0) return After.Free;
+        int life = ((r.C >> 8) - 1) & 0xFF;
+        r.C = (ushort)((r.C & 0x00FF) | (life << 8));
+        if (life == 0) return After.Free;
         // A small blast appears at counts 16 and 8.
-        if ((be & 7) == 0) SmallBlastAt(r);
+        if ((life & 7) == 0) SmallBlastAt(r);
 
         ushort xy = _rng.Next();
         xy = (ushort)((xy << 8) | (xy >> 8));
