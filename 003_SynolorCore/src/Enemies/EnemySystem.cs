@@ -118,7 +118,7 @@ public sealed class EnemySystem
         {
             var record = pool.Slots[slot];
             if (record.IsFree || record.Kind < firstType) continue;
-            Sprites?.SetOwner((object?)pool == PoolA ? SpritePool.Bullets : SpritePool.Enemies, slot, record.Kind);
+            Sprites?.SetOwner(pool == PoolA ? SpritePool.Bullets : SpritePool.Enemies, slot, record.Kind);
             // The handler runs only when the kind is registered and its state, taken from A's high
             // byte, passes. Otherwise the slot goes to StandIn.
             if (handlers.TryGetValue(record.Kind, out var handle) && IsPorted(pool, record.Kind, record.A >> 8))
@@ -778,7 +778,7 @@ public sealed class EnemySystem
                 else
                 {
                     if (e.Y >= Ship.Y) return 1;
-                    if (Near(x, (ushort)Ship.X, 0x1800) && Near(y, (ushort)Ship.Y, 0x3000)) return 0;
+                    if (Near(x, Ship.X, 0x1800) && Near(y, Ship.Y, 0x3000)) return 0;
                 }
                 break;
             case 1:
