@@ -514,7 +514,7 @@ public sealed class EnemySystem
                 return After.Keep;
             case 1:
                 // The small explosion lasts 28 frames, the same number as PoolBCount.
-                Become(r, Explosion(SmallExplosion), (ushort)PoolBCount);
+                Become(r, Explosion(SmallExplosion), 28);
                 return After.Keep;
             case 2:
                 Become(r, Explosion(BurstExplosion), 20);
@@ -537,7 +537,7 @@ public sealed class EnemySystem
                     b.Mode = 0;
                     b.X = r.X;
                     b.Y = r.Y;
-                    b.Vx = (ushort)PoolBCount;
+                    b.Vx = 28;
                 }
                 return After.Keep;
             }
@@ -1160,7 +1160,7 @@ public sealed class EnemySystem
 
         // The picture is 35893 minus (Vx & 28). Any carry out of that sum goes only into the first
         // piece's X.
-        int sum = (ushort)(~(r.Vx & PoolBCount) + 1) + 35893;
+        int sum = (ushort)(~(r.Vx & 28) + 1) + 35893;
         int picture = sum & 0xFFFF;
         int carry = sum >> 16;
         ushort[] timers = [r.B, r.C, r.D];
