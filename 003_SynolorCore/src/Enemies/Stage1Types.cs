@@ -236,32 +236,32 @@ public sealed class Stage1Types
 
     After StepA0(int slot, ObjectRecord r)
     {
-        bool rising;
+        bool stretch;
         // Odd frames move with stretch 1 and leave Vx alone. Even frames take one swing step while
         // B's high byte lasts, using the table entry's low bit as the stretch. After that, Vx
         // stays fixed.
-        if ((_e.Clock & 1) != 0) { rising = true; }
-        else if ((r.B >> 8) == 0) { rising = false; }
+        if ((_e.Clock & 1) != 0) { stretch = true; }
+        else if ((r.B >> 8) == 0) { stretch = false; }
         else
         {
             int angle = (r.B + 1) & 255;
             r.B = (ushort)((((r.B >> 8) - 1) & 255) << 8 | angle);
             int sine = _e.Tables.SineE129[angle];
             r.Vx = (ushort)(sine >> 1);
-            rising = (sine & 1) != 0;
+            stretch = (sine & 1) != 0;
         }
-        _e.MoveWithVelocity(r, rising ? 1 : 0);
+        _e.MoveWithVelocity(r, stretch ? 1 : 0);
 
-        bool alive = true;
+        bool counted = true;
         // While A is 0 and X is from 0x9800 to below 0xF800, the ship is neither counted nor freed
         // for X, so it may start outside. The count and the 768-frame limit begin once it leaves
         // that band.
         if (r.A == 0)
         {
             if (r.Y >= 0xF000) { return After.Free; }
-            if ((ushort)(r.X + 0x800) >= 0xA000) { alive = false; }   // some way out from side to side
+            if ((ushort)(r.X + 0x800) >= 0xA000) { counted = false; }   // some way out from side to side
         }
-        if (alive)
+        if (counted)
         {
             r.A++;
             if (r.A >= 768 || r.Y >= 0xF000 || r.X >= 0x9000) { return After.Free; }
