@@ -632,7 +632,7 @@ public sealed class Stage1Types
         // Destroyed: turn into the burst that scatters the pods.
         _e.Sounds.Add(39);
         // The record is kept as kind 20 with Mode 0, and the pods are placed from its position.
-        r.Kind = 20;
+        r.Kind = EnemySystem.BurstExplosion;
         r.Mode = 0;
         r.Vx = 20;
         r.B = _e.BurstOffset();
@@ -827,7 +827,7 @@ public sealed class Stage1Types
         var head = _e.PoolB.Slots[(r.D - _e.PoolB.FirstAddress) / 24];
         if (head.Mode == 0)
         {
-            r.Kind = 18;
+            r.Kind = EnemySystem.SmallExplosion;
             r.Mode = 0;
             r.Vx = 28;
             return After.Keep;
@@ -1401,7 +1401,7 @@ public sealed class Stage1Types
         if (kill >= 0)
         {
             var s = _e.PoolB.Slots[kill];
-            s.Kind = 22;
+            s.Kind = EnemySystem.LargeExplosion;
             s.Mode = 0;
             s.Vx = 24;
             s.Y = (ushort)(r.Y + 0x1000);
