@@ -511,8 +511,8 @@ public sealed class Stage2Types
 		_e.MaybeFire(r);
 		// + binds tighter than &, so the angle is rounded to the nearest of 16 sectors. For
 		// example, 0x37 + 8 = 0x3F, which gives index 3.
-		int window = _frames17[(_e.AngleToShipSide(r) + 8 & 0xF0) >> 4];
-		Sprites?.DrawFirstFlat((r.A != 0 ? 0xA2A3 : 0xA2C7) + (window << 2), r.X, r.Y);
+		int frame = _frames17[(_e.AngleToShipSide(r) + 8 & 0xF0) >> 4];
+		Sprites?.DrawFirstFlat((r.A != 0 ? 0xA2A3 : 0xA2C7) + (frame << 2), r.X, r.Y);
 		if (r.C != 0) Sprites?.LowerLastPriority();
 		return After.Keep;
 	}
@@ -696,10 +696,10 @@ public sealed class Stage2Types
 		r.A = (ushort)((r.A & 0xFF00) | _countA5);
 		// Each placement is four words: a Vy used only when non-zero, the Mode, the address of a
 		// zero-terminated part list, and the Vx.
-		int pair = (placement & 127) * 4;
-		if (_blocksA5[pair] != 0) r.Vy = (ushort)_blocksA5[pair];
-		r.Vx = (ushort)_blocksA5[pair + 3];
-		r.Mode = (ushort)_blocksA5[pair + 1];
+		int entry = (placement & 127) * 4;
+		if (_blocksA5[entry] != 0) r.Vy = (ushort)_blocksA5[entry];
+		r.Vx = (ushort)_blocksA5[entry + 3];
+		r.Mode = (ushort)_blocksA5[entry + 1];
 		// The Mode's low byte with its low two bits cleared, halved; a width of 0x22 gives E =
 		// 0x10.
 		r.E = (ushort)((r.Mode & 0xFC) >> 1);
@@ -707,19 +707,19 @@ public sealed class Stage2Types
 		_lastA5 = _e.PoolB.AddressOf(head);
 		// The list is stored as an address; subtracting BlocksA5Address and halving gives a word
 		// index.
-		for (int i = (_blocksA5[pair + 2] - BlocksA5Address) / 2; _blocksA5[i] != 0; i++)
+		for (int i = (_blocksA5[entry + 2] - BlocksA5Address) / 2; _blocksA5[i] != 0; i++)
 		{
 			int part = _e.CreateOfKind(8, record);
 			if (part < 0) break;
 			var b = _e.PoolB.Slots[part];
-			int byteSwap = _blocksA5[i];
-			int v = ((byteSwap & 0xFF) << 8) | (byteSwap >> 8);
+			int word = _blocksA5[i];
+			int swapped = ((word & 0xFF) << 8) | (word >> 8);
 			// Kind 23 is the panel turret run by Step17, which follows the band through C.
 			b.Kind = 23;
-			b.Vx = (ushort)byteSwap;
-			b.Vy = (ushort)v;
+			b.Vx = (ushort)word;
+			b.Vy = (ushort)swapped;
 			// Bit 15 of the swapped word becomes A, the turret's above/below choice.
-			b.A = (ushort)(v >> 15);
+			b.A = (ushort)(swapped >> 15);
 			b.B = 0;
 			b.X = 0xE000;
 			b.Y = 0;
@@ -1025,10 +1025,10 @@ public sealed class Stage2Types
 	// The walker dies with an explosion and hands its state over to the beam.
 	private After Die81(int slot, Objects.ObjectRecord r, Objects.ObjectRecord beam)
 	{
-		int supply = _e.PoolB.Allocate();
-		if (supply >= 0)
+		int blast = _e.PoolB.Allocate();
+		if (blast >= 0)
 		{
-			var s = _e.PoolB.Slots[supply];
+			var s = _e.PoolB.Slots[blast];
 			s.Kind = (ushort)(17 + (!_e.SideView ? 1 : 0));
 			s.Mode = 0;
 			s.Vx = 20;
@@ -1212,7 +1212,7 @@ public sealed class Stage2Types
 	// Once the parent is gone the segment blasts apart link by link.
 	private After Tentacle85(int slot, Objects.ObjectRecord r)
 	{
-		bool alive = false;
+		bool wasHit = false;
 		int affector = 0;
 		// A segment that is already destroyed blasts with sound 6 instead of running.
 		if (r.Size == 0 && r.Hit == 0) return BlastSound6(r);
@@ -1224,7 +1224,7 @@ public sealed class Stage2Types
 				r.Size = 0;
 				affector = 1;
 			}
-			alive = true;
+			wasHit = true;
 			_e.Sounds.Add(3);
 		}
 		if (_e.SideGroundAt(r)) r.A++;
@@ -1249,7 +1249,7 @@ public sealed class Stage2Types
 			}
 			break;
 		case 2:
-			if (alive) r.A = (ushort)((r.A & 0xFF00) | ((r.A + 1) & 0xFF));
+			if (wasHit) r.A = (ushort)((r.A & 0xFF00) | ((r.A + 1) & 0xFF));
 			_e.MaybeFire(r);
 			break;
 		default:  // shrink the curl
@@ -1260,9 +1260,9 @@ public sealed class Stage2Types
 			break;
 		}
 		r.Vy = EaseVy85(r.Vy);
-		var child = Record(r.D);
+		var parent = Record(r.D);
 		int blasts = 0;
-		if (child.Size == 0 && child.Hit == 0)
+		if (parent.Size == 0 && parent.Hit == 0)
 		{
 			r.Mode = 0;
 			// E starts at 8 and drops only on even Clock frames, so the blast-away takes about 16
@@ -1271,8 +1271,8 @@ public sealed class Stage2Types
 			blasts = 8 - r.E;
 			affector = 1;
 		}
-		else if (child.Mode == 0) return After.Free;
-		EnemySystem.PlaceAt(r, child, Arm85Word(2 * r.B));
+		else if (parent.Mode == 0) return After.Free;
+		EnemySystem.PlaceAt(r, parent, Arm85Word(2 * r.B));
 		int ang = r.Vx & 0xFF00, step = (r.Vy << 1) & 0xFFFF;
 		for (int i = 8; i > 0; i--)
 		{
@@ -1439,7 +1439,7 @@ public sealed class Stage2Types
 		// Freed in X 9000..BFFF or at Y F000 and below.
 		if ((r.X >= 0x9000 && r.X < 0xC000) || r.Y >= 0xF000) return After.Free;
 		if (r.A != 0) return Wreck7C(r);
-		bool was = r.Hit != 0;
+		bool wasHit = r.Hit != 0;
 		if (EnemySystem.TakeDamage(r))
 		{
 			r.Vx = 0xFFF0;
@@ -1462,7 +1462,7 @@ public sealed class Stage2Types
 			_e.AddScore(512);
 			return Wreck7C(r);
 		}
-		if (was) _e.Sounds.Add(3);
+		if (wasHit) _e.Sounds.Add(3);
 		if (--r.C == 0) NextMove7C(r, r.B);
 		Sprites?.DrawFlatAll(0xA22B, r.X, r.Y >> 8);
 		r.E++;
