@@ -1622,7 +1622,7 @@ public sealed class Stage2Types
 	private After SmallBlast(Objects.ObjectRecord r)
 	{
 		// The record keeps its slot and runs on as an explosion.
-		r.Kind = _e.Explosion(18);
+		r.Kind = _e.Explosion(EnemySystem.SmallExplosion);
 		r.Mode = 0;
 		r.Vx = 28;
 		return After.Keep;
