@@ -401,17 +401,17 @@ public sealed class Stage2Boss
 			SetState(r, 12);
 			return Stride(r);
 		}
-		int tilt = XHigh(Slot(LegB));
-		int legs = XHigh(Slot(LegA));
+		int legBX = XHigh(Slot(LegB));
+		int legAX = XHigh(Slot(LegA));
 		bool behind;
 		if ((r.E & 0x8000) != 0)
 		{
-			int over = (tilt - legs & 0x80) == 0 ? tilt : legs;
+			int over = (legBX - legAX & 0x80) == 0 ? legBX : legAX;
 			behind = over >= 112;
 		}
 		else
 		{
-			int over = (tilt - legs & 0x80) != 0 ? tilt : legs;
+			int over = (legBX - legAX & 0x80) != 0 ? legBX : legAX;
 			behind = (over & 0x80) != 0 || ((over << 1 & 0xFF) < 48);
 		}
 		if (!behind)
@@ -696,22 +696,22 @@ public sealed class Stage2Boss
 				break;
 			}
 		}
-		int problem = 0;
+		int standing = 0;
 		if (foot != 0)
 		{
 			ObjectRecord leg = Slot(foot);
-			problem = _e.PoolB.AddressOf(foot);
+			standing = _e.PoolB.AddressOf(foot);
 			// D's high byte under E's low byte makes a signed 16-bit reach, which is halved for
 			// the body's X offset.
 			int length = Signed((leg.D >> 8) | ((leg.E & 0xFF) << 8)) >> 1;
 			r.X = (ushort)(leg.X - length);
 			SetYHigh(r, YHigh(leg) - (leg.E >> 8));
-			if (problem != StandingLeg)
+			if (standing != StandingLeg)
 			{
 				_e.Sounds.Add(0x21);
 			}
 		}
-		StandingLeg = problem;
+		StandingLeg = standing;
 		FeetDown = 0;
 		ObjectRecord c = Slot(Core);
 		// Sink never returns through here, so the switch to state 22 and its sounds happen once.
@@ -783,7 +783,7 @@ public sealed class Stage2Boss
 	}
 
 	/// <summary>Counts the frame.</summary>
-	private After Counted2()
+	private After CountedOnly()
 	{
 		if (Steps != 0xFFFF) Steps++;
 		return After.Keep;
@@ -897,7 +897,7 @@ public sealed class Stage2Boss
 			return Flash(r);
 		}
 		Picture.SetMatrix(Tilt, Scale, _e.Tables.SineE129);
-		return Counted2();
+		return CountedOnly();
 	}
 
 	/// <summary>
@@ -930,7 +930,7 @@ public sealed class Stage2Boss
 			}
 		}
 		Picture.SetMatrix(Tilt, Scale, _e.Tables.SineE129);
-		return Counted2();
+		return CountedOnly();
 	}
 
 	/// <summary>The low byte of Y the flash's debris starts at.</summary>
@@ -1142,14 +1142,14 @@ public sealed class Stage2Boss
 				{
 					break;
 				}
-				ObjectRecord dip = Slot(slot);
-				dip.Kind = _e.Explosion(18);
-				dip.Vx = 20;
-				int spawn = _e.Rng.Next();
+				ObjectRecord blast = Slot(slot);
+				blast.Kind = _e.Explosion(18);
+				blast.Vx = 20;
+				int random = _e.Rng.Next();
 				// The blast lands within -8..+7 pixels of the beam's end across and -16..+15 down.
 				// Only the high bytes change.
-				dip.X = (ushort)((dip.X & 0x00FF) | (((spawn & 15) - 8 + (x >> 8)) & 255) << 8);
-				dip.Y = (ushort)((dip.Y & 0x00FF) | (((spawn >> 8 & 31) - 16 + (y >> 8)) & 255) << 8);
+				blast.X = (ushort)((blast.X & 0x00FF) | (((random & 15) - 8 + (x >> 8)) & 255) << 8);
+				blast.Y = (ushort)((blast.Y & 0x00FF) | (((random >> 8 & 31) - 16 + (y >> 8)) & 255) << 8);
 				if ((_e.Clock & 7) == 0)
 					_e.Sounds.Add(0x39);
 				break;
@@ -1495,9 +1495,9 @@ public sealed class Stage2Boss
 		(int shinX, int shinY) = Up(ox, oy, r.Vy);
 		(int x2, int y2) = Up(shinX, shinY, r.Vy);
 		// The part two slots on, slot 3 or 4, follows the joint two segments up.
-		Synolor.Core.Objects.ObjectRecord body2 = Slot(slot + 2);
-		body2.X = (ushort)x2;
-		body2.Y = (ushort)y2;
+		Synolor.Core.Objects.ObjectRecord joint = Slot(slot + 2);
+		joint.X = (ushort)x2;
+		joint.Y = (ushort)y2;
 		Sprites?.DrawFlatAll(leg + 4, (ushort)x2, y2 >> 8);
 		(int footX, int footY2) = Up(x2, y2, r.Vx);
 		Sprites?.DrawFlatAll(leg, (ushort)footX, footY2 >> 8);
@@ -1545,12 +1545,12 @@ public sealed class Stage2Boss
 		_e.MoveWithScenery(r);
 		// Each link is an eighth of the gap, so seven links span seven eighths. A gap of 0x7000
 		// gives steps of 0xE00.
-		int targetX = Signed(r.Vx - r.X) >> 3;
-		int targetY = (r.Vy - r.Y) >> 1;
-		targetY = Signed(targetY & 0xFFFF) >> 2;
+		int stepX = Signed(r.Vx - r.X) >> 3;
+		int stepY = (r.Vy - r.Y) >> 1;
+		stepY = Signed(stepY & 0xFFFF) >> 2;
 		// The cable goes once the vertical step is under 256, which is a gap under 0x800. Only the
 		// vertical gap is tested.
-		if (Math.Abs(targetY) < 256)
+		if (Math.Abs(stepY) < 256)
 		{
 			return After.Free;
 		}
@@ -1558,8 +1558,8 @@ public sealed class Stage2Boss
 		for (int k = 0; k < 7; k++)
 		{
 			Sprites?.DrawFlatAll(r.E, (ushort)lx, (ly & 0xFFFF) >> 8);
-			lx = (lx + targetX) & 0xFFFF;
-			ly = (ly + targetY) & 0xFFFF;
+			lx = (lx + stepX) & 0xFFFF;
+			ly = (ly + stepY) & 0xFFFF;
 		}
 		if (CablesFree == 0)
 		{
@@ -1567,8 +1567,8 @@ public sealed class Stage2Boss
 		}
 		// The next target is 15/16 of the current gap from the root, so once freed the cable
 		// shrinks by a sixteenth each frame.
-		r.Vx = (ushort)(lx + (targetX >> 1));
-		r.Vy = (ushort)(ly + (targetY >> 1));
+		r.Vx = (ushort)(lx + (stepX >> 1));
+		r.Vy = (ushort)(ly + (stepY >> 1));
 		return After.Keep;
 	}
 
