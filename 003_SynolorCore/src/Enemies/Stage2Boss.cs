@@ -331,7 +331,7 @@ public sealed class Stage2Boss
 	/// <summary>Splits the picture at line 48 and lowers the body until it is on screen.</summary>
 	private After Lower(ObjectRecord r)
 	{
-		Picture.Split = 48;
+		Picture.Split = Stage2BossPicture.OpeningSplit;
 		_e.Script.PaletteRequest = 3;
 		if (r.X < 0x8000)
 		{
@@ -373,7 +373,7 @@ public sealed class Stage2Boss
 		if (_e.Scroll.Bg1.Speed == 0)
 		{
 			NextState(r);
-			Picture.Split = 24;
+			Picture.Split = Stage2BossPicture.ArenaSplit;
 		}
 		SetSize(Slot(Core), 192);
 		SetSize(Slot(GunSlot), 0xFF);
@@ -744,7 +744,7 @@ public sealed class Stage2Boss
 	/// <summary>The picture's hit flash: odd frames the flood palettes, even frames the flash palettes.</summary>
 	private void HitFlash(bool odd)
 	{
-		Picture.Flash = odd ? 1 : 2;
+		Picture.Flash = odd ? Stage2BossPicture.FlashA : Stage2BossPicture.FlashB;
 		if (_e.Data.Tables is null) return;
 		if (odd)
 		{
@@ -1143,7 +1143,7 @@ public sealed class Stage2Boss
 					break;
 				}
 				ObjectRecord blast = Slot(slot);
-				blast.Kind = _e.Explosion(18);
+				blast.Kind = _e.Explosion(EnemySystem.SmallExplosion);
 				blast.Vx = 20;
 				int random = _e.Rng.Next();
 				// The blast lands within -8..+7 pixels of the beam's end across and -16..+15 down.
@@ -1575,8 +1575,8 @@ public sealed class Stage2Boss
 	/// <summary>Points the cable at the core.</summary>
 	private After CableToTheCore(ObjectRecord r)
 	{
-		r.Vx = Slot(5).X;
-		r.Vy = Slot(5).Y;
+		r.Vx = Slot(Core).X;
+		r.Vy = Slot(Core).Y;
 		return After.Keep;
 	}
 
@@ -1600,7 +1600,7 @@ public sealed class Stage2Boss
 					if (blast >= 0)
 					{
 						ObjectRecord puff = Slot(blast);
-						puff.Kind = _e.Explosion(18);
+						puff.Kind = _e.Explosion(EnemySystem.SmallExplosion);
 						puff.Mode = 0;
 						puff.X = r.X;
 						puff.Y = r.Y;
