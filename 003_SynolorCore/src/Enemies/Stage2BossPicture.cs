@@ -109,7 +109,7 @@ public sealed class Stage2BossPicture
     /// <summary>Null while the picture is not shown in Mode 7.</summary>
     public Mode7View? View()
         => Mode7
-            ? new Mode7View(this.Matrix, CentreX: 0x147, CentreY: 0x29,
+            ? new Mode7View(this.Matrix, CentreX: CentreX, CentreY: CentreY,
                 ScrollX: (short)(_shownScroll.ScrollX << 3) >> 3,
                 ScrollY: (short)(_shownScroll.ScrollY << 3) >> 3,
                 Map: this.Map, Dissolved: Dissolved, Split: Split)
