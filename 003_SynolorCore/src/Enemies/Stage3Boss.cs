@@ -791,10 +791,10 @@ public sealed class Stage3Boss
     /// <summary>One blast at the next of six offsets around the target.</summary>
     private void MakeBlast()
     {
-        var address = _e.PoolB.Allocate();
-        if (address < 0) return;
+        var slot = _e.PoolB.Allocate();
+        if (slot < 0) return;
 
-        var e = _e.PoolB.Slots[address];
+        var e = _e.PoolB.Slots[slot];
         e.Kind = Blast;
         e.Mode = 0;
         e.Vx = 24;
@@ -821,10 +821,10 @@ public sealed class Stage3Boss
     #region Type 72: the parts
     private void MakePart(int n)
     {
-        var address = _e.PoolB.Allocate();
-        if (address < 0) return;
+        var slot = _e.PoolB.Allocate();
+        if (slot < 0) return;
 
-        var p = _e.PoolB.Slots[address];
+        var p = _e.PoolB.Slots[slot];
         p.Kind = Part;
         p.Mode = 0; p.Size = 0; p.Hit = 0;
         p.B = (ushort)n;
@@ -888,10 +888,10 @@ public sealed class Stage3Boss
 
     private void MakeDebris(ObjectRecord from)
     {
-        var address = _e.PoolA.Allocate();
-        if (address < 0) return;
+        var slot = _e.PoolA.Allocate();
+        if (slot < 0) return;
 
-        var record = _e.PoolA.Slots[address];
+        var record = _e.PoolA.Slots[slot];
         record.Kind = Debris; record.Mode = 3; record.Size = 1; record.Hit = 0;
         record.X = from.X; record.Y = from.Y;
         var (vx, vy) = VelocityE529(from.Vx);
@@ -926,10 +926,10 @@ public sealed class Stage3Boss
     #region Type 93: the core
     private void MakeCore()
     {
-        var address = _e.PoolB.Allocate();
-        if (address < 0) return;
+        var slot = _e.PoolB.Allocate();
+        if (slot < 0) return;
 
-        var core = _e.PoolB.Slots[address];
+        var core = _e.PoolB.Slots[slot];
         core.Kind = Core;
         core.Mode = 0; core.Size = 0; core.Hit = 0;
         core.Y = 0x6000; core.X = 0x4000;
@@ -1024,10 +1024,10 @@ public sealed class Stage3Boss
 
     private void MakePod(int coreSlot, ObjectRecord core, int n)
     {
-        var address = _e.PoolB.Allocate();
-        if (address < 0) return;
+        var slot = _e.PoolB.Allocate();
+        if (slot < 0) return;
 
-        var p = _e.PoolB.Slots[address];
+        var p = _e.PoolB.Slots[slot];
         p.Kind = Pod;
         p.Mode = 0xC06;
         p.Size = (byte)_e.ScaleHitPoints(16); p.Hit = 0;
@@ -1065,10 +1065,10 @@ public sealed class Stage3Boss
 
     private void MakeSpark(ObjectRecord from)
     {
-        var address = _e.PoolB.Allocate();
-        if (address < 0) return;
+        var slot = _e.PoolB.Allocate();
+        if (slot < 0) return;
 
-        var s = _e.PoolB.Slots[address];
+        var s = _e.PoolB.Slots[slot];
         s.Kind = Spark;
         s.Mode = 0; s.Size = 0; s.Hit = 0;
         s.X = from.X; s.Y = from.Y;
@@ -1089,10 +1089,10 @@ public sealed class Stage3Boss
     #region Columns, emitters and guns
     private void MakeColumn(int place)
     {
-        var address = _e.PoolA.Allocate();
-        if (address < 0) return;
+        var slot = _e.PoolA.Allocate();
+        if (slot < 0) return;
 
-        var c = _e.PoolA.Slots[address];
+        var c = _e.PoolA.Slots[slot];
         c.Kind = Column;
         c.Mode = 3; c.Size = 0; c.Hit = 0;
         c.E = (ushort)ParentAddress;
@@ -1141,10 +1141,10 @@ public sealed class Stage3Boss
         var back = r.D;
         for (var n = 0; n < 11; n++)
         {
-            var address = _e.PoolA.Allocate();
-            if (address < 0) break;
+            var pieceSlot = _e.PoolA.Allocate();
+            if (pieceSlot < 0) break;
 
-            var p = _e.PoolA.Slots[address];
+            var p = _e.PoolA.Slots[pieceSlot];
             p.Kind = ColumnPiece;
             p.Mode = 3; p.Size = 0; p.Hit = 0;
             p.Y = r.D;
@@ -1176,10 +1176,10 @@ public sealed class Stage3Boss
 
     private void MakeEmitter(int n)
     {
-        var address = _e.PoolB.Allocate();
-        if (address < 0) return;
+        var slot = _e.PoolB.Allocate();
+        if (slot < 0) return;
 
-        var e = _e.PoolB.Slots[address];
+        var e = _e.PoolB.Slots[slot];
         e.Kind = Emitter;
         e.Mode = 0; e.Size = 0; e.Hit = 0;
         e.E = (ushort)ParentAddress;
@@ -1207,10 +1207,10 @@ public sealed class Stage3Boss
 
     private void MakeShot(ObjectRecord from)
     {
-        var address = _e.PoolA.Allocate();
-        if (address < 0) return;
+        var slot = _e.PoolA.Allocate();
+        if (slot < 0) return;
 
-        var s = _e.PoolA.Slots[address];
+        var s = _e.PoolA.Slots[slot];
         s.Kind = Shot;
         s.Mode = 3; s.Size = 0; s.Hit = 0;
         s.Y = from.D; s.X = from.X;
@@ -1238,10 +1238,10 @@ public sealed class Stage3Boss
         for (var n = 0; n < 4; n++)
         {
             if (_columnFlags[n] != 0) continue;
-            var address = _e.PoolB.Allocate();
-            if (address < 0) continue;
+            var slot = _e.PoolB.Allocate();
+            if (slot < 0) continue;
 
-            var g = _e.PoolB.Slots[address];
+            var g = _e.PoolB.Slots[slot];
             g.Kind = Gun;
             g.Mode = 0; g.Size = 0; g.Hit = 0;
             g.E = (ushort)ParentAddress;
@@ -1275,10 +1275,10 @@ public sealed class Stage3Boss
 
     private void MakeGunShot(ObjectRecord from)
     {
-        var address = _e.PoolB.Allocate();
-        if (address < 0) return;
+        var slot = _e.PoolB.Allocate();
+        if (slot < 0) return;
 
-        var s = _e.PoolB.Slots[address];
+        var s = _e.PoolB.Slots[slot];
         s.Kind = GunShot;
         s.Mode = 0x804; s.Size = 2; s.Hit = 0;
         s.Y = from.D; s.X = from.X;
