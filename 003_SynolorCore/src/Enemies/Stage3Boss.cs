@@ -860,12 +860,12 @@ public sealed class Stage3Boss
                 part.D = (ushort)((_partOrigins[2] | _partOrigins[3] << 8) + _originY);
             }
 
-            var (dv, vi) = VelocityE529(part.Vx);
+            var (vx, vy) = VelocityE529(part.Vx);
             // X takes 9/8 of the table value, and D takes 13/16: for 256, t is 32, so 256 - 48 =
             // 208. The angle moves 2 a tick, so a lap is 128 ticks.
-            part.X = (ushort)(part.X + dv + (dv >> 3) + dx);
-            var t = (short)(vi >> 3);
-            part.D = (ushort)(vi - (t + (t >> 1)) + part.D + dy);
+            part.X = (ushort)(part.X + vx + (vx >> 3) + dx);
+            var t = (short)(vy >> 3);
+            part.D = (ushort)(vy - (t + (t >> 1)) + part.D + dy);
             part.Y = Flat(part.D);
             part.Vx = (ushort)((part.Vx + 1) & 255);
         }
@@ -1286,8 +1286,8 @@ public sealed class Stage3Boss
         s.E = from.E;
         // Only the first component at the angle to the ship is kept, as the X speed. Y always
         // falls at 512.
-        var (angle, _) = _e.Tables.VelocityBBAE(_e.AngleToShip(s));
-        s.Vx = angle;
+        var (vx, _) = _e.Tables.VelocityBBAE(_e.AngleToShip(s));
+        s.Vx = vx;
         s.Vy = 512;
     }
 
