@@ -285,7 +285,7 @@ namespace Synolor.Core.Enemies
                     // C stays within 0 to 0xFF, and 32 steps of 2 turn it by 0x40.
                     r.C = (ushort)((r.E != 0 ? r.C - 2 : r.C + 2) & 0xFF);
                     var (vx, vy) = _e.Tables.VelocityE129(r.C);
-                    r.Vy = (ushort)vy;
+                    r.Vy = vy;
                     r.Vx = (ushort)(vx << 1);
                     if (--r.B != 0)
                     {
