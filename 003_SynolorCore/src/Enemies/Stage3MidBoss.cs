@@ -106,14 +106,14 @@ namespace Synolor.Core.Enemies
 
             var pod = _e.PoolB.Slots[Pod];
             pod.Kind = 1;
-            pod.Mode = (ushort)0x1C1E;
+            pod.Mode = 0x1C1E;
             pod.Size = 1;
             pod.Hit = 0;
             foreach (int s in new[] { LeftGun, RightGun })
             {
                 var g = _e.PoolB.Slots[s];
                 g.Kind = 1;
-                g.Mode = (ushort)0x1A08;
+                g.Mode = 0x1A08;
                 g.Size = (byte)_e.ScaleHitPoints(0x80);
                 g.Hit = 0;
             }
