@@ -427,7 +427,7 @@ namespace Synolor.Core.Enemies
             // Half the debris are explosions and half are sparks; in both, Vx is the life count.
             if ((_e.Rng.Next() & 1) == 0)
             {
-                r.Kind = _e.Explosion(20);
+                r.Kind = _e.Explosion(EnemySystem.BurstExplosion);
                 r.Mode = 0;
                 r.Vx = 20;
                 r.B = _e.BurstOffset();
@@ -608,7 +608,7 @@ namespace Synolor.Core.Enemies
             if (s >= 0)
             {
                 var e = _e.PoolB.Slots[s];
-                e.Kind = 22;
+                e.Kind = EnemySystem.LargeExplosion;
                 e.Mode = 0;
                 e.X = r.X;
                 e.Y = r.Y;
