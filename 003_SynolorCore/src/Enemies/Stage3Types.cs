@@ -215,10 +215,10 @@ public sealed class Stage3Types
             // pixels to one side, and the second at -0x800.
             if ((r.B & 0x1F) == 0)
             {
-                int two = _e.PoolA.Allocate();
-                if (two >= 0)
+                int shotSlot = _e.PoolA.Allocate();
+                if (shotSlot >= 0)
                 {
-                    var b = _e.PoolA.Slots[two];
+                    var b = _e.PoolA.Slots[shotSlot];
                     b.Kind = 60;
                     b.Mode = 1;
                     int dx = ((short)((r.B & 0x20) << 8) - 0x1000) >> 1;
@@ -236,10 +236,10 @@ public sealed class Stage3Types
         }
         if ((r.B & 3) == 0)
         {
-            int two = _e.PoolA.Allocate();
-            if (two >= 0)
+            int shotSlot = _e.PoolA.Allocate();
+            if (shotSlot >= 0)
             {
-                var b = _e.PoolA.Slots[two];
+                var b = _e.PoolA.Slots[shotSlot];
                 b.Kind = 60;
                 b.Mode = 1;
                 b.X = r.X;
