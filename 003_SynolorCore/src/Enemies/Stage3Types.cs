@@ -416,14 +416,14 @@ public sealed class Stage3Types
 
     private void DrawPillar(ObjectRecord r)
     {
-        ushort saved = r.X;
+        ushort savedX = r.X;
         ushort savedY = r.Y;
         // Segments are drawn every 0x20 of height from C downward, stopping once the height is no
         // longer above B.
         int height = r.C;
         // This is the signed difference between the high bytes of the top and base rows, used as
         // the slope per unit of height.
-        int low = (byte)((r.Y >> 8) - (r.Vy >> 8));
+        int slope = (byte)((r.Y >> 8) - (r.Vy >> 8));
         int animation = _e.Clock & 4;
         do
         {
@@ -434,9 +434,9 @@ public sealed class Stage3Types
             int h = ((angle & 0xFF) << 8 | angle >> 8) >> 3;
             int width = (height & 0xFF) >> 1 | 0x80;
             r.X = (ushort)(width * (r.Vx >> 8) + h - width * ((_e.ScrollPixels & 0xFF) >> 1));
-            r.Y = (ushort)((low & 0x80) == 0
-                ? r.Vy + (height & 0xFF) * low
-                : r.Vy - (height & 0xFF) * (-low & 0xFF));
+            r.Y = (ushort)((slope & 0x80) == 0
+                ? r.Vy + (height & 0xFF) * slope
+                : r.Vy - (height & 0xFF) * (-slope & 0xFF));
             int part = Word(_pillarFA04, (height & 0xF0) >> 3);
             // Bit 15 set selects a part picture. Bit 15 clear selects a bullet picture, offset by
             // 0x8000.
@@ -450,7 +450,7 @@ public sealed class Stage3Types
             }
             height = height - 0x20 & 0xFFFF;
         } while ((height - r.B & 0xFFFF) != 0 && (height - r.B & 0x8000) == 0);
-        r.X = saved;
+        r.X = savedX;
         r.Y = savedY;
     }
 
