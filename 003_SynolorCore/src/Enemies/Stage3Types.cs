@@ -928,14 +928,14 @@ public sealed class Stage3Types
                 }
                 return After.Keep;
             case 3:
-                int upperNibble = _buildD8[pointer - 0xFCC9];
-                int index = upperNibble & 0xF;
+                int entry = _buildD8[pointer - 0xFCC9];
+                int index = entry & 0xF;
                 int width2 = _smallD8[24 + index];
-                r.Vy = (ushort)((upperNibble & 2) == 0 ? Up(r.Vy, width2) : Down(r.Vy, width2));
+                r.Vy = (ushort)((entry & 2) == 0 ? Up(r.Vy, width2) : Down(r.Vy, width2));
                 int source = Word(_buildD8, 154 + 2 * index) - 0xFCC9;
                 // Bit 4 marks a step that borders a neighbour. A standing neighbour, or 254, gets
                 // an edge picture from tilesD8; a destroyed one has its rows cleared.
-                if ((upperNibble & 16) == 0)
+                if ((entry & 16) == 0)
                 {
                     _e.ClearTileRows(r.Vy, _buildD8, source);
                 }
