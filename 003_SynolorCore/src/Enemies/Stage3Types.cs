@@ -966,7 +966,7 @@ public sealed class Stage3Types
         return After.Keep;
     }
 
-    private int Pointer(ObjectRecord r) => Word(_buildD8, 2 * r.C) + (int)r.Vx;
+    private int Pointer(ObjectRecord r) => Word(_buildD8, 2 * r.C) + r.Vx;
 
     /// <summary>
     /// Reads a little-endian two-byte word.
@@ -1286,7 +1286,7 @@ public sealed class Stage3Types
         r.Y = 0;
         // Vx comes out near (0x4000 - X) / 64 with the sign kept, so the carrier drifts toward X
         // 0x4000. Example: X 0x2000 gives Vx 0x80, and X 0x6000 gives 0xFF80.
-        int aim = 0x4000 - (int)r.X & 0xFFFF;
+        int aim = 0x4000 - r.X & 0xFFFF;
         int doubled = (aim << 1) & 0xFFFF;
         int high = ((aim & 0x8000) != 0 ? 0xFF00 : 0) | doubled >> 8;
         r.Vx = (ushort)(high << 1);
