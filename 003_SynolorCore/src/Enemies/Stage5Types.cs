@@ -145,10 +145,10 @@ public sealed class Stage5Types
         // Now and then a rock drops a small rock bullet ($44).
         if ((_e.Rng.Next() & 0xFF) == 0)
         {
-            int sorted = _e.PoolA.Allocate();
-            if (sorted >= 0)
+            int bulletSlot = _e.PoolA.Allocate();
+            if (bulletSlot >= 0)
             {
-                ObjectRecord b = _e.PoolA.Slots[sorted];
+                ObjectRecord b = _e.PoolA.Slots[bulletSlot];
                 b.Kind = 0x44; b.Mode = 3; b.X = r.X; b.Y = r.Y;
                 // Rock bullets move at twice the rock's speed. Type 4 gives them no sideways
                 // speed, and A & 3 tells Step44 which frame set to use.
