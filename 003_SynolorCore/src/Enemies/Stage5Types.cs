@@ -1156,14 +1156,14 @@ public sealed class Stage5Types
         }
         else { r.X = p.X; r.Y = p.Y; }
         r.Vx = 0;
-        int slotIndex = Array.FindIndex(_blocks, b => b.Kind == 0);
+        int blockIndex = Array.FindIndex(_blocks, b => b.Kind == 0);
         // Block 1 is passed over while the first part of the $680 frigate is still alive. In that
         // case the search starts again at block 2.
-        if (slotIndex == 1 && _parts.TryGetValue(0x680, out var owned) && owned[0] != 0)
-            slotIndex = Array.FindIndex(_blocks, 2, b => b.Kind == 0);
-        if (slotIndex < 0) { r.Kind = 0; return; }     // no free block
-        r.A = (ushort)(BlockFirst + BlockSize * slotIndex + 4);
-        Block b = _blocks[slotIndex];
+        if (blockIndex == 1 && _parts.TryGetValue(0x680, out var owned) && owned[0] != 0)
+            blockIndex = Array.FindIndex(_blocks, 2, b => b.Kind == 0);
+        if (blockIndex < 0) { r.Kind = 0; return; }     // no free block
+        r.A = (ushort)(BlockFirst + BlockSize * blockIndex + 4);
+        Block b = _blocks[blockIndex];
         b.Kind = 0x37; b.Index = _counter0856;
         // Index cycles 0–2 and decides on which Clock & 3 frame this block's trail moves.
         if (++_counter0856 == 3) _counter0856 = 0;
