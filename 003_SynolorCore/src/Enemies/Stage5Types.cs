@@ -1393,18 +1393,18 @@ public sealed class Stage5Types
         int index = _e.PoolB.AllocateFromEnd();
         if (index < 0) return;
         ObjectRecord r = _e.PoolB.Slots[index];
-        int ux = record.Argument & 255;
-        int sy = record.Argument >> 8 & 255;
+        int xByte = record.Argument & 255;
+        int yByte = record.Argument >> 8 & 255;
         r.Kind = (ushort)record.Type;
         // the anchor relative to the scroll position
-        int anchor = (2 * ux - _e.ScrollPixels & 65535) >> 1;
+        int anchor = (2 * xByte - _e.ScrollPixels & 65535) >> 1;
         r.X = (ushort)((anchor & 255) << 8 | anchor >> 8);
         r.Vx = 0; r.A = 0;
-        r.Y = (ushort)(sy << 8);
+        r.Y = (ushort)(yByte << 8);
         // D counts down every frame, and its bit 15 marks a tower that aims straight down, never
         // fires and explodes in the default state. An odd Y byte starts D at 1, so the bit is set
         // on the second frame. An even byte starts it at 256, so the bit is set after 257 frames.
-        r.B = 1; r.D = (ushort)((sy & 1) != 0 ? 1 : 256);
+        r.B = 1; r.D = (ushort)((yByte & 1) != 0 ? 1 : 256);
         r.Size = (byte)_e.ScaleHitPoints(16);
         r.Hit = 0;
         r.Vy = 0xFC80;
