@@ -10,9 +10,8 @@ namespace Synolor.Core.Stage;
 public readonly record struct StageFrameView(
     ushort Bg1TablePosition, ushort Bg2TablePosition, bool TablesBuilt,
     /// <summary>INIDISP — stage1 fades the play field in from black and <c>$97c4</c> fades it out
-    /// (visibility re-verified 2026-05-21 against the HEAD ROM: <c>$90a0</c> INIDISP=0, <c>$1ca4</c>/
-    /// <c>$1d5d</c> main-brightness ramps and the dd15 gate; the retired "TM-blank" hypothesis does not
-    /// hold).</summary>
+    /// (<c>$90a0</c> INIDISP=0, <c>$1ca4</c>/<c>$1d5d</c> main-brightness ramps and the dd15
+    /// gate).</summary>
     int Brightness,
     /// <summary>BG1 plane hscroll while <c>$0133 &lt; 0xc5</c> (<c>MAIN</c>); the in-game scroll until
     /// the ship is grounded.</summary>
@@ -148,7 +147,7 @@ public readonly record struct StageFrameView(
     /// the ship sits flat on the ground) and its re-laid-out table additions, the run's background
     /// requests — the stage-1 fill writes land in VRAM frame B, so &gt;7f/&gt;97 overlay the 3f67
     /// COLDATA dimming (the dd58 and 1ca4/1d5d replays are the 1f3d uploads this model does not ride),
-    /// &gt;9a darkens the sea band and &gt;b0 repaints the row as text-colour blocks (walk-13), the
+    /// &gt;9a darkens the sea band and &gt;b0 repaints the row as text-colour blocks, the
     /// k89 trickles stage samples into texels (gated on a live ship) — and the frame's sprites: every
     /// lore shows two boss cells this model's formation drotters can't (every drotter is off-band at
     /// 24/46/54) and its run hadn't yet paid the <see cref="Level1ScriptedRun"/> bank's $2a8
@@ -183,7 +182,7 @@ public readonly record struct StageFrameView(
             Hud = StageHud.From(run),
             Boss3 = run.Types3?.Boss.View(),
             // the dd69 picture's spare glow row fills BG1 with the tint glow past line 24 → the map's
-            // black backdrop under the color bands (docs 20260602-1027)
+            // black backdrop under the color bands
             MapBlankPastTop = run.StageIndex == 2,
             Bg1HiddenLines = run.Types3 != null
                 && run.Script.PaletteRequest == 25
@@ -202,7 +201,7 @@ public readonly record struct StageFrameView(
             Bg2Strip = run.Types5 is { } pictureStrip && run.Enemies.SectionMode == 91
                 ? pictureStrip.Boss.Bg2Strip : null,
             // the picture's per-16-wide-column BG2 hscroll walk (the frame's own WRAM_BUFFER[$2096]
-            // column stride, walk-36d): the ship sits only on the wide columns, the stagger its under
+            // column stride): the ship sits only on the wide columns, the stagger its under
             // sides poke past is the leading-tile h-scroll it shows there
             Bg1VLines = run.Types5 is { } pictureLines && run.Enemies.SectionMode == 91
                 ? pictureLines.Boss.Bg1VLines : null,
