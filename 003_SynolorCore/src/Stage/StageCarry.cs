@@ -2,10 +2,9 @@ using Synolor.Core.Player;
 namespace Synolor.Core.Stage;
 
 /// <summary>
-/// Un split (stage·wave) solo comparte los campos que el onepad rodaba entero
-/// entre range_50..range_95 y spacehack lee de vuelta: los punteros de arma
-/// 9762/9781 (escritos arriba tras la carga), la RNG 9196 (salta el prelude),
-/// el reloj 304c, el pad 451b/9739 y los +0/+2 enemigos 93bc/8b14.
+/// When play is split by stage, a stage hands on only the fields a whole run carries across the
+/// change and the next stage reads back: the weapon slots (written after loading), the random
+/// word (which skips the prelude), the clock, the pad words and the enemies' +0/+2 words.
 /// </summary>
 public sealed record StageCarry(
     IReadOnlyList<ushort> Loadout,
