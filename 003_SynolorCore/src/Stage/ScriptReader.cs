@@ -9,8 +9,7 @@ using Synolor.Core.Objects;
 public sealed class ScriptReader
 {
     /// <summary>
-    /// These numbers are matched against ScriptRecord.Type of command records. A few are also
-    /// reused below as plain values for PaletteRequest and MainScreen.
+    /// These numbers are matched against ScriptRecord.Type of command records.
     /// </summary>
     public const int WaterRippleCommand = 11;
     public const int SetSpeeds = 0;
@@ -408,9 +407,9 @@ public sealed class ScriptReader
                 this.PaletteRequest = record.Argument & 0xff;
                 return;
             case PaletteRequest0E:
-                // The constants supply plain numbers here: request 14 and main screen 30.
-                this.PaletteRequest = WaitCommand;
-                this.MainScreen = BaseMainOffCommand;
+                // Request 14 and main screen 30.
+                this.PaletteRequest = 14;
+                this.MainScreen = 30;
                 return;
             case GradientCommand:
                 if (this.Picture != null)
@@ -423,9 +422,9 @@ public sealed class ScriptReader
                 if (this.Picture != null)
                 {
                     this.Picture.SplitWord = record.Argument & 0xff;
-                    // 18 equals SideViewPicture.Mode2Request, so Frame builds the mode-2 BG1 band,
-                    // ending at this SplitWord.
-                    this.PaletteRequest = BandEndCommand;
+                    // With the mode-2 request, Frame builds the mode-2 BG1 band, ending at this
+                    // SplitWord.
+                    this.PaletteRequest = SideViewPicture.Mode2Request;
                     return;
                 }
                 break;
@@ -471,7 +470,7 @@ public sealed class ScriptReader
                 // mode 0 and FreesType37.
                 if ((record.Argument & 1) != 0)
                 {
-                    this.PaletteRequest = FadeGateCommand; this.SectionMode = 149; return;
+                    this.PaletteRequest = StageRun.Stage6HullRequest; this.SectionMode = 149; return;
                 }
                 this.PaletteRequest = 0; this.SectionMode = 0; this.FreesType37 = true;
                 return;
