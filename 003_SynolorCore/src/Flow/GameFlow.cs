@@ -559,7 +559,7 @@ public sealed class GameFlow
                 SetMode(FlowMode.Options);
                 return;
             }
-            Sound.Push(EndingStandInSteps);
+            Sound.Push(120);
             Sound.Push(63);            // mus_start
             NewGame();
             return;
@@ -655,11 +655,11 @@ public sealed class GameFlow
         0 => 21,
         5 => 22,
         9 => 33,
-        11 => ContinueMusicSteps,
-        19 => ContinueUploadSteps,
+        11 => 26,
+        19 => 15,
         23 => 83,
         28 => 2,
-        25 => Sub == ContinueMusicSteps ? 6 : 1,
+        25 => Sub == 26 ? 6 : 1,
         _ => 1,
     };
 
