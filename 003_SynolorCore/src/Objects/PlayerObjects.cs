@@ -697,7 +697,7 @@ public sealed class PlayerObjects
         {
             case 0:
                 if (++r.B == 0x14) { r.Free(); break; }
-                Sprites?.DrawSmallFlat(0xDEFD + (r.B & Count), r.X, r.Y, true);
+                Sprites?.DrawSmallFlat(0xDEFD + (r.B & 0x1C), r.X, r.Y, true);
                 break;
             case 1: case 2:
                 if (++r.B == 0x14) { r.Free(); break; }
