@@ -161,7 +161,7 @@ public sealed class PlayerObjects
     {
         switch (r.Kind)
         {
-            case Shot: case 6: StepStraightShot(s, r, 0xDF15); break;
+            case Shot: case Shot6: StepStraightShot(s, r, 0xDF15); break;
             case SideShot: StepSideShot(s, r); break;
             case LaserShot: StepLaserShot(s, r); break;
             case SpreadShot: StepSpreadShot(s, r); break;
@@ -566,7 +566,7 @@ public sealed class PlayerObjects
     {
         switch (r.Kind)
         {
-            case Shot: case 6: StepStraightShotSide(r); break;
+            case Shot: case Shot6: StepStraightShotSide(r); break;
             case SideShot: StepSideShotSide(r); break;
             case LaserShot: StepLaserShotSide(r); break;
             case SpreadShot: StepSpreadShotSide(r); break;
