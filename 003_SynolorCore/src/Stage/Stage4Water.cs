@@ -299,7 +299,7 @@ public sealed class Stage5Lava
         }
 
         // Counts 0..31, giving entries 0..3 that wrap after four colours.
-        BossClock6 = (ushort)((BossClock6 + 1) < WaveLines ? BossClock6 + 1 : 0);
+        BossClock6 = (ushort)((BossClock6 + 1) < 32 ? BossClock6 + 1 : 0);
         high = (BossClock6 >> 2) & 254;
         for (var colour = 0; colour < 4; colour++) {
             if (rings != null) {
