@@ -288,47 +288,47 @@ public sealed class Stage5Lava
 
     private void BossColours(PaletteBuffer palette, BossRings rings) {
         LavaClock = (ushort)((LavaClock + 1) < 40 ? LavaClock + 1 : 0);
-        var high = (LavaClock >> 2) & 254;
+        var entry = (LavaClock >> 2) & 254;
         for (var colour = 0; colour < 5; colour++) {
             // The clocks advance even when rings is null.
             if (rings != null) {
-                palette?.Load(0x5E - colour, [rings.D079[high >> 1]]);
+                palette?.Load(0x5E - colour, [rings.D079[entry >> 1]]);
             }
 
-            high = (high + 2) % 10;
+            entry = (entry + 2) % 10;
         }
 
         // Counts 0..31, giving entries 0..3 that wrap after four colours.
         BossClock6 = (ushort)((BossClock6 + 1) < 32 ? BossClock6 + 1 : 0);
-        high = (BossClock6 >> 2) & 254;
+        entry = (BossClock6 >> 2) & 254;
         for (var colour = 0; colour < 4; colour++) {
             if (rings != null) {
-                palette?.Load(0x7E - colour, [rings.D0BB[high >> 1]]);
+                palette?.Load(0x7E - colour, [rings.D0BB[entry >> 1]]);
             }
 
-            high = (high + 2) % 8;
+            entry = (entry + 2) % 8;
         }
 
         BossClock4 = (ushort)((BossClock4 + 1) < 24 ? BossClock4 + 1 : 0);
-        high = (BossClock4 >> 2) & 254;
+        entry = (BossClock4 >> 2) & 254;
         for (var colour = 0; colour < 3; colour++) {
             if (rings != null) {
-                palette?.Load(0xB8 + colour, [rings.CDD1[high >> 1]]);
+                palette?.Load(0xB8 + colour, [rings.CDD1[entry >> 1]]);
             }
 
             // No step after the third colour, so the next loop starts on the entry that colour
             // used. Start 0 gives 0, 1, 2 and then 2, 0, 1.
             if (colour < 2) {
-                high = (high + 2) % 6;
+                entry = (entry + 2) % 6;
             }
         }
 
         for (var colour = 0; colour < 3; colour++) {
             if (rings != null) {
-                palette?.Load(0xBD - colour, [rings.CDD7[high >> 1]]);
+                palette?.Load(0xBD - colour, [rings.CDD7[entry >> 1]]);
             }
 
-            high = (high + 2) % 6;
+            entry = (entry + 2) % 6;
         }
     }
 
