@@ -160,7 +160,7 @@ public sealed class SideViewPicture
             Mode2Request => new Bg1Band(BandFirstLine, this.SplitWord == 0 ? 224 : this.SplitWord - 1, scroll.Bg1.Position, this.BandVScroll, true),
             _ => null,
         };
-        return new SideViewFrame((int)scroll.Bg1.Position, 1023, (int)scroll.Bg2.Position, (int)this.Bg2VScroll,
+        return new SideViewFrame(scroll.Bg1.Position, 1023, scroll.Bg2.Position, this.Bg2VScroll,
             this.StarsShown && paletteRequest != Mode2Request
                 ? this._starX.Select(x => (int)x).ToArray() : null,
             this.Gradient, band,

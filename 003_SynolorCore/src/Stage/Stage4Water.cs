@@ -158,13 +158,12 @@ public sealed class Stage4Water
     }
 
     public SideViewFrame Frame(StageScroll scroll) {
-        var result = new SideViewFrame(
-            (int)scroll.Bg1.Position,
+        return new SideViewFrame(
+            scroll.Bg1.Position,
             (Bg1V - 1) & 1023,
-            (int)scroll.Bg2.Position,
+            scroll.Bg2.Position,
             Bg2V, null, false, null, null
         ) { Water = Picture() };
-        return result;
     }
 
     public WaterPicture Picture() => new(
