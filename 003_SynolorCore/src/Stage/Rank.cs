@@ -32,6 +32,6 @@ public sealed class Rank
             + 8 * (lives - 1) + 4 * stageIndex + 8 * rapidFire + 48 * difficulty
             + ((clock >> 8) & 0x0C);
         // The ushort cast also sends negative sums, such as 0 lives, to 255.
-        Value = (ushort)rank >= GracePeriod ? 255 : rank;
+        Value = (ushort)rank >= 256 ? 255 : rank;
     }
 }

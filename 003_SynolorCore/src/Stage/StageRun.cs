@@ -246,7 +246,7 @@ public sealed class StageRun
         Collisions = new Collisions(Objects, Enemies, Ship, tables, Effects) { SideView = SideView };
         _spawns = Ship.Spawns;
         // The rank timer starts at 256, the same value each respawn sets it to.
-        Rank.Timer = 256;
+        Rank.Timer = Rank.GracePeriod;
     }
 
     /// <summary>Hands over this stage's ground and its block table.</summary>
@@ -840,7 +840,7 @@ public sealed class StageRun
             if (Ship.Spawns != _spawns)
             {
                 _spawns = Ship.Spawns;
-                Rank.Timer = 256;  // the replacement ship restarts the rank timer
+                Rank.Timer = Rank.GracePeriod;  // the replacement ship restarts the rank timer
             }
             Sprites.SetOwner(SpritePool.Ship, 0, 0);
             if (Ship.Visible && SideView)
