@@ -111,7 +111,7 @@ public sealed class StageRun
     /// <summary>Whether the palette's glow entry has been written since the
     /// ship last stepped.</summary>
     public bool GlowCovered => Enemies.Palette.GlowEntryWrites != _glowMark
-        && Enemies.Palette.Changed.ContainsKey(142);
+        && Enemies.Palette.Changed.ContainsKey(PaletteBuffer.GlowEntry);
 
     /// <summary>Palette RAM as the stage last uploaded it.</summary>
     public IReadOnlyDictionary<int, ushort> ShownColours { get; private set; } = new Dictionary<int, ushort>();
@@ -309,8 +309,8 @@ public sealed class StageRun
             frame = frame with { Bg1VScroll = boss.Bg1Vertical };
             var bossPicture = picture with
             {
-                Bg1FirstLine = boss.IsDying ? 24 : 0,
-                Bg1EndLine = boss.Bg1Cut ? 128 : 224,
+                Bg1FirstLine = boss.IsDying ? WaterPicture.FirstLine : 0,
+                Bg1EndLine = boss.Bg1Cut ? WaterPicture.BossCutLine : 224,
                 Bg1Wave = boss.DeathWaveOn ? boss.DeathWave : null
             };
             picture = bossPicture;
@@ -687,7 +687,7 @@ public sealed class StageRun
         ShownSpriteOwners = _drawnOwners;
         // If palette entry 142 was written after the ship last stepped, that palette colour wins
         // over the ship's own glow colour.
-        ShownGlowColour = Ship.GlowWritten ? (GlowCovered ? Enemies.Palette.Changed[142] : Ship.GlowColour) : null;
+        ShownGlowColour = Ship.GlowWritten ? (GlowCovered ? Enemies.Palette.Changed[PaletteBuffer.GlowEntry] : Ship.GlowColour) : null;
         if (Enemies.Palette.Version != _shownPaletteVersion)
             (ShownColours, _shownPaletteVersion) = (Enemies.Palette.Snapshot(), Enemies.Palette.Version);
         // The tile frames are taken before Clock advances. The ship frame is taken on even clocks
@@ -846,7 +846,7 @@ public sealed class StageRun
             if (Ship.Visible && SideView)
             {
                 Sprites.DrawFlatAll(Ship.Definition, Ship.X, Ship.Y >> 8);
-                if (Ship.Flame) Sprites.DrawSmallFlat(0xDE9D, Ship.X, Ship.Y, false);
+                if (Ship.Flame) Sprites.DrawSmallFlat(Ship.FlameDefinition, Ship.X, Ship.Y, false);
             }
             else if (Ship.Visible) Sprites.DrawShip(Ship.Definition, Ship.X, Ship.Y);
             // Once the ship starts its stage end, the fade length comes from the upper bits of
