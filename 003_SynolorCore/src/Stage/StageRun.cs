@@ -422,7 +422,7 @@ public sealed class StageRun
                 ? Stage6WindowTable()
                 : null,
             Main = Types6?.BossScreen.Main is int main && main != 0 ? main
-                : !splitRegion ? Stage6HullRequest : 20,
+                : !splitRegion ? 23 : 20,
             Sub = Types6?.BossScreen.Sub ?? 0,
             Maths = Types6?.BossScreen.Maths ?? 0,
             Bg1Wave = Types6?.Bg1Wave,
