@@ -881,7 +881,7 @@ public sealed class StageRun
             }
             // A quarter value from the script replaces the one set by the stage routines this
             // step.
-            if (Script.Register0602 is int halfPackage) HScroll.Quarter = (ushort)halfPackage;
+            if (Script.Register0602 is int quarter) HScroll.Quarter = (ushort)quarter;
             // The camera is reseeded only once, on the first step in base phase 1.
             if (Six is { Camera: var camera } && Scroll.BasePhase == 1 && !_baseSwitched)
             {
@@ -953,9 +953,9 @@ public sealed class StageRun
         {
             // Fly-in runs no input, ship, enemies, collisions or palette work. The base-ground
             // switch is not done here.
-            int routeBefore = Script.PaletteRequest;
+            int requestBeforeStep = Script.PaletteRequest;
             Scroll.Step();
-            SideGround?.CatchUp(Scroll.Bg1Fetched, routeBefore);
+            SideGround?.CatchUp(Scroll.Bg1Fetched, requestBeforeStep);
             if (Scroll.BasePhase != 2) Bg2Ground?.CatchUp(Scroll.Bg2Fetched, 0);
             if (Bg1Video is not null)
                 Bg1Video.Copy(SideGround);
