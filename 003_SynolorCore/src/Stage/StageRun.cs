@@ -307,13 +307,12 @@ public sealed class StageRun
         {
             var boss = Types4.Boss;
             frame = frame with { Bg1VScroll = boss.Bg1Vertical };
-            var bossPicture = picture with
+            picture = picture with
             {
                 Bg1FirstLine = boss.IsDying ? WaterPicture.FirstLine : 0,
                 Bg1EndLine = boss.Bg1Cut ? WaterPicture.BossCutLine : 224,
                 Bg1Wave = boss.DeathWaveOn ? boss.DeathWave : null
             };
-            picture = bossPicture;
         }
 
         return frame with { Water = picture };
