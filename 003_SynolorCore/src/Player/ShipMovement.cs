@@ -15,14 +15,14 @@ public static class ShipMovement
     /// </summary>
     public static (short dx, short dy) Speed(Directions held) => held switch
     {
-        Directions.Right => (294, 0),
-        Directions.Left => (-294, 0),
-        Directions.Down => (0, 294),
-        Directions.Up => (0, -294),
-        Directions.Right | Directions.Down => (208, 208),
-        Directions.Left | Directions.Down => (-208, 208),
-        Directions.Right | Directions.Up => (208, -208),
-        Directions.Left | Directions.Up => (-208, -208),
+        Directions.Right => (Straight, 0),
+        Directions.Left => (-Straight, 0),
+        Directions.Down => (0, Straight),
+        Directions.Up => (0, -Straight),
+        Directions.Right | Directions.Down => (Diagonal, Diagonal),
+        Directions.Left | Directions.Down => (-Diagonal, Diagonal),
+        Directions.Right | Directions.Up => (Diagonal, -Diagonal),
+        Directions.Left | Directions.Up => (-Diagonal, -Diagonal),
         _ => (0, 0)
     };
 
@@ -85,14 +85,14 @@ public static class ShipMovement
     /// </summary>
     public static (short dx, short dy) SideSpeed(Directions held) => held switch
     {
-        Directions.Right => (294, 0),
-        Directions.Left => (-294, 0),
+        Directions.Right => (Straight, 0),
+        Directions.Left => (-Straight, 0),
         Directions.Down => (0, SideStraightY),
         Directions.Up => (0, (short)-SideStraightY),
-        Directions.Right | Directions.Down => (208, SideDiagonalY),
-        Directions.Left | Directions.Down => (-208, SideDiagonalY),
-        Directions.Right | Directions.Up => (208, (short)-SideDiagonalY),
-        Directions.Left | Directions.Up => (-208, (short)-SideDiagonalY),
+        Directions.Right | Directions.Down => (Diagonal, SideDiagonalY),
+        Directions.Left | Directions.Down => (-Diagonal, SideDiagonalY),
+        Directions.Right | Directions.Up => (Diagonal, (short)-SideDiagonalY),
+        Directions.Left | Directions.Up => (-Diagonal, (short)-SideDiagonalY),
         _ => (0, 0)
     };
 
