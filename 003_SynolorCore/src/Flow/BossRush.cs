@@ -44,11 +44,11 @@ public sealed class BossRush
 
     private Phase _phase;
     /// <summary>
-    /// _t counts steps within the current phase, and _cueClock counts steps since the last
+    /// _phaseSteps counts steps within the current phase, and _cueClock counts steps since the last
     /// StartCue.
     /// </summary>
     private int _fight;
-    private int _t;
+    private int _phaseSteps;
     private int _cueClock;
 
     public BossRush()
@@ -96,7 +96,7 @@ public sealed class BossRush
     {
         _phase = Phase.Seek;
         _fight = 0;
-        _t = 0;
+        _phaseSteps = 0;
         _cue.Clear();
         // Brightness starts at 0 so the screen stays black until the first skip has run and the
         // fade-in begins.
@@ -132,8 +132,9 @@ public sealed class BossRush
             return;
         }
 
-        // _t is bumped before the switch, so the first step of each phase sees _t = 1.
-        _t++;
+        // _phaseSteps is bumped before the switch, so the first step of each phase sees
+        // _phaseSteps = 1.
+        _phaseSteps++;
         switch (_phase)
         {
             case Phase.Seek:
@@ -152,17 +153,17 @@ public sealed class BossRush
                 StartCue(fights[_fight]);
                 Brightness = 0;
                 _phase = Phase.FadeIn;
-                _t = 0;
+                _phaseSteps = 0;
                 break;
 
             case Phase.FadeIn:
-                // With 2 steps per level, _t 1 gives 0 and _t 30 gives 15, so the fade-in takes 30
-                // steps.
-                Brightness = Math.Min(15, _t / FadeStepsPerLevel);
+                // With 2 steps per level, _phaseSteps 1 gives 0 and _phaseSteps 30 gives 15, so the
+                // fade-in takes 30 steps.
+                Brightness = Math.Min(15, _phaseSteps / FadeStepsPerLevel);
                 if (Brightness == 15)
                 {
                     _phase = Phase.Fight;
-                    _t = 0;
+                    _phaseSteps = 0;
                     Brightness = null;
                 }
                 break;
@@ -174,39 +175,40 @@ public sealed class BossRush
                 {
                     _fight = fights.Count;
                     _phase = Phase.EndDelay;
-                    _t = 0;
+                    _phaseSteps = 0;
                 }
                 else if (Present(run, fights[_fight].Type))
                 {
                     // Any step with the boss present restarts the count. The fight ends only after
                     // GoneSteps consecutive steps without the boss.
-                    _t = 0;          // still fighting
+                    _phaseSteps = 0;          // still fighting
                 }
-                else if (_t >= GoneSteps)
+                else if (_phaseSteps >= GoneSteps)
                 {
                     _fight++;
                     if (_fight >= fights.Count)
                     {
                         _phase = Phase.EndDelay;
-                        _t = 0;
+                        _phaseSteps = 0;
                     }
                     else
                     {
                         // Only between fights does the screen fade out. After the last fight there
                         // is a plain wait with brightness left to the runtime.
                         _phase = Phase.FadeOut;
-                        _t = 0;
+                        _phaseSteps = 0;
                     }
                 }
                 break;
 
             case Phase.FadeOut:
-                // _t 1 gives 15 and _t 30 gives 0, so the fade-out also takes 30 steps.
-                Brightness = Math.Max(0, 15 - _t / FadeStepsPerLevel);
+                // _phaseSteps 1 gives 15 and _phaseSteps 30 gives 0, so the fade-out also takes 30
+                // steps.
+                Brightness = Math.Max(0, 15 - _phaseSteps / FadeStepsPerLevel);
                 if (Brightness == 0)
                 {
                     _phase = Phase.Seek;
-                    _t = 0;
+                    _phaseSteps = 0;
                     // The next skip runs in the same step the fade reaches 0. FadeOut is entered
                     // only while a fight remains, so Seek does not finish the rush here.
                     goto case Phase.Seek;
@@ -214,15 +216,15 @@ public sealed class BossRush
                 break;
 
             case Phase.EndDelay:
-                if (_t >= EndDelaySteps)
+                if (_phaseSteps >= EndDelaySteps)
                 {
                     _phase = Phase.EndFadeOut;
-                    _t = 0;
+                    _phaseSteps = 0;
                 }
                 break;
 
             case Phase.EndFadeOut:
-                Brightness = Math.Max(0, 15 - _t / FadeStepsPerLevel);
+                Brightness = Math.Max(0, 15 - _phaseSteps / FadeStepsPerLevel);
                 if (Brightness == 0)
                 {
                     // Pending cues are dropped and the stage is run out with no input. Brightness
