@@ -329,7 +329,7 @@ public sealed class BossRush
         {
             return;
         }
-        _cue.Add((0, new(Synolor.Core.Sound.SoundEventKind.Push, MusicFade)));
+        _cue.Add((FadeAt, new(Synolor.Core.Sound.SoundEventKind.Push, MusicFade)));
         _cue.Add((LoadAt, new(Synolor.Core.Sound.SoundEventKind.LoadDeferred, song)));
         _cue.Add((StartAt, new(Synolor.Core.Sound.SoundEventKind.Push, fight.Start)));
     }
