@@ -203,7 +203,7 @@ public sealed class Weapons(PlayerObjects objects, Rng rng, MotionTables tables,
     private void FireSideShots(Ship ship)
     {
         // $0100 and $FF00 are +256 and −256 as signed words, so one shot goes each way.
-        foreach ((int slot, ushort wx) in new[] { (24, (ushort)0x0100), (26, (ushort)0xFF00) })
+        foreach ((int slot, ushort vx) in new[] { (24, (ushort)0x0100), (26, (ushort)0xFF00) })
         {
             int id = objects.Allocate(slot, 2);
             // A failed allocation skips only that side; the other still spawns and plays its own
@@ -211,7 +211,7 @@ public sealed class Weapons(PlayerObjects objects, Rng rng, MotionTables tables,
             if (id < 0) { continue; }
             var r = objects.Slots[id];
             Start(r, 5, 2052, 4, ship);
-            r.Vx = wx;
+            r.Vx = vx;
             r.Vy = 128;
             r.A = 4096;
             r.B = 0;
@@ -419,14 +419,14 @@ public sealed class Weapons(PlayerObjects objects, Rng rng, MotionTables tables,
     private void FireExplosionBombs(Ship ship)
     {
         // $0055 and $FFAB are +85 and −85 as signed words, so the two bombs move apart.
-        foreach ((int[] slots, ushort vy) in new[] { (new[] { 4, 10 }, (ushort)0x0055), (new[] { 16, 22 }, (ushort)0xFFAB) })
+        foreach ((int[] slots, ushort vx) in new[] { (new[] { 4, 10 }, (ushort)0x0055), (new[] { 16, 22 }, (ushort)0xFFAB) })
         {
             // When both records of a pair are taken, only that side is skipped.
             int slot = slots.FirstOrDefault(k => objects.Slots[k].IsFree, -1);
             if (slot < 0) { continue; }
             var r = objects.Slots[slot];
             Start(r, 11, 2052, 2, ship);
-            r.Vx = vy;
+            r.Vx = vx;
             r.Vy = 0;
             r.A = 0;
         }
@@ -466,17 +466,17 @@ public sealed class Weapons(PlayerObjects objects, Rng rng, MotionTables tables,
             {
                 r.Y += 1024;
             }
-            int brick = rng.Next();
+            int random = rng.Next();
             if (SideView)
             {
                 // As signed words, the first bomb's vx is −144 … −17 and the second's is −64 … 63.
-                r.Vx = (ushort)((brick & 127) + (i == 0 ? 0xFF70 : 0xFFC0));
+                r.Vx = (ushort)((random & 127) + (i == 0 ? 0xFF70 : 0xFFC0));
                 r.Vy = (ushort)(i == 0 ? 0x0000 : 0x0010);
             }
             else
             {
                 // Here vx runs from −128 to 127.
-                r.Vx = (ushort)((brick & 255) + 0xFF80);
+                r.Vx = (ushort)((random & 255) + 0xFF80);
                 r.Vy = 0;
             }
             r.A = 0;
@@ -543,9 +543,9 @@ public sealed class Weapons(PlayerObjects objects, Rng rng, MotionTables tables,
             var r = objects.Slots[index];
             Start(r, 20, 3078, 2, ship);
             // n runs from 6 down, so the first needle takes the table's last entry.
-            int d = (SideView ? NeedleAnglesSide : NeedleAnglesTop)[n - 1];
-            r.C = PlayerObjects.NeedleFrame(d, 0);
-            (ushort vx, ushort vy) = tables.VelocityBBAE(d);
+            int angle = (SideView ? NeedleAnglesSide : NeedleAnglesTop)[n - 1];
+            r.C = PlayerObjects.NeedleFrame(angle, 0);
+            (ushort vx, ushort vy) = tables.VelocityBBAE(angle);
             // The table speeds are quadrupled.
             r.Vx = (ushort)(vx << 2);
             r.Vy = (ushort)(vy << 2);
