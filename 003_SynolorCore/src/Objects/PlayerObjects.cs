@@ -830,7 +830,7 @@ public sealed class PlayerObjects
             // B moves on after piece 0, so the pieces read six-byte records at the old B, B+6,
             // B+12 and B+18: X, Y and frame words, low byte first.
             int address = piece == 0 ? r.B : r.B + 6 * (piece - 1);
-            int index = address - 0x8000;
+            int index = address - MotionTables.WindLaserBase;
             if (index < 0 || index + 6 > beam.Count)
                 throw new NotSupportedException($"the wind laser's path read ${address:X4} leaves the pack's copy of bank $13");
             int nextX = (beam[index] | beam[index + 1] << 8) + originX;

@@ -583,7 +583,7 @@ public sealed class Weapons(PlayerObjects objects, Rng rng, MotionTables tables,
             int o = m + 3 * (k / 2) & 15;
             // WindPathTable − $8000 is $80, so the offset is $80 + 2·o into the path bytes. Each
             // entry is a little-endian word.
-            int table = WindPathTable + 2 * o - 0x8000;
+            int table = WindPathTable + 2 * o - MotionTables.WindLaserBase;
             var r = objects.Slots[slots[k]];
             // A alternates 0 and 4 within each pair.
             r.A = (ushort)(4 * (k & 1));
