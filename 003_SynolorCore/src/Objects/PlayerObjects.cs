@@ -292,9 +292,9 @@ public sealed class PlayerObjects
             {
                 // A's high byte counts down and wraps from 0 to 0xFF, so a count of 0 runs 256
                 // steps; A's low bit marks the shot as turned.
-                int skilled = (r.A >> 8) - 1 & 0xFF;
-                r.A = (ushort)(skilled << 8 | r.A & 0xFF);
-                below = skilled == 0;
+                int count = (r.A >> 8) - 1 & 0xFF;
+                r.A = (ushort)(count << 8 | r.A & 0xFF);
+                below = count == 0;
             }
             if (!below)
             {
@@ -429,9 +429,9 @@ public sealed class PlayerObjects
             shard.Y = r.Y;
             // The cast keeps a spread of -0x20 to 0x1F as a word, so 0 from the mask gives 0xFFE0.
             int spread = (ushort)((_rng.Next() & 0x3F) - 0x20);
-            var (sine, signed) = Tables.VelocityE129(spread);
-            shard.Vx = (ushort)(sine << 1);
-            shard.Vy = (ushort)(signed << 1);
+            var (vx, vy) = Tables.VelocityE129(spread);
+            shard.Vx = (ushort)(vx << 1);
+            shard.Vy = (ushort)(vy << 1);
             // A of 8 gives the shard seven drawn steps.
             shard.A = 8;
             return;
@@ -508,10 +508,10 @@ public sealed class PlayerObjects
                 // against the stage's hull: a brick under the object hurts it
                 if (r.Mode != 0 && r.X < 0x8000)
                 {
-                    (int brick, int flag) = Hull.FlagAt(r.X >> 8, r.Y >> 8);
-                    // Flag 1 sets Hit to 0xFF and any other brick 0xFE; the handlers take any
-                    // non-zero Hit as struck.
-                    if (brick != 0) r.Hit = flag == 1 ? (byte)0xFF : (byte)0xFE;
+                    (int flag, int layer) = Hull.FlagAt(r.X >> 8, r.Y >> 8);
+                    // A flag on layer 1 sets Hit to 0xFF and one on layer 2 0xFE; the handlers take
+                    // any non-zero Hit as struck.
+                    if (flag != 0) r.Hit = layer == 1 ? (byte)0xFF : (byte)0xFE;
                 }
             }
             else if (!GroundOff && Ground != null && GroundTable != null && r.Mode != 0)
@@ -672,9 +672,9 @@ public sealed class PlayerObjects
             bool below = ProbeGround(r, 8);
             if (!below)
             {
-                int skilled = (r.A >> 8) - 1 & 0xFF;
-                r.A = (ushort)(skilled << 8 | r.A & 0xFF);
-                below = skilled == 0;
+                int count = (r.A >> 8) - 1 & 0xFF;
+                r.A = (ushort)(count << 8 | r.A & 0xFF);
+                below = count == 0;
             }
             if (!below)
             {
@@ -782,9 +782,9 @@ public sealed class PlayerObjects
             shard.Y = r.Y;
             // Unlike the top view, the spread runs 0x20 to 0x5F, never below zero.
             int spread = (_rng.Next() & 0x3F) + 0x20;
-            var (sine, signed) = Tables.VelocityE129(spread);
-            shard.Vx = (ushort)(sine << 1);
-            shard.Vy = (ushort)(signed << 1);
+            var (vx, vy) = Tables.VelocityE129(spread);
+            shard.Vx = (ushort)(vx << 1);
+            shard.Vy = (ushort)(vy << 1);
             shard.A = 8;
             return;
         }
@@ -1073,10 +1073,10 @@ public sealed class PlayerObjects
     /// The needle's aim at its target enemy (whose address it holds in B),
     /// or at the given (live, x, y) point when it has none; a dead target
     /// frees it.
-    bool AimNeedle(ObjectRecord r, bool halve, (int, int, int) dummy)
+    bool AimNeedle(ObjectRecord r, bool halve, (int, int, int) fallback)
     {
         int live, targetX, targetY;
-        if (r.B == 0) (live, targetX, targetY) = dummy;
+        if (r.B == 0) (live, targetX, targetY) = fallback;
         else
         {
             // B is the enemy's address in pool B, whose records start at 0x15B8 and are this size.
@@ -1090,12 +1090,12 @@ public sealed class PlayerObjects
         int recordX = r.X >> 8, recordY = r.Y >> 8;
         if (halve) { recordX >>= 1; recordY >>= 1; targetX >>= 1; targetY >>= 1; }
         int angle = Enemies!.Angle(recordX, recordY, targetX, targetY);
-        var (unitX, flag) = Tables.VelocityBBAE(angle);
-        r.Vx = (ushort)((ushort)unitX << 3);
-        r.Vy = (ushort)((ushort)flag << 3);
+        var (vx, vy) = Tables.VelocityBBAE(angle);
+        r.Vx = (ushort)((ushort)vx << 3);
+        r.Vy = (ushort)((ushort)vy << 3);
         // The angle plus 8 plus bit 13 of the second component, masked to 0xF0: angle 0x27 gives
         // frame 0x8D21, and 0xF9 wraps to 0x8D19.
-        r.C = NeedleFrame(angle, (flag >> 13) & 1);
+        r.C = NeedleFrame(angle, (vy >> 13) & 1);
         return true;
     }
 
