@@ -379,9 +379,9 @@ public sealed class Ship
         if ((RecoilTimer & 7) == 0)
         {
             Vx = (ushort)((short)Vx >> 1);
-            int product = Vy & 1;
+            int shiftedOut = Vy & 1;
             Vy = (ushort)((short)Vy >> 1);
-            carry = product;
+            carry = shiftedOut;
         }
 
         ushort xMin, xMax, yMin, yMax;
