@@ -86,7 +86,7 @@ public sealed class Ship
         HudLives = Lives;
         // With 0 or 1 lives nothing is filled, and above ten lives the row stays at nine. For
         // example, 3 lives fills segments 0 and 1.
-        int filled = Math.Clamp(Lives - 1, 0, 9);
+        int filled = Math.Clamp(Lives - 1, 0, MaxHudLives);
         for (int i = 0; i < filled; i++) _hudLivesRow[i] = true;
         // Only the segment just past the filled ones is cleared.
         _hudLivesRow[filled] = false;
