@@ -22,15 +22,15 @@ public sealed record TitleView(
 
 public sealed class TitleScreen
 {
-    private TitleTables _t;
+    private TitleTables _tables;
     private readonly ushort[] _palette;
     private readonly List<OamEntry> _sprites;
     private bool _menu;
 
     public TitleScreen(TitleTables tables)
     {
-        _t = tables;
-        _palette = _t.Palette.ToArray();
+        _tables = tables;
+        _palette = _tables.Palette.ToArray();
         _sprites = new List<OamEntry>();
         Sounds = new List<int>();
     }
@@ -58,7 +58,7 @@ public sealed class TitleScreen
     public void Chosen()
     {
         for (int i = 0; i < 16; i++)
-            _palette[0x90 + i] = _t.Palette[0x90 + i];
+            _palette[0x90 + i] = _tables.Palette[0x90 + i];
     }
 
     public void Step(Pad pressed, ushort stepCount, Rng rng)
@@ -79,7 +79,7 @@ public sealed class TitleScreen
         switch (FlyIn)
         {
             case 0:
-                Array.Copy(_t.Palette.ToArray(), _palette, 256);
+                Array.Copy(_tables.Palette.ToArray(), _palette, 256);
                 Array.Clear(_palette, 0x20, 16);
                 Array.Clear(_palette, 0x90, 16);
                 Next();
@@ -111,14 +111,14 @@ public sealed class TitleScreen
                 int f = Count * 2 & 0xff;
                 for (int i = 1; i < 16; i++)
                 {
-                    _palette[0x20 + i] = TowardsWhite(_t.Palette[0x20 + i], f);
-                    _palette[0x90 + i] = TowardsWhite(_t.Palette[0x90 + i], f);
+                    _palette[0x20 + i] = TowardsWhite(_tables.Palette[0x20 + i], f);
+                    _palette[0x90 + i] = TowardsWhite(_tables.Palette[0x90 + i], f);
                 }
                 break;
 
             case 4:
                 DrawGold();
-                Array.Copy(_t.Palette.ToArray(), _palette, 256);
+                Array.Copy(_tables.Palette.ToArray(), _palette, 256);
                 _menu = true;
                 Cursor = 0;
                 Next();
@@ -144,7 +144,7 @@ public sealed class TitleScreen
     private void Next() { FlyIn++; Count = 0; }
 
     /// <summary>Turns one randomly chosen sparkle colour of row 2 white.</summary>
-    private void Sparkle(Rng rng) => _palette[0x20 + _t.Sparkles[rng.Next() & 31]] = 0x7FFF;
+    private void Sparkle(Rng rng) => _palette[0x20 + _tables.Sparkles[rng.Next() & 31]] = 0x7FFF;
 
     /// <summary>Rotates palette row 9 by the low byte of the step count.</summary>
     private void CycleRow9(ushort stepCount)
@@ -152,7 +152,7 @@ public sealed class TitleScreen
         // The row rotates only while the low byte is below 15; 0x0105 gives start 5, so entry i
         // takes table entry (5 + i) % 16.
         int start = (stepCount & 0xff) < 15 ? stepCount & 0xff : 0;
-        for (int i = 0; i < 16; i++) _palette[0x90 + i] = _t.Palette[0x90 + (start + i) % 16];
+        for (int i = 0; i < 16; i++) _palette[0x90 + i] = _tables.Palette[0x90 + (start + i) % 16];
     }
 
     /// <summary>
@@ -169,7 +169,7 @@ public sealed class TitleScreen
     /// <summary>Adds the gold title pieces that fall in the visible range.</summary>
     private void DrawGold()
     {
-        foreach (var p in _t.Gold)
+        foreach (var p in _tables.Gold)
         {
             // The pattern always matches; it only names y. A piece is skipped when the low byte of
             // (Dy >> 1) + 39 is 120 or more.

@@ -32,7 +32,7 @@ public sealed record WeaponSelectView(int Stage, int Brightness, IReadOnlyList<b
 /// <param name="tables"> Each stage's weapon options, ring and frame sprites and slot colours </param>
 public sealed class WeaponSelectScreen(WeaponSelectTables tables)
 {
-    private WeaponSelectTables ti = tables;
+    private WeaponSelectTables _tables = tables;
     private int _optionsStage;
     /// <summary>Slot count per stage.</summary>
     public const int Slots = 3;
@@ -65,7 +65,7 @@ public sealed class WeaponSelectScreen(WeaponSelectTables tables)
     /// <summary>1 when the weapon under the cursor needs the ground, 0 if not, -1 before any.
     /// </summary>
     public int Label { get; private set; } = -1;
-    private IReadOnlyList<int> Options(int slot) => ti.Options[_optionsStage][slot];
+    private IReadOnlyList<int> Options(int slot) => _tables.Options[_optionsStage][slot];
 
     public void SetUp(int stage, int? optionsStage = null)
     {
@@ -89,19 +89,19 @@ public sealed class WeaponSelectScreen(WeaponSelectTables tables)
     {
         // The base colours are reloaded every frame, so the glow blend starts from them each time
         // instead of piling onto last frame's result.
-        _colours.Load(ti.FirstSlotColour, ti.SlotColours);
+        _colours.Load(_tables.FirstSlotColour, _tables.SlotColours);
         if (GlowKey != 0)
         {
-            // Slot reaches Slots once every slot is confirmed, and this guard keeps ti.Glow
+            // Slot reaches Slots once every slot is confirmed, and this guard keeps _tables.Glow
             // indexed only by 0..2.
             if (Slot < Slots)
             {
-                var glow = ti.Glow[Slot];
+                var glow = _tables.Glow[Slot];
                 // This makes a triangle wave over the clock: clock 70 gives 140, which folds to
                 // 140 ^ 255 = 115, so the blend rises and falls between 0 and 127.
                 var intensity = (clock << 1) & 255;
                 if (intensity >= 128) intensity ^= 255;
-                _colours.Blend(glow, [..ti.SlotColours.Skip((glow[1] - 8704) / 2 - ti.FirstSlotColour)],
+                _colours.Blend(glow, [.._tables.SlotColours.Skip((glow[1] - 8704) / 2 - _tables.FirstSlotColour)],
                     intensity & 127);
             }
         }
@@ -109,7 +109,7 @@ public sealed class WeaponSelectScreen(WeaponSelectTables tables)
 
         _sprites.Clear();
         for (int i = 0; i < Slots; i++)
-            Draw(ti.Ring, 30 * 256, 55 + 3 * 8 * i);
+            Draw(_tables.Ring, 30 * 256, 55 + 3 * 8 * i);
         // Frames for the slots already confirmed are redrawn each frame at the cursor each was
         // left on.
         for (int s = Slot; s >= 1; s--)
@@ -204,7 +204,7 @@ public sealed class WeaponSelectScreen(WeaponSelectTables tables)
     {
         // With x in 1/256 units, the frame steps 20*256 per option, and each slot sits 32 rows
         // lower.
-        Draw(ti.Frame, 24 * 256 + 20 * 256 * option, 132 + 32 * slot);
+        Draw(_tables.Frame, 24 * 256 + 20 * 256 * option, 132 + 32 * slot);
     }
 
     private void Draw(IReadOnlyList<SpritePiece> pieces, int x, int yHigh)
