@@ -189,9 +189,9 @@ public sealed class WeaponSelectScreen(WeaponSelectTables tables)
     {
         // Entries past the first Slots are copied unchanged, and before must hold at least Slots
         // entries.
-        var colours = before.ToArray();
-        for (int i = 0; i < Slots; i++) colours[i] = Chosen[i];
-        return colours;
+        var loadout = before.ToArray();
+        for (int i = 0; i < Slots; i++) loadout[i] = Chosen[i];
+        return loadout;
     }
 
     /// <summary>The screen as it stands, for the shell to draw.</summary>
