@@ -101,7 +101,7 @@ public sealed class WeaponSelectScreen(WeaponSelectTables tables)
                 // 140 ^ 255 = 115, so the blend rises and falls between 0 and 127.
                 var intensity = (clock << 1) & 255;
                 if (intensity >= 128) intensity ^= 255;
-                _colours.Blend(glow, [.._tables.SlotColours.Skip((glow[1] - 8704) / 2 - _tables.FirstSlotColour)],
+                _colours.Blend(glow, [.._tables.SlotColours.Skip((glow[1] - PaletteBuffer.BufferAddress) / 2 - _tables.FirstSlotColour)],
                     intensity & 127);
             }
         }
