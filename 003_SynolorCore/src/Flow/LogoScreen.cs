@@ -178,9 +178,9 @@ public sealed class LogoScreen
     {
         // First 0x32 gives last 0x3F: colours 0x33..0x3F shift down and 0x32 moves to 0x3F.
         int last = (first & ~0x0f) + 15;
-        ushort tmp = _palette[first];
+        ushort firstColour = _palette[first];
         Array.Copy(_palette, first + 1, _palette, first, last - first);
-        _palette[last] = tmp;
+        _palette[last] = firstColour;
     }
 
     /// <summary>
