@@ -131,7 +131,7 @@ public sealed class EffectList(MotionTables tables, Rng rng)
     public int Ring(ObjectRecord r, bool topView = true)
     {
         ushort scaled = topView ? (ushort)((tables.Perspective[r.Y >> 8] << 8) | (r.Y & 0xFF)) : r.Y;
-        int index = 1;
+        int result = 1;
         foreach (int angle in new[] { 0xA0, 0x60, 0xC0, 0x40, 0xE0, 0x20, 0x80, 0 })
         {
             // Each search starts at 0; records filled earlier in this call already hold timer 16,
@@ -140,19 +140,19 @@ public sealed class EffectList(MotionTables tables, Rng rng)
             if (p is null)
             {
                 // A missed angle resets the result to 1, so only the last angle decides it.
-                index = 1;
+                result = 1;
                 continue;
             }
 
             var (vx, vy) = tables.VelocityBBAE(angle);
-            index = vy & 1;
+            result = vy & 1;
             p.X = (ushort)(r.X << 1);
             p.Y = scaled;
             p.Vx = vx;
             p.Vy = (ushort)((short)vy >> 1);
             p.Timer = 16;
         }
-        return index;
+        return result;
     }
 
     /// <summary>
