@@ -163,7 +163,7 @@ public sealed class IntroScreen
 				if (CloudsFade()) { Next(); }
 				break;
 			// Sub stays 33, so later steps keep calling Skip.
-			case 33: Skip(); break;
+			case LastSub: Skip(); break;
 			default:
 				// The subs without a case wait here for the running fade to finish.
 				if (Fade == 0) { Next(); }
@@ -464,7 +464,7 @@ public sealed class IntroScreen
 		int spark = rng.Next() & 0x1F;
 		if (spark < 6)
 		{
-			_slots[spark].State = 2;
+			_slots[spark].State = Spark;
 		}
 		return false;
 	}
@@ -479,7 +479,7 @@ public sealed class IntroScreen
 		}
 		Slot free = _slots.FirstOrDefault((_) => _.State == 0);
 		if (free == null) { return; }
-		free.State = 1;
+		free.State = Bang;
 		free.X = (rng.Next() & 0x1FFF) + 12288;
 		// The addition happens before the shift, so Y lies in 8192 to 16383. X lies in 12288 to
 		// 20479.
