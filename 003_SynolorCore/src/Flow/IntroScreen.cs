@@ -705,9 +705,9 @@ public sealed class IntroScreen
 			// low nibble.
 			slot.Count = 60939 + 4 * (action & 15);
 		}
-		for (int spark = 0; spark < 6; spark++)
+		for (int s = 0; s < 6; s++)
 		{
-			Slot slot = _slots[spark];
+			Slot slot = _slots[s];
 			if (slot.State == 0) { continue; }
 			// Y falls by 1024 per frame and wraps at 16 bits from 0xE000. The cloud is dropped
 			// once the top nibble reads 0xC.
