@@ -137,7 +137,7 @@ public sealed class SpriteList
     /// </summary>
     public void DrawShip(int definition, ushort x, ushort y)
     {
-        int p = Perspective((int)(y >> 8));
+        int p = Perspective(y >> 8);
         foreach (SpritePiece piece in _definitions[definition])
         {
             // ScreenX works in 1/128-pixel units and wraps through ushort. For example, x 0x0040
@@ -165,11 +165,11 @@ public sealed class SpriteList
     public int DrawFirstFlat(int definition, ushort x, ushort y)
     {
         SpritePiece piece = _definitions[definition][0];
-        Add(new Item(ScreenX(x, piece.Dx), ((int)(y >> 8) + piece.Dy) & 0xFF, piece.Word, true, NoBorrow));
+        Add(new Item(ScreenX(x, piece.Dx), ((y >> 8) + piece.Dy) & 0xFF, piece.Word, true, NoBorrow));
         // The carry adds dy as an unsigned byte, while the scanline above uses dy signed. For y
         // high 0x10 and dy -4 (0xFC), the sum is 0x10C and the carry is 1. For y high 2, the sum
         // is 0xFE and the carry is 0.
-        return (((int)(y >> 8) + (byte)piece.Dy) & 0x100) >> 8;
+        return (((y >> 8) + (byte)piece.Dy) & 0x100) >> 8;
     }
 
     /// <summary>
@@ -182,7 +182,7 @@ public sealed class SpriteList
         // 0x400 is 8 pixels in 1/128 units, so the piece sits 8 pixels left and 8 scanlines up.
         // The piece's own dx and dy are ignored. An x below 0x400 wraps: x 0x200 gives 0xFE00 >> 7
         // = 508.
-        Add(new Item((ushort)(x - 0x400) >> 7, ((int)(y >> 8) - 8) & 0xFF, piece.Word, true, NoBorrow));
+        Add(new Item((ushort)(x - 0x400) >> 7, ((y >> 8) - 8) & 0xFF, piece.Word, true, NoBorrow));
     }
 
     /// <summary>
@@ -193,7 +193,7 @@ public sealed class SpriteList
         SpritePiece piece = _definitions[definition][0];
         // The piece's dx and dy are ignored here. The scanline is the perspective table entry as
         // it stands, with no mask.
-        Add(new Item(x >> 7, Perspective((int)(y >> 8)), piece.Word, true, NoBorrow));
+        Add(new Item(x >> 7, Perspective(y >> 8), piece.Word, true, NoBorrow));
     }
 
     /// <summary>
@@ -202,7 +202,7 @@ public sealed class SpriteList
     public void DrawAtFlat(int definition, ushort x, ushort y)
     {
         SpritePiece piece = _definitions[definition][0];
-        Add(new Item(x >> 7, (int)y >> 8, piece.Word, true, NoBorrow));
+        Add(new Item(x >> 7, y >> 8, piece.Word, true, NoBorrow));
     }
 
     /// <summary>
@@ -217,7 +217,7 @@ public sealed class SpriteList
         // moves the result only when the low 7 bits are zero. For example, x 0x600 gives 7 with
         // carry 0 and 8 with carry 1.
         int screenX = (ushort)(x - 0x200 - (1 - carry)) >> 7;
-        int screenY = (int)(y >> 8) - 4;
+        int screenY = (y >> 8) - 4;
         // Y stays 0 because the scanline is carried as the segment number. Flat makes Resolve use
         // segment & 0xFF, so a y high below 4 wraps to 252..255.
         Add(new Item(screenX, 0, shell.Word, false, screenY, Flat: true));
@@ -228,7 +228,7 @@ public sealed class SpriteList
     /// </summary>
     public void DrawGridCell(ushort x, ushort y, ushort word)
     {
-        Add(new Item(x >> 7, (int)(y >> 8), word, true, NoBorrow));
+        Add(new Item(x >> 7, y >> 8, word, true, NoBorrow));
     }
 
     /// <summary>
@@ -256,7 +256,7 @@ public sealed class SpriteList
             // Perspective, so y high 0x10 with dy -3 reads row 14, and a negative sum wraps to row
             // 255 or below.
             Add(new Item(ScreenX(x, pieces[i].Dx),
-                Perspective((pieces[i].Dy >> 1) + (int)(y >> 8)), pieces[i].Word, false, NoBorrow));
+                Perspective((pieces[i].Dy >> 1) + (y >> 8)), pieces[i].Word, false, NoBorrow));
         }
     }
 
@@ -267,7 +267,7 @@ public sealed class SpriteList
     public void DrawLarge(int definition, ushort x, ushort y)
     {
         SpritePiece piece = _definitions[definition][0];
-        Add(new Item(ScreenX(x, piece.Dx), Perspective((piece.Dy >> 1) + (int)(y >> 8)), piece.Word, true, NoBorrow));
+        Add(new Item(ScreenX(x, piece.Dx), Perspective((piece.Dy >> 1) + (y >> 8)), piece.Word, true, NoBorrow));
     }
 
     /// <summary>
@@ -278,7 +278,7 @@ public sealed class SpriteList
         foreach (SpritePiece piece in _definitions[definition])
         {
             Add(new Item(ScreenX(x, piece.Dx),
-                Perspective((piece.Dy >> 1) + (int)(y >> 8)), piece.Word, true, NoBorrow));
+                Perspective((piece.Dy >> 1) + (y >> 8)), piece.Word, true, NoBorrow));
         }
     }
 
@@ -292,7 +292,7 @@ public sealed class SpriteList
         {
             // The palette is added, not ORed. Any palette bits already set in the word carry into
             // higher bits, and the ushort cast wraps the result.
-            Add(new Item(ScreenX(x, piece.Dx), ((int)(y >> 8) + piece.Dy) & 0xFF, (ushort)(piece.Word + palette),
+            Add(new Item(ScreenX(x, piece.Dx), ((y >> 8) + piece.Dy) & 0xFF, (ushort)(piece.Word + palette),
                 true, NoBorrow));
         }
     }
@@ -307,7 +307,7 @@ public sealed class SpriteList
         SpritePiece piece = _definitions[definition][0];
         int screenX = (ushort)(x - 0x400 - (1 - carry)) >> 7;
         // Flat is left false, so Resolve looks the segment up in the perspective table.
-        Add(new Item(screenX, 0, (ushort)(piece.Word + palette), true, (int)(y >> 8) - 4));
+        Add(new Item(screenX, 0, (ushort)(piece.Word + palette), true, (y >> 8) - 4));
     }
 
     /// <summary>
@@ -321,7 +321,7 @@ public sealed class SpriteList
         // before the add. This holds only for Resolve(0). For example, count 7 and y high 4 give
         // segment -1, so the method returns 0.
         int yb = (_items.Count & 3) == 3 ? 1 : 0;
-        Add(new Item((ushort)(x - 0x400) >> 7, 0, _definitions[definition][0].Word, true, (int)(y >> 8) - 4));
+        Add(new Item((ushort)(x - 0x400) >> 7, 0, _definitions[definition][0].Word, true, (y >> 8) - 4));
         return (y >> 8) >= 4 + yb ? 1 : 0;
     }
 
@@ -334,7 +334,7 @@ public sealed class SpriteList
     {
         SpritePiece shell = _definitions[piece][0];
         int screenX = (ushort)(x - 0x200 - (1 - carry)) >> 7;
-        int screenY = (int)(y >> 8) - 2;
+        int screenY = (y >> 8) - 2;
         // Flat is left false, so the segment y high - 2 goes through the perspective table.
         Add(new Item(screenX, 0, shell.Word, false, screenY));
     }
@@ -346,7 +346,7 @@ public sealed class SpriteList
     public void DrawPieceAgain(int definition, ushort x, ushort y, ushort palette)
     {
         SpritePiece piece = _definitions[definition][0];
-        Add(new Item(ScreenX(x, piece.Dx), Perspective((piece.Dy >> 1) + (int)(y >> 8)),
+        Add(new Item(ScreenX(x, piece.Dx), Perspective((piece.Dy >> 1) + (y >> 8)),
             (ushort)(piece.Word + palette), true, NoBorrow));
     }
 
@@ -357,7 +357,7 @@ public sealed class SpriteList
     {
         foreach (SpritePiece piece in _definitions[definition])
         {
-            Add(new Item(ScreenX(x, piece.Dx), Perspective((piece.Dy >> 1) + (int)(y >> 8)),
+            Add(new Item(ScreenX(x, piece.Dx), Perspective((piece.Dy >> 1) + (y >> 8)),
                 (ushort)(piece.Word + palette), true, NoBorrow));
         }
     }
@@ -368,7 +368,7 @@ public sealed class SpriteList
     public void DrawPieceSmall(int definition, ushort x, ushort y, ushort palette)
     {
         SpritePiece piece = _definitions[definition][0];
-        Add(new Item(ScreenX(x, piece.Dx), Perspective((piece.Dy >> 1) + (int)(y >> 8)),
+        Add(new Item(ScreenX(x, piece.Dx), Perspective((piece.Dy >> 1) + (y >> 8)),
             (ushort)(piece.Word + palette), false, NoBorrow));
     }
 
@@ -379,7 +379,7 @@ public sealed class SpriteList
     public void DrawPieceSmallFlat(int definition, ushort x, ushort y, ushort palette)
     {
         SpritePiece piece = _definitions[definition][0];
-        Add(new Item(ScreenX(x, piece.Dx), (((int)y >> 8) + piece.Dy) & 0xFF,
+        Add(new Item(ScreenX(x, piece.Dx), ((y >> 8) + piece.Dy) & 0xFF,
             (ushort)(piece.Word + palette), false, NoBorrow));
     }
 
@@ -392,7 +392,7 @@ public sealed class SpriteList
         for (int i = 0; i < (firstPieceOnly ? 1 : pieces.Count); i++)
         {
             Add(new Item(ScreenX(x, pieces[i].Dx),
-                ((int)(y >> 8) + pieces[i].Dy) & 0xFF, pieces[i].Word, false, NoBorrow));
+                ((y >> 8) + pieces[i].Dy) & 0xFF, pieces[i].Word, false, NoBorrow));
         }
     }
 
@@ -405,7 +405,7 @@ public sealed class SpriteList
     {
         SpritePiece piece = _definitions[definition][0];
         int screenX = (ushort)(x - 0x400 - (1 - carry)) >> 7;
-        int screenY = (int)(y >> 8) - 8;
+        int screenY = (y >> 8) - 8;
         Add(new Item(screenX, 0, (ushort)(piece.Word + palette), true, screenY, Flat: true));
     }
 
@@ -417,7 +417,7 @@ public sealed class SpriteList
     {
         SpritePiece piece = _definitions[definition][0];
         Add(new Item(ScreenX(x, piece.Dx),
-            (((int)y >> 8) + piece.Dy) & 0xFF,
+            ((y >> 8) + piece.Dy) & 0xFF,
             (ushort)(piece.Word + palette), true, NoBorrow));
     }
 
