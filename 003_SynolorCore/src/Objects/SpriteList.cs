@@ -10,7 +10,7 @@ public sealed class SpriteList
     /// The sentinel for an unborrowed piece. Segment numbers come from y high minus at most 8, so
     /// they lie in -8..255 and can never equal int.MinValue.
     /// </summary>
-    private const int NoBorrow = -2147483648;
+    private const int NoBorrow = int.MinValue;
 
     /// <param name="X">Screen x coordinate, 0..511.</param>
     /// <param name="Y">Screen scanline, 0..255; ignored once borrowed.</param>
