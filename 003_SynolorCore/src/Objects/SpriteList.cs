@@ -210,9 +210,9 @@ public sealed class SpriteList
     /// <c>X = (x - $200 - (1 - carry)) >> 7</c>; its scanline is the flat
     /// segment <c>y high - 4</c>, resolved in <see cref="Resolve"/>.
     /// </summary>
-    public void DrawBulletFlat(int piece, ushort x, ushort y, int carry = 0)
+    public void DrawBulletFlat(int definition, ushort x, ushort y, int carry = 0)
     {
-        SpritePiece shell = _definitions[piece][0];
+        SpritePiece shell = _definitions[definition][0];
         // 0x200 is 4 pixels. When carry is 0, one more sub-pixel unit is subtracted, and that
         // moves the result only when the low 7 bits are zero. For example, x 0x600 gives 7 with
         // carry 0 and 8 with carry 1.
@@ -330,9 +330,9 @@ public sealed class SpriteList
     /// <c>X = (x - $200 - (1 - carry)) >> 7</c>; its scanline is the perspective
     /// of segment <c>y high - 2</c>.
     /// </summary>
-    public void DrawBullet(int piece, ushort x, ushort y, int carry)
+    public void DrawBullet(int definition, ushort x, ushort y, int carry)
     {
-        SpritePiece shell = _definitions[piece][0];
+        SpritePiece shell = _definitions[definition][0];
         int screenX = (ushort)(x - 0x200 - (1 - carry)) >> 7;
         int screenY = (y >> 8) - 2;
         // Flat is left false, so the segment y high - 2 goes through the perspective table.
