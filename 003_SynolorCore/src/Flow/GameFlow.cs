@@ -272,8 +272,7 @@ public sealed class GameFlow
         _demo = null;
         // Options are copied only at the start of a run, so set-up edits take effect at the next
         // start.
-        var (map, rapidFire, level) = (Options.Map, Options.TriggerSpeed, Options.Level);
-        (_map, _rapidFire, _difficulty) = (map, rapidFire, level);
+        (_map, _rapidFire, _difficulty) = (Options.Map, Options.TriggerSpeed, Options.Level);
         // A practice start takes over the difficulty.
         if (_practiceLevel is { } practice) _difficulty = practice;
         _loadout = WeaponSlots.Stage1Loadout.ToArray();
@@ -307,8 +306,7 @@ public sealed class GameFlow
         Progress = new(_credits, 5) { HiScore = Progress!.HiScore };
         _carry = null;
         _demo = null;
-        var (map, rapidFire, level) = (Options.Map, Options.TriggerSpeed, Options.Level);
-        (_map, _rapidFire, _difficulty) = (map, rapidFire, level);
+        (_map, _rapidFire, _difficulty) = (Options.Map, Options.TriggerSpeed, Options.Level);
         // Brightness is set to full so the ending does not begin black.
         Brightness = FadeTop;    // the ending begins bright
         SetMode(FlowMode.StageClear);
