@@ -47,10 +47,10 @@ public sealed class HorizontalScroll
         : Pixels;
 
     /// <summary>Sets the position (0x8000 is the middle) and the scroll it gives.</summary>
-    public void Load(uint state)
+    public void Load(uint position)
     {
-        _position = state;
-        Pixels = PixelsAt(state);
+        _position = position;
+        Pixels = PixelsAt(position);
     }
 
     /// <summary>
