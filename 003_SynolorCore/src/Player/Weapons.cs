@@ -230,7 +230,7 @@ public sealed class Weapons(PlayerObjects objects, Rng rng, MotionTables tables,
         var r = objects.Slots[slot];
         Start(r, 7, 3078, 3, ship);
         r.Vx = 0;
-        r.Vy = (ushort)0xF800;
+        r.Vy = 0xF800;
         r.E = (ushort)(r.E & 0xFF00);
         Sounds.Add(4);
     }
@@ -298,8 +298,8 @@ public sealed class Weapons(PlayerObjects objects, Rng rng, MotionTables tables,
             {
                 var ext = objects.Slots[slot - i];
                 ext.Kind = 12;
-                ext.Y = (ushort)0xF000;
-                ext.X = (ushort)0xC000;
+                ext.Y = 0xF000;
+                ext.X = 0xC000;
                 // Extension i sits at slot − i, with A = 1, 4, 7, 10, 13 for i = 1 … 5.
                 ext.A = (ushort)(1 + 3 * (i - 1));
                 ext.B = (ushort)PlayerObjects.AddressOf(slot);
