@@ -1091,8 +1091,8 @@ public sealed class PlayerObjects
         if (halve) { recordX >>= 1; recordY >>= 1; targetX >>= 1; targetY >>= 1; }
         int angle = Enemies!.Angle(recordX, recordY, targetX, targetY);
         var (vx, vy) = Tables.VelocityBBAE(angle);
-        r.Vx = (ushort)((ushort)vx << 3);
-        r.Vy = (ushort)((ushort)vy << 3);
+        r.Vx = (ushort)(vx << 3);
+        r.Vy = (ushort)(vy << 3);
         // The angle plus 8 plus bit 13 of the second component, masked to 0xF0: angle 0x27 gives
         // frame 0x8D21, and 0xF9 wraps to 0x8D19.
         r.C = NeedleFrame(angle, (vy >> 13) & 1);
