@@ -230,7 +230,7 @@ public sealed class BossRush
                     // Pending cues are dropped and the stage is run out with no input. Brightness
                     // is left at 0 afterwards, unlike the Done path in Seek.
                     _cue.Clear();
-                    _ = Carry(run, r => r.Mode is not (Synolor.Core.Stage.StageMode.FlyIn
+                    _ = RunUntil(run, r => r.Mode is not (Synolor.Core.Stage.StageMode.FlyIn
                         or Synolor.Core.Stage.StageMode.Play));
                     _phase = Phase.Done;
                 }
@@ -258,7 +258,7 @@ public sealed class BossRush
         // A fight without a song waits only for its boss.
         bool loaded = !fight.Song.HasValue;
         bool started = !fight.Song.HasValue;
-        LastSkip = Carry(run, r => Present(r, fight.Type) && started, queue =>
+        LastSkip = RunUntil(run, r => Present(r, fight.Type) && started, queue =>
         {
             foreach (Synolor.Core.Sound.SoundEvent effect in queue.Events)
             {
@@ -291,7 +291,7 @@ public sealed class BossRush
     /// to a scratch queue, until <paramref name="done"/> holds, the stage leaves
     /// play or <see cref="MaxSkipSteps"/> is reached; returns the step count.
     /// </summary>
-    private static int Carry(Synolor.Core.Stage.StageRun run, Func<Synolor.Core.Stage.StageRun, bool> done,
+    private static int RunUntil(Synolor.Core.Stage.StageRun run, Func<Synolor.Core.Stage.StageRun, bool> done,
         Action<Synolor.Core.Sound.SoundQueue>? watch = null)
     {
         // The real queue and OwnsSoundStep are saved and restored, so nothing from the skipped
