@@ -24,7 +24,7 @@ public sealed class GameOptions
 
     public static GameOptions From(FlowSettings settings)
     {
-        var value = new GameOptions
+        var options = new GameOptions
         {
             Level = settings.Level,
             Brightness = settings.Brightness,
@@ -39,10 +39,10 @@ public sealed class GameOptions
             for (var index = 0; index < 4; index++)
             {
                 // A pad missing from ButtonCodes gives -1, clamped to 0 (Pad.A).
-                value.Values[index] = System.Math.Max(0, ButtonCodes.ToList().IndexOf(pads[index]));
+                options.Values[index] = System.Math.Max(0, ButtonCodes.ToList().IndexOf(pads[index]));
             }
         }
 
-        return value;
+        return options;
     }
 }
