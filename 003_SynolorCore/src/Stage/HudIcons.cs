@@ -2,7 +2,7 @@ namespace Synolor.Core.Stage;
 
 public sealed class HudIcons
 {
-    private readonly int[] _drawn = new int[3];
+    private readonly int[] _drawn = new int[StageHud.IconSlots];
 
     public ushort Blink { get; private set; }
 
