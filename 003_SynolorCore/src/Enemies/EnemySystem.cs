@@ -513,7 +513,7 @@ public sealed class EnemySystem
             case 0:
                 return After.Keep;
             case 1:
-                // The small explosion lasts 28 frames, the same number as PoolBCount.
+                // The small explosion lasts 28 frames.
                 Become(r, Explosion(SmallExplosion), 28);
                 return After.Keep;
             case 2:
