@@ -92,7 +92,7 @@ public class Stage6Tests
         emitter.X = 0x6000;
         enemies.StepEnemies();
         Assert.True(six.Laser.On);
-        Assert.Equal((0xC000, 0x50), (six.Laser.StartWord, six.Laser.Pair));
+        Assert.Equal((0xC000, 0x50), (six.Laser.Lanes, six.Laser.MiddleLine));
         Assert.Contains(enemies.PoolB.Slots, r => r.Kind == 0x34);
 
         emitter.X = 0xA000;

@@ -2,7 +2,7 @@ namespace Synolor.Core.Enemies;
 
 /// <summary>
 /// Stage 6's laser as its emitter ($33) leaves it each step. StageRun turns it into the view's
-/// beam: the lines from Pair + NegativeCount, FirstY of them, between the lanes in StartWord.
+/// beam: the lines from MiddleLine + NegatedHalfWidth, LineCount of them, between the two lanes that Lanes holds.
 /// </summary>
 public sealed class Stage6Laser
 {
@@ -10,20 +10,20 @@ public sealed class Stage6Laser
     public bool On { get; internal set; }
 
     /// <summary>The low byte is the first lane (pixel), the high byte the last.</summary>
-    public int StartWord { get; internal set; }
+    public int Lanes { get; internal set; }
 
     /// <summary>The beam's middle line: the emitter's Y pixel.</summary>
-    public int Pair { get; internal set; }
+    public int MiddleLine { get; internal set; }
 
-    /// <summary>Minus half the beam's width, so Pair plus it is the beam's first line.</summary>
-    public int NegativeCount { get; internal set; }
+    /// <summary>Minus half the beam's width, so MiddleLine plus it is the beam's first line.</summary>
+    public int NegatedHalfWidth { get; internal set; }
 
     /// <summary>How many lines the beam covers; 0 while it is shut.</summary>
-    public int FirstY { get; internal set; }
+    public int LineCount { get; internal set; }
 
     internal void Off()
     {
         On = false;
-        StartWord = Pair = NegativeCount = FirstY = 0;
+        Lanes = MiddleLine = NegatedHalfWidth = LineCount = 0;
     }
 }

@@ -351,10 +351,10 @@ public sealed class Stage6Types
         _laserSlot = slot;
         Laser.On = true;
         // The lanes are screen pixels (X >> 7), from the left edge to the emitter.
-        Laser.StartWord = Math.Min(255, r.X >> 7) << 8;
-        Laser.Pair = r.Y >> 8;
-        Laser.NegativeCount = -2;
-        Laser.FirstY = 4;
+        Laser.Lanes = Math.Min(255, r.X >> 7) << 8;
+        Laser.MiddleLine = r.Y >> 8;
+        Laser.NegatedHalfWidth = -2;
+        Laser.LineCount = 4;
         if ((r.B++ & 31) == 0) LetOut(r);
         return After.Keep;
     }

@@ -441,17 +441,17 @@ public sealed class StageRun
 
     /// <summary>The beam's two lanes, its cut range and cover colour, or null
     /// while no beam is on.</summary>
-    private (int left, int right, int firstLine, int lastLine, int color)? LaserBeam(int gate)
+    private (int firstLine, int lineCount, int firstLane, int lastLane, int colour)? LaserBeam(int gate)
     {
         if (Types6 is not { } six) return null;
         var laser = six.Laser;
         if (!laser.On || gate == 5 || Scroll.BasePhase != 0) return null;
-        // The low byte of StartWord is the first lane and the high byte is the last.
-        int firstLane = laser.StartWord & 255, lastLane = laser.StartWord >> 8;
+        // The low byte of Lanes is the first lane and the high byte is the last.
+        int firstLane = laser.Lanes & 255, lastLane = laser.Lanes >> 8;
         // There is no beam while any of these words is zero or the lanes are in reverse order.
-        if (laser.Pair == 0 || laser.NegativeCount == 0 || laser.FirstY == 0
+        if (laser.MiddleLine == 0 || laser.NegatedHalfWidth == 0 || laser.LineCount == 0
             || firstLane > lastLane) return null;
-        return (laser.Pair + laser.NegativeCount, laser.FirstY, firstLane, lastLane, 0x3DE0);
+        return (laser.MiddleLine + laser.NegatedHalfWidth, laser.LineCount, firstLane, lastLane, 0x3DE0);
     }
 
     /// <summary>Stage 6's copies of its two planes. Null until the ground is
