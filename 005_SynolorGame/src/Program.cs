@@ -220,11 +220,11 @@ internal class Program
         const string usage = "No pack found. Usage: Synolor.Game [pack folder] [--rom <Synolor (USA).sfc>]";
         // --shot-stage2 to --shot-stage6: replay a capture folder of that stage and save the frame.
         List<string>? stage2Shot = null;
-        int stage2Shot_ = argv.IndexOf("--shot-stage2");
-        if (stage2Shot_ >= 0)
+        int stage2ShotAt = argv.IndexOf("--shot-stage2");
+        if (stage2ShotAt >= 0)
         {
-            stage2Shot = argv.Skip(stage2Shot_ + 1).ToList();
-            argv = argv.Take(stage2Shot_).ToList();
+            stage2Shot = argv.Skip(stage2ShotAt + 1).ToList();
+            argv = argv.Take(stage2ShotAt).ToList();
             if (stage2Shot.Count < 3)
             {
                 Console.Error.WriteLine("--shot-stage2 needs <capture folder> <frame> <out.png>");
@@ -234,11 +234,11 @@ internal class Program
             startStage = "stage2";
         }
         List<string>? stage3Shot = null;
-        int stage3Shot_ = argv.IndexOf("--shot-stage3");
-        if (stage3Shot_ >= 0)
+        int stage3ShotAt = argv.IndexOf("--shot-stage3");
+        if (stage3ShotAt >= 0)
         {
-            stage3Shot = argv.Skip(stage3Shot_ + 1).ToList();
-            argv = argv.Take(stage3Shot_).ToList();
+            stage3Shot = argv.Skip(stage3ShotAt + 1).ToList();
+            argv = argv.Take(stage3ShotAt).ToList();
             if (stage3Shot.Count < 3)
             {
                 Console.Error.WriteLine("--shot-stage3 needs <capture folder> <frame> <out.png>");
@@ -247,11 +247,11 @@ internal class Program
             startStage = "stage3";
         }
         List<string>? stage4Shot = null;
-        int stage4Shot_ = argv.IndexOf("--shot-stage4");
-        if (stage4Shot_ >= 0)
+        int stage4ShotAt = argv.IndexOf("--shot-stage4");
+        if (stage4ShotAt >= 0)
         {
-            stage4Shot = argv.Skip(stage4Shot_ + 1).ToList();
-            argv = argv.Take(stage4Shot_).ToList();
+            stage4Shot = argv.Skip(stage4ShotAt + 1).ToList();
+            argv = argv.Take(stage4ShotAt).ToList();
             if (stage4Shot.Count < 3)
             {
                 Console.Error.WriteLine("--shot-stage4 needs <capture folder> <frame> <out.png>");
@@ -260,11 +260,11 @@ internal class Program
             startStage = "stage4";
         }
         List<string>? stage5Shot = null;
-        int stage5Shot_ = argv.IndexOf("--shot-stage5");
-        if (stage5Shot_ >= 0)
+        int stage5ShotAt = argv.IndexOf("--shot-stage5");
+        if (stage5ShotAt >= 0)
         {
-            stage5Shot = argv.Skip(stage5Shot_ + 1).ToList();
-            argv = argv.Take(stage5Shot_).ToList();
+            stage5Shot = argv.Skip(stage5ShotAt + 1).ToList();
+            argv = argv.Take(stage5ShotAt).ToList();
             if (stage5Shot.Count < 3)
             {
                 Console.Error.WriteLine("--shot-stage5 needs <capture folder> <frame> <out.png>");
@@ -273,11 +273,11 @@ internal class Program
             startStage = "stage5";
         }
         List<string>? stage6Shot = null;
-        int stage6Shot_ = argv.IndexOf("--shot-stage6");
-        if (stage6Shot_ >= 0)
+        int stage6ShotAt = argv.IndexOf("--shot-stage6");
+        if (stage6ShotAt >= 0)
         {
-            stage6Shot = argv.Skip(stage6Shot_ + 1).ToList();
-            argv = argv.Take(stage6Shot_).ToList();
+            stage6Shot = argv.Skip(stage6ShotAt + 1).ToList();
+            argv = argv.Take(stage6ShotAt).ToList();
             if (stage6Shot.Count < 3)
             {
                 Console.Error.WriteLine("--shot-stage6 needs <capture folder> <frame> <out.png>");
