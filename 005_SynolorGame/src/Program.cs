@@ -604,16 +604,16 @@ internal class Program
         // Five little-endian weapon words, masked to 7 bits. For example, bytes 85 00 give 0x05.
         // Bit 0x80 of the low byte is read later as the lost flag.
         IReadOnlyList<ushort> weapons = [.. Enumerable.Range(0, 5).Select(k => (ushort)((slots[2 * k] | slots[2 * k + 1] << 8) & 0x7F))];
-        // In stage 5 the entry value is one less than the capture's.
-        ushort entry = (ushort)(Hex(first, 6) - (lava ? 1 : 0));
-        // Outside stage 5 the carried word comes from the step before the start, so start must be
+        // In stage 5 the entry clock is one less than the capture's.
+        ushort clock = (ushort)(Hex(first, 6) - (lava ? 1 : 0));
+        // Outside stage 5 the random word comes from the step before the start, so start must be
         // at least 1.
-        ushort carried = (ushort)Hex(steps[lava ? 0 : start - 1].Line, 28);
+        ushort random = (ushort)Hex(steps[lava ? 0 : start - 1].Line, 28);
         ushort padA = (ushort)Hex(first, 9);
         ushort padB = (ushort)Hex(first, 10);
-        ushort carriedWord = (ushort)Hex(first, 11);
+        ushort autoFireCounter = (ushort)Hex(first, 11);
         string[]? startExtra = steps[Math.Max(start, 0)].Extra;
-        var carry = new StageCarry(weapons, entry, carried, (Pad)padA, (Pad)padB, carriedWord, startExtra != null ? Hex(startExtra, 7) : 0,
+        var carry = new StageCarry(weapons, clock, random, (Pad)padA, (Pad)padB, autoFireCounter, startExtra != null ? Hex(startExtra, 7) : 0,
             (ushort)(stateA[22] | stateA[23] << 8), stateA[16], stateA[17], (ushort)(stateB[0] | stateB[1] << 8));
         session.StartStage(stage, carry);
         StageRun run = session.Run;
