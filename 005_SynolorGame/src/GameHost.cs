@@ -394,7 +394,7 @@ public sealed class GameHost : Microsoft.Xna.Framework.Game
         if (_paused) steps = Pressed(Keys.N) ? 1 : 0;
         // The pad is read once per display frame, and every step run this frame sees the same
         // buttons.
-        var pad_ = _padHold.Apply(Controls.Read(gameKeys, pad, _controls));
+        var padWord = _padHold.Apply(Controls.Read(gameKeys, pad, _controls));
         for (var i = 0; i < steps; i++)
         {
             // A step that spans several display frames is followed by StepFrames - 1 frames with
@@ -406,7 +406,7 @@ public sealed class GameHost : Microsoft.Xna.Framework.Game
             }
             else
             {
-                _session!.Step(pad_);
+                _session!.Step(padWord);
                 var events = _session.TakeSoundEvents();
                 _audio?.Frame(events);
                 // Read after Step, since the step may change the flow and its StepFrames.
