@@ -12,7 +12,7 @@ public sealed class ContinuePicture
 {
     private readonly MenuPicture _continue;
     private readonly MenuPicture _gameOver;
-    private readonly ContinueCountdownFile _t;
+    private readonly ContinueCountdownFile _countdown;
     private readonly List<int> _target;       // the screen's 256-colour palette
     // Tile words of digit 0 and of the blank tile.
     private const int Digit = 0x3460;
@@ -22,7 +22,7 @@ public sealed class ContinuePicture
     {
         _continue = new MenuPicture(pack, "continue", new Dictionary<string, int> { ["bg1"] = -1 });
         _gameOver = new MenuPicture(pack, "gameover", new Dictionary<string, int> { ["bg1"] = -1 });
-        _t = pack.ContinueCountdown();
+        _countdown = pack.ContinueCountdown();
         _target = pack.ReadJson<PaletteFile>(pack.Screen("continue").Palette).Raw;
     }
 
@@ -42,13 +42,13 @@ public sealed class ContinuePicture
             Picture.Put(1885, Digit + v.CreditDigit);
         }
         // The palette faded by the current factor.
-        var baseP = new int[256];
+        var palette = new int[256];
         // _target must hold at least 256 entries.
-        for (int i = 0; i < 256; i++) baseP[i] = Fade(_target[i], v.FadeFactor);
+        for (int i = 0; i < 256; i++) palette[i] = Fade(_target[i], v.FadeFactor);
         // The ring row, when shown, replaces palette entries 16..31.
         if (v.RingRow >= 0)
-            for (int c = 0; c < 16; c++) baseP[16 + c] = _t.RingRows[v.RingRow][c];
-        Picture.Compose(v.Sprites, null, v.Brightness, baseP);
+            for (int c = 0; c < 16; c++) palette[16 + c] = _countdown.RingRows[v.RingRow][c];
+        Picture.Compose(v.Sprites, null, v.Brightness, palette);
     }
 
     private void Score(int word, uint bcd)
