@@ -9,7 +9,7 @@ namespace Synolor.Game;
 /// into a CPU plane of colour texels.</summary>
 public sealed class HudLayer {
   /// <summary>The plane's width in pixels and the glyph table's row length (32 glyphs of 8 px).</summary>
-  public const int Width = 256, Lines = 32;
+  public const int Width = 256, Columns = 32;
   /// <summary>How many glyph rows the plane holds.</summary>
   public const int Rows = 4;
 
@@ -40,15 +40,15 @@ public sealed class HudLayer {
       int index = cell & 1023, palette = (cell >> 10) & 7;
       bool flipX = (cell & (1 << 14)) != 0, flipY = (cell & (1 << 15)) != 0;
       // 32 cells per plane row: cell 33 lands at (8, 8).
-      int glyphX = n % Lines * 8, glyphY = n / Lines * 8;
-      int src = index % cellsPerRow * 8, srcY = index / cellsPerRow * 8;
+      int glyphX = n % Columns * 8, glyphY = n / Columns * 8;
+      int srcX = index % cellsPerRow * 8, srcY = index / cellsPerRow * 8;
       // Glyphs whose rows lie past the end of the sheet are skipped.
       if ((srcY + 8) * _fontWidth > _font.Length) continue;
       for (int sy = 0; sy < 8; sy++)
         for (int sx = 0; sx < 8; sx++) {
           // Two bits give four colours per palette; colour 0 is transparent, and colours needs
           // palette * 4 + 3 entries.
-          int pixel = _font[(srcY + (flipY ? 7 - sy : sy)) * _fontWidth + src + (flipX ? 7 - sx : sx)] & 3;
+          int pixel = _font[(srcY + (flipY ? 7 - sy : sy)) * _fontWidth + srcX + (flipX ? 7 - sx : sx)] & 3;
           if (pixel != 0) Texels[(glyphY + sy) * Width + glyphX + sx] = colours[palette * 4 + pixel];
         }
     }
