@@ -12,7 +12,7 @@ public static class FlowData
     public static TitleTables? Title(Pack pack)
     {
         // With no fly-in, the title palette is never read.
-        if (pack.TitleFlyIn() is not { } fx)
+        if (pack.TitleFlyIn() is not { } flyIn)
         {
             return null;
         }
@@ -21,8 +21,8 @@ public static class FlowData
         // The casts are unchecked, so out-of-range values wrap. Gold entries are an x and y offset
         // read as sbyte, then a ushort.
         return new TitleTables([.. title.Raw.Select(c => (ushort)c)],
-            [.. fx.Sparkles.Select(b => (byte)b)],
-            [.. fx.Gold.Select(x => new Synolor.Core.Objects.SpritePiece((sbyte)x[0], (sbyte)x[1], (ushort)x[2]))]);
+            [.. flyIn.Sparkles.Select(b => (byte)b)],
+            [.. flyIn.Gold.Select(x => new Synolor.Core.Objects.SpritePiece((sbyte)x[0], (sbyte)x[1], (ushort)x[2]))]);
     }
 
     /// <summary> The logo sequence's palette colours, or null when the pack has none. </summary>
