@@ -98,11 +98,11 @@ public sealed class StageSession
         // Each stage is built once per session; chapter advances and restarts reuse the cached
         // data.
         if (_stages.TryGetValue(name, out var cached)) return cached;
-        var spf = Pack.Stage(name);
-        var side = Pack.SideScroll(name, spf);
+        var stageFile = Pack.Stage(name);
+        var side = Pack.SideScroll(name, stageFile);
         // The throw binds only to the non-side branch, so side-view stages keep a null scroll file
         // and the Scroll property returns null for them.
-        var scroll = side is not null ? null : Pack.Scroll(name, spf)
+        var scroll = side is not null ? null : Pack.Scroll(name, stageFile)
             ?? throw new InvalidDataException($"Stage {name} has no scroll data (scroll.json).");
         var setup = side is not null
             ? new ScrollSetup(side.Layers[0].StartSpeed, side.Layers[0].SpeedAfterTrigger,
@@ -118,11 +118,11 @@ public sealed class StageSession
                 scroll.Ramps.Select(r => new SpeedRamp(r.Target, r.Step)).ToList(), scroll.Brightness, scroll.FadeStepsPerLevel, false,
                 scroll.Layers[1].StartSpeed, TriggerOnBg1: scroll.TriggerLayer == "bg1",
                 HorizontalRange: scroll.HorizontalRange, HorizontalBase: scroll.HorizontalBase);
-        var ground = Pack.Ground(name, spf);
+        var ground = Pack.Ground(name, stageFile);
         _stages[name] = new StageData
         {
-            Name = name, Stage = spf, Scroll = scroll!, Side = side, Layers = spf.Layers.Select(l => Pack.Layer(name, l)).ToArray(), Setup = setup,
-            Records = Pack.ReadJson<ScriptFile>($"stages/{name}/{spf.Script}").Records.Select(r => new ScriptRecord(r.Position, r.LevelFlags, r.Kind == "command", r.Type, r.Argument)).ToList(),
+            Name = name, Stage = stageFile, Scroll = scroll!, Side = side, Layers = stageFile.Layers.Select(l => Pack.Layer(name, l)).ToArray(), Setup = setup,
+            Records = Pack.ReadJson<ScriptFile>($"stages/{name}/{stageFile.Script}").Records.Select(r => new ScriptRecord(r.Position, r.LevelFlags, r.Kind == "command", r.Type, r.Argument)).ToList(),
             Ground = ground?.Tiles.Select(b => (byte)b).ToArray(),
             GroundLoads = ground?.Loads?.ToDictionary(l => l.Argument, l => (l.FirstTile, l.Tiles.Select(b => (byte)b).ToArray())),
         };
@@ -368,7 +368,7 @@ public sealed class StageSession
 
     public void Step(Pad pad = 0)
     {
-        var was = _flow.InPlay;
+        var wasInPlay = _flow.InPlay;
         _flow.Step(pad);
         _soundSteps++;
         // Every event is kept, and the last sheet load is remembered.
@@ -377,7 +377,7 @@ public sealed class StageSession
             _soundEvents.Add(e);
             if (e.Kind is SoundEventKind.Load or SoundEventKind.LoadDeferred) _lastSoundLoad = e;
         }
-        if (!was) return;
+        if (!wasInPlay) return;
         // This checks the state from before the step, so lives are refilled and side frames kept
         // only for steps that began in play. Demo runs keep their own lives.
         if (HoldLives && Run!.Ship.Lives < HeldLives && !Run.Ship.Demo)
