@@ -403,7 +403,7 @@ public sealed class StageSession
     }
 
     private readonly List<(StageFrameView Layers, SideViewFrame Side)> _sideHistory = [];
-    private int LayerLag => Run!.Water is null ? 2 : 3;
+    private int LayerLag => Run!.Water is null ? SideLayerLag : 3;
     private int ViewLag => Run!.Water is null ? SideViewLag : FloodedLag;
 
     /// <summary>Step lags of the side view's layers and pictures, and the longest
@@ -446,7 +446,7 @@ public sealed class StageSession
             // The layers at the view lag, the side view at the layer lag, Mode 7 one step back.
             var (layers, _) = HistoryAt(ViewLag);
             // Without water both the view lag and the layer lag are 2; flooded, both are 3.
-            return layers with { Side = WithNewestStars(HistoryAt(LayerLag).Side) with { Mode7 = HistoryAt(1).Side.Mode7 } };
+            return layers with { Side = WithNewestStars(HistoryAt(LayerLag).Side) with { Mode7 = HistoryAt(SideMode7Lag).Side.Mode7 } };
         }
         var (h1, v) = Run!.ShownHorizontalScrolls;
         return StageFrameView.From(Run, h1, h1, v, Run.ShownSprites, Run.StreamedShipFrame, Run.ShownGlowColour, Run.EnemyTileFrame);
