@@ -139,7 +139,7 @@ public sealed class StageSession
         return new SpriteDefinitions(file.Definitions.ToDictionary(
             d => SpriteDefinitions.Key(d.Address),
             d => (IReadOnlyList<SpritePiece>)d.Pieces.Select(p => new SpritePiece((sbyte)p.Dy, (sbyte)p.Dx,
-                (ushort)((ushort)(p.Tile & 0xFF) | (((p.FlipY ? 0x80 : 0) | (p.FlipX ? 0x40 : 0) | (p.Priority << 4) | (p.Palette << 1) | (p.Tile >> 8)) << 8)))).ToList()));
+                (ushort)((p.Tile & 0xFF) | (((p.FlipY ? 0x80 : 0) | (p.FlipX ? 0x40 : 0) | (p.Priority << 4) | (p.Palette << 1) | (p.Tile >> 8)) << 8)))).ToList()));
     }
 
     /// <summary>The generated enemy movement sheet's data, or null when the
