@@ -56,24 +56,24 @@ public sealed class ViewMotion
             if (found.TryGetValue(key, out var seen) && seen is null) continue;
 
             var now = sprites[i];
-            OamEntry before2, before3;
+            OamEntry earlier;
             int over;
             // The previous frame is searched first. The older frame is only a fallback for a
             // sprite missing from it.
-            if (before is not null && before.TryGetValue(owner, out var slot)) { before2 = slot; over = 1; }
+            if (before is not null && before.TryGetValue(owner, out var slot)) { earlier = slot; over = 1; }
             else if (beforeTheBefore is not null && beforeTheBefore.TryGetValue(owner, out slot))
             {
-                before2 = slot; over = 2;
+                earlier = slot; over = 2;
             }
             else continue;
 
             // A sprite whose size changed is skipped and stays at zero, without cutting its owner.
-            if (before2.Large != now.Large) continue; // rebuilt into another shape.
+            if (earlier.Large != now.Large) continue; // rebuilt into another shape.
             // The difference is wrapped into -256..255 on a 512-wide axis, since + binds tighter
             // than &. For example, X 510 before and 2 now gives (508 + 256 & 511) - 256 = -4.
-            var dx = (before2.X - now.X + 256 & 511) - 256;
+            var dx = (earlier.X - now.X + 256 & 511) - 256;
             // Same wrap on a 256-high axis, giving -128..127.
-            var dy = (before2.Y - now.Y + 128 & 255) - 128;
+            var dy = (earlier.Y - now.Y + 128 & 255) - 128;
 
             // A sprite found only in the frame before the previous moved over two steps.
             var offset = new Vector2(dx / (float)over, dy / (float)over);
@@ -303,14 +303,14 @@ public sealed class ViewMotion
         // Checking here spares projecting the line twice when nothing moves.
         if (d.IsZero) return default;
         var matrix = m.Matrix;
-        var (x0, y0) = P(matrix.A, matrix.B, matrix.C, matrix.D, m.CentreX, m.CentreY, m.ScrollX, m.ScrollY, line);
-        var (x1, y1) = P(matrix.A + d.A, matrix.B + d.B, matrix.C + d.C, matrix.D + d.D, m.CentreX + d.CentreX, m.CentreY + d.CentreY,
+        var (x0, y0) = Project(matrix.A, matrix.B, matrix.C, matrix.D, m.CentreX, m.CentreY, m.ScrollX, m.ScrollY, line);
+        var (x1, y1) = Project(matrix.A + d.A, matrix.B + d.B, matrix.C + d.C, matrix.D + d.D, m.CentreX + d.CentreX, m.CentreY + d.CentreY,
             m.ScrollX + d.ScrollX, m.ScrollY + d.ScrollY, line);
         // The shift is the point with the correction applied less the point without it.
         return (x1 - x0, y1 - y0);
     }
 
-    static (double X, double Y) P(double a, double b, double c, double d, double cx, double cy,
+    static (double X, double Y) Project(double a, double b, double c, double d, double cx, double cy,
         double sx, double sy, int line)
     {
         var x = sx - cx;
