@@ -195,9 +195,9 @@ public sealed class SideViewRenderer : IStageRenderer, IDisposable
                 // The wave's drift is indexed exactly as the wave row is, so each row moves with
                 // its own entry.
                 _scrollRows[line].X += band != null ? drift.Band.X
-                    : rows != null ? gv(drift.Wave, line == 0 ? 0 : 1 + (line - 1) % 32) : drift.Bg1.X;
+                    : rows != null ? DriftAt(drift.Wave, line == 0 ? 0 : 1 + (line - 1) % 32) : drift.Bg1.X;
                 _scrollRows[line].Y += band != null ? drift.Band.Y : drift.Bg1.Y;
-                if (stars != null && line >= 24) _scrollRows[line].Z += gv(drift.Stars, (line - 24) % stars.Count);
+                if (stars != null && line >= 24) _scrollRows[line].Z += DriftAt(drift.Stars, (line - 24) % stars.Count);
                 _extraRows[line] = six.Window is { } picture
                     ? new(picture[4 * line], picture[4 * line + 1], picture[4 * line + 2], picture[4 * line + 3])
                     : Vector4.Zero;
@@ -235,7 +235,7 @@ public sealed class SideViewRenderer : IStageRenderer, IDisposable
             _scrollRows[line] = new(hscroll + _scroll.MapXOffset - 0x200, vscroll + 1 + line, frameStar, use);
             _scrollRows[line].X += vband != null ? drift.Band.X : drift.Bg1.X;
             _scrollRows[line].Y += vband != null ? drift.Band.Y : drift.Bg1.Y;
-            if (frame.Stars != null && line >= _scroll.StarsFirstLine) _scrollRows[line].Z += gv(drift.Stars, (line - _scroll.StarsFirstLine) % _scroll.StarLines);
+            if (frame.Stars != null && line >= _scroll.StarsFirstLine) _scrollRows[line].Z += DriftAt(drift.Stars, (line - _scroll.StarsFirstLine) % _scroll.StarLines);
             if (mode7Here)
             {
                 var m = mode7.Matrix;
@@ -278,7 +278,7 @@ public sealed class SideViewRenderer : IStageRenderer, IDisposable
         {
             for (int i = 0; i < 32; i++)
                 // Bit 13 marks an offset column; the low ten bits are its offset.
-                _columnTexels[i] = new((offsets[i] & 0x2000) != 0 ? 1 : 0, (offsets[i] & 0x03FF) + gv(drift.Columns, i), 0, 0);
+                _columnTexels[i] = new((offsets[i] & 0x2000) != 0 ? 1 : 0, (offsets[i] & 0x03FF) + DriftAt(drift.Columns, i), 0, 0);
             _columns.Set(_columnTexels);
         }
 
@@ -526,5 +526,5 @@ public sealed class SideViewRenderer : IStageRenderer, IDisposable
     /// This gives 0 for a null table or an index outside it, so drift tables may be absent or
     /// short.
     /// </summary>
-    internal static float gv(float[] table, int i) => table != null && i >= 0 && i < table.Length ? table[i] : 0f;
+    internal static float DriftAt(float[] table, int i) => table != null && i >= 0 && i < table.Length ? table[i] : 0f;
 }

@@ -160,9 +160,9 @@ public sealed class StageRenderer : IStageRenderer
             bool top = line < _scroll.Bg1GroundHScrollLine;
             // Horizontal: BG1 takes the top scroll above the ground line, the ground scroll below;
             // the boss's wave gives each 8-line band its own, the flat band the top scroll.
-            float x1 = wave is { Count: > 0 } ? wave[line / WaveBand % wave.Count] + SideViewRenderer.gv(o.Wave, line / WaveBand % wave.Count)
+            float x1 = wave is { Count: > 0 } ? wave[line / WaveBand % wave.Count] + SideViewRenderer.DriftAt(o.Wave, line / WaveBand % wave.Count)
                 : view.Bg1Flat || top ? view.Bg1HScrollTop + o.Bg1TopX : view.Bg1HScrollGround + o.Bg1.X;
-            float x2 = view.Bg2HLines is { } h && line < h.Count ? (short)h[line] + SideViewRenderer.gv(o.Bg2HLines, line)
+            float x2 = view.Bg2HLines is { } h && line < h.Count ? (short)h[line] + SideViewRenderer.DriftAt(o.Bg2HLines, line)
                 : view.Bg2HScroll + o.Bg2.X;
             // From the strip's line down, BG2 starts at the strip's leading column and tile.
             if (view.Bg2Strip is { } strip && line >= strip.Line) x2 = strip.Column * 8 + strip.Tile;
@@ -184,7 +184,7 @@ public sealed class StageRenderer : IStageRenderer
             for (int c = 0; c < Columns; c++)
             {
                 int i = c * vlines.Count / Columns;
-                _columnTexels[c] = new Vector4(1, vlines[i] + SideViewRenderer.gv(o.Bg1VLines, i), 0, 0);
+                _columnTexels[c] = new Vector4(1, vlines[i] + SideViewRenderer.DriftAt(o.Bg1VLines, i), 0, 0);
             }
             TextureUpload.Set(_columns, _columnTexels);
         }
