@@ -143,7 +143,7 @@ public sealed class FloodedViewRenderer : IStageRenderer
     public void Update(StageFrameView view, ViewMotion? motion = null)
     {
         // The result is never negative: Mod(-3, 32) is 29, where -3 % 32 would be -3.
-        int Mod(int id, int width) => ((id % width) + width) % width;
+        int Mod(int value, int modulus) => ((value % modulus) + modulus) % modulus;
         ViewMotion o = motion ?? ViewMotion.None;
         SideViewFrame side = view.Side ?? throw new InvalidOperationException("a side-view picture needs the frame view's Side");
         for (int line = 0; line < Lines; line++)
