@@ -350,7 +350,7 @@ public static class MenuShots
                 // This takes the latest line of the given kind at or before the current row's
                 // frame. Its field 2 holds 256 four-digit hex words, each written low byte first,
                 // so "3412" becomes 0x1234. The field needs at least 1,024 characters.
-                ushort[] last(string kind) => [.. Enumerable.Range(0, 256).Select(
+                ushort[] LatestWords(string kind) => [.. Enumerable.Range(0, 256).Select(
                     (int i) => (ushort)System.Convert.ToInt32(
                         lines.Last(
                             (string[] l) => l[0] == kind &&
@@ -362,8 +362,8 @@ public static class MenuShots
                             .Substring(4 * i, 2),
                         16))];
                 flow.EndingLogic.KeepColours(
-                    shown: last("c"),
-                    target: last("t"));
+                    shown: LatestWords("c"),
+                    target: LatestWords("t"));
                 kept = true;
             }
         }
