@@ -108,11 +108,11 @@ public sealed class MenuPicture
     public void Compose(IReadOnlyList<OamEntry> sprites, IReadOnlyDictionary<int, ushort>? colours,
         int brightness, IReadOnlyList<int>? baseColours = null, MenuMath? math = null)
     {
-        var baseColours2 = baseColours ?? _baseColours;
+        var paletteSource = baseColours ?? _baseColours;
         for (var i = 0; i < CgramCount; i++)
         {
             // Both palette sources must hold at least 256 colours.
-            _palette[i] = baseColours2[i];
+            _palette[i] = paletteSource[i];
         }
 
         if (colours != null)
@@ -155,14 +155,14 @@ public sealed class MenuPicture
             }
         }
 
-        var sprites1 = (Screen.MainLayers & MainObjects) != 0;
+        var spritesOnMain = (Screen.MainLayers & MainObjects) != 0;
         for (var i = 0; i < Width * Height; i++)
         {
             var colour = _bgColour[i];
             var spriteTop = false;
             // Lower rank wins. Sprite priorities 0 to 3 rank 9, 7, 4 and 1. Other layers rank 0
             // high and 8 low, bg1 ranks 2 and 5, bg2 ranks 3 and 6, and the backdrop ranks 10.
-            if (sprites1 && _objIndex[i] != 0 && ObjRank[_objPriority[i]] < _bgRank[i])
+            if (spritesOnMain && _objIndex[i] != 0 && ObjRank[_objPriority[i]] < _bgRank[i])
             {
                 colour = _objIndex[i];
                 spriteTop = true;
