@@ -187,9 +187,9 @@ public sealed class MenuPicture
             var sub = _subIndex[i] != 0 ? _palette[_subIndex[i]] : math.Fixed(row);
             // Red, green and blue sit in bits 0-4, 5-9 and 10-14; for example, 20 plus 15 gives
             // 31, not 35.
-            Texels[i] = Out((int)Math.Min(31, (main & 31) + (sub & 31))
-                            | (int)Math.Min(31, ((main >> 5) & 31) + ((sub >> 5) & 31)) << 5
-                            | (int)Math.Min(31, ((main >> 10) & 31) + ((sub >> 10) & 31)) << 10);
+            Texels[i] = Out(Math.Min(31, (main & 31) + (sub & 31))
+                            | Math.Min(31, ((main >> 5) & 31) + ((sub >> 5) & 31)) << 5
+                            | Math.Min(31, ((main >> 10) & 31) + ((sub >> 10) & 31)) << 10);
         }
     }
 
