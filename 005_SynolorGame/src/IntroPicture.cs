@@ -121,14 +121,14 @@ public sealed class IntroPicture(
             : s.Screen.Layers.First(l => l.Name == $"bg1-{EarthMaps[v.Bg1Map]:X4}");
         // The copy lets the text and the patches change this frame without altering the cached
         // layer.
-        var bg1H = bg1.Entries.ToArray();
+        var bg1Entries = bg1.Entries.ToArray();
         foreach (var (w, entry) in v.Text)
-            if (w - bg1.MapWord is var i && i >= 0 && i < bg1H.Length)
-                bg1H[i] = entry;
+            if (w - bg1.MapWord is var i && i >= 0 && i < bg1Entries.Length)
+                bg1Entries[i] = entry;
         patches ??= pack.Ending().ShipPatches;
         foreach (var p in (int[])[v.ShipPatch.Item1, v.ShipPatch.Item2])
             if (p >= 0 && s.Mode7) foreach (var e in patches[p])
-                bg1H[e[0]] = e[1];
+                bg1Entries[e[0]] = e[1];
         Paint(new Frame(
             v.Scene,
             v.Palette,
@@ -142,7 +142,7 @@ public sealed class IntroPicture(
             v.Matrix,
             v.CentreX,
             v.CentreY,
-            bg1H,
+            bg1Entries,
             v.Sprites,
             v.Brightness));
     }
@@ -158,9 +158,9 @@ public sealed class IntroPicture(
         var pal = v.Palette;
         /// Master brightness: 15 is full, each channel carried down by the level.
         var scale = Math.Clamp(v.Brightness, 0, 15) / 15f;
-        Color Out(int cy)
+        Color Out(int colour)
         {
-            var c = StageRenderer.Bgr555(cy);
+            var c = StageRenderer.Bgr555(colour);
             return new((int)(c.R * scale), (int)(c.G * scale), (int)(c.B * scale));
         }
         var bg1 = v.Bg1 ?? s.Bg1?.Entries.ToArray();
@@ -190,7 +190,7 @@ public sealed class IntroPicture(
                 if ((layers & 2) != 0 && !s.Mode7 && s.Bg2 != null)
                     (b2, b2r) = BgPixel(s, s.Bg2, s.Bg2.Entries,
                         x + v.Bg2H, y + 1 + v.Bg2V, 4, 10);
-                var (o, ox) = (objIndex[i] != 0
+                var (o, oRank) = (objIndex[i] != 0
                     ? (objIndex[i], objRank[i]) : (0, Backdrop));
                 /// The lowest rank among the selected opaque layers wins:
                 /// bit 1 selects bg1, bit 2 bg2 and bit 16 the OBJ layer.
@@ -208,20 +208,20 @@ public sealed class IntroPicture(
                     // and 3 a sprite. Example: bg2 colour 37 gives 549.
                     return kind << 8 | best;
                 }
-                var (front, frontK) = (Front(v.Main, b1, b1r, b2, b2r, o, ox) & 255,
-                    Front(v.Main, b1, b1r, b2, b2r, o, ox) >> 8);
-                var (under, underK) = (Front(v.Sub, b1, b1r, b2, b2r, o, ox) & 255,
-                    Front(v.Sub, b1, b1r, b2, b2r, o, ox) >> 8);
+                var (front, frontK) = (Front(v.Main, b1, b1r, b2, b2r, o, oRank) & 255,
+                    Front(v.Main, b1, b1r, b2, b2r, o, oRank) >> 8);
+                var (under, underK) = (Front(v.Sub, b1, b1r, b2, b2r, o, oRank) & 255,
+                    Front(v.Sub, b1, b1r, b2, b2r, o, oRank) >> 8);
                 var main = pal[front];
                 /// Colour maths applies by the main layer's kind: bits 1 and 2
                 /// for bg1 and bg2, 16 for sprites in palettes 192 and up,
                 /// 32 for the backdrop.
-                var g = (v.Math & Backdrop) != 0 && front >= 192;
+                var spriteMaths = (v.Math & Backdrop) != 0 && front >= 192;
                 var selected = frontK switch
                 {
                     1 => (v.Math & 1) != 0,
                     2 => (v.Math & 2) != 0,
-                    3 => g,
+                    3 => spriteMaths,
                     _ => (v.Math & 32) != 0
                 };
                 if (!selected)
@@ -265,14 +265,14 @@ public sealed class IntroPicture(
         var raw = entries[my / 8 * layer.Columns + mx / 8];
         // Entry bits 0 to 9 are the tile, bits 10 to 12 the sub-palette, bit 13 the priority, and
         // bits 14 and 15 the flips.
-        var (tile, bits) = (raw & 1023, raw >> 10 & 7);
+        var (tile, palette) = (raw & 1023, raw >> 10 & 7);
         var xx = (raw & 16384) != 0 ? 7 - mx % 8 : mx % 8;
         var yy = (raw & 32768) != 0 ? 7 - my % 8 : my % 8;
         var pix = TilePixel(scene.Sheets[layer.Chr], tile + layer.TileOffset, xx, yy);
         /// Colour 0 is transparent: the pixel falls through at the
         /// backdrop's rank.
         return pix == 0 ? (0, Backdrop)
-            : (bits * Backdrop + pix, (raw & 8192) != 0 ? highRank : lowRank);
+            : (palette * Backdrop + pix, (raw & 8192) != 0 ? highRank : lowRank);
     }
 
     /// <summary>
@@ -374,9 +374,9 @@ public sealed class IntroPicture(
 
     static int TilePixel(PngImage chr, int tile, int x, int y)
     {
-        var per = chr.Width / 8;
-        var px = tile % per * 8 + x;
-        var py = tile / per * 8 + y;
+        var tileColumns = chr.Width / 8;
+        var px = tile % tileColumns * 8 + x;
+        var py = tile / tileColumns * 8 + y;
         // Rows past the sheet's height read as transparent.
         return py < chr.Height ? chr.Indices[py * chr.Width + px] : 0;
     }
