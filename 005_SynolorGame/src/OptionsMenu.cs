@@ -27,8 +27,7 @@ public static class OptionsMenu
     /// each section set off by a blank and headed by its faint heading, one
     /// blank, the description, one blank, then the key prompt. The selection
     /// counts ITEM rows only: headings and blanks never take it, so an index
-    /// from Move or the XML menu refers to the same item as it always did
-    /// (00415).
+    /// from Move or the XML menu refers to the same item as it always did.
     /// </summary>
     public static readonly IReadOnlyList<MenuSection> Sections =
     [
@@ -118,7 +117,7 @@ public static class OptionsMenu
     /// <summary>
     /// One row of the screen with its current value. Controls and Close carry no
     /// setting. This one-line form stays for the XML menu and its QA
-    /// observer, which read single-row lines (00029, 00244).
+    /// observer, which read single-row lines.
     /// </summary>
     public static string Line(MenuItemId id, Settings s, MenuContext c) => id switch
     {
@@ -145,7 +144,7 @@ public static class OptionsMenu
     /// headings, blanks, an unselected item, the selected one with its "  > "
     /// marker, then the fixed-height description block and the key prompt. Pure,
     /// so the arrangement is testable without drawing anything; a host that has
-    /// audio or a pad asks through the context to match what it offers (00244).
+    /// audio or a pad asks through the context to match what it offers.
     /// </summary>
     public static IReadOnlyList<MenuRow> Rows(Settings s, MenuContext c, int selected)
     {
