@@ -95,7 +95,7 @@ public static class OptionsMenu
     public static Settings Change(MenuItemId id, Settings s, int step) => id switch
     {
         MenuItemId.Fullscreen => s with { Fullscreen = !s.Fullscreen },
-        MenuItemId.WindowScale => s with { WindowScale = Math.Clamp(s.WindowScale + step, 1, 8) },
+        MenuItemId.WindowScale => s with { WindowScale = Math.Clamp(s.WindowScale + step, Settings.MinScale, Settings.MaxScale) },
         MenuItemId.IntegerScale => s with { IntegerScale = !s.IntegerScale },
         MenuItemId.Vsync => s with { Vsync = !s.Vsync },
         MenuItemId.SmoothBend => s with { SmoothBend = !s.SmoothBend },
