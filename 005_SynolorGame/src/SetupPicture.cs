@@ -40,26 +40,26 @@ public sealed class SetupPicture
   {
     // Clears the previous frame's tiles.
     _picture.ResetMaps();
-    List<string> list = Table("setupLines");
+    List<string> lines = Table("setupLines");
     for (int i = 0; i < 9; i++)
     {
-      Text(list[i], 15360);
+      Text(lines[i], 15360);
       if (i >= 4 && i < 8)
       {
         Text(Table(ValueTables[i - 4])[v.Values[i]], 15360);
       }
     }
-    if (v.Cursor < list.Count)
+    if (v.Cursor < lines.Count)
     {
       // Runs after the loop so the cursor row overwrites its normal-text tiles.
-      Text(list[v.Cursor], 8192);
+      Text(lines[v.Cursor], 8192);
       int num = v.Cursor;
       if (num >= 4 && num < 8)
       {
         Text(Table(ValueTables[v.Cursor - 4])[v.Values[v.Cursor]], 8192);
       }
       // The block tile goes on the first tile word of the cursor line.
-      _picture.Put(_texts.Records[list[v.Cursor]][0].Word, 8229);
+      _picture.Put(_texts.Records[lines[v.Cursor]][0].Word, 8229);
     }
     // Buttons: one set of tiles per row, picked by the row's current value.
     List<List<int>> entries = _texts.Tables.First((TextTableInfo t) => t.Name == "setupButtonPictures").Entries;
@@ -75,15 +75,15 @@ public sealed class SetupPicture
 
   private void Text(string key, int textBase)
   {
-    foreach (TextRunInfo tr in _texts.Records[key])
+    foreach (TextRunInfo run in _texts.Records[key])
     {
-      for (int i = 0; i < tr.Entries.Count; i++)
+      for (int i = 0; i < run.Entries.Count; i++)
       {
         // Entries of 65536 or more are absolute tiles with the flag bit dropped (65601 → 65);
         // smaller ones take the base, so 65 with 15360 gives 15425.
-        _picture.Put(tr.Word + i, tr.Entries[i] >= 65536
-          ? tr.Entries[i] & 65535
-          : tr.Entries[i] | textBase);
+        _picture.Put(run.Word + i, run.Entries[i] >= 65536
+          ? run.Entries[i] & 65535
+          : run.Entries[i] | textBase);
       }
     }
   }
