@@ -53,8 +53,7 @@ public sealed class SetupPicture
     {
       // Runs after the loop so the cursor row overwrites its normal-text tiles.
       Text(lines[v.Cursor], 8192);
-      int num = v.Cursor;
-      if (num >= 4 && num < 8)
+      if (v.Cursor >= 4 && v.Cursor < 8)
       {
         Text(Table(ValueTables[v.Cursor - 4])[v.Values[v.Cursor]], 8192);
       }
