@@ -64,10 +64,10 @@ public sealed class FramePacer
 
         // A change of mode clears both accumulators, so time left over from one mode makes no
         // steps in the other.
-        int lock_ = Enabled & vsync ? LockFor(RefreshSeconds) : 0;
-        if (lock_ != RefreshesPerStep)
+        int refreshesWanted = Enabled & vsync ? LockFor(RefreshSeconds) : 0;
+        if (refreshesWanted != RefreshesPerStep)
         {
-            RefreshesPerStep = lock_;
+            RefreshesPerStep = refreshesWanted;
             _free = 0;
             _halfSteps = 0;
         }
