@@ -9,7 +9,7 @@ namespace Synolor.Game;
 public sealed class WeaponSelectPicture
 {
     readonly MenuPicture _picture;
-    readonly WeaponSelectionFile _t;
+    readonly WeaponSelectionFile _file;
     public WeaponSelectPicture(Pack pack)
     {
         _picture = new MenuPicture(pack, "weapon",
@@ -17,14 +17,14 @@ public sealed class WeaponSelectPicture
             {
                 ["bg1"] = -1
             });
-        _t = pack.WeaponSelection();
+        _file = pack.WeaponSelection();
     }
     public MenuPicture Picture => _picture;
     /// <summary>Paint one state of it.</summary>
     public void Paint(WeaponSelectView v)
     {
         _picture.ResetMaps();
-        var options = _t.Options[v.PanelStage];
+        var options = _file.Options[v.PanelStage];
         for (int row = 0; row < options.Count; row++)
         for (int col = 0; col < options[row].Count; col++)
         {
@@ -32,11 +32,11 @@ public sealed class WeaponSelectPicture
             // overlap the next row.
             int panel = 4 * row + col;
             // Index bit 1 is lit, bit 0 a non-first column: a lit column-2 panel uses Highs[3].
-            int high  = _t.Highs[(v.Lit[panel] ? 2 : 0) | (col == 0 ? 0 : 1)];
-            int pic   = _t.Pictures[options[row][col]];
+            int high  = _file.Highs[(v.Lit[panel] ? 2 : 0) | (col == 0 ? 0 : 1)];
+            int pic   = _file.Pictures[options[row][col]];
             // Map rows are 32 words, so tile 5 of the block lands at offset 33.
             for (int i = 0; i < 16; i++ /* 4x4 tiles */)
-                _picture.Put(_t.Places[panel] + i / 4 * 32 + i % 4, (high << 8) | ((pic + i) & 255));
+                _picture.Put(_file.Places[panel] + i / 4 * 32 + i % 4, (high << 8) | ((pic + i) & 255));
         }
 
         for (int slot = 0; slot < v.Names.Count; slot++)
@@ -46,35 +46,35 @@ public sealed class WeaponSelectPicture
                 continue;
             // Slots sit 96 words, three map rows, apart.
             int position = 22726 + 96 * slot;
-            var small = _t.SmallPictures[kind][v.Confirmed[slot] ? 1 : 0];
+            var small = _file.SmallPictures[kind][v.Confirmed[slot] ? 1 : 0];
             for (int i = 0; i < 6; i++)                 // a karakter
                 _picture.Put(position + i / 3 * 32 + i % 3, small.Count == 6 ? small[i] : 0);
             for (int i = 0; i < 16; i++)
-                _picture.Put(position + 5 + i, _t.Names[kind][i] | 8192);
+                _picture.Put(position + 5 + i, _file.Names[kind][i] | 8192);
         }
 
-        for (int i = 0; i < _t.StageCharacters.Count; i++)
-            _picture.Put(_t.StageWord + i, _t.StageCharacters[i] | 8192);
-        _picture.Put(_t.StageWord + 6, v.Stage + 2); // stage sign with its offset
+        for (int i = 0; i < _file.StageCharacters.Count; i++)
+            _picture.Put(_file.StageWord + i, _file.StageCharacters[i] | 8192);
+        _picture.Put(_file.StageWord + 6, v.Stage + 2); // stage sign with its offset
 
 
 
         if (v.Preview >= 0)
         {
-            var p = _t.Previews[_t.PreviewTypes[v.Preview]];
+            var p = _file.Previews[_file.PreviewTypes[v.Preview]];
             for (int i = 0; i < p.Count; i++)
-                _picture.Put(_t.PreviewWord + i / 8 * 32 + i % 8, p[i]);
+                _picture.Put(_file.PreviewWord + i / 8 * 32 + i % 8, p[i]);
         }
 
         if (v.Label >= 0)
-            foreach (var e in _t.Labels[v.Label]) // (address, value)
-                _picture.Put(_t.LabelWord + e[0], e[1]);
+            foreach (var e in _file.Labels[v.Label]) // (address, value)
+                _picture.Put(_file.LabelWord + e[0], e[1]);
 
 
 
         int bandTop = (v.Band >= 0) ? 120 + 32 * v.Band : -1;
         _picture.Compose(v.Sprites, v.Colours, v.Brightness, null,
-            new MenuMath(_t.Window, 112,
+            new MenuMath(_file.Window, 112,
                 y => bandTop >= 0 && y >= bandTop && y < bandTop + 31 ? 7399 : 0));
     }
 }
