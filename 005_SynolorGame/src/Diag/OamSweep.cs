@@ -136,14 +136,14 @@ internal sealed class OamSweep
         if (dumpAt == frame || (watched is int wd && frame >= listFrom && watchedShown < 40 &&
             theirsList.Count(q => q.Word == wd) != mineList.Count(q => q.Word == wd)))
         {
-            var capSetD = theirsList.ToList();
-            var portSetD = mineList.ToList();
+            var onlyCapture = theirsList.ToList();
+            var onlyPort = mineList.ToList();
             // Each capture sprite removes at most one equal port sprite, so duplicates are matched
             // count for count.
-            foreach (var s in theirsList) if (portSetD.Remove(s)) capSetD.Remove(s);
+            foreach (var s in theirsList) if (onlyPort.Remove(s)) onlyCapture.Remove(s);
             Console.WriteLine($"dump {frame}: capture {theirsList.Count}, port {mineList.Count}; " +
-                $"only the capture: {string.Join(" ", capSetD.Select(q => $"{q.X},{q.Y},{q.Word:X4}"))}; " +
-                $"only the port: {string.Join(" ", portSetD.Select(q => $"{q.X},{q.Y},{q.Word:X4}"))}; {note()}");
+                $"only the capture: {string.Join(" ", onlyCapture.Select(q => $"{q.X},{q.Y},{q.Word:X4}"))}; " +
+                $"only the port: {string.Join(" ", onlyPort.Select(q => $"{q.X},{q.Y},{q.Word:X4}"))}; {note()}");
         }
         var tCounts = theirsList.GroupBy(s => s.Word).ToDictionary(g => g.Key, g => g.Count());
         var mCounts = mineList.GroupBy(s => s.Word).ToDictionary(g => g.Key, g => g.Count());
@@ -163,8 +163,8 @@ internal sealed class OamSweep
         {
             // Kinds are linked to a word only in frames where the capture shows more of that word
             // than the port.
-            int short_ = count - mCounts.GetValueOrDefault(word);
-            if (short_ <= 0) continue;
+            int shortfall = count - mCounts.GetValueOrDefault(word);
+            if (shortfall <= 0) continue;
             if (!with.TryGetValue(word, out var map)) with[word] = map = new();
             foreach (int kind in kinds) map[kind] = map.GetValueOrDefault(kind) + 1;
         }
@@ -183,7 +183,7 @@ internal sealed class OamSweep
             if (m == 0) continue;
             var t = theirsList.Where(s => s.Word == word).ToList();
             var my = mineList.Where(s => s.Word == word).ToList();
-            int sx = 0;
+            int exactCount = 0;
             // Exact matches are taken before near ones so that a near pair cannot use up a sprite
             // that has an exact partner. Walking backwards keeps RemoveAt from shifting entries
             // that have not been visited yet.
@@ -191,28 +191,28 @@ internal sealed class OamSweep
             {
                 int at = my.FindIndex(q => q.X == t[a].X && q.Y == t[a].Y);
                 if (at < 0) continue;
-                sx++;
+                exactCount++;
                 my.RemoveAt(at);
                 t.RemoveAt(a);
             }
             // The near count starts from the exact count, so it includes the exact matches.
-            int sy = sx;
+            int nearCount = exactCount;
             for (int a = t.Count - 1; a >= 0; a--)
             {
                 // Distances wrap at 512 in X and 256 in Y. For example, X 510 against X 2 is 4
                 // pixels apart.
                 int at = my.FindIndex(q => WrapDistance(q.X - t[a].X, 512) <= near && WrapDistance(q.Y - t[a].Y, 256) <= near);
                 if (at < 0) continue;
-                sy++;
+                nearCount++;
                 my.RemoveAt(at);
                 t.RemoveAt(a);
             }
             matchedTotal[word] = matchedTotal.GetValueOrDefault(word) + m;
-            exactTotal[word] = exactTotal.GetValueOrDefault(word) + Math.Min(sx, m);
-            nearTotal[word] = nearTotal.GetValueOrDefault(word) + Math.Min(sy, m);
-            if (sy < m)
+            exactTotal[word] = exactTotal.GetValueOrDefault(word) + Math.Min(exactCount, m);
+            nearTotal[word] = nearTotal.GetValueOrDefault(word) + Math.Min(nearCount, m);
+            if (nearCount < m)
             {
-                Tally(misplaced, word, m - sy, frame);
+                Tally(misplaced, word, m - nearCount, frame);
                 if (placeWatched is int f2 && f2 == word && placeShown++ < 40)
                     Console.WriteLine($"place {word:X4} at {frame}: capture {string.Join(" ", t.Select(q => $"{q.X},{q.Y}"))} " +
                         $"port {string.Join(" ", my.Select(q => $"{q.X},{q.Y}"))}; {note()}");
@@ -265,7 +265,7 @@ internal sealed class OamSweep
             .Take(60))
             Console.WriteLine($"  {word:X4} {c} {theirsTotal.GetValueOrDefault(word)}");
         Console.WriteLine($"placed (both show the word, exact place, within {near} px) per word, misplaced by 10 % or more:");
-        // nearTotal and matchedTotal always gain the same keys. A listed word has had sy < m in
+        // nearTotal and matchedTotal always gain the same keys. A listed word has had nearCount < m in
         // some frame, so it always has a misplaced entry.
         foreach (var (word, c) in matchedTotal
             .Where(p => p.Key is not (0 or 0xF0F0) && p.Value - nearTotal[p.Key] > Math.Max(8, p.Value / 10))
