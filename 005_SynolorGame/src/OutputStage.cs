@@ -73,9 +73,9 @@ public sealed class OutputStage
             {
                 // Mid/side: the side part is widened, then a room fed from the
                 // mid signal is mixed in behind the slightly lowered dry signal.
-                double wet = (l + r) * 0.5, side = (l - r) * 0.5 * 1.35;
-                l = wet + side;
-                r = wet - side;
+                double mid = (l + r) * 0.5, side = (l - r) * 0.5 * 1.35;
+                l = mid + side;
+                r = mid - side;
                 var room = (l + r) * 0.5;
                 var wetL = _roomL.Next(room);
                 var wetR = _roomR.Next(room);
