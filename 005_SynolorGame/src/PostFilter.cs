@@ -38,8 +38,7 @@ public sealed class PostFilter : IDisposable
     public PostFilter(GraphicsDevice device, string shaderPath, int width, int height)
     {
         _device = device;
-        var d = System.IO.File.ReadAllBytes(shaderPath);
-        _effect = new Effect(device, d);
+        _effect = new Effect(device, System.IO.File.ReadAllBytes(shaderPath));
         // Crt2.mgfxo must sit in the same folder as the main shader file.
         _crt2 = new Effect(device,
             System.IO.File.ReadAllBytes(System.IO.Path.Combine(
