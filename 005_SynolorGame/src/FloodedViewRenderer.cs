@@ -144,7 +144,7 @@ public sealed class FloodedViewRenderer : IStageRenderer
     {
         // The result is never negative: Mod(-3, 32) is 29, where -3 % 32 would be -3.
         int Mod(int value, int modulus) => ((value % modulus) + modulus) % modulus;
-        ViewMotion o = motion ?? ViewMotion.None;
+        ViewMotion drift = motion ?? ViewMotion.None;
         SideViewFrame side = view.Side ?? throw new InvalidOperationException("a side-view picture needs the frame view's Side");
         for (int line = 0; line < Lines; line++)
         {
@@ -161,13 +161,13 @@ public sealed class FloodedViewRenderer : IStageRenderer
             bool beneath = water.Ripple is not null && line >= water.WaterLine;
             ref float x = ref _rows[line].X;
             // Motion offsets are added after the wrap, so stored values can leave those ranges. A
-            // wave offset applies only when o.Wave has exactly two entries.
-            x += water.Bg1Wave is null ? o.Bg1.X : o.Wave is { Length: 2 } w2 ? w2[line & 1] : 0;
-            _rows[line].Y += o.Bg1.Y;
+            // wave offset applies only when drift.Wave has exactly two entries.
+            x += water.Bg1Wave is null ? drift.Bg1.X : drift.Wave is { Length: 2 } w2 ? w2[line & 1] : 0;
+            _rows[line].Y += drift.Bg1.Y;
             ref float z = ref _rows[line].Z;
             // Ripple offsets apply only below the water line and only when the table has exactly
             // 32 entries.
-            z += !beneath ? o.Bg2.X : o.Ripple is { Length: RippleTable } w3
+            z += !beneath ? drift.Bg2.X : drift.Ripple is { Length: RippleTable } w3
                 ? w3[Mod(line - water.WaterLine, RippleTable)] : 0;
         }
 
@@ -200,14 +200,14 @@ public sealed class FloodedViewRenderer : IStageRenderer
         }
 
         EffectParameterCollection parameters = _effect.Parameters;
-        parameters["Bg2V"].SetValue(Mod(side.Bg2VScroll + 1, ChrHeight) + o.Bg2.Y);
-        parameters["Bg3V"].SetValue(Mod(side.Water.Bg1V + 1, ChrHeight) + o.Bg3Y);
+        parameters["Bg2V"].SetValue(Mod(side.Bg2VScroll + 1, ChrHeight) + drift.Bg2.Y);
+        parameters["Bg3V"].SetValue(Mod(side.Water.Bg1V + 1, ChrHeight) + drift.Bg3Y);
 
         // Tile uploads: the CHR texture is the base plus each applied load, replayed from the first
         // when the loads list is new.
         ApplyTileLoads(view.TileLoads);
         _spriteGpu.Update(view.Sprites, view.ShipFrame, view.EnemyTileFrame, view.TileLoads);
-        _spriteGpu.Offsets = o.Sprites;
+        _spriteGpu.Offsets = drift.Sprites;
         // The palette is rebuilt when the override dictionary is a new instance or a different
         // glow colour arrives. A null glow keeps the last one.
         if (!ReferenceEquals(view.Colours, _colours) || (view.GlowColour is not null && view.GlowColour != _glow))

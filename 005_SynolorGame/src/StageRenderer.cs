@@ -145,7 +145,7 @@ public sealed class StageRenderer : IStageRenderer
     /// <summary> Sets this frame's state from a view of the stage. </summary>
     public void Update(StageFrameView view, ViewMotion? motion = null)
     {
-        ViewMotion o = motion ?? ViewMotion.None;
+        ViewMotion drift = motion ?? ViewMotion.None;
         List<int> curve1 = _scroll.Layers[0].Curve, curve2 = _scroll.Layers[1].Curve;
         IReadOnlyList<int>? wave = view.Boss3?.Wave;
         for (int line = 0; line < Lines; line++)
@@ -160,13 +160,13 @@ public sealed class StageRenderer : IStageRenderer
             bool top = line < _scroll.Bg1GroundHScrollLine;
             // Horizontal: BG1 takes the top scroll above the ground line, the ground scroll below;
             // the boss's wave gives each 8-line band its own, the flat band the top scroll.
-            float x1 = wave is { Count: > 0 } ? wave[line / WaveBand % wave.Count] + SideViewRenderer.DriftAt(o.Wave, line / WaveBand % wave.Count)
-                : view.Bg1Flat || top ? view.Bg1HScrollTop + o.Bg1TopX : view.Bg1HScrollGround + o.Bg1.X;
-            float x2 = view.Bg2HLines is { } h && line < h.Count ? (short)h[line] + SideViewRenderer.DriftAt(o.Bg2HLines, line)
-                : view.Bg2HScroll + o.Bg2.X;
+            float x1 = wave is { Count: > 0 } ? wave[line / WaveBand % wave.Count] + SideViewRenderer.DriftAt(drift.Wave, line / WaveBand % wave.Count)
+                : view.Bg1Flat || top ? view.Bg1HScrollTop + drift.Bg1TopX : view.Bg1HScrollGround + drift.Bg1.X;
+            float x2 = view.Bg2HLines is { } h && line < h.Count ? (short)h[line] + SideViewRenderer.DriftAt(drift.Bg2HLines, line)
+                : view.Bg2HScroll + drift.Bg2.X;
             // From the strip's line down, BG2 starts at the strip's leading column and tile.
             if (view.Bg2Strip is { } strip && line >= strip.Line) x2 = strip.Column * 8 + strip.Tile;
-            _rows[line] = new Vector4(x1, ((v1 + line) & 0x1FF) + o.Bg1.Y, x2, ((v2 + line) & 0x1FF) + o.Bg2.Y);
+            _rows[line] = new Vector4(x1, ((v1 + line) & 0x1FF) + drift.Bg1.Y, x2, ((v2 + line) & 0x1FF) + drift.Bg2.Y);
 
             // Flags: 1 BG1 drawn on the line (not among the death fade's hidden rows), 2 BG2 drawn
             // (not in its hidden lines, no bg2map load), 4 BG1 on the main screen.
@@ -184,7 +184,7 @@ public sealed class StageRenderer : IStageRenderer
             for (int c = 0; c < Columns; c++)
             {
                 int i = c * vlines.Count / Columns;
-                _columnTexels[c] = new Vector4(1, vlines[i] + SideViewRenderer.DriftAt(o.Bg1VLines, i), 0, 0);
+                _columnTexels[c] = new Vector4(1, vlines[i] + SideViewRenderer.DriftAt(drift.Bg1VLines, i), 0, 0);
             }
             TextureUpload.Set(_columns, _columnTexels);
         }
@@ -192,7 +192,7 @@ public sealed class StageRenderer : IStageRenderer
         UpdatePlanes(view);
         ApplyTileLoads(view.TileLoads);
         _spriteGpu.Update(view.Sprites, view.ShipFrame, view.EnemyTileFrame, view.TileLoads);
-        _spriteGpu.Offsets = o.Sprites;
+        _spriteGpu.Offsets = drift.Sprites;
         // The palette is rebuilt when the override dictionary is a new instance or a different
         // glow colour arrives. A null glow keeps the last one.
         if (!ReferenceEquals(view.Colours, _colours) || (view.GlowColour is not null && view.GlowColour != _glow))
