@@ -213,7 +213,7 @@ internal sealed class OamSweep
             if (nearCount < m)
             {
                 Tally(misplaced, word, m - nearCount, frame);
-                if (placeWatched is int f2 && f2 == word && placeShown++ < 40)
+                if (placeWatched is int placeWord && placeWord == word && placeShown++ < 40)
                     Console.WriteLine($"place {word:X4} at {frame}: capture {string.Join(" ", t.Select(q => $"{q.X},{q.Y}"))} " +
                         $"port {string.Join(" ", my.Select(q => $"{q.X},{q.Y}"))}; {note()}");
             }
