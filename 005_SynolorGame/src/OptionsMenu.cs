@@ -5,7 +5,7 @@ namespace Synolor.Game;
 /// <summary>
 /// The options screen as pointer-free text. The live behaviour is the game's; this
 /// only arranges Text lines and reports which one a key or a change belongs to.
-/// The layout is sectioned: each section draws a faint heading, and the @Description@
+/// The layout is sectioned: each section draws a faint heading, and the <see cref="MenuRowKind.Description"/>
 /// block under the selection always keeps two text lines, even for a one-line item,
 /// so the rows under it never move.
 /// </summary>

@@ -2,7 +2,7 @@
 namespace Synolor.Game;
 
 /// <summary>
-/// Display labels for @AudioFilter@, as the menu shows them.
+/// Display labels for <see cref="AudioFilter"/>, as the menu shows them.
 /// </summary>
 public static class AudioFilters
 {
