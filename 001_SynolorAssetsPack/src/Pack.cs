@@ -34,7 +34,7 @@ public sealed class Pack
         // Format is checked before version, so a file that is not a pack reports its format rather
         // than its version.
         if (manifest.Format != "synolor-pack") throw new InvalidDataException($"manifest.json format is '{manifest.Format}', expected 'synolor-pack'.");
-        if (manifest.Version != 1) throw new InvalidDataException($"Pack version {manifest.Version} is not supported (this build reads 1).");
+        if (manifest.Version != Manifest.CurrentVersion) throw new InvalidDataException($"Pack version {manifest.Version} is not supported (this build reads 1).");
         return new Pack(root, manifest);
     }
 

@@ -67,7 +67,7 @@ public sealed class PackWriter
         foreach (var file in _files)
             hashes[file] = Pack.Sha256(Path.Combine(_root, file.Replace('/', Path.DirectorySeparatorChar)));
         var manifest = new Manifest(
-            "synolor-pack", 1, generator, sourceRomSha1, Rom: false, hashes,
+            "synolor-pack", Manifest.CurrentVersion, generator, sourceRomSha1, Rom: false, hashes,
             _skipped.OrderBy(s => s.Item, StringComparer.Ordinal).ToList());
         // Written last and never added to the file list, so the manifest does not list itself.
         WriteManifest(manifest);
