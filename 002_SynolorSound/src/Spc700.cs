@@ -231,20 +231,20 @@ public sealed class Spc700
                 case 0x4:
                     if (!alt)
                     {
-                        { int _a = DpAddr(Fetch()); A = Alu(row, A, Rd(_a)); }
+                        A = Alu(row, A, Rd(DpAddr(Fetch())));
                         return cycles;
                     }
 
-                    { int _a = DpAddr(Fetch() + X); A = Alu(row, A, Rd(_a)); }
+                    A = Alu(row, A, Rd(DpAddr(Fetch() + X)));
                     return cycles;
                 case 0x5:
                     if (!alt)
                     {
-                        { int _a = Fetch16(); A = Alu(row, A, Rd(_a)); }
+                        A = Alu(row, A, Rd(Fetch16()));
                     }
                     else
                     {
-                        { int _a = Fetch16() + X; A = Alu(row, A, Rd(_a)); }
+                        A = Alu(row, A, Rd(Fetch16() + X));
                     }
                     return cycles;
                 case 0x6:
@@ -253,17 +253,17 @@ public sealed class Spc700
                         A = Alu(row, A, Rd(DpAddr(X))); return cycles;
                     }
 
-                    { int _a = Fetch16() + Y; A = Alu(row, A, Rd(_a)); }
+                    A = Alu(row, A, Rd(Fetch16() + Y));
                     return cycles;
                 case 0x7:
                     // [dp+X] indexes before reading the pointer; [dp]+Y indexes after.
                     if (!alt)
                     {
-                        { int _a = Rd16Dp(Fetch() + X); A = Alu(row, A, Rd(_a)); }
+                        A = Alu(row, A, Rd(Rd16Dp(Fetch() + X)));
                     }
                     else
                     {
-                        { int _a = Rd16Dp(Fetch()) + Y; A = Alu(row, A, Rd(_a)); }
+                        A = Alu(row, A, Rd(Rd16Dp(Fetch()) + Y));
                     }
                     return cycles;
                 case 0x8:
@@ -413,11 +413,11 @@ public sealed class Spc700
             case 0x0A: if (MemBit(out _, out _) != 0) { Psw |= C; } return cycles;
             // $2A and $6A use the bit inverted; C changes only where the result can differ from
             // it.
-            case 0x2A: { var bit = MemBit(out _, out _); if (bit == 0) { Psw |= C; } } return cycles;
+            case 0x2A: if (MemBit(out _, out _) == 0) { Psw |= C; } return cycles;
             case 0x4A: if (MemBit(out _, out _) == 0) { Psw &= ~C; } return cycles;
             case 0x6A: if (MemBit(out _, out _) != 0) { Psw &= ~C; } return cycles;
             case 0x8A: if (MemBit(out _, out _) != 0) { Psw ^= C; } return cycles;
-            case 0xAA: { var bit = MemBit(out _, out _); SetC(bit != 0); } return cycles;
+            case 0xAA: SetC(MemBit(out _, out _) != 0); return cycles;
             case 0xCA: // mov1 with the bit read from the carry
             {
                 // Only the chosen bit changes; the rest of the byte is written back as read.
@@ -499,8 +499,7 @@ public sealed class Spc700
             // mov dp,dp: source first, then destination.
             case 0xFA:
                 { int _v = Rd(DpAddr(Fetch()));
-                    int _a = DpAddr(Fetch());
-                    Wr(_a, _v); }
+                    Wr(DpAddr(Fetch()), _v); }
                 return cycles;
 
             // Shifts, rotates, decrements and increments on the direct page and dp+X.
@@ -834,8 +833,7 @@ public sealed class Spc700
 
             // jmp abs
             case 0x5F:
-                int na = Fetch16();
-                Pc = na; return cycles;
+                Pc = Fetch16(); return cycles;
 
             // bra rel
             case 0x2F:
