@@ -498,65 +498,65 @@ public sealed class Spc700
 
             // mov dp,dp: source first, then destination.
             case 0xFA:
-                { int _v = Rd(DpAddr(Fetch()));
-                    Wr(DpAddr(Fetch()), _v); }
+                { int value = Rd(DpAddr(Fetch()));
+                    Wr(DpAddr(Fetch()), value); }
                 return cycles;
 
             // Shifts, rotates, decrements and increments on the direct page and dp+X.
             case 0x0B:
-                { int _a = DpAddr(Fetch());
-                    Wr(_a, Asl(Rd(_a))); }
+                { int address = DpAddr(Fetch());
+                    Wr(address, Asl(Rd(address))); }
                 return cycles;
             case 0x1B:
-                { int _a = DpAddr(Fetch() + X);
-                    Wr(_a, Asl(Rd(_a))); }
+                { int address = DpAddr(Fetch() + X);
+                    Wr(address, Asl(Rd(address))); }
                 return cycles;
             case 0x2B:
-                { int _a = DpAddr(Fetch());
-                    Wr(_a, Rol(Rd(_a))); }
+                { int address = DpAddr(Fetch());
+                    Wr(address, Rol(Rd(address))); }
                 return cycles;
             case 0x3B:
-                { int _a = DpAddr(Fetch() + X);
-                    Wr(_a, Rol(Rd(_a))); }
+                { int address = DpAddr(Fetch() + X);
+                    Wr(address, Rol(Rd(address))); }
                 return cycles;
             case 0x4B:
-                { int _a = DpAddr(Fetch());
-                    Wr(_a, Lsr(Rd(_a))); }
+                { int address = DpAddr(Fetch());
+                    Wr(address, Lsr(Rd(address))); }
                 return cycles;
             case 0x5B:
-                { int _a = DpAddr(Fetch() + X);
-                    Wr(_a, Lsr(Rd(_a))); }
+                { int address = DpAddr(Fetch() + X);
+                    Wr(address, Lsr(Rd(address))); }
                 return cycles;
             case 0x6B:
-                { int _a = DpAddr(Fetch());
-                    Wr(_a, Ror(Rd(_a))); }
+                { int address = DpAddr(Fetch());
+                    Wr(address, Ror(Rd(address))); }
                 return cycles;
             case 0x7B:
-                { int _a = DpAddr(Fetch() + X);
-                    Wr(_a, Ror(Rd(_a))); }
+                { int address = DpAddr(Fetch() + X);
+                    Wr(address, Ror(Rd(address))); }
                 return cycles;
             case 0x8B:
-                { int _a = DpAddr(Fetch());
-                    var v = (Rd(_a) - 1) & 0xFF;
-                    Wr(_a, v);
+                { int address = DpAddr(Fetch());
+                    var v = (Rd(address) - 1) & 0xFF;
+                    Wr(address, v);
                     SetNZ(v); }
                 return cycles;
             case 0x9B:
-                { int _a = DpAddr(Fetch() + X);
-                    var v = (Rd(_a) - 1) & 0xFF;
-                    Wr(_a, v);
+                { int address = DpAddr(Fetch() + X);
+                    var v = (Rd(address) - 1) & 0xFF;
+                    Wr(address, v);
                     SetNZ(v); }
                 return cycles;
             case 0xAB:
-                { int _a = DpAddr(Fetch());
-                    var v = (Rd(_a) + 1) & 0xFF;
-                    Wr(_a, v);
+                { int address = DpAddr(Fetch());
+                    var v = (Rd(address) + 1) & 0xFF;
+                    Wr(address, v);
                     SetNZ(v); }
                 return cycles;
             case 0xBB:
-                { int _a = DpAddr(Fetch() + X);
-                    var v = (Rd(_a) + 1) & 0xFF;
-                    Wr(_a, v);
+                { int address = DpAddr(Fetch() + X);
+                    var v = (Rd(address) + 1) & 0xFF;
+                    Wr(address, v);
                     SetNZ(v); }
                 return cycles;
 
@@ -568,44 +568,44 @@ public sealed class Spc700
 
             // Column C: absolute forms and the registers
             case 0x0C:
-                { int _a = Fetch16();
-                    Wr(_a, Asl(Rd(_a))); }
+                { int address = Fetch16();
+                    Wr(address, Asl(Rd(address))); }
                 return cycles;
             case 0x1C:
                 A = Asl(A);
                 return cycles;
             case 0x2C:
-                { int _a = Fetch16();
-                    Wr(_a, Rol(Rd(_a))); }
+                { int address = Fetch16();
+                    Wr(address, Rol(Rd(address))); }
                 return cycles;
             case 0x3C:
                 A = Rol(A);
                 return cycles;
             case 0x4C:
-                { int _a = Fetch16();
-                    Wr(_a, Lsr(Rd(_a))); }
+                { int address = Fetch16();
+                    Wr(address, Lsr(Rd(address))); }
                 return cycles;
             case 0x5C:
                 A = Lsr(A);
                 return cycles;
             case 0x6C:
-                { int _a = Fetch16();
-                    Wr(_a, Ror(Rd(_a))); }
+                { int address = Fetch16();
+                    Wr(address, Ror(Rd(address))); }
                 return cycles;
             case 0x7C:
                 A = Ror(A);
                 return cycles;
             case 0x8C:
-                { int _a = Fetch16();
-                    var v = (Rd(_a) - 1) & 0xFF;
-                    Wr(_a, v);
+                { int address = Fetch16();
+                    var v = (Rd(address) - 1) & 0xFF;
+                    Wr(address, v);
                     SetNZ(v); }
                 return cycles;
             case 0x9C: A = (A - 1) & 0xFF; SetNZ(A); return cycles;
             case 0xAC:
-                { int _a = Fetch16();
-                    var v = (Rd(_a) + 1) & 0xFF;
-                    Wr(_a, v);
+                { int address = Fetch16();
+                    var v = (Rd(address) + 1) & 0xFF;
+                    Wr(address, v);
                     SetNZ(v); }
                 return cycles;
             case 0xBC: A = (A + 1) & 0xFF; SetNZ(A); return cycles;
