@@ -134,18 +134,18 @@ public static partial class BasePackConverter
 				bgs.RemoveAt(1); // BG2 is shown on neither screen
 			foreach (var (which, mapBits, chrBase) in bgs)
 			{
-				var base_ = mapBits >> 2 << 10;
-				var w_ = (mapBits & 1) != 0 ? 64 : 32;
-				var h_ = (mapBits & 2) != 0 ? 64 : 32;
+				var mapWord = mapBits >> 2 << 10;
+				var width = (mapBits & 1) != 0 ? 64 : 32;
+				var height = (mapBits & 2) != 0 ? 64 : 32;
 				var entries = new List<int>();
-				for (var row = 0; row < h_; row++)
-					for (var col = 0; col < w_; col++)
+				for (var row = 0; row < height; row++)
+					for (var col = 0; col < width; col++)
 					{
 						// Maps are 32 x 32 screens of $400 words. A 64-wide map puts its lower
 						// screens at 2 and 3, and a 32 x 64 map at 1. Row 40, column 10 of a 64 x
 						// 64 map is base + $800 + 266.
-						var screen = (col >= 32 ? 1 : 0) + (row >= 32 ? w_ == 64 ? 2 : 1 : 0);
-						var address = base_ + 0x400 * screen + 32 * (row % 32) + col % 32;
+						var screen = (col >= 32 ? 1 : 0) + (row >= 32 ? width == 64 ? 2 : 1 : 0);
+						var address = mapWord + 0x400 * screen + 32 * (row % 32) + col % 32;
 						entries.Add(vram[2 * address] | vram[2 * address + 1] << 8);
 					}
 				// A described screen blanks the entries whose tiles hold bytes no load wrote.
@@ -158,8 +158,8 @@ public static partial class BasePackConverter
 				CheckKnown(memory, from tile in entries.Select(e => e & 0x3FF).Distinct()
 								   from word in Enumerable.Range(2 * (chrBase + 16 * tile), 32)
 								   select word, name, $"{which} tile");
-				layers.Add(new ScreenLayerInfo(which, chr, 0, base_, w_, h_, entries,
-					$"$210{(which == "bg1" ? 7 : 8)} = ${mapBits:X2}: {w_} x {h_} entries row by row (the original's 32 x 32 screens joined)."));
+				layers.Add(new ScreenLayerInfo(which, chr, 0, mapWord, width, height, entries,
+					$"$210{(which == "bg1" ? 7 : 8)} = ${mapBits:X2}: {width} x {height} entries row by row (the original's 32 x 32 screens joined)."));
 			}
 
 			// One sheet per CHR base, with as many tiles as its layers' highest entry needs.
