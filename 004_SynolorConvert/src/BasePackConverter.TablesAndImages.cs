@@ -126,7 +126,7 @@ public static partial class BasePackConverter
         {
             byte[] ram5 = Stage5Setup.LoadMemory(rom).Wram7E;
             // The $7F buffers the stage's script tile loads decompress into.
-            var layer = new byte[0x10000];
+            var ram7F = new byte[0x10000];
             // Loads run in script order so a later load overwrites an earlier one at the same
             // bytes; only loads into bank $7F with a nonzero source are kept.
             foreach (ScriptRecord r in StageScript.Read(rom, 4)
@@ -136,7 +136,7 @@ public static partial class BasePackConverter
                 if (load.Source == 0 || load.Buffer >> 16 != 0x7F) continue;
                 byte[] data = Lz.Decompress(rom, load.Source >> 16, load.Source & 0xFFFF).Data;
                 // Math.Min clips a load that would run past the end of the 64 KiB buffer.
-                Array.Copy(data, 0, layer, load.Buffer & 0xFFFF, Math.Min(data.Length, 0x10000 - (load.Buffer & 0xFFFF)));
+                Array.Copy(data, 0, ram7F, load.Buffer & 0xFFFF, Math.Min(data.Length, 0x10000 - (load.Buffer & 0xFFFF)));
             }
             for (int row = 0; row < 14; row++)
             {
@@ -155,11 +155,11 @@ public static partial class BasePackConverter
                 var writes = new List<int>();
                 // The three words are the first three of the row's 8-byte table entry.
                 int two = rom.Word(1, 0xF88D + 8 * row), six = rom.Word(1, 0xF88D + 8 * row + 2), seven = rom.Word(1, 0xF88D + 8 * row + 4);
-                for (int i = 0; i < 2; i++) { writes.Add(0x173 + i); writes.Add(Entry(layer, two + 8 + 0x20 + 2 * i)); }
-                for (int i = 0; i < 2; i++) { writes.Add(0x193 + i); writes.Add(Entry(layer, two + 16 + 0x20 + 2 * i)); }
-                Row(writes, layer, two + 24, 431, 4, 4);
-                for (int i = 0; i < 4; i++) Row(writes, layer, six + 8 * i, 463 + 32 * i, 4, 4);
-                for (int i = 0; i < 4; i++) Row(writes, layer, seven + 8 * i, 0x24F + 32 * i, 4, 4);
+                for (int i = 0; i < 2; i++) { writes.Add(0x173 + i); writes.Add(Entry(ram7F, two + 8 + 0x20 + 2 * i)); }
+                for (int i = 0; i < 2; i++) { writes.Add(0x193 + i); writes.Add(Entry(ram7F, two + 16 + 0x20 + 2 * i)); }
+                Row(writes, ram7F, two + 24, 431, 4, 4);
+                for (int i = 0; i < 4; i++) Row(writes, ram7F, six + 8 * i, 463 + 32 * i, 4, 4);
+                for (int i = 0; i < 4; i++) Row(writes, ram7F, seven + 8 * i, 0x24F + 32 * i, 4, 4);
                 result[$"boss5PoseB{row}"] = new EnemyTableEntry("$01:F88D",
                     $"stage 5 boss $5B: what $05:C218 writes into BG1's tilemap for table row {row}: VRAM word, entry pairs", writes);
             }
