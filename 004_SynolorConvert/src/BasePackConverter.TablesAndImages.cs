@@ -300,12 +300,12 @@ public static partial class BasePackConverter
         var target = new int[256];
         var scenes = new List<IntroSceneInfo>();
         List<List<int[]>>? shipPatches = null;
-        var cometSpeed = new List<int[]>();
+        var pilotText = new List<int[]>();
         // The table ends at the first pair whose first word is zero.
-        for (int i = 0x8C00; rom.Word(19, i) != 0; i += 4) cometSpeed.Add(new[] { rom.Word(19, i), rom.Word(19, i + 2) });
+        for (int i = 0x8C00; rom.Word(19, i) != 0; i += 4) pilotText.Add(new[] { rom.Word(19, i), rom.Word(19, i + 2) });
         // Takes the highest list end: for example, a second word of $0412 gives $12 + 18 = 36. An
         // empty table makes Max throw.
-        int lastListEnd = cometSpeed.Max(e => (e[1] & 0x3FF) + 18);
+        int lastListEnd = pilotText.Max(e => (e[1] & 0x3FF) + 18);
         foreach (IntroScreens.Scene scene in EndingScreens.Scenes)
         {
             // The memory is shared, so each scene's set-up starts from what the earlier scenes
@@ -353,7 +353,7 @@ public static partial class BasePackConverter
         w.WriteJson("screens/ending/ending.json", new EndingFile(
             "The ending (mode $0C, $04:9589; docs/flow-findings.md section 10). See PackModel EndingFile for the fields.",
             scenes, IntroScreens.Translate(rom, 0x4E227, 80),
-            cometSpeed,
+            pilotText,
             Enumerable.Range(0, 16).Select(i => new List<int> { rom.Word(19, 0x8C00 + 4 * i), rom.Word(19, 0x8C00 + 4 * i + 2) }).ToList(),
             Bytes(0x1F319, 79),
             Bytes(0x1F368, 22),
