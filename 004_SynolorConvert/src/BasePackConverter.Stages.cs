@@ -220,9 +220,9 @@ public static partial class BasePackConverter
         Put(chr2, "obj-fixed", "stage2-obj-fixed", fixedPage2, 0, 4096 * 2, 4, "VRAM word $7000 (sprite tiles 256-511): $0E:8000 ($00:DE18)");
 
         // The boss's mode-7 tiles.
-        byte[] lavaTiles = RingLz.Decompress(rom, 0x0D, 0x9EC8).Data;
+        byte[] bossTiles = RingLz.Decompress(rom, 0x0D, 0x9EC8).Data;
         // Eight bits per pixel make 64 bytes per tile: $35C0 = 13,760 bytes are 215 tiles.
-        Put(chr2, "boss-mode7", "stage2-boss-mode7", lavaTiles, 0, 0x35C0, 8,
+        Put(chr2, "boss-mode7", "stage2-boss-mode7", bossTiles, 0, 0x35C0, 8,
             "the boss's mode-7 tiles (8 bits per pixel, the full palette index): $0D:9EC8 unpacked by the ring decompressor "
             + "$00:866C to $7F:C000, the first $35C0 bytes uploaded to the high bytes of VRAM words 0-$35BF by boss state 3 "
             + "($03:F92E); tilemap: table stage2BossPicture");
