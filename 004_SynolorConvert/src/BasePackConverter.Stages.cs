@@ -872,10 +872,10 @@ public static partial class BasePackConverter
         // The sprite definitions of every stage, the player's own ones and the bare pieces, each with a frame image.
         var objectDefinitions = new List<SpriteDefinitionEntry>();
         // The enemy cycle frame a definition is drawn with (6 unless listed).
-        var replaced = new Dictionary<int, int> { [0x8785] = 6 };
+        var cycleFrames = new Dictionary<int, int> { [0x8785] = 6 };
         // Ten definitions are drawn at cycle frames 18-21 instead of the default 6.
-        foreach ((int cycleFrameOffset, int objectId) in new[] { (21, 0x896D), (21, 0x8969), (21, 0x8965), (21, 0x8961), (20, 0x895D), (20, 0x8959), (19, 0x8955), (19, 0x8951), (18, 0x894D), (18, 0x8949) })
-            replaced[objectId] = cycleFrameOffset;
+        foreach ((int cycleFrame, int objectId) in new[] { (21, 0x896D), (21, 0x8969), (21, 0x8965), (21, 0x8961), (20, 0x895D), (20, 0x8959), (19, 0x8955), (19, 0x8951), (18, 0x894D), (18, 0x8949) })
+            cycleFrames[objectId] = cycleFrame;
 
         // The player's definitions (piece size, note and weapon), with the side-view ones over them.
         Dictionary<int, (int, int, string, int)> playerDefinitions = Stage1Setup.PlayerObjectDefinitions
@@ -956,9 +956,9 @@ public static partial class BasePackConverter
                 frame = WriteFrame(w, definition, stage1.Vram, null, cgram, 16, 0);
             else
             {
-                // The enemy-cycle frame comes from the replaced table, falling back to 6 for any
+                // The enemy-cycle frame comes from the cycleFrames table, falling back to 6 for any
                 // definition not listed there.
-                byte[] page = SpritePage.Stage1(rom, loadout, replaced.GetValueOrDefault(id, 6), 0);
+                byte[] page = SpritePage.Stage1(rom, loadout, cycleFrames.GetValueOrDefault(id, 6), 0);
                 frame = WriteFrame(w, definition, stage1.Vram, page, cgram, pieceSize, tileOffset);
             }
             objectDefinitions.Add(new SpriteDefinitionEntry($"$01:{id:X4}", definition.Flag, pieces, frame, pieceSize, note));
