@@ -713,7 +713,7 @@ public static partial class BasePackConverter
             new EnemyCycle("enemy-cycle", 13, 36, 192, 34, 240)));
 
         StageScrollTables scroll5 = StageScrollData.Stage5(rom);
-        (int[] lavaCurve, int[] lavaHalf, int[] lavaCam) = StageScrollData.Stage5Colours(rom);
+        (int[] lavaPulse, int[] lavaForward, int[] lavaReverse) = StageScrollData.Stage5Colours(rom);
         // Both layers are given CurveBg1, as the note says BG2 reads BG1's table.
         w.WriteJson("stages/stage5/scroll.json", new ScrollFile(
             "From the ROM (docs/stage5-findings.md section 9): stage 1's scroll routine, trigger ($00:FA41: BG2 travelled) and curves "
@@ -727,7 +727,7 @@ public static partial class BasePackConverter
             scroll5.Backdrop.ToList(), scroll5.Haze.ToList(),
             4 + scroll5.BrightnessBase, scroll5.FadeStepsPerLevel, 0x21, 0x20, 0x25, "bg2",
             0, 0, false, true,
-            new LavaFile(lavaCurve.ToList(), lavaHalf.ToList(), lavaCam.ToList(), 48, 8160, 63, 0x27)));
+            new LavaFile(lavaPulse.ToList(), lavaForward.ToList(), lavaReverse.ToList(), 48, 8160, 63, 0x27)));
 
         w.WriteJson("stages/stage5/stage.json", new StageFile(
             "stage5", "palettes/stage5.json", "script.json", chr5, stages5, "scroll.json", "ground.json", tileLoads5, 4, "top", "sprites.json", null));
