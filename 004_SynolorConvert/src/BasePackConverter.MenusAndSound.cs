@@ -43,8 +43,8 @@ public static partial class BasePackConverter
 
         // Set-up: the frames and labels ($0B:F7E5), the space background ($06:EFC6), the font and the tiles ($06:96F0, $06:AA49, $06:B8FF), at the settings of power-on.
         LoadedMemory setup = MenuScreens.SetupMemory(rom);
-        // 33833 is $8429, the list $01:8429 that the note names.
-        WritePalette("setup", MenuScreens.ListPalette(rom,  33833), [], "The list $01:8429 ($00:D6E5). Verified: equal to the dump at 1,600.");
+        // SetupPaletteList is $8429, the list $01:8429 that the note names.
+        WritePalette("setup", MenuScreens.ListPalette(rom,  MenuScreens.SetupPaletteList), [], "The list $01:8429 ($00:D6E5). Verified: equal to the dump at 1,600.");
         // 768 tiles from word $1000 end at word $4000 (768 x 16 = $3000), which leaves tiles
         // 768-1023 untouched.
         WriteScreen(MenuScreens.SetupScreen(rom, 0, MenuScreens.PowerOnButtons, MenuScreens.PowerOnValues), setup, new(StringComparer.Ordinal)
@@ -91,14 +91,14 @@ public static partial class BasePackConverter
             WeaponSelect.PreviewPictures(rom),
             568,
             WeaponSelect.Labels(rom),
-            Enumerable.Range(0, 12).Select(WeaponSelect.Ground).ToList(),
+            Enumerable.Range(0, WeaponSelect.Weapons).Select(WeaponSelect.Ground).ToList(),
             23063,
             WeaponSelect.StageCharacters(rom),
             WeaponSelect.GlowLists(rom).Select(GlowList).ToList(),
             117,
             WeaponSelect.Colours(rom),
-            WeaponSelect.Definition(rom, 0x059E42),
-            WeaponSelect.Definition(rom, 0x059E4A),
+            WeaponSelect.Definition(rom, WeaponSelect.FrameDefinition),
+            WeaponSelect.Definition(rom, WeaponSelect.RingDefinition),
             WeaponSelect.Window(rom)));
 
         // The continue screen: the tiles ($07:AAE1, $08:B830) at word $2000, the ring's map ($09:E4F3), the texts' layer at word $0400, the sprite tiles 0-255 at word $6000 ($13:DD8C), and the countdown's data.
@@ -154,7 +154,7 @@ public static partial class BasePackConverter
         ], 23, [], []));
         // The word at $01:ECA7 is an offset within bank $01, so "| 0x10000" puts it in that bank.
         // frameWord is the first record's VRAM word, so the list must hold at least one record.
-        w.WriteJson("screens/logo/logo.json", new LogoFile("What the logo's animation writes (RomTools LogoScreen): frames = the beam's head, drawn every other step of state 1 ($02:FE57: the records of $01:ECA7 with the base $2C00, entries from frameWord); rowLoads = the palette programs started later by $00:8A2A, by the view's number (1 $01:ED03 at state 5, 2 $01:ED0C at state 6's first step, 3 $01:ECFA after its pause).", MenuText.Read(rom, rom.Word(1, 0xECA7) | 0x10000)[0].Word, Enumerable.Range(0, 4).Select(f => LogoScreen.Frame(rom, f)).ToList(), LogoScreen.RowPrograms.Select(p => { var (row, colours) = LogoScreen.RowLoad(rom, p.Program); return new LogoRowLoad(p.Row, FormatAddress(p.Program), row, [.. colours]); }).ToList()));
+        w.WriteJson("screens/logo/logo.json", new LogoFile("What the logo's animation writes (RomTools LogoScreen): frames = the beam's head, drawn every other step of state 1 ($02:FE57: the records of $01:ECA7 with the base $2C00, entries from frameWord); rowLoads = the palette programs started later by $00:8A2A, by the view's number (1 $01:ED03 at state 5, 2 $01:ED0C at state 6's first step, 3 $01:ECFA after its pause).", MenuText.Read(rom, rom.Word(1, 0xECA7) | 0x10000)[0].Word, Enumerable.Range(0, LogoScreen.FrameCount).Select(f => LogoScreen.Frame(rom, f)).ToList(), LogoScreen.RowPrograms.Select(p => { var (row, colours) = LogoScreen.RowLoad(rom, p.Program); return new LogoRowLoad(p.Row, FormatAddress(p.Program), row, [.. colours]); }).ToList()));
         // These are 32 bytes, one for each value of random & 31, read from bank $01 at
         // TitleView.SparklesAt.
         w.WriteJson("screens/title/flyin.json", new TitleFlyInFile(

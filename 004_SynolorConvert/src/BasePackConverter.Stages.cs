@@ -155,7 +155,7 @@ public static partial class BasePackConverter
             + "$04:B3AE per type from firstType (score BCD, sound entry of deathSounds $04:B398, explosion byte: "
             + "bit 7 parting bullet, low bits the explosion $02:BCA9); angles $01:E121 (octant table of $02:BB12).",
             EnemyTables.ReadKinds(rom).Select(k => new EnemyKindEntry(k.HalfWidth, k.HalfHeight, k.HitPoints, k.Placement)).ToList(),
-            16,
+            EnemyTables.FirstType,
             EnemyTables.ReadDeaths(rom).Select(d => new EnemyDeathEntry(d.Score, d.Sound, d.Explosion)).ToList(),
             EnemyTables.ReadDeathSounds(rom).ToList(),
             EnemyTables.ReadAngles(rom).ToList(),
@@ -174,10 +174,10 @@ public static partial class BasePackConverter
             "chr/hud.png", 4096 * 2,
             new[] { (1, 1, '1'), (1, 2, 'P'), (1, 9, '0'), (1, 11, 'H'), (1, 12, 'I'), (1, 19, '0') }
                 .Select(f => new HudEntry(f.Item1, f.Item2, Hud.FontEntry(f.Item3))).ToList(),
-            new HudNumber(Row(0x23), Column(0x23), 6, Hud.FontEntry('0')),
-            new HudNumber(Row(0x2D), Column(0x2D), 6, Hud.FontEntry('0')),
-            new HudLives(Row(0x41), Column(0x41), 4096 * 2 + 96, 9),
-            new HudIcons(Row(0x35), Column(0x35), 3, Hud.ReadIcons(rom))));
+            new HudNumber(Row(Hud.ScoreOffset), Column(Hud.ScoreOffset), 6, Hud.FontEntry('0')),
+            new HudNumber(Row(Hud.HiScoreOffset), Column(Hud.HiScoreOffset), 6, Hud.FontEntry('0')),
+            new HudLives(Row(Hud.LivesOffset), Column(Hud.LivesOffset), 4096 * 2 + 96, Hud.MaxLivesShown),
+            new HudIcons(Row(Hud.IconsOffset), Column(Hud.IconsOffset), 3, Hud.ReadIcons(rom))));
 
         w.WriteJson("stages/stage1/ground.json", new GroundFile(
             "Ground table $7E:FC00-$FFFF, one byte per BG1 tile number: 0 nothing, 1 stops shots, 2 stops "
@@ -315,7 +315,7 @@ public static partial class BasePackConverter
             new List<SpriteUpload>(SpritePage.Stage1Uploads.Select(u => new SpriteUpload(u.Item2, u.Item3, $"obj-stream-{0x0AF65A:X6}", u.Item1 / 32)))
                 { new(226, 30, $"obj-stream-{0x0A8C6A:X6}", 0) },
             weapons2,
-            new EnemyCycle("enemy-cycle", 13, 36, 192, 34, 240)));
+            new EnemyCycle("enemy-cycle", EnemyGraphics.FrameCount, 36, 192, 34, 240)));
 
         SideScrollTables scroll2 = StageScrollData.Stage2(rom);
         w.WriteJson("stages/stage2/scroll.json", new SideScrollFile(
@@ -434,7 +434,7 @@ public static partial class BasePackConverter
              .. Stage3Setup.SpriteUploads.Select(u => new SpriteUpload(u.Item2, u.Item3, spriteSheet3, u.Item1 / 32)),
              new(226, 30, "obj-stream-0A8C6A", 0)],
             weapons,
-            new EnemyCycle("enemy-cycle", 13, 36, 192, 34, 240)));
+            new EnemyCycle("enemy-cycle", EnemyGraphics.FrameCount, 36, 192, 34, 240)));
 
         // Written after the work-RAM replay above, so chr3 and tileLoads3 are read in whatever
         // state those calls leave them.
@@ -604,7 +604,7 @@ public static partial class BasePackConverter
              .. Stage4Setup.SpriteUploads.Select(u => new SpriteUpload(u.Item2, u.Item3, spriteSheet4, u.Item1 / 32)),
              new(226, 30, $"obj-stream-{0x0A8C6A:X6}", 0)],
             weapons2,
-            new EnemyCycle("enemy-cycle", 13, 36, 192, 34, 240)));
+            new EnemyCycle("enemy-cycle", EnemyGraphics.FrameCount, 36, 192, 34, 240)));
 
         Stage4ScrollTables scroll4 = StageScrollData.Stage4(rom);
         w.WriteJson("stages/stage4/scroll.json", new SideScrollFile(
@@ -710,7 +710,7 @@ public static partial class BasePackConverter
                 new(226, 30, "obj-stream-0A8C6A", 0),
             ],
             weapons,
-            new EnemyCycle("enemy-cycle", 13, 36, 192, 34, 240)));
+            new EnemyCycle("enemy-cycle", EnemyGraphics.FrameCount, 36, 192, 34, 240)));
 
         StageScrollTables scroll5 = StageScrollData.Stage5(rom);
         (int[] lavaPulse, int[] lavaForward, int[] lavaReverse) = StageScrollData.Stage5Colours(rom);
@@ -846,7 +846,7 @@ public static partial class BasePackConverter
                 new(226, 30, $"obj-stream-{0x0A8C6A:X6}", 0),
             ],
             weapons2,
-            new EnemyCycle("enemy-cycle", 13, 36, 192, 34, 240)));
+            new EnemyCycle("enemy-cycle", EnemyGraphics.FrameCount, 36, 192, 34, 240)));
 
         Stage6ScrollTables scroll6 = StageScrollData.Stage6(rom);
         w.WriteJson("stages/stage6/scroll.json", new SideScrollFile(
@@ -1037,7 +1037,7 @@ public static partial class BasePackConverter
             + "routines that draw its shots. enemyCycle: the enemies' animated tiles 192-225 and 240-241 by the cycle $62 "
             + "(on odd steps, $02:8085).",
             shipFrames, stageUploads, weapons,
-            new EnemyCycle("enemy-cycle", 13, 36, 192, 34, 240)));
+            new EnemyCycle("enemy-cycle", EnemyGraphics.FrameCount, 36, 192, 34, 240)));
 
         // The menu screens, the intro, the ending and the sound.
         WriteMenuScreens(rom, w);

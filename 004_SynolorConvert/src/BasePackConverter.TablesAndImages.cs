@@ -179,9 +179,9 @@ public static partial class BasePackConverter
         {
             // 4bpp tiles take 32 bytes and mode 7 tiles take 64; any other bpp is read as 2bpp at
             // 16 bytes.
-            byte[] tile = bpp == 4 ? Tiles.Decode4bpp(data, start + n * 32)
-                : bpp == 8 ? Tiles.DecodeMode7(data, start + n * 64)
-                : Tiles.Decode2bpp(data, start + n * 16);
+            byte[] tile = bpp == 4 ? Tiles.Decode4bpp(data, start + n * Tiles.Bytes4bpp)
+                : bpp == 8 ? Tiles.DecodeMode7(data, start + n * Tiles.BytesMode7)
+                : Tiles.Decode2bpp(data, start + n * Tiles.Bytes2bpp);
             for (int i = 0; i < 64; i++)
                 pixels[(n / 16 * 8 + i / 8) * width + n % 16 * 8 + i % 8] = tile[i];
         }
