@@ -12,14 +12,14 @@ public static class RingLz
     {
         // The first word is measured against the input position, so it is the packed length
         // including itself.
-        int decompressed = source[start] | source[start + 1] << 8;
+        int packedLength = source[start] | source[start + 1] << 8;
         byte[] ring = new byte[0x400];
         List<byte> output = new(0x4000);
         int at = 2;
         void Put(byte value) { ring[output.Count & 0x3FF] = value; output.Add(value); }
         byte Next(ReadOnlySpan<byte> src) => src[start + at++];
 
-        while (at < decompressed)
+        while (at < packedLength)
         {
             int command = Next(source);
             if (command < 0x80)
@@ -44,6 +44,6 @@ public static class RingLz
             }
         }
 
-        return new Result(output.ToArray(), decompressed);
+        return new Result(output.ToArray(), packedLength);
     }
 }
