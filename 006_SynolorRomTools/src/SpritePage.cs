@@ -103,9 +103,9 @@ public static class SpritePage
             if (loadout[slot] != 0)
                 WeaponTiles(rom, loadout[slot], sideView: true)
                     .CopyTo(page, (slot + 1) * TilesPerWeapon * TilesPerWeapon);
-        byte[] weapons = Lz.Decompress(rom, 0x0A, 0xF65A).Data;
+        byte[] run = Lz.Decompress(rom, 0x0A, 0xF65A).Data;
         foreach (var (source, destination, tiles) in Stage1Uploads)
-            weapons.AsSpan(source, tiles * TilesPerWeapon)
+            run.AsSpan(source, tiles * TilesPerWeapon)
                    .CopyTo(page.AsSpan(destination * TilesPerWeapon));
         return page;
     }
