@@ -21,7 +21,7 @@ public static class Hud
             {
                 // Bank 1 offset of IconTable, one word per (id, state); icon 2 state 1 reads its
                 // pointer from $DD43. A zero pointer gives an empty state.
-                int pointer = rom.Word(1, 0x00DD31 + 2 * (4 * id + state));
+                int pointer = rom.Word(1, 0x00DD31 + 2 * (IconStates * id + state));
                 return pointer == 0 ? [] : (List<int>)[.. Enumerable.Range(0, 6)
                     .Select(k => rom.Word(1, pointer + 2 * k))];
             })])];

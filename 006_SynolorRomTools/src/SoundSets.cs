@@ -96,7 +96,7 @@ public static class SoundSets
 
     /// <summary>First word of the script list selected by each stage fourth value.</summary>
     public static SortedDictionary<int, int> ScriptLists(SnesRom rom)
-        => new(Enumerable.Range(1, 8).ToDictionary(a => a, a => 0x010000 | rom.Word(1, 0xE94D + 2 * a)));
+        => new(Enumerable.Range(1, ScriptArguments).ToDictionary(a => a, a => 0x010000 | rom.Word(1, 0xE94D + 2 * a)));
 
     /// <summary>Song IDs, SPC music selection and music-list address,
     /// read until an $FF terminator.</summary>

@@ -80,7 +80,7 @@ public static class SpritePage
         // Each frame is 1152 bytes. The first 1088 end at 0x1C40, where the explosion starts. The
         // last 64 land on tiles 240 and 241, inside the explosion's range, so this copy must come
         // after it.
-        Span<byte> enemy = EnemyGraphics.Stage1Cycle(rom).AsSpan(enemyFrame * 1152, 1152);
+        Span<byte> enemy = EnemyGraphics.Stage1Cycle(rom).AsSpan(enemyFrame * EnemyGraphics.FrameBytes, EnemyGraphics.FrameBytes);
         enemy[..1088].CopyTo(page.AsSpan(0x1800));
         enemy[1088..].CopyTo(page.AsSpan(0x1E00));
         return page;
