@@ -103,16 +103,16 @@ public static class StageMaps
     {
         // 304 rows fill 38 blocks, 0x7000 to 0x95FF, just below bg2 at 0x9600.
         var bg1Rows = new MapCell[304][];
-        for (int parity = 0; parity < 304; parity++)
+        for (int row = 0; row < 304; row++)
         {
-            bg1Rows[parity] = new MapCell[16];
+            bg1Rows[row] = new MapCell[16];
             // Each 0x100 block holds eight rows. Example: row 9 reads its right half at 0x7110 and
             // its left half at 0x7190.
-            int source = 0x7000 + (parity / 8) * 0x100 + (parity % 8) * 16;
+            int source = 0x7000 + (row / 8) * 0x100 + (row % 8) * 16;
             for (int i = 0; i < 8; i++)
             {
-                bg1Rows[parity][i] = new MapCell(Word(wram7E, source + 0x80 + i * 2));
-                bg1Rows[parity][8 + i] = new MapCell(Word(wram7E, source + i * 2));
+                bg1Rows[row][i] = new MapCell(Word(wram7E, source + 0x80 + i * 2));
+                bg1Rows[row][8 + i] = new MapCell(Word(wram7E, source + i * 2));
             }
         }
         // 408 rows of 16 bytes run from 0x9600 to 0xAF7F and end where bg1's metatile table
