@@ -18,23 +18,23 @@ public static class MenuText
     /// </summary>
     public static IReadOnlyList<Run> Read(SnesRom rom, int address)
     {
-        var bankAddress = address >> 16;
+        var bank = address >> 16;
         var offset = address & 0xFFFF;
         var runs = new List<Run>();
         // Once FD sets a page, it stays in force for every later byte and run of this text.
         int? high = null;
         do
         {
-            var word = rom.Word(bankAddress, offset);
+            var word = rom.Word(bank, offset);
             offset += 2;
             var entries = new List<int>();
             while (true)
             {
-                var value = rom.Byte(bankAddress, offset++);
+                var value = rom.Byte(bank, offset++);
                 if (value == SetHigh)
                 {
                     // The byte after FD is always taken as the page, even when it is FE or FF.
-                    high = rom.Byte(bankAddress, offset++);
+                    high = rom.Byte(bank, offset++);
                     continue;
                 }
 
@@ -54,7 +54,7 @@ public static class MenuText
 
             runs.Add(new Run(word, entries.ToArray()));
         }
-        while (rom.Byte(bankAddress, offset - 1) != End);
+        while (rom.Byte(bank, offset - 1) != End);
         return runs;
     }
 
