@@ -64,9 +64,9 @@ public static class Stage1Setup
     public static readonly int[] EnemySmallDefinitions = [0xDF3D, 0xDF41, 0xDF45];
     public static readonly int[] EnemyPieces = [0xDFD5, 0xDFD9];
 
-    /// The player's object definitions: address, vertical offset, purpose
-    /// and definition slot.
-    public static readonly (int Address, int Dy, string Purpose, int DefSlot)[] PlayerObjectDefinitions =
+    /// The player's object definitions: address, piece size, purpose
+    /// and weapon.
+    public static readonly (int Address, int PieceSize, string Purpose, int Weapon)[] PlayerObjectDefinitions =
     [
         (0xDF15, 8, "type 4 straight shot", 0),
         (0xDF19, 8, "type 5 side shot", 0),
@@ -184,9 +184,9 @@ public static class Stage2Setup
     public const int BossTileBytes = 0x35C0;
     public const int BgTileWord = 0x0000, Bg2MapWord = 0x4000;
 
-    /// The side-view object definitions: address, vertical offset, purpose
-    /// and definition slot.
-    public static readonly (int Address, int Dy, string Purpose, int DefSlot)[] SideViewDefinitions =
+    /// The side-view object definitions: address, piece size, purpose
+    /// and weapon.
+    public static readonly (int Address, int PieceSize, string Purpose, int Weapon)[] SideViewDefinitions =
     [
         (0x8781, 16, "side-view ship ($02:B143)", 0),
         (0xDE9D, 8, "side-view ship's engine flame ($02:B2B2)", 0),
