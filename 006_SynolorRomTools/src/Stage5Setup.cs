@@ -37,7 +37,7 @@ public static class Stage5Setup
     public const int HudColoursFirst = 29;
     public const int HudColoursCount = 3;
 
-    public static readonly (int Table, int Start, int End)[] SpriteUploads = { (0, 0xA0, 0x20) };
+    public static readonly (int Source, int Destination, int Tiles)[] SpriteUploads = { (0, 0xA0, 0x20) };
 
     public static readonly (int Start, int End)[] CommonLoads = { (0xB730, 0xB75B), (0xDD33, 0xDD8E), (0xDEB0, 0xDEEF) };
 
