@@ -231,14 +231,14 @@ public static class MenuScreens
         return memory;
     }
 
-    private static LoadedMemory Run(SnesRom rom, (int Address, int Base)[] ranges)
+    private static LoadedMemory Run(SnesRom rom, (int Start, int End)[] ranges)
     {
         var memory = new LoadedMemory();
         // The second value of each pair is passed to Parse as the routine's end. All routines run
         // in order into one memory, so a later one overwrites an earlier one's writes.
-        foreach (var (address, end) in ranges)
+        foreach (var (start, end) in ranges)
         {
-            LoadRoutines.Run(rom, LoadRoutines.Parse(rom, address, end), memory);
+            LoadRoutines.Run(rom, LoadRoutines.Parse(rom, start, end), memory);
         }
 
         return memory;
@@ -254,7 +254,7 @@ public static class MenuScreens
     }
 
     /// <summary>The load routines run for the title screen.</summary>
-    public static readonly (int Address, int Base)[] TitleLoads =
+    public static readonly (int Start, int End)[] TitleLoads =
     {
         (0xB6B3, 0xB7A3),
         (0xE1F5, 0xE21B),
@@ -279,7 +279,7 @@ public static class MenuScreens
         });
 
     /// <summary>The load routines run for the configuration screen.</summary>
-    public static readonly (int Address, int Base)[] SetupLoads =
+    public static readonly (int Start, int End)[] SetupLoads =
     {
         (0xE1F5, 0xE21B),
         (0xD6EC, 0xD787),
@@ -309,7 +309,7 @@ public static class MenuScreens
     public static readonly int[] PowerOnValues = { 2, 1, 1, 2 };
 
     /// <summary>The load routines run for the weapon-select screen.</summary>
-    public static readonly (int Address, int Base)[] WeaponLoads =
+    public static readonly (int Start, int End)[] WeaponLoads =
     {
         (0x2F2A7, 0x2F379),
         (0xE1F5, 0xE21B),
