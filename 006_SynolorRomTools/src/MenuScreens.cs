@@ -287,7 +287,7 @@ public static class MenuScreens
 
     /// <summary>The configuration screen's four values: their name, the pointer to their text
     /// table, the number of values and the word that holds them.</summary>
-    public static readonly (string Use, int TablePointer, int Values, int Token)[] SetupValues =
+    public static readonly (string Use, int TablePointer, int Count, int Word)[] SetupValues =
     {
         ("triggerSpeed", 0x1EF99E, 5, 0x1E58),
         ("level", 0x1EF9A8, 4, 0x1E5A),
