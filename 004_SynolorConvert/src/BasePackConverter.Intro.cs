@@ -81,7 +81,7 @@ public static partial class BasePackConverter
 		void Frame(int address) => frames[$"$04:{address:X4}"] = WeaponSelect.Definition(rom, 0x40000 | address);
 
 		// Count words from a long address.
-		List<int> Words(int address, int count) => IntroScreens.Translate(rom, address, count);
+		List<int> Words(int address, int count) => IntroScreens.Words(rom, address, count);
 
 		// The city lights' colour channel: rows of 16 colours, 32 bytes apart from $1A:F993, so
 		// channel 2 starts at $1A:F9D3.

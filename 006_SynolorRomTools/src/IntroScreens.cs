@@ -144,7 +144,7 @@ public static class IntroScreens
     /// Count little-endian words from a long address (bank in bits 16-23): the colour and matrix
     /// tables. $13:88E4 with 4 reads $88E4-$88EB.
     /// </summary>
-    public static List<int> Translate(SnesRom rom, int address, int count) =>
+    public static List<int> Words(SnesRom rom, int address, int count) =>
         Enumerable.Range(0, count).Select(i => rom.Word(address >> 16, (address & 0xFFFF) + 2 * i)).ToList();
 
     /// <summary>
