@@ -115,9 +115,8 @@ public static class StageScrollData
     {
         var c = StageScrollData.Stage1(rom);
         int word(int address) => rom.Word(address >> 16, address & 0xFFFF);
-        int count = word(Stage2TriggerOperand);
         return new SideScrollTables(
-            c.StartSpeed, word(0x018E7F), word(0x018E81), count, c.Ramps,
+            c.StartSpeed, word(0x018E7F), word(0x018E81), word(Stage2TriggerOperand), c.Ramps,
             FixedColours(ExpandHdma(rom, Stage2GradientTable, 1)), c.BrightnessBase,
             c.FadeStepsPerLevel);
     }
