@@ -157,9 +157,9 @@ public static class MadeUpScreens
 
     static void Continue(PackWriter w)
     {
-        var digits = Text("continue-texts", 0x0400 + 6 * 32 + 8, "CONTINUE");
+        var continueText = Text("continue-texts", 0x0400 + 6 * 32 + 8, "CONTINUE");
         var over = Text("gameover-texts", 0x0400 + 12 * 32 + 11, "GAME OVER");
-        foreach (var (name, text) in new[] { ("continue", digits), ("gameover", over) })
+        foreach (var (name, text) in new[] { ("continue", continueText), ("gameover", over) })
             Screen(w, name, 4, Chr(("bg", _bg), ("obj-page0", _obj)),
                 [Layer("bg1", "bg", 0, 0, 32, 32, 256), Layer("bg2", "bg", 256, 0x0400, 32, 32, 256, blank: true)],
                 0x13, [new(text, 0x3400, "the text")]);
