@@ -184,7 +184,7 @@ public static partial class BasePackConverter
         // Six values give six pictures.
         tables.Add(new TextTableInfo("setupButtonPictures", Key(0x1EFA48), new List<string>(), "Three map entries per button value 0-5 ($00:DA90: $1E:FA48 + 8 x value), at words $5915, $5935, $5955, $5975 for the button lines.", Enumerable.Range(0, 6).Select(ButtonPicture).ToList()));
         tables.Add(new TextTableInfo("demoPushStart", "$01:8379", new List<string>(), "The demo's PUSH START ($00:A224, by $00:8047 after the HUD's DMA to its map word + $4B: row 2, column 11; characters with $2000), drawn while the clock's bit 5 is set; $01:8384 (blanks) otherwise.",
-            [Enumerable.Range(0, 10).Select(PushStartCharacter).Select(c => (int)c).ToList()]));
+            [Enumerable.Range(0, 10).Select(PushStartCharacter).ToList()]));
 
         // An ordinal sorted dictionary makes the key order in texts.json the same on every run.
         var texts = new SortedDictionary<string, List<TextRunInfo>>(StringComparer.Ordinal);
