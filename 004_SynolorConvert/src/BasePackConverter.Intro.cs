@@ -176,8 +176,7 @@ public static partial class BasePackConverter
 		}
 
 		// The sprite sheets, when either screen shows sprites or the scene is the planet or the hand.
-		var sprites = scene.Main | scene.Sub;
-		if ((sprites & 0x10) != 0 || scene.Name is "planet" or "hand")
+		if (((scene.Main | scene.Sub) & 0x10) != 0 || scene.Name is "planet" or "hand")
 		{
 			// Byte $C000 is word $6000. 256 tiles of 32 bytes fill $2000 bytes, so the next page
 			// starts at $E000.
