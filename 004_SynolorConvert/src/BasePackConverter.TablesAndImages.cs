@@ -56,12 +56,12 @@ public static partial class BasePackConverter
                     new Palettes.Item(source, word, Enumerable.Range(0, 32).Select(i => rom.Byte(4, source + i)).ToArray()),
                 ]));
         }
-        byte[] start4 = Stage1Setup.Palette(rom, false);
+        byte[] startPalette = Stage1Setup.Palette(rom, false);
         result["paletteStageStart"] = new EnemyTableEntry("$04:BA2B",
             "as the stage starts: entries 176-255 (request 0 and the stage list, before the script's list $15 at its first records; the pack's palette holds $15) and the HUD colours 29-31 ($04:C25F, inside item $04:C223; their writer is not known, enemy-findings.md section 12), as items",
             Palettes.Encode(
             [
-                new Palettes.Item(0, 0x2360, start4[352..512]),
+                new Palettes.Item(0, 0x2360, startPalette[352..512]),
                 new Palettes.Item(0xC25F, 0x223A, Enumerable.Range(0, 6).Select(i => rom.Byte(4, 0xC25F + i)).ToArray()),
             ]));
         // Reads a little-endian 16-bit entry.
