@@ -202,11 +202,11 @@ public sealed class SideViewRenderer : IStageRenderer, IDisposable
                     ? new(picture[4 * line], picture[4 * line + 1], picture[4 * line + 2], picture[4 * line + 3])
                     : Vector4.Zero;
                 // The laser and the flash take over their rows.
-                if (six.Laser is (var first, var count, var add, var main, var sub))
+                if (six.Laser is (var first, var count, var firstLane, var lastLane, _))
                     if (line >= first && line < first + count)
                     {
                         _scrollRows[line].W = 20;
-                        _extraRows[line] = new(add, main, 1, 0);
+                        _extraRows[line] = new(firstLane, lastLane, 1, 0);
                     }
                 // A flash only takes over rows where the low byte is not above the high byte.
                 if (six.Flash is { } flash && flash.Item1[line] is var c && (c & 255) <= c >> 8)
