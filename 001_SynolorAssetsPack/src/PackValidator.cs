@@ -28,13 +28,6 @@ public static class PackValidator
             catch (Exception error) { problems.Add(what + ": " + error.Message); }
         }
 
-        // Like Check, but returns what was read, or null when reading it failed.
-        T? Read<T>(string what, Func<T> read) where T : class
-        {
-            try { return read(); }
-            catch (Exception error) { problems.Add(what + ": " + error.Message); return null; }
-        }
-
         foreach (var (relative, hash) in pack.Manifest.Files)
         {
             string? full;
@@ -218,8 +211,10 @@ public static class PackValidator
                 }
             });
         }
-        // Null when the pack has no texts.json. Any screen that uses a text then fails below.
-        var texts = pack.Manifest.Files.ContainsKey("texts.json") ? Read("texts.json", () => pack.Texts()) : null;
+        // Null when the pack has no texts.json or it cannot be read. Any screen that uses a text then
+        // fails below.
+        TextsFile? texts = null;
+        if (pack.Manifest.Files.ContainsKey("texts.json")) Check("texts.json", () => texts = pack.Texts());
         if (texts is not null) Check("texts.json", () =>
         {
             foreach (var table in texts.Tables)
