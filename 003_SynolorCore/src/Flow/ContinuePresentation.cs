@@ -83,24 +83,9 @@ public sealed class ContinueScreen
                 var (cx, cy, zoom, angle) = _tables.Sparks[i];
                 // Masking with 60 drops the low two bits, so each of the 15 images per zoom lasts
                 // 4 steps: frame 37 gives 36 >> 2 = image 9.
-                foreach (SpritePiece piece in _tables.SparkFrames[15 * zoom + ((_sparks[i].Frame & 60) >> 2)])
-                {
-                    // Odd angles mirror horizontally by subtracting the offset and 16 pixels; the sum
-                    // wraps at 16 bits before the shift by 7.
-                    int x = (angle & 1) != 0
-                        ? unchecked((ushort)(cx - (piece.Dx << 7) - (16 << 7))) >> 7
-                        : unchecked((ushort)(cx + (piece.Dx << 7))) >> 7;
-                    // At angle 0, pieces whose row lands at 120 or more (mod 256) are skipped.
-                    if (angle == 0 && ((piece.Dy >> 1) + (cy >> 8) + 8 & 255) >= 120)
-                    {
-                        continue;
-                    }
-
-                    int y = angle == 0 ? (cy >> 7) + piece.Dy & 255 : (cy >> 8) + ((angle & 2) != 0 ? -piece.Dy - 16 : piece.Dy) & 255;
-                    // Angle bit 0 sets word bit 14 and angle bit 1 sets bit 15.
-                    int flips = ((angle & 1) != 0 ? 16384 : 0) | ((angle & 2) != 0 ? 32768 : 0);
-                    _sprites.Add(new OamEntry(x, y, unchecked((ushort)(piece.Word | flips)), true));
-                }
+                // The angle is the definition's variant: bit 0 mirrors horizontally, bit 1
+                // vertically, and angle 0 skips the pieces past the visible band.
+                DefinitionSprites.Draw(_sprites, _tables.SparkFrames[15 * zoom + ((_sparks[i].Frame & 60) >> 2)], cx, cy, angle);
             }
         }
 
